@@ -1,0 +1,17 @@
+using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Threading.Channels;
+using Soulseek;
+using SpotifyAPI.Web;
+using TagLib;
+using EvdaVo.HydraTION.Dashboard.Configuration;
+using EvdaVo.HydraTION.Dashboard.Services.Ml;
+using ManagedClient = Soulseek.SoulseekClient;
+
+namespace EvdaVo.HydraTION.Dashboard.Services
+{
+    public sealed partial class SoulseekClientService
+    {
+    }
+}
