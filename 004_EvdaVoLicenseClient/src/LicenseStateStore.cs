@@ -263,5 +263,3 @@ public sealed class InterProcessLock
         }
     }
 }
-
-public sealed record TrustedKey(string Kid, string Alg, byte[] PublicKeySpki);

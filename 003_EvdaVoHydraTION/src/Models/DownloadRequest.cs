@@ -9,7 +9,7 @@ public sealed record DownloadRequest(
     string SessionName,
     QualityFilter Filter,
     string? SessionDirectory = null,
-    int Parallelism = DefaultParallelism,
+    int Parallelism = DownloadRequest.DefaultParallelism,
     IReadOnlyList<string>? DefaultKreacje = null,
     long? DbSessionId = null,
     string Scope = "all-candidates",

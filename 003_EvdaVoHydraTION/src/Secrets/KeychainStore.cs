@@ -101,7 +101,7 @@ internal sealed class KeychainStore
             }),
             limit: limit is { } given && given < ReadLimit ? given : ReadLimit);
 
-        if (read.Status != SecurityRunStatus.Exited)
+        if (read.Status != SecurityRunStatus.Completed)
         {
             // The call neither answered nor errored, so whether the item exists
             // is UNASKED rather than answered missing — same degradation as an
@@ -199,7 +199,7 @@ internal sealed class KeychainStore
 
         // Only a run that did not exit counts as Unavailable here; whatever the exit code, the
         // read-back decides the outcome.
-        if (add.Status != SecurityRunStatus.Exited)
+        if (add.Status != SecurityRunStatus.Completed)
         {
             return SecretWriteStatus.Unavailable;
         }
@@ -254,7 +254,7 @@ internal sealed class KeychainStore
             }),
             limit: WriteLimit);
 
-        if (delete.Status != SecurityRunStatus.Exited)
+        if (delete.Status != SecurityRunStatus.Completed)
         {
             return SecretDeleteStatus.Unavailable;
         }
@@ -280,7 +280,7 @@ internal sealed class KeychainStore
             new cu<string>("default-keychain"),
             limit: limit ?? DefaultReadLimit);
 
-        if (run.Status != SecurityRunStatus.Exited || run.ExitCode != 0)
+        if (run.Status != SecurityRunStatus.Completed || run.ExitCode != 0)
         {
             return null;
         }

@@ -113,7 +113,7 @@ public sealed class SecretVault : ISecretVault
         // Removed before the status is checked, so a failed write never leaves an older remembered
         // value in place; only Stored puts the new value back.
         _memory.Remove(name);
-        if (status == SecretWriteStatus.Stored)
+        if (status == SecretWriteStatus.Ok)
         {
             _memory[name] = new(SecretReadStatus.Found, value);
         }

@@ -2,12 +2,6 @@ using Soulseek;
 
 namespace EvdaVo.HydraTION.Services;
 
-public enum SearchScopeKind
-{
-    Element,
-    Variant,
-}
-
 /// <summary>
 /// Instrumentacja wyszukiwań.
 /// </summary>
@@ -23,12 +17,4 @@ public interface ISearchTelemetry
     PeerAdmissionGate PeerGate { get; }
 
     void Note(string text);
-}
-
-public interface ISearchScope : IDisposable
-{
-    /// <summary>
-    /// Responses and files are optional. Only the candidate count is required.
-    /// </summary>
-    void SetResult(int candidates, int? responses = null, int? files = null);
 }
