@@ -6,6 +6,7 @@
  * PoolAliases.ClampMax.
  */
 using System.Text.Json;
+using EvdaVo.HydraTION.Data;
 
 namespace EvdaVo.HydraTION
 {

@@ -204,7 +204,7 @@ public static class PoolImport
         {
             // This runs after the gate is released. A failed write is swallowed and still returns
             // Created with NothingSaved false, because the database rows are already committed.
-            new SessionInfo(string.Empty, name, string.Empty, now, now, false, rows.Count).Write(sessionDir);
+            new SessionInfo(string.Empty, name, string.Empty, now, now, false, rows.Count, null, null, null, null).Write(sessionDir);
         }
         catch (Exception) { /* session.json is a convenience snapshot */ }
         return new Result(Outcome.Created, folder, rows.Count, false);

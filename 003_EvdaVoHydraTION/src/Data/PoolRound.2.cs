@@ -83,7 +83,7 @@ public static class PoolRounds
         string key = RoundKey.Of(title, artist);
         var transfer = await db.PoolTransferStates.AsNoTracking()
             .Where(s => s.PoolSessionId == poolSessionId && s.BaseName == key)
-            .Select(s => s.CounterFrom)
+            .Select(s => (DateTimeOffset?)s.CounterFrom)
             .FirstOrDefaultAsync(ct);
 
         // With no transfer-state row, or a null CounterFrom, the window starts at MinValue, so

@@ -81,6 +81,33 @@ public sealed record TrackMetadata(
         }
     }
 
+    /// <summary>
+    /// Like Read, but returns the record exactly as the file holds it: profiles are not filled in
+    /// from the legacy flat djing-style fields.
+    /// </summary>
+    public static TrackMetadata? ReadAsStored(string path)
+    {
+        if (!File.Exists(path))
+        {
+            return null;
+        }
+        try
+        {
+            return JsonSerializer.Deserialize<TrackMetadata>(File.ReadAllText(path), JsonOptions);
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// A copy whose djing-style profiles are bound through the index, so each carries the current
+    /// names and ids of its style and set time.
+    /// </summary>
+    public TrackMetadata WithBoundProfiles(DefinitionIndex index)
+        => DjingStyleProfiles is null ? this : this with { DjingStyleProfiles = DjingStyleProfiles.Select(index.Bind).ToList() };
+
     private static TrackMetadata MigrateLegacyDjingStyle(TrackMetadata m, string rawJson)
     {
         if (m.DjingStyleProfiles is { Count: > 0 })

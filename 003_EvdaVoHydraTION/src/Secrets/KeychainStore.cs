@@ -95,10 +95,11 @@ internal sealed class KeychainStore
         // A caller's limit is used only when it is shorter than ReadLimit: with a 5 s ReadLimit, 2
         // s stays 2 s and 8 s becomes 5 s.
         var read = _cli.Run(
-            new cr<string>(new[]
+            new[]
             {
                 "find-generic-password", "-a", account, "-s", Service, "-w", KeychainPath,
-            }),
+            },
+            stdin: null,
             limit: limit is { } given && given < ReadLimit ? given : ReadLimit);
 
         if (read.Status != SecurityRunStatus.Completed)
@@ -193,8 +194,8 @@ internal sealed class KeychainStore
         // The command goes in through interactive mode so the value never
         // appears on a process command line.
         var add = _cli.Run(
-            new cu<string>("-i"),
-            input: commandLine,
+            new[] { "-i" },
+            stdin: commandLine,
             limit: WriteLimit);
 
         // Only a run that did not exit counts as Unavailable here; whatever the exit code, the
@@ -248,10 +249,11 @@ internal sealed class KeychainStore
         }
 
         var delete = _cli.Run(
-            new cr<string>(new[]
+            new[]
             {
                 "delete-generic-password", "-a", account, "-s", Service, KeychainPath,
-            }),
+            },
+            stdin: null,
             limit: WriteLimit);
 
         if (delete.Status != SecurityRunStatus.Completed)
@@ -277,7 +279,8 @@ internal sealed class KeychainStore
         SecurityCli cli, TimeSpan? limit = null)
     {
         var run = cli.Run(
-            new cu<string>("default-keychain"),
+            new[] { "default-keychain" },
+            stdin: null,
             limit: limit ?? DefaultReadLimit);
 
         if (run.Status != SecurityRunStatus.Completed || run.ExitCode != 0)

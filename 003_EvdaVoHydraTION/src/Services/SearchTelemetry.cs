@@ -104,7 +104,7 @@ public sealed class SearchTelemetry : ISearchTelemetry, IDisposable
     public ISearchScope Begin(SearchScopeKind kind, string label,
         string itemId = null)
     {
-        if (kind is SearchScopeKind.Item && itemId is not null)
+        if (kind is SearchScopeKind.Element && itemId is not null)
             _currentItem.Value = itemId;
         // The item id falls back from the explicit argument, to the current flowing item, to
         // "wishlist" when that is the label, and otherwise to "?". Baseline counters are read here
@@ -304,7 +304,7 @@ public sealed class SearchTelemetry : ISearchTelemetry, IDisposable
         /// </summary>
         public string Describe() =>
             $"element={_itemId} " +
-            (_kind is SearchScopeKind.Item ? $"zakres=element" + (_label == "element" ? "" : $" {_label}") : $"wariant={_label}");
+            (_kind is SearchScopeKind.Element ? $"zakres=element" + (_label == "element" ? "" : $" {_label}") : $"wariant={_label}");
 
         /// <summary>
         /// Values stored here show up in End's log line; fields never set are logged as "?" or left

@@ -180,7 +180,7 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
         // Results follow the order in which each track first appears in the input.
         foreach (var group in audioPaths.Select(Info).GroupBy(f => f.Key))
         {
-            var primary = rows.GetValueOrDefault((group.Key, TrackReviewSlot.Primary));
+            var primary = rows.GetValueOrDefault((group.Key, TrackSlot.Primary));
             // The mirror speaks for a track the reader has never decided on. A
             // decided track is the database's question: a sidecar that lags it
             // must not change the answer to an export.
@@ -189,7 +189,7 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
                 : null;
 
             result.AddRange(Evaluate(
-                    session, [.. group], primary, rows.GetValueOrDefault((group.Key, TrackReviewSlot.Alternative)), mirror, migrated)
+                    session, [.. group], primary, rows.GetValueOrDefault((group.Key, TrackSlot.Alternative)), mirror, migrated)
                 .Select(e => e.ToReview()));
         }
 
@@ -222,7 +222,7 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
         // A file claimed by its row carries the row's state; without a claim
         // `pending` is all it says.
         var rows = _store.ForSession(SessionName(directory))
-            .Where(r => r.Slot == TrackReviewSlot.Alternative && IsAlternativeRow(r))
+            .Where(r => r.Slot == TrackSlot.Alternative && IsAlternativeRow(r))
             .ToDictionary(r => r.TrackBaseName);
 
         // Only audio files directly in the alternative directory are listed. Zero-length ones are
@@ -266,7 +266,7 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
         // True only for an alternative row that points into the session directory itself and still
         // names a file there. A row kept in the alternative directory, or one whose file is gone,
         // does not count.
-        var row = _store.Find(SessionName(directory), trackBaseName, TrackReviewSlot.Alternative);
+        var row = _store.Find(SessionName(directory), trackBaseName, TrackSlot.Alternative);
         return row is not null
             && !IsAlternativeRow(row)
             && FilesOf(directory, trackBaseName).FirstOrDefault(f => Matches(f, row.RelativePath)) is not null;
@@ -330,8 +330,8 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
             return [];
 
         var session = SessionName(directory);
-        var primary = _store.Find(session, trackBaseName, TrackReviewSlot.Primary);
-        var alternative = _store.Find(session, trackBaseName, TrackReviewSlot.Alternative);
+        var primary = _store.Find(session, trackBaseName, TrackSlot.Primary);
+        var alternative = _store.Find(session, trackBaseName, TrackSlot.Alternative);
         var files = FilesOf(directory, trackBaseName);
         var result = new List<string>(2);
 
@@ -409,7 +409,7 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
         // newer attempt has changed is not removed.
         lock (GateFor(directory))
         {
-            const string alt = TrackReviewSlot.Alternative;
+            const string alt = TrackSlot.Alternative;
             var session = SessionName(directory);
             var row = _store.Find(session, trackBaseName, alt);
             if (!IsAttempt(row, attemptId))
@@ -485,8 +485,8 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
 
                 foreach (var group in files.GroupBy(f => f.Key))
                 {
-                    var primary = existing.FirstOrDefault(r => r.TrackBaseName == group.Key && r.Slot == TrackReviewSlot.Primary);
-                    var alternative = existing.FirstOrDefault(r => r.TrackBaseName == group.Key && r.Slot == TrackReviewSlot.Alternative);
+                    var primary = existing.FirstOrDefault(r => r.TrackBaseName == group.Key && r.Slot == TrackSlot.Primary);
+                    var alternative = existing.FirstOrDefault(r => r.TrackBaseName == group.Key && r.Slot == TrackSlot.Alternative);
                     var pending = queued.GetValueOrDefault(group.Key);
                     // Candidates are non-empty files, plus empty "K"-coded files while the track
                     // has an unconfirmed queue entry. They are ordered uncoded first, then "Z",
@@ -520,7 +520,7 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
                             // candidate by priority stands in, while the new row keeps the
                             // sidecar's path, state and time.
                             main = ByPath(remaining, mirror.RelativePath) ?? remaining[0];
-                            primary = NewRow(sessionKey, group.Key, TrackReviewSlot.Primary, mirror.State,
+                            primary = NewRow(sessionKey, group.Key, TrackSlot.Primary, mirror.State,
                                 DecidedAt(mirror), mirror.RelativePath, null, mirror.At);
                         }
                         else
@@ -529,7 +529,7 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
                             // and is rated by its state code. Only a "K" file receives the pending
                             // attempt key.
                             main = remaining[0];
-                            primary = NewRow(sessionKey, group.Key, TrackReviewSlot.Primary, StatePrefix.StateOf(main.Code),
+                            primary = NewRow(sessionKey, group.Key, TrackSlot.Primary, StatePrefix.StateOf(main.Code),
                                 null, main.Name, main.Code == "K" ? pending : null, now);
                         }
 
@@ -544,7 +544,7 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
                         var claimed = pending is not null && main.Code != "K" ? remaining.FirstOrDefault(f => f != main && f.Code == "K") : null;
                         var file = claimed ?? remaining.FirstOrDefault(f => f != main && f.Length > 0L);
                         if (file is not null)
-                            db.SessionTrackStates.Add(NewRow(sessionKey, group.Key, TrackReviewSlot.Alternative,
+                            db.SessionTrackStates.Add(NewRow(sessionKey, group.Key, TrackSlot.Alternative,
                                 StatePrefix.StateOf(file.Code), null, file.Name, claimed is not null ? pending : null, now));
                     }
 
@@ -650,10 +650,10 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
             // slot when both are taken.
             slot = decided.Claim switch
             {
-                Claim.Primary or Claim.Mirror => TrackReviewSlot.Primary,
-                Claim.Alternative => TrackReviewSlot.Alternative,
-                _ => anyPrimary ? (anyAlternative ? TrackReviewSlot.Primary : TrackReviewSlot.Alternative)
-                                : TrackReviewSlot.Primary,
+                Claim.Primary or Claim.Mirror => TrackSlot.Primary,
+                Claim.Alternative => TrackSlot.Alternative,
+                _ => anyPrimary ? (anyAlternative ? TrackSlot.Primary : TrackSlot.Alternative)
+                                : TrackSlot.Primary,
             };
 
             // A claimless third file is decided all the same, and reported.
@@ -663,7 +663,7 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
             // The row records the file's actual name on disk, not the name the panel sent.
             _store.SetDecision(session, decided.File.BaseName, reviewState, decided.File.Name, slot);
             // Only the primary slot has a sidecar mirror.
-            if (slot == TrackReviewSlot.Primary)
+            if (slot == TrackSlot.Primary)
                 Mirror(directory, decided.File.BaseName, _store.Find(session, decided.File.BaseName, slot));
 
             // This state was captured before SetDecision, so the caller learns what served the
@@ -686,8 +686,8 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
             // Making room first moves the current holder into the alternative slot. Only then is
             // the primary row pointed at this file as accepted, and the mirror follows.
             MakeRoomForPrimary(directory, track, fileName);
-            _store.SetDecision(session, track, TrackReviewState.Accepted, fileName, TrackReviewSlot.Primary);
-            Mirror(directory, track, _store.Find(session, track, TrackReviewSlot.Primary));
+            _store.SetDecision(session, track, TrackReviewState.Accepted, fileName, TrackSlot.Primary);
+            Mirror(directory, track, _store.Find(session, track, TrackSlot.Primary));
         }
     }
 
@@ -708,11 +708,11 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
             // Room is made under the target's final name before any file exists, so the current
             // holder is preserved as the alternative.
             MakeRoomForPrimary(directory, trackBaseName, targetFileName);
-            _store.SetPendingForDownload(session, trackBaseName, attemptId, TrackReviewSlot.Primary);
+            _store.SetPendingForDownload(session, trackBaseName, attemptId, TrackSlot.Primary);
 
             // Only an existing sidecar is brought in line; no sidecar is created here.
             if (File.Exists(TrackMetadata.SidecarPath(directory, trackBaseName)))
-                Mirror(directory, trackBaseName, _store.Find(session, trackBaseName, TrackReviewSlot.Primary));
+                Mirror(directory, trackBaseName, _store.Find(session, trackBaseName, TrackSlot.Primary));
         }
     }
 
@@ -731,7 +731,7 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
             // alternative-prefixed file name, pending for this attempt.
             Directory.CreateDirectory(AlternativeDirectory(directory));
             _store.SetPendingForDownload(SessionName(directory), trackBaseName, attemptId,
-                TrackReviewSlot.Alternative, AlternativeName(fileName));
+                TrackSlot.Alternative, AlternativeName(fileName));
             return true;
         }
     }
@@ -746,11 +746,11 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
             var session = SessionName(directory);
             // Waiting to be chosen is not a judgement about the file: the row is
             // pending until the take is backed.
-            _store.Put(session, trackBaseName, TrackReviewSlot.Primary, TrackReviewState.Pending, null, fileName, null);
+            _store.Put(session, trackBaseName, TrackSlot.Primary, TrackReviewState.Pending, null, fileName, null);
 
             // As in BeginDownload, only an existing sidecar is rewritten.
             if (File.Exists(TrackMetadata.SidecarPath(directory, trackBaseName)))
-                Mirror(directory, trackBaseName, _store.Find(session, trackBaseName, TrackReviewSlot.Primary));
+                Mirror(directory, trackBaseName, _store.Find(session, trackBaseName, TrackSlot.Primary));
         }
     }
 
@@ -761,9 +761,9 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
             var session = SessionName(directory);
             // Removing the alternative row ends the take. The primary row that BeginTake pointed
             // at the file is then mirrored with its current state.
-            _store.Remove(session, trackBaseName, TrackReviewSlot.Alternative);
+            _store.Remove(session, trackBaseName, TrackSlot.Alternative);
 
-            if (_store.Find(session, trackBaseName, TrackReviewSlot.Primary) is { } primary)
+            if (_store.Find(session, trackBaseName, TrackSlot.Primary) is { } primary)
                 Mirror(directory, trackBaseName, primary);
         }
     }
@@ -777,8 +777,8 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
             var session = SessionName(directory);
             // A row pointing into the session directory itself is kept, so this never drops a
             // second file kept beside the main one.
-            if (IsAlternativeRow(_store.Find(session, trackBaseName, TrackReviewSlot.Alternative)))
-                _store.Remove(session, trackBaseName, TrackReviewSlot.Alternative);
+            if (IsAlternativeRow(_store.Find(session, trackBaseName, TrackSlot.Alternative)))
+                _store.Remove(session, trackBaseName, TrackSlot.Alternative);
         }
     }
 
@@ -787,7 +787,7 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
     {
         lock (GateFor(directory))
         {
-            var row = _store.Find(SessionName(directory), trackBaseName, TrackReviewSlot.Primary);
+            var row = _store.Find(SessionName(directory), trackBaseName, TrackSlot.Primary);
             // Without a primary row nothing is written, and an existing sidecar stays as it is.
             if (row is not null)
                 Mirror(directory, trackBaseName, row);
@@ -804,7 +804,7 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
         // primary.
         var evaluation = EvaluateTrack(directory, trackBaseName, includeEmpty: false)
             .Select(e => new FileClaim(e.File.Path,
-                e.Claim switch { Claim.Primary => TrackReviewSlot.Primary, Claim.Alternative => TrackReviewSlot.Alternative, _ => null },
+                e.Claim switch { Claim.Primary => TrackSlot.Primary, Claim.Alternative => TrackSlot.Alternative, _ => null },
                 e.State))
             .ToList();
         return evaluation;
@@ -813,7 +813,7 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
     /// Whether the file's mirror already says what the table says.
     internal bool MirrorMatches(string directory, string trackBaseName)
     {
-        var row = _store.Find(SessionName(directory), trackBaseName, TrackReviewSlot.Primary);
+        var row = _store.Find(SessionName(directory), trackBaseName, TrackSlot.Primary);
         // False without a primary row, whatever the sidecar holds.
         return row is not null && Same(row, ReadMirror(directory, trackBaseName, TrackMetadata.ReadAsStored));
     }
@@ -852,14 +852,14 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
         if (files.Count == 0)
             return [];
 
-        var primary = _store.Find(session, trackBaseName, TrackReviewSlot.Primary);
+        var primary = _store.Find(session, trackBaseName, TrackSlot.Primary);
         // The sidecar is a mirror of the database, never an input once the
         // database has decided something of its own. Before the first decision
         // it is all there is.
         var mirror = primary is null ? ReadMirror(directory, files[0].BaseName, TrackMetadata.ReadAsStored) : null;
         // The sidecar is read only when there is no primary row, as the comment above explains;
         // the two rows are read separately.
-        return Evaluate(session, files, primary, _store.Find(session, trackBaseName, TrackReviewSlot.Alternative), mirror, IsMigrated(directory));
+        return Evaluate(session, files, primary, _store.Find(session, trackBaseName, TrackSlot.Alternative), mirror, IsMigrated(directory));
     }
 
     private static List<Evaluated> Evaluate(
@@ -971,8 +971,8 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
 
         // The holder's evaluated state, the primary row's decision time and the holder's file name
         // go into the alternative slot. The last argument is left at its default.
-        _store.Put(session, trackBaseName, TrackReviewSlot.Alternative, holder.State,
-            _store.Find(session, trackBaseName, TrackReviewSlot.Primary)?.DecidedAt, holder.File.Name, default);
+        _store.Put(session, trackBaseName, TrackSlot.Alternative, holder.State,
+            _store.Find(session, trackBaseName, TrackSlot.Primary)?.DecidedAt, holder.File.Name, default);
     }
 
     // --- the mirror -------------------------------------------------------
@@ -986,7 +986,7 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
             return;
 
         // Primary rows are read once per call, without the gate.
-        var primaries = _store.ForSession(SessionName(directory)).Where(r => r.Slot == TrackReviewSlot.Primary).ToDictionary(r => r.TrackBaseName);
+        var primaries = _store.ForSession(SessionName(directory)).Where(r => r.Slot == TrackSlot.Primary).ToDictionary(r => r.TrackBaseName);
 
         foreach (var group in audioPaths.Select(Info).GroupBy(f => f.Key))
         {
@@ -1009,8 +1009,8 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
         {
             var session = SessionName(directory);
             var files = FilesOf(directory, trackBaseName).Where(f => f.Length > 0L).ToList();
-            var primary = _store.Find(session, trackBaseName, TrackReviewSlot.Primary);
-            var alternative = _store.Find(session, trackBaseName, TrackReviewSlot.Alternative);
+            var primary = _store.Find(session, trackBaseName, TrackSlot.Primary);
+            var alternative = _store.Find(session, trackBaseName, TrackSlot.Alternative);
             var mirror = ReadMirror(directory, trackBaseName, TrackMetadata.ReadAsStored);
             // Remaining leaves out the alternative row's file, so neither a row nor a sidecar can
             // claim it as primary.
@@ -1022,7 +1022,7 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
                 // is present; otherwise nothing is written.
                 if (mirror is not null && Claimed(remaining, mirror.RelativePath) is { } claimedByMirror)
                 {
-                    _store.Put(session, trackBaseName, TrackReviewSlot.Primary,
+                    _store.Put(session, trackBaseName, TrackSlot.Primary,
                         mirror.State, DecidedAt(mirror), mirror.RelativePath, mirror.At);
                     Report(new(ReviewNoticeKind.Reconciled, session, claimedByMirror.Name, "database row restored from sidecar: " + mirror.State));
                 }
@@ -1040,7 +1040,7 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
             // row.
             if (mirror is not null && mirror.At > primary.StateChangedAt)
             {
-                _store.Put(session, trackBaseName, TrackReviewSlot.Primary,
+                _store.Put(session, trackBaseName, TrackSlot.Primary,
                     mirror.State, DecidedAt(mirror), mirror.RelativePath, mirror.At);
                 Report(new(ReviewNoticeKind.Reconciled, session, claimedByRow.Name, "newer sidecar: " + primary.ReviewState + " -> " + mirror.State));
             }
@@ -1217,6 +1217,6 @@ public sealed class SessionReview(Func<DownloaderDbContext> newDb, TimeProvider?
         /// included.
         /// </summary>
         public AudioReview ToReview() => new(File.Name, File.BaseName, State,
-            Claim == Claim.Alternative ? TrackReviewSlot.Alternative : TrackReviewSlot.Primary);
+            Claim == Claim.Alternative ? TrackSlot.Alternative : TrackSlot.Primary);
     }
 }

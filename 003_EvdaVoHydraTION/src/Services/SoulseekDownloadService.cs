@@ -50,7 +50,7 @@ public sealed class SoulseekDownloadService : ISoulseekDownloadService, IAsyncDi
 		_telemetry = telemetry ?? NullSearchTelemetry.Instance;
 		// Built only after _limits and _telemetry are assigned, because it takes the limits here
 		// and its note callback forwards into telemetry.
-		_variantGate = new VariantFdGate(_limits, FileDescriptorLimit.OpenCount, FileDescriptorLimit.SoftLimit, note: message => _telemetry.Note(message));
+		_variantGate = new VariantFdGate(_limits, FileDescriptorLimit.OpenCount, FileDescriptorLimit.SoftLimit, log: message => _telemetry.Note(message));
 
 		// A free port is found at start-up (see FindFreeListenPort below).
 		ListenPort = FindFreeListenPort(50000, 50050);

@@ -9,6 +9,8 @@ public enum TrashOutcome
     Trashed,
     AlreadyGone,
     Refused,
+    NoTrash,
+    Failed,
 }
 
 public sealed record TrashResult(TrashOutcome Outcome, string? TrashedPath = null, string? Error = null);

@@ -30,7 +30,7 @@ public sealed class LicenseRefreshService(
     {
         await RefreshMissingTermAsync(client, OnError, stoppingToken);
         await new LicenseRefreshLoop(
-                client, new RefreshSchedule(Random.Shared, jitter: 0.15), TimeProvider.System, OnError)
+                client, new RefreshSchedule(Random.Shared, jitterFraction: 0.15), TimeProvider.System, OnError)
             .RunAsync(stoppingToken);
     }
 

@@ -41,21 +41,21 @@ public sealed record LicenseSetup(LicenseClient Client, LicenseGate Gate, Uri Se
 
     /// <summary>
     /// Tryb bramki subskrypcji wynikający z konfiguracji i typu buildu. W buildzie debug decyduje
-    /// <c>EnforcementSettings.Parse</c> z domyślnym observe. W release domyślnie <c>block</c>;
+    /// <c>EnforcementSettings.Parse</c> z domyślnym observe. W release domyślnie <c>enforce</c>;
     /// <c>observe</c> działa tylko ustawiony jawnie i niesie <paramref name="warning"/>.
     /// <paramref name="raw"/> <c>null</c> lub pusty to brak elementu w konfiguracji.
     /// </summary>
     internal static Enforcement ResolveMode(string? raw, bool isDebugBuild, out string? warning)
     {
         warning = null;
-        if (isDebugBuild) return EnforcementSettings.Parse(raw, debugDefaultsToObserve: true);
+        if (isDebugBuild) return EnforcementSettings.Parse(raw, hostIsDebugBuild: true);
         if (string.Equals(raw?.Trim(), "observe", StringComparison.OrdinalIgnoreCase))
         {
             warning = $"{EnforcementKey}=observe w buildzie Release — bramka subskrypcji "
                 + "niczego nie blokuje (ustawione jawnie).";
             return Enforcement.Observe;
         }
-        return Enforcement.Block;
+        return Enforcement.Enforce;
     }
 
     /// <summary>

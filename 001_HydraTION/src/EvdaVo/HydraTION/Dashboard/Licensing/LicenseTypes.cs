@@ -5,12 +5,12 @@ namespace EvdaVo.HydraTION.Dashboard.Licensing;
 /// data ważności i termin.
 /// </summary>
 public sealed record LicenseWindowView(
-    string State,
-    string Icon,
+    string StatusClassName,
+    string Glyph,
     string Title,
     string Sentence,
     LicenseAction Action,
-    DateTimeOffset? ValidUntil,
+    DateTimeOffset? ValidUntil = null,
     LicenseTermView? Term = null);
 
 /// <summary>HTTP-neutralna odpowiedź okna licencji — transport decyduje o statusie i kodowaniu.</summary>

@@ -3,7 +3,7 @@
  * localized message and the refreshed status view. Activation, trial activation and deactivation
  * all pass through RunAsync. RunAsync awaits the client call, rereads the status through
  * SafeStatus and renders texts with the pack factory. SafeStatus turns storage read failures into
- * a Missing status so the window can still render. Cancellation requested by the caller
+ * a NoKey status so the window can still render. Cancellation requested by the caller
  * propagates, and any other exception becomes a failed response with the unexpected-outcome
  * message.
  */
@@ -38,11 +38,11 @@ public sealed class LicenseWindowService
     }
 
     /// <summary>
-    /// Only Activated and Deactivated report success. Cleared, Busy and every error outcome give
+    /// Only Active and Deactivated report success. NoKey, Busy and every error outcome give
     /// false, even when the status changed.
     /// </summary>
     private static bool IsOk(LicenseOutcome o) =>
-        o is LicenseOutcome.Activated or LicenseOutcome.Deactivated;
+        o is LicenseOutcome.Active or LicenseOutcome.Deactivated;
 
     /// <summary>
     /// Stan okna (pełny kształt z sentence do sekcji „Status”) w jednym odczycie.
@@ -55,8 +55,9 @@ public sealed class LicenseWindowService
     public Task<LicenseWindowResponse> ActivateAsync(string key, CancellationToken ct) =>
         RunAsync(c => _client.ActivateAsync(key ?? "", c), ct);
 
+    // No trial exists and the client has no trial call: this path answers as for a refused key.
     public Task<LicenseWindowResponse> ActivateTrialAsync(CancellationToken ct) =>
-        RunAsync(c => _client.ActivateTrialAsync(c), ct);
+        RunAsync(_ => Task.FromResult(new LicenseResult(LicenseOutcome.InvalidKey)), ct);
 
     public Task<LicenseWindowResponse> DeactivateAsync(CancellationToken ct) =>
         RunAsync(c => _client.DeactivateAsync(c), ct);
@@ -72,8 +73,8 @@ public sealed class LicenseWindowService
         {
             // Potwierdzona awaria magazynu → spójne okno (brak dostępu/uszkodzony plik).
             _logger.LogWarning("Odczyt stanu licencji nieudany: {Type}", e.GetType().Name);
-            // Missing gives a consistent window that offers the activate action.
-            return new LicenseStatusView(LicenseStatus.Missing);
+            // NoKey gives a consistent window that offers the activate action.
+            return new LicenseStatusView(LicenseStatus.NoKey);
         }
     }
 

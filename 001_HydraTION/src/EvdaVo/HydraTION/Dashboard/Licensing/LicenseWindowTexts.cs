@@ -50,7 +50,7 @@ public static class LicenseWindowTexts
     public static LicenseWindowView ForStatus(LicenseStatusView s, I18nPack? pack = null)
         => s.Status switch
         {
-            LicenseStatus.Missing => new LicenseWindowView(
+            LicenseStatus.NoKey => new LicenseWindowView(
                 StatusClassName: "brak_klucza",
                 Glyph: "○",
                 Title: T(pack, "ui.lic.view.brak_klucza.title"),
@@ -81,7 +81,7 @@ public static class LicenseWindowTexts
                 Action: new LicenseAction("support", T(pack, "msg.license.action.support"))),
 
             // Utrata aktywacji — licencja jest, ta instalacja przestała być jej częścią.
-            LicenseStatus.Lost => new LicenseWindowView(
+            LicenseStatus.ReactivationRequired => new LicenseWindowView(
                 StatusClassName: "do_ponownej_aktywacji",
                 Glyph: "↻",
                 Title: T(pack, "ui.lic.view.do_ponownej_aktywacji.title"),
@@ -98,13 +98,13 @@ public static class LicenseWindowTexts
         I18nPack? pack = null) =>
         r.Outcome switch
         {
-            LicenseOutcome.InvalidFormat => T(pack, "msg.license.invalid_key_format"),
+            LicenseOutcome.InvalidKeyFormat => T(pack, "msg.license.invalid_key_format"),
 
             // Klucz nierozpoznany / nie do tego produktu — jedno zdanie, bez bagażu rozwiązania.
-            LicenseOutcome.InvalidKey or LicenseOutcome.WrongProduct =>
+            LicenseOutcome.InvalidKey =>
                 T(pack, "msg.license.invalid_key", ("address", SupportAddress)),
 
-            LicenseOutcome.Expired or LicenseOutcome.TrialExpired =>
+            LicenseOutcome.Expired or LicenseOutcome.SubscriptionExpired =>
                 ForStatus(new LicenseStatusView(LicenseStatus.Expired), pack).Sentence,
 
             LicenseOutcome.Revoked =>
@@ -116,15 +116,15 @@ public static class LicenseWindowTexts
 
             LicenseOutcome.ServerUnavailable => T(pack, "msg.license.server_unavailable"),
 
-            LicenseOutcome.InstallationNotActivated =>
-                ForStatus(new LicenseStatusView(LicenseStatus.Lost), pack).Sentence,
+            LicenseOutcome.ReactivationRequired =>
+                ForStatus(new LicenseStatusView(LicenseStatus.ReactivationRequired), pack).Sentence,
 
-            LicenseOutcome.Activated => T(pack, "ui.lic.view.aktywna.sentence"),
+            LicenseOutcome.Active => T(pack, "ui.lic.view.aktywna.sentence"),
             LicenseOutcome.Deactivated => T(pack, "msg.license.deactivated"),
             LicenseOutcome.Busy => T(pack, "msg.license.busy"),
 
-            LicenseOutcome.Cleared =>
-                ForStatus(new LicenseStatusView(LicenseStatus.Missing), pack).Sentence,
+            LicenseOutcome.NoKey =>
+                ForStatus(new LicenseStatusView(LicenseStatus.NoKey), pack).Sentence,
 
             LicenseOutcome.StorageUnavailable =>
                 T(pack, "msg.license.storage_unavailable", ("address", SupportAddress)),

@@ -38,16 +38,16 @@ public static partial class AliasApi
     // Outcome → ApiError.code plus the 409 variants' conflictId.
     public static string? RefusalCode(PoolAliases.Outcome outcome) => outcome switch
     {
-        PoolAliases.Outcome.EntryNotFound => "entry_not_found",
-        PoolAliases.Outcome.AliasLimitReached => "alias_limit_reached",
-        PoolAliases.Outcome.AliasDuplicate => "alias_duplicate",
-        PoolAliases.Outcome.AliasEmpty => "alias_empty",
-        PoolAliases.Outcome.AliasTooShort => "alias_too_short",
-        PoolAliases.Outcome.AliasTooLong => "alias_too_long",
-        PoolAliases.Outcome.AliasOperators => "alias_operators",
-        PoolAliases.Outcome.AliasInvalidFormat => "alias_invalid_format",
-        PoolAliases.Outcome.AliasInvalidQuality => "alias_invalid_quality",
-        PoolAliases.Outcome.AliasEqualsMainQuery => "alias_equals_main_query",
+        PoolAliases.Outcome.NotFound => "entry_not_found",
+        PoolAliases.Outcome.LimitReached => "alias_limit_reached",
+        PoolAliases.Outcome.Duplicate => "alias_duplicate",
+        PoolAliases.Outcome.Empty => "alias_empty",
+        PoolAliases.Outcome.QueryTooShort => "alias_too_short",
+        PoolAliases.Outcome.QueryTooLong => "alias_too_long",
+        PoolAliases.Outcome.QueryOperators => "alias_operators",
+        PoolAliases.Outcome.InvalidFormat => "alias_invalid_format",
+        PoolAliases.Outcome.InvalidQuality => "alias_invalid_quality",
+        PoolAliases.Outcome.EqualsMainQuery => "alias_equals_main_query",
         _ => null,
     };
 
@@ -57,11 +57,11 @@ public static partial class AliasApi
     /// </summary>
     public static int StatusOf(PoolAliases.Outcome outcome) => outcome switch
     {
-        PoolAliases.Outcome.Applied or PoolAliases.Outcome.Unchanged => 200,
-        PoolAliases.Outcome.EntryNotFound => 404,
-        PoolAliases.Outcome.AliasLimitReached
-            or PoolAliases.Outcome.AliasDuplicate
-            or PoolAliases.Outcome.AliasEqualsMainQuery => 409,
+        PoolAliases.Outcome.Saved or PoolAliases.Outcome.NoChange => 200,
+        PoolAliases.Outcome.NotFound => 404,
+        PoolAliases.Outcome.LimitReached
+            or PoolAliases.Outcome.Duplicate
+            or PoolAliases.Outcome.EqualsMainQuery => 409,
         _ => 400,
     };
 
@@ -78,7 +78,7 @@ public static partial class AliasApi
     /// </summary>
     private static ApiResult FromResult(PoolAliases.Result r) =>
         RefusalCode(r.Outcome) is null
-            ? new(200, new { changed = r.Outcome == PoolAliases.Outcome.Applied,
+            ? new(200, new { changed = r.Outcome == PoolAliases.Outcome.Saved,
                              alias = r.Alias is null ? null : ToDto(r.Alias) })
             : Refusal(r);
 

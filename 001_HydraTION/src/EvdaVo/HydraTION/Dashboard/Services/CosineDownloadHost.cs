@@ -262,7 +262,7 @@ public sealed class CosineDownloadHost
                 session?.PlaylistUrl ?? string.Empty,
                 download.FilePath,
                 DateTimeOffset.UtcNow,
-                nameof(DownloadStatus.Downloaded),
+                nameof(TrackOutcome.Downloaded),
                 SourceLabel(job.Request.VideoUri),
                 source));
         }
@@ -366,7 +366,7 @@ public sealed class CosineDownloadHost
         public required string SessionDirectory;
         public required string BaseName;
         public required CancellationTokenSource Cts;
-        public CosineDownloadState State = CosineDownloadState.Queued;
+        public CosineDownloadState State = CosineDownloadState.Pending;
         public double Progress;
         public string Message = "oczekuje";
         public string? Error;

@@ -178,7 +178,7 @@ public sealed partial class CredentialsStore
     {
         // A key counts as lost only when the overlay marked its source as KeychainUnavailable and
         // no value ended up in memory.
-        bool Lost(string name) => Sources.TryGetValue(name, out var src) && src == SecretSource.KeychainUnavailable && string.IsNullOrEmpty(Get(name));
+        bool Lost(string name) => Sources.TryGetValue(name, out var src) && src == SecretSource.Unavailable && string.IsNullOrEmpty(Get(name));
         // When the keychain was reachable at start, no key can be lost, so the list is empty.
         if (!KeychainUnavailableAtStart) return Array.Empty<string>();
         var svcs = new List<string>();
@@ -398,7 +398,7 @@ public sealed partial class CredentialsStore
                     // exception carries the last keychain probe and whether a write was issued,
                     // and values already written stay in both the keychain and memory.
                     var write = _flow.Write(name, value);
-                    if (write.Status != AccountWriteStatus.Written)
+                    if (write.Status != AccountWriteStatus.Ok)
                         throw new SecretStoreRefusedException(name, write)
                         {
                             Probe = ProbeNow(),

@@ -16,7 +16,7 @@ public static class DiskWriteJournalBridge
     public const string Location = "zapis na dysk (kolejka pobierania)";
 
     /// <summary>Kod znanego błędu dla przyczyny pauzy: porażka zapisu — HYD-015, pozostałe — HYD-016.</summary>
-    public static string CodeFor(DiskPauseCause cause) => cause == DiskPauseCause.Write ? "HYD-015" : "HYD-016";
+    public static string CodeFor(DiskPauseCause cause) => cause == DiskPauseCause.WriteDenied ? "HYD-015" : "HYD-016";
 
     /// <summary>Podłącza rejestrację do hosta kolejki.</summary>
     public static void Attach(QueueHost queue, ErrorJournal journal) =>

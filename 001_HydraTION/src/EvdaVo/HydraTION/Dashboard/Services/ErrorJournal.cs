@@ -249,7 +249,7 @@ public sealed class ErrorJournal : IDisposable
         DataRoot = dataRoot;
         PopupWindows = popupWindows ?? PopupWindowsFor(AppReleaseVersion.Current);
         Exception? catalogError = null;
-        _catalog = catalog ?? KnownErrorCatalog.LoadOrEmpty(catalogJson ?? KnownErrorCatalog.OpenEmbedded, ref catalogError);
+        _catalog = catalog ?? KnownErrorCatalog.LoadOrEmpty(catalogJson ?? KnownErrorCatalog.OpenEmbedded, out catalogError);
         _now = clock ?? (() => DateTimeOffset.UtcNow);
         _dir = Path.Combine(dataRoot, ".music", "errors");
         Directory.CreateDirectory(_dir);
@@ -367,9 +367,9 @@ public sealed class ErrorJournal : IDisposable
                     ?? window.Occurrence;
                 var next = current with { Count = count };
                 // A repeat can lose its popup flag after a dismissal but never gain one.
-                next.Modal = current.Modal && !IsSilenced(key, now);
+                next = next with { Modal = current.Modal && !IsSilenced(key, now) };
                 // A null resumeFailures keeps the earlier value.
-                next.ResumeFailures = resumeFailures ?? current.ResumeFailures;
+                next = next with { ResumeFailures = resumeFailures ?? current.ResumeFailures };
                 occurrence = next;
                 // The window keeps its opening time; it is not refreshed by the repeat.
                 _windows[key] = (occurrence, window.LastSeen, count);
@@ -392,7 +392,7 @@ public sealed class ErrorJournal : IDisposable
                 {
                     // depthLimited is set through ref by the catalog and logged as a separate row
                     // below.
-                    var known = _catalog.Match(exception, location, ref depthLimited);
+                    var known = _catalog.Match(exception, location, out depthLimited);
                     if (known is not null)
                     {
                         occurrence = occurrence with

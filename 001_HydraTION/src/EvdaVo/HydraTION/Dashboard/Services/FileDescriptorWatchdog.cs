@@ -49,7 +49,7 @@ public sealed class FileDescriptorWatchdog(QueueHost queue, ILogger<FileDescript
             var percent = (int)((ulong)(openValue * 100L) / softValue);
             var threads = ThreadCounts.Read();
             logger.LogInformation("Deskryptory plików: {Open}/{Soft} ({Percent}%), wątki: proces {Threads}, pula {Pool} (oczekujące zadania {Pending})",
-                openValue, softValue, percent, threads.Process?.ToString() ?? "?", threads.Pool, threads.Pending);
+                openValue, softValue, percent, threads.Process?.ToString() ?? "?", threads.Pool, threads.PoolPending);
             if (percent >= WatchdogWarnThresholdPercent)
             {
                 queue.LogKey("msg.log.fd.near_limit", ("open", openValue), ("soft", softValue), ("percent", percent));

@@ -12,7 +12,7 @@ namespace EvdaVo.HydraTION.Dashboard.Services;
 public static class LockApiResponse
 {
     public static (int Status, Dictionary<string, object> Body) From(LockChange change, bool requestedLocked, string archiveNote = null)
-        => change == LockChange.Refused
+        => change == LockChange.Busy
             ? archiveNote == null ? (409, new Dictionary<string, object> { ["code"] = "audio_busy" }) : (409, new Dictionary<string, object>
             {
                 ["code"] = "audio_busy_archive",

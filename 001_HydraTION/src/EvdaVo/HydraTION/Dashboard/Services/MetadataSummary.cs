@@ -58,4 +58,12 @@ public sealed record MetadataSummary(
         Favorited: m.Favorited,
         MarkedForExport: m.MarkedForExport,
         PhantomStatus: m.PhantomStatus);
+
+    /// <summary>
+    /// True when any looked-up field is present: a genre or style, tempo, key, label, catalogue
+    /// number, year or album. Tags, notes, creations, profiles and the flags are the user's own
+    /// entries and do not count.
+    /// </summary>
+    public bool HasData => Genres is { Count: > 0 } || Styles is { Count: > 0 } || Bpm is not null
+        || Key is not null || Label is not null || CatalogNumber is not null || Year is not null || Album is not null;
 }

@@ -19,17 +19,17 @@ public static class PoolApiContract
     /// </summary>
     public static string? RefusalCode(PoolEdit.Outcome outcome) => outcome switch
     {
-        PoolEdit.Outcome.EntryNotFound => "entry_not_found",
+        PoolEdit.Outcome.NotFound => "entry_not_found",
         PoolEdit.Outcome.MissingTitle => "missing_title",
-        PoolEdit.Outcome.PhantomNotAllowed => "not_allowed",
-        PoolEdit.Outcome.TerminalStateEntryDisabled => "entry_disabled",
-        PoolEdit.Outcome.TerminalStateEntryDownloaded => "entry_downloaded",
-        PoolEdit.Outcome.TerminalStateTransferInProgress => "entry_in_progress",
-        PoolEdit.Outcome.QueuedInTransferQueue => "entry_queued",
-        PoolEdit.Outcome.DownloadedLinkCannotLocateFile => "entry_downloaded_no_file",
-        PoolEdit.Outcome.EntryNotEditable => "entry_not_editable",
-        PoolEdit.Outcome.UndoNoLongerMatches => "undo_stale",
-        PoolEdit.Outcome.DuplicateState or PoolEdit.Outcome.DuplicateConflict => "duplicate",
+        PoolEdit.Outcome.NotAllowed => "not_allowed",
+        PoolEdit.Outcome.Disabled => "entry_disabled",
+        PoolEdit.Outcome.Downloaded => "entry_downloaded",
+        PoolEdit.Outcome.InProgress => "entry_in_progress",
+        PoolEdit.Outcome.Queued => "entry_queued",
+        PoolEdit.Outcome.DownloadedNoFile => "entry_downloaded_no_file",
+        PoolEdit.Outcome.NotEditable => "entry_not_editable",
+        PoolEdit.Outcome.Stale => "undo_stale",
+        PoolEdit.Outcome.DuplicateDisabled or PoolEdit.Outcome.DuplicateActive => "duplicate",
         _ => null,
     };
 

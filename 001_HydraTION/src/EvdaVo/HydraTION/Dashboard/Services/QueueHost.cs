@@ -172,7 +172,7 @@ public sealed class QueueHost
         return new DownloadQueueEngine(
             credentials: c,
             quarantineRoot: _quarantineRoot,
-            onEvent: Handle,
+            report: Handle,
             soulseekFactory: soulseekFactoryResolved,
             playlistLoader: LoadPlaylistAsync,
             metadataFetcher: _metadataFetcher,
@@ -180,7 +180,7 @@ public sealed class QueueHost
             searchLimits: _searchLimits,
             searchTelemetry: _searchTelemetry,
             allowUnit: _requiredAllowUnit,
-            soulseekCredentialsSource: () => _credentials.SoulseekCredentials
+            soulseekCredentials: () => _credentials.SoulseekCredentials
                 ?? throw DomainError.Of<InvalidOperationException>(static m => new InvalidOperationException(m), "msg.err.soulseek_missing_for_download"),
             isArchivedSession: _isArchivedSession) { Parallelism = _parallelism, AutoMetadata = _autoMetadata, TransferFailureMax = PoolTransferStates.ClampMax(_transferFailureMax), AliasThreshold = AliasConfig.ClampThreshold(_aliasThreshold), AliasMaxPerTrack = PoolAliases.ClampMax(_aliasMaxPerTrack) };
     }

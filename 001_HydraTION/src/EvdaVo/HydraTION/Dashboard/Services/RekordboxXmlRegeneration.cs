@@ -84,7 +84,7 @@ public sealed class RekordboxXmlRegeneration
         try
         {
             // Walidacja folderu dopiero po zdobyciu locka — folder mógł w międzyczasie zniknąć lub stać się niedostępny.
-            var folderValidation = await _folders.ValidateAsync(folder, FolderRole.ProfileDestination, ct: ct);
+            var folderValidation = await _folders.ValidateAsync(folder, FolderRole.ProfileDestination, false, null, ct);
             if (folderValidation.HasError)
             {
                 return Empty(Status.FolderInvalid, ExistedBefore(folder), folderValidation.Findings

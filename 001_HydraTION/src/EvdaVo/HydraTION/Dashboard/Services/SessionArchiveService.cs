@@ -9,13 +9,13 @@ public sealed record ArchivePlan(
     bool   DownloadInProgress,
     IReadOnlyList<ArchivePlanFile> Remove,
     IReadOnlyList<ArchivePlanKept> Keep,
-    int    TotalFiles,
-    int    RemoveTracks,
-    int    RemoveUnrated,
-    long   RemoveBytes,
+    int    ScannedTotal,
+    int    TrackCount,
+    int    UnratedTrackCount,
+    long   SpaceFreed,
     int    PermanentCount,
     long   PermanentBytes,
-    long   KeepBytes,
+    long   LockedKeptLaterBytes,
     bool   PlatformUsesTrash = true);
 
 /// <summary>
@@ -33,13 +33,13 @@ public sealed record ArchiveFileReport(
     string Result);
 
 public sealed record ArchiveReport(
-    bool   Archived,
-    int    Trashed,
-    long   TrashedBytes,
-    int    Permanent,
-    int    Kept,
+    bool   Complete,
+    int    Removed,
+    long   BytesFreed,
+    int    Blocked,
+    int    Skipped,
     int    Failed,
-    int    Missing,
+    int    Partial,
     IReadOnlyList<ArchiveFileReport> Files);
 
 public sealed class ArchiveDownloadInProgressException : InvalidOperationException

@@ -41,7 +41,7 @@ public sealed class SessionArchiver(
         // A file counts as KeptLater when its prefix is exactly "K" and it has not been exported;
         // favorites sort first, then names ignoring case.
         List<ArchivePlanFile> remove = all.Where(c => !c.Locked)
-            .Select(c => new ArchivePlanFile(c.FileName, c.BaseName, c.Size, c.ModifiedUtc.Ticks.ToString(CultureInfo.InvariantCulture), KeptLater: c.Prefix == "K" && !c.Exported, c.Favorite, Permanent: !hasTrash))
+            .Select(c => new ArchivePlanFile(c.FileName, c.BaseName, c.Size, c.ModifiedUtc.Ticks.ToString(CultureInfo.InvariantCulture), Unrated: c.Prefix == "K" && !c.Exported, c.Favorite, Permanent: !hasTrash))
             .OrderByDescending(f => f.Favorite).ThenBy(f => f.File, StringComparer.OrdinalIgnoreCase).ToList();
         List<ArchivePlanKept> kept = all.Where(c => c.Locked).Select(c => new ArchivePlanKept(c.FileName, c.Size, "locked")).OrderBy(f => f.File, StringComparer.OrdinalIgnoreCase).ToList();
 
@@ -97,11 +97,11 @@ public sealed class SessionArchiver(
 
         return new ArchiveReport(
             Complete: complete,
-            Removed: outcome.Count(ArchiveFileResult.Removed),
-            BytesFreed: outcome.Files.Zip(files).Where(p => p.First.Result == ArchiveFileResult.Removed).Sum(p => p.Second.Size),
-            Blocked: outcome.Count(ArchiveFileResult.Locked),
-            Skipped: outcome.Count(ArchiveFileResult.DownloadInProgress) + outcome.Count(ArchiveFileResult.Unknown),
-            Failed: outcome.Count(ArchiveFileResult.Failed) + outcome.Count(ArchiveFileResult.PermanentlyFailed),
+            Removed: outcome.Count(ArchiveFileResult.Trashed) + outcome.Count(ArchiveFileResult.DeletedPermanently),
+            BytesFreed: outcome.Files.Zip(files).Where(p => p.First.Result is ArchiveFileResult.Trashed or ArchiveFileResult.DeletedPermanently).Sum(p => p.Second.Size),
+            Blocked: outcome.Count(ArchiveFileResult.KeptLocked),
+            Skipped: outcome.Count(ArchiveFileResult.Aborted) + outcome.Count(ArchiveFileResult.KeptChanged),
+            Failed: outcome.Count(ArchiveFileResult.Failed) + outcome.Count(ArchiveFileResult.Error),
             Partial: results.Count(r => r.Result == "Missing"),
             Files: results.ToList());
     }

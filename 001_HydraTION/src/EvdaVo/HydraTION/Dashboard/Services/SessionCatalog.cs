@@ -12,7 +12,7 @@
  */
 using System.Collections.Concurrent;
 using EvdaVo.HydraTION.Data;
-using EvdaVo.HydraTION.Data.PoolReader;
+using static EvdaVo.HydraTION.Data.PoolReader;
 using EvdaVo.HydraTION.Export;
 using EvdaVo.HydraTION.I18n;
 using EvdaVo.HydraTION.Models;
@@ -384,7 +384,7 @@ public sealed class SessionCatalog(string quarantineRoot, AudioRemoval audio,
         // formats, so MakePhantom handles them together.
         var audio = ListAudioFiles(directory!).Where(f => AudioRemoval.LockKey(f.BaseName) == key)
             .Select(f => Path.Combine(directory!, f.FileName)).ToList();
-        return new PhantomRules(Exported: exported, Files: audio);
+        return new PhantomRules(Refusal: null, Exported: exported, Files: audio);
     }
 
     /// <summary>
@@ -425,9 +425,9 @@ public sealed class SessionCatalog(string quarantineRoot, AudioRemoval audio,
             TrackMetadata.Empty(record.Artist, record.Title, null));
         // Locked and RemovalFailed outcomes become exceptions naming the affected files; on
         // success, the evaluated rules are returned.
-        if (removed.Result == RemovalResult.Locked)
+        if (removed.Result == RemovalResult.SkippedLocked)
             throw new AudioLockedException(rules.Files.Select(Path.GetFileName).OfType<string>().ToList());
-        if (removed.Result == RemovalResult.RemovalFailed)
+        if (removed.Result == RemovalResult.Failed)
             throw new AudioRemovalFailedException(RemovalKind.Phantomization,
                 Path.GetFileName(removed.FailedPath ?? rules.Files[0]),
                 rules.Files.Count, removed.Detail);
@@ -557,7 +557,7 @@ public sealed class SessionCatalog(string quarantineRoot, AudioRemoval audio,
             out var t)
             ? new SessionTrack(st.Title, st.Artist, st.Duration,
                 string.IsNullOrEmpty(st.SpotifyId) ? "" : SpotifyTrackUrl(st.SpotifyId), TransferFailedStatus, null, null,
-                snapshot!.FetchedAtUtc, null, null, null, 0, st.Position, null, AttemptsThisRound: t.Q, PendingNow: t.InState)
+                snapshot!.FetchedAtUtc, null, null, null, 0, st.Position, null, TransferFailedQ: t.Q, TransferFailedState: t.InState)
             : new SessionTrack(st.Title, st.Artist, st.Duration,
                 string.IsNullOrEmpty(st.SpotifyId) ? "" : SpotifyTrackUrl(st.SpotifyId), NewStatus, null, null, snapshot!.FetchedAtUtc,
                 null, null, null, 0, st.Position)));
@@ -651,7 +651,7 @@ public sealed class SessionCatalog(string quarantineRoot, AudioRemoval audio,
             {
                 if (prefix == "X")
                     store.Add(new RejectedSource(baseName, statuses.SourceUsername, statuses.SourceFilename,
-                        DateTimeOffset.UtcNow, RejectReason.ManualDismissal));
+                        DateTimeOffset.UtcNow, RejectReason.Manual));
                 else store.Remove(baseName, statuses.SourceUsername, statuses.SourceFilename);
             }
         }
@@ -773,12 +773,12 @@ public sealed class SessionCatalog(string quarantineRoot, AudioRemoval audio,
             RemovalKind.Rejection, toTrash ? _trash ?? new NoSystemTrash() : null);
         // A lock aborts with an exception listing every candidate file; in that case, and on a
         // removal failure, no index row is appended.
-        if (removed.Result == RemovalResult.Locked)
+        if (removed.Result == RemovalResult.SkippedLocked)
         {
             var acc = new List<string>(); acc.AddRange(files.Select(Path.GetFileName).OfType<string>());
             throw new AudioLockedException(acc);
         }
-        if (removed.Result == RemovalResult.RemovalFailed)
+        if (removed.Result == RemovalResult.Failed)
             throw new AudioRemovalFailedException(RemovalKind.Rejection, Path.GetFileName(removed.FailedPath ?? files.FirstOrDefault() ?? fileName), files.Count, removed.Detail);
 
         // The appended Rejected row is the newest for its URL key, so LatestRecordPerTrack returns

@@ -1,7 +1,5 @@
 using System.Security.Cryptography;
 using EvdaVo.HydraTION.Data;
-using EvdaVo.HydraTION.Dashboard.Behaviors;
-using EvdaVo.HydraTION.Json;
 
 namespace EvdaVo.HydraTION.Dashboard.Services;
 

@@ -1,0 +1,41 @@
+/*
+ * Names and places the downloader uses on disk. SafeFileName replaces every character that is not
+ * allowed in a file name on any supported system with an underscore, keeping everything else,
+ * spaces included. TrackBaseName is the base name of a track's files, "{Artist} - {Title}" (only
+ * the title when there is no artist), made safe the same way. ResolveDatabasePath gives the
+ * default database file under the user's local application data folder, creating that folder.
+ */
+namespace EvdaVo.HydraTION.Services;
+
+public static class DownloaderPaths
+{
+    public const string DatabaseFileName = "downloader.sqlite";
+
+    private static readonly char[] Invalid =
+        ['<', '>', ':', '"', '/', '\\', '|', '?', '*'];
+
+    public static string SafeFileName(string name)
+    {
+        var chars = (name ?? "").ToCharArray();
+        for (var i = 0; i < chars.Length; i++)
+        {
+            if (char.IsControl(chars[i]) || Array.IndexOf(Invalid, chars[i]) >= 0)
+                chars[i] = '_';
+        }
+        return new string(chars);
+    }
+
+    public static string TrackBaseName(string artist, string title)
+        => SafeFileName(string.IsNullOrWhiteSpace(artist)
+            ? (title ?? "").Trim()
+            : $"{artist.Trim()} - {(title ?? "").Trim()}");
+
+    public static string ResolveDatabasePath()
+    {
+        var directory = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EvdaVo.HydraTION");
+        // SQLite creates the file but not its folder.
+        Directory.CreateDirectory(directory);
+        return Path.Combine(directory, DatabaseFileName);
+    }
+}
