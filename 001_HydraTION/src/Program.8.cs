@@ -272,7 +272,7 @@ public partial class Program
                                 // in the session. Failed is thrown so it shares the catch's
                                 // warning and queue-log path.
                                 RemovalOutcome removalOutcome = audioRemoval.Remove(sessionKey, item.FilePath, RemovalKind.Manager);
-                                if (removalOutcome.Result == RemovalResult.Blocked)
+                                if (removalOutcome.Result == RemovalResult.SkippedLocked)
                                 {
                                     warnings.Add($"import do managera udany (track {imported.TrackId}); oryginał zostaje w sesji (blokada)");
                                 }

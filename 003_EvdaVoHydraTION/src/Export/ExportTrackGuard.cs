@@ -138,7 +138,7 @@ internal static class ExportTrackGuard
         if (foreign is not null && ExportRunner.JudgeOwner(foreign, item.Session, plan.Snapshot, item.TakeOver)
             == ExportRunner.OwnerVerdict.Other)
             return new Verdict(new ExportOutcome("needs_decision", "other_session", foreign.ExportId, foreign.Location,
-                Other: ExportRunner.DescribeOwner(foreign, plan.Snapshot, req)), gone);
+                OtherSession: ExportRunner.DescribeOwner(foreign, plan.Snapshot, req)), gone);
 
         // If the main copy conflicts, every candidate is offered, otherwise only the conflicts.
         // The main copy sorts first because false sorts before true, then locations are ordered by
@@ -151,6 +151,6 @@ internal static class ExportTrackGuard
         // a tagged row and a ready row may share one location.
         string reason = conflicts.Any(Displaced) ? "other_copy" : "source_changed";
         return new Verdict(new ExportOutcome("needs_decision", reason, offered[0].ExportId, offered[0].Location,
-            ConflictedPaths: offered.Select(r => r.Location).Distinct().ToList()), gone);
+            Files: offered.Select(r => r.Location).Distinct().ToList()), gone);
     }
 }

@@ -316,7 +316,7 @@ public sealed class AnalysisDecoder
                     // Any other failure is taken as specific to this file and retried later.
                     _ => new DecodedAudio(null,
                         "afconvert", null, $"afconvert zakończył się błędem (kod {result.ExitCode})",
-                        RetryAfter: UnknownFailureRetry),
+                        retryAfter: UnknownFailureRetry),
                 };
                 return outcome;
             }
@@ -328,7 +328,7 @@ public sealed class AnalysisDecoder
                 || LooksTruncated(extension, seconds.Value, length, alias == null ? _audioStreamBytes(sourcePath) : null))
             {
                 TryDelete(target);
-                return new DecodedAudio(null, "afconvert", "plik wygląda na uszkodzony lub ucięty", LooksTruncated: true);
+                return new DecodedAudio(null, "afconvert", "plik wygląda na uszkodzony lub ucięty", truncated: true);
             }
             return new DecodedAudio(target, "afconvert", null);
         }

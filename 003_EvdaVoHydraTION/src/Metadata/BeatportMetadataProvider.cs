@@ -146,17 +146,17 @@ public sealed partial class BeatportMetadataProvider : IMetadataProvider
             // The hint shows the length as m:ss, so 245 seconds becomes "4:05"; when the length is
             // unknown it is left out.
             return new MetadataFragment(
-                LabelGenres: genre is null ? null : (IReadOnlyList<string>)[genre],
-                StyleTags: sub is null ? null : (IReadOnlyList<string>)[sub],
+                Genres: genre is null ? null : (IReadOnlyList<string>)[genre],
+                Styles: sub is null ? null : (IReadOnlyList<string>)[sub],
                 Bpm: bpm,
                 Key: NormalizeKey(key),
                 Label: label,
                 CatalogNumber: catno,
                 Year: year,
                 Album: album,
-                Comment: null,
+                Country: null,
                 Isrc: Str(track, "isrc"),
-                ConfirmedHint: $"track {id} \"{fullTitle}\"" + (lengthSec is { } s ? $" {s / 60}:{s % 60:00}" : ""),
+                Match: $"track {id} \"{fullTitle}\"" + (lengthSec is { } s ? $" {s / 60}:{s % 60:00}" : ""),
                 Url: $"https://www.beatport.com/track/{slug}/{id}");
         }
         return null;

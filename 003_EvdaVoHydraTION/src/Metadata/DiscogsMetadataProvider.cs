@@ -75,16 +75,16 @@ public sealed class DiscogsMetadataProvider : IMetadataProvider
                 // A catalogue number of "none", in any letter case, is dropped, and the release
                 // country is placed in Comment.
                 return new MetadataFragment(
-                    LabelGenres: genres,
-                    StyleTags: styles,
+                    Genres: genres,
+                    Styles: styles,
                     Bpm: null, Key: null,
                     Label: label,
                     CatalogNumber: string.Equals(catno, "none", StringComparison.OrdinalIgnoreCase) ? null : catno,
                     Year: year,
                     Album: release.TryGetProperty("title", out var ti) ? ti.GetString() : null,
-                    Comment: release.TryGetProperty("country", out var co) ? co.GetString() : null,
+                    Country: release.TryGetProperty("country", out var co) ? co.GetString() : null,
                     Isrc: null,
-                    ConfirmedHint: $"release {id}, {matchedTrack}",
+                    Match: $"release {id}, {matchedTrack}",
                     Url: release.TryGetProperty("uri", out var ul) ? ul.GetString() : $"https://www.discogs.com/release/{id}");
             }
         }

@@ -172,8 +172,8 @@ public sealed class LocalAnalysisMetadataProvider(string analysisRoot, MeldalixA
         return new MetadataFragment(
             Bpm: Math.Round(bpm, 1),
             Key: key,
-            Provenance: $"essentia, key strength {strength:0.00}",
-            KeyConfidence: strength is null
+            Match: $"essentia, key strength {strength:0.00}",
+            Confidence: strength is null
                 ? null   // antes llegaba 0.00 aun sin dato, y eso contaba como decisión confiada
                 : Math.Round(Math.Clamp(strength.Value, 0.0, 1.0), 2));
     }

@@ -307,7 +307,7 @@ public sealed class MeldalixAnalyzer(string analysisRoot, Func<AnalyzerSettings>
         // Camelot notation, key source and genre hint reach the fragment only through the
         // provenance text.
         return new MetadataFragment(
-            Bpm: bpm, KeyNotation: key, KeyConfidence: confidence, Provenance: provenance);
+            Bpm: bpm, Key: key, Confidence: confidence, Match: provenance);
     }
 
     /// <returns>Tonacja w zapisie angielskim („A#m” → „A# minor”, „C” → „C major”) albo <c>null</c>

@@ -149,18 +149,18 @@ public sealed class MetadataService(
             Title: query.Title,
             SpotifyTrackId: query.SpotifyTrackId,
             Isrc: query.Isrc,
-            FetchedAt: DateTimeOffset.UtcNow,
+            FetchedAtUtc: DateTimeOffset.UtcNow,
             Genres: Pick("genres", f => f.Genres),
             Styles: Pick("styles", f => f.Styles),
             Bpm: Pick("bpm", f => f.Bpm),
             Key: key,
-            Camelot: MusicalKey.ToCamelot(key),
+            KeyCamelot: MusicalKey.ToCamelot(key),
             Label: Pick("label", f => f.Label),
             CatalogNumber: Pick("catalogNumber", f => f.CatalogNumber),
             Year: Pick("year", f => f.Year),
             Album: Pick("album", f => f.Album),
             Country: Pick("country", f => f.Country),
             Sources: sources,
-            ProviderResults: results);
+            Providers: results);
     }
 }

@@ -77,7 +77,7 @@ public sealed class MusicBrainzMetadataProvider : IMetadataProvider
                 // checks wins.
                 if (score >= 85
                     && MetadataHttp.TitlesMatch(title, query.Title)
-                    && MetadataHttp.DurationMatches(query.Duration, lengthSec, toleranceSec: 4))
+                    && MetadataHttp.DurationMatches(query.Duration, lengthSec, toleranceSeconds: 4))
                 {
                     var id = cand.GetProperty("id").GetString()!;
                     recording = await GetAsync($"{BaseUrl}/recording/{id}?inc=releases+genres+tags&fmt=json", ct);
@@ -141,9 +141,9 @@ public sealed class MusicBrainzMetadataProvider : IMetadataProvider
         return new MetadataFragment(
             Genres: genres.Count > 0 ? genres : null,
             Label: label, CatalogNumber: catno, Year: year,
-            Album: album, MbAlbumCountry: country,
-            Isrc: query.Isrc, MatchedBy: match,
-            SourceUrl: $"https://musicbrainz.org/recording/{rec0.GetProperty("id").GetString()}");
+            Album: album, Country: country,
+            Isrc: query.Isrc, Match: match,
+            Url: $"https://musicbrainz.org/recording/{rec0.GetProperty("id").GetString()}");
     }
 
     /// <summary>

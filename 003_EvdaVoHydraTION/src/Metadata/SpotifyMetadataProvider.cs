@@ -78,8 +78,8 @@ public sealed class SpotifyMetadataProvider : IMetadataProvider
             Year: year,
             Album: album.Name,
             Isrc: track.ExternalIds?.TryGetValue("isrc", out var isrc) == true ? isrc : null,
-            MatchedBy: $"track {track.Id}",
-            SourceUrl: track.ExternalUrls?.TryGetValue("spotify", out var url) == true ? url : null);
+            Match: $"track {track.Id}",
+            Url: track.ExternalUrls?.TryGetValue("spotify", out var url) == true ? url : null);
     }
 
     private async Task<SpotifyClient> CreateClientAsync()

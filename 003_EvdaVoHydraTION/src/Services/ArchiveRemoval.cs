@@ -16,6 +16,8 @@ public sealed record ExportCopyRemoval(RemovalResult Result, string Code, bool M
 
 public sealed class AudioRemovalFailedException : Exception
 {
+    public AudioRemovalFailedException(RemovalKind kind, string? file, int fileCount, string? detail)
+        : base(detail ?? "audio_remove_failed") => (Kind, File, FileCount) = (kind, file, fileCount);
     public RemovalKind Kind { get; }
     public string? File { get; }
     public int FileCount { get; }

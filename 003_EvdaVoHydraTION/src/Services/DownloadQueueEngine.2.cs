@@ -147,7 +147,7 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable {
                         ReplacesPrefix = replaces, Restoring = IsFileGone(dir, safe)
                     };
                     lock (_lock) _items.Add(item);
-                    ClearRepairOpenAsync(ctx.Directory, track);
+                    ClearPoolRepairFlagAsync(track, ctx.Directory);
                     LogKey("msg.log.resume_queue_entries.06", null,
                         ("artist", e.Artist), ("title", e.Title), ("name", ctx.Name));
                 }
@@ -173,7 +173,7 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable {
     private bool IsInQueue(SessionContext session, string? spotifyId, string safe) {
         // With no Spotify id, only the file name matches. Otherwise a matching id or a matching
         // file name is enough.
-        lock (_lock) return _items.Any(i => i.Kind == ItemKind.Track && i.Session == session &&
+        lock (_lock) return _items.Any(i => i.Kind == QueueKind.Download && i.Session == session &&
             (string.IsNullOrEmpty(spotifyId) ? SameFileName(i.SafeFileName, safe) :
                 i.Track.SpotifyId == spotifyId || SameFileName(i.SafeFileName, safe)));
     }
@@ -181,7 +181,7 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable {
     /// <summary>
     /// Null when no retry is pending.
     /// </summary>
-    internal DateTimeOffset? ResumeRetryAt { get { lock (_lock) return _resumeRetry?.Due; } }
+    internal DateTimeOffset? ResumeRetryAt { get { lock (_lock) return _resumeRetry?.At; } }
 
     /// <summary>
     /// Does nothing when no retry is pending; otherwise it keeps the ids and makes them due at

@@ -35,10 +35,10 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
         }
         else
         {
-            LogKey("msg.log.enqueue_playlist.01");
+            LogKey("msg.log.enqueue_playlist.01", null);
             tracks = await _playlistLoader(request.PlaylistIdOrUrl, ct);
         }
-        LogKey("msg.log.enqueue_playlist.02", null, new("count", tracks.Count));
+        LogKey("msg.log.enqueue_playlist.02", null, ("count", tracks.Count));
 
         // The name falls back from the request, to the first track's playlist name, to the literal
         // "playlist"; with an empty track list only the request value or the literal can apply.
@@ -70,12 +70,12 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
             request.DefaultKreacje is { Count: > 0 } kreacje ? kreacje.ToList() : SessionInfo.Read(directory)?.DefaultKreacje ?? []);
         info.Write(directory);
         // The snapshot and pool lookup run only for a loaded playlist; a non-null result from
-        // TracksFromPoolAsync replaces the loaded list.
+        // TryMergeSeededPoolAsync replaces the loaded list.
         if (request.Tracks is null)
         {
             var snapshot = PlaylistSnapshot.FromTracks(tracks);
             snapshot.Write(directory);
-            var poolTracks = await TracksFromPoolAsync(directory, snapshot, tracks, ct);
+            var poolTracks = await TryMergeSeededPoolAsync(snapshot, directory, tracks, ct);
             if (poolTracks is not null) tracks = poolTracks;
         }
         await TrackNumbers.TryEnsureFolderAsync(_databasePath, directory);
@@ -108,7 +108,7 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
             }
         }
 
-        LogKey("msg.log.enqueue_playlist.03", null, new("directory", directory));
+        LogKey("msg.log.enqueue_playlist.03", null, ("directory", directory));
         _review.Sync(directory);
         // The downloaded index is read once before the loop, so items added in this call are not
         // seen through it; the in-memory duplicate check covers them.
@@ -130,7 +130,7 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
         }
         catch (Exception ex) when (PoolRounds.IsSwallowableWriteError(ex))
         {
-            LogKey("msg.log.enqueue_playlist.04", null, new("error_type", ex.GetType().Name));
+            LogKey("msg.log.enqueue_playlist.04", null, ("error_type", ex.GetType().Name));
         }
 
         // With request.Only set, only matching tracks are considered, and the returned total
@@ -150,7 +150,7 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
             lock (_lock)
             {
                 bool noId = string.IsNullOrEmpty(track.SpotifyId);
-                dupe = _items.Any(i => i.Session == session && !i.State.IsFinal
+                dupe = _items.Any(i => i.Session == session && !i.State.IsFinal()
                     && (noId
                         ? string.IsNullOrEmpty(i.Track.SpotifyId)
                           && string.Equals(i.SafeFileName, safe, StringComparison.OrdinalIgnoreCase)
@@ -164,12 +164,12 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
                 && TrackMetadata.Read(TrackMetadata.SidecarPath(directory, safe)) is { IsFileGone: true })
             {
                 skipped++;
-                LogKey("msg.log.enqueue_playlist.phantom", null, new("primary_artist", track.PrimaryArtist), new("title", track.Title));
+                LogKey("msg.log.enqueue_playlist.phantom", null, ("primary_artist", track.PrimaryArtist), ("title", track.Title));
                 continue;
             }
             // Skip already-downloaded tracks for a new download.
             if (finalFile is not null && badFile is null && upgradeFile is null)
-            { skipped++; LogKey("msg.log.enqueue_playlist.05", null, new("primary_artist", track.PrimaryArtist), new("title", track.Title)); continue; }
+            { skipped++; LogKey("msg.log.enqueue_playlist.05", null, ("primary_artist", track.PrimaryArtist), ("title", track.Title)); continue; }
             // The download index is consulted only when no file of any kind exists; SearchAgain
             // combined with an Only filter bypasses it, as it does the gone-file check.
             if (finalFile is null && badFile is null && upgradeFile is null)
@@ -177,18 +177,18 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
                 if (!(request.SearchAgain && request.Only is not null)
                     && downloaded.IsDownloaded(track.SpotifyId, track.PrimaryArtist, track.Title))
                 {
-                    skipped++; LogKey("msg.log.enqueue_playlist.06", null, new("primary_artist", track.PrimaryArtist), new("title", track.Title)); continue;
+                    skipped++; LogKey("msg.log.enqueue_playlist.06", null, ("primary_artist", track.PrimaryArtist), ("title", track.Title)); continue;
                 }
             }
             // A final file on disk is never queued again.
-            if (finalFile is not null) { skipped++; LogKey("msg.log.enqueue_playlist.07", null, new("primary_artist", track.PrimaryArtist), new("title", track.Title)); continue; }
+            if (finalFile is not null) { skipped++; LogKey("msg.log.enqueue_playlist.07", null, ("primary_artist", track.PrimaryArtist), ("title", track.Title)); continue; }
 
             // A failed plan skips silently; the prefix it returns becomes the item's
             // ReplacesPrefix.
             if (!TryPlanReplacement(directory, track, safe, badFile, upgradeFile, out var replaces)) { skipped++; continue; }
             // Scope "missing" queues only tracks with nothing on disk; replacements are left out.
             if (request.Scope == "missing" && (badFile is not null || upgradeFile is not null))
-            { skipped++; LogKey("msg.log.enqueue_playlist.08", null, new("primary_artist", track.PrimaryArtist), new("title", track.Title)); continue; }
+            { skipped++; LogKey("msg.log.enqueue_playlist.08", null, ("primary_artist", track.PrimaryArtist), ("title", track.Title)); continue; }
 
             // A track the search pool is still working on is left to the pool, unless all candidates
             // are requested explicitly; then its pool state is reset.
@@ -198,7 +198,7 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
                 // pool state and clears the alias's transfer-failed flag.
                 if (request.Scope != "all-candidates")
                 {
-                    skipped++; LogKey("msg.log.enqueue_playlist.09", null, new("primary_artist", track.PrimaryArtist), new("title", track.Title)); continue;
+                    skipped++; LogKey("msg.log.enqueue_playlist.09", null, ("primary_artist", track.PrimaryArtist), ("title", track.Title)); continue;
                 }
                 // A failed reset is logged and the track is still queued, so the pool state may
                 // stay active next to the new item.
@@ -211,7 +211,7 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
                 }
                 catch (Exception ex) when (PoolRounds.IsSwallowableWriteError(ex))
                 {
-                    LogKey("msg.log.err.enqueue_playlist.01", null, new("primary_artist", track.PrimaryArtist), new("title", track.Title), new("error_type", ex.GetType().Name));
+                    LogKey("msg.log.err.enqueue_playlist.01", null, ("primary_artist", track.PrimaryArtist), ("title", track.Title), ("error_type", ex.GetType().Name));
                 }
             }
 
@@ -231,7 +231,7 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
             // queue position.
             lock (_lock) { _items.Add(item); index = _items.Count - 1; }
             added++;
-            ClearRepairOpenAsync(session.Directory, track);
+            ClearPoolRepairFlagAsync(track, session.Directory);
             // Entries are persisted only for sessions bound to a database session id.
             if (session.DbSessionId is { } liveSessionId)
             {
@@ -243,7 +243,7 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
         // Example: 10 considered tracks with 7 added and 3 skipped raise Total by 10 and Skipped
         // by 3.
         lock (_lock) { session.Total += added + skipped; session.Skipped += skipped; }
-        LogKey("msg.log.enqueue_playlist.10", null, new("added", added), new("skipped", skipped));
+        LogKey("msg.log.enqueue_playlist.10", null, ("added", added), ("skipped", skipped));
         Changed();
         // The last value is the full track count without a filter, else added plus skipped; an
         // Only filter matching 2 of 50 tracks gives 2.
@@ -289,7 +289,7 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
             foreach (var job in jobs)
             {
                 // Idempotently: one unfinished payload per file in the queue.
-                if (_items.Any(i => i.Kind == QueueKind.Metadata && !i.State.IsFinal &&
+                if (_items.Any(i => i.Kind == QueueKind.Metadata && !i.State.IsFinal() &&
                                     i.Job?.FilePath == job.FilePath)) continue;
                 var session = SessionFor(job.SessionDirectory);
                 _items.Add(new Item
@@ -318,7 +318,7 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
         // nothing.
         if (added > 0)
         {
-            LogKey("msg.log.enqueue_metadata.01", null, new("added", added));
+            LogKey("msg.log.enqueue_metadata.01", null, ("added", added));
             _metadataWake.Release();
             Changed();
         }
@@ -372,7 +372,7 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
             _pause = null;
             ClearMarksIfQueueEmptyLocked();
         }
-        LogKey("msg.log.err.resume.01");
+        LogKey("msg.log.err.resume.01", null);
         Changed();
         return true;
     }
@@ -421,7 +421,7 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
     {
         // Marks are kept while a pause is active or an unfinished download remains.
         if (_targetMarks.Count == 0 || _pause is not null) return;
-        if (_items.Any(i => i.Kind == QueueKind.Download && !i.State.IsFinal)) return;
+        if (_items.Any(i => i.Kind == QueueKind.Download && !i.State.IsFinal())) return;
         _targetMarks.Clear();
         _volumeKeyCache.Clear();
     }
@@ -473,8 +473,8 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
         // paused.
         var key = newPause ? "msg.log.disk.queue_paused" : "msg.log.err.disk.write_failed_while_paused";
         var args = ConsoleText.Args(
-            new("wait", DiskWriteErrors.WaitText(cause).Replace("czeka: ", "")),
-            new("source", source));
+            ("wait", DiskWriteErrors.WaitText(cause).Replace("czeka: ", "")),
+            ("source", source));
         var message = ConsoleText.Render(key, args);
         _report(new("DiskWrite", error.Message, item?.Id, new DiskWriteFailure(cause, error, source, newPause, streak),
             message, null, null, key, args));
@@ -486,7 +486,7 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
         // Unlike ClearMarksIfQueueEmptyLocked, this also ends the pause and resets the streak, but
         // only when no unfinished download remains.
         if (_pause is null) return;
-        if (_items.Any(i => i.Kind == QueueKind.Download && !i.State.IsFinal)) return;
+        if (_items.Any(i => i.Kind == QueueKind.Download && !i.State.IsFinal())) return;
         ClearPauseLocked();
     }
 
@@ -502,7 +502,7 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
     /// An empty queue counts as idle. WaitUntilIdleAsync polls every 300 ms, and a cancelled token
     /// throws from Task.Delay.
     /// </summary>
-    public bool IsIdle { get { lock (_lock) return _items.All(i => i.State.IsFinal); } }
+    public bool IsIdle { get { lock (_lock) return _items.All(i => i.State.IsFinal()); } }
 
     public async Task WaitUntilIdleAsync(CancellationToken ct = default)
     {
@@ -553,7 +553,7 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
         lock (_lock)
         {
             var item = _items.FirstOrDefault(i => i.Id == id);
-            if (item is null || item.State.IsFinal) return false;
+            if (item is null || item.State.IsFinal()) return false;
             // Waiting items finish at once, and the cancelled item may have been the last
             // unfinished download, so the pause is rechecked.
             if (item.State is QueueState.Pending or QueueState.WaitingSlot)
@@ -578,7 +578,7 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
         {
             var idx = _items.FindIndex(i => i.Id == id);
             // Unfinished items are never removed here; they must be cancelled first.
-            if (idx < 0 || !_items[idx].State.IsFinal) return false;
+            if (idx < 0 || !_items[idx].State.IsFinal()) return false;
             _items.RemoveAt(idx);
         }
         Changed();
@@ -589,7 +589,7 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
     public void ClearFinished()
     {
         // Finished items whose metadata is Updated or Failed stay visible.
-        lock (_lock) { _items.RemoveAll(i => i.State.IsFinal && i.Metadata is not (MetadataState.Updated or MetadataState.Failed)); }
+        lock (_lock) { _items.RemoveAll(i => i.State.IsFinal() && i.Metadata is not (MetadataState.Done or MetadataState.Error)); }
         Changed();
     }
 

@@ -315,13 +315,13 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
             else if (d.State is QueueState.Searching or QueueState.Downloading) active++;
             else if (
                 d.State == QueueState.Downloaded
-                && (d.Metadata is MetadataState.Pending or MetadataState.Running || metas.Any(m => !m.State.IsFinal() && SameTrack(d, m))))
+                && (d.Metadata is MetadataState.Pending or MetadataState.Running || metas.Any(m => !m.State.IsFinal() && TargetsSameFile(d, m))))
                 { active++; metaQueued++; }
             else done++;
         // Metadata rows matched by a download row were already counted through it and are skipped
         // here, so a track is never counted twice.
         foreach (var m in metas)
-            if (!downs.Any(d => SameTrack(d, m)))
+            if (!downs.Any(d => TargetsSameFile(d, m)))
                 if (m.State.IsFinal()) done++;
                 else { active++; metaQueued++; }
         return (waiting, active, done, metaQueued);

@@ -65,7 +65,7 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
                 track.Title,
                 [track.Artist ?? ""],
                 TimeSpan.FromMilliseconds(durationMs),
-                track.SpotifyId ?? "");
+                track.SpotifyId ?? "", "", "");
 
             LogKey("msg.log.process_one_wishlist_candidate.01", null, ("search_query", playlistTrack.SearchQuery));
 

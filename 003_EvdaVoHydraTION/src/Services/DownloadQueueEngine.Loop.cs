@@ -1,8 +1,7 @@
 /*
  * Manages the playlist download queue: it applies deferred playlist pool changes, finishes
  * sessions and chooses which sources and files a track may use. Pool changes wait in a PoolHold
- * per session directory. TracksFromPoolAsync applies them under _lock through
- * ApplyPoolChangesLocked, then releases _wake so the main loop sees the reshaped queue. Helpers
+ * per session directory, and ApplyPoolChangesLocked applies them under _lock. Helpers
  * sort exceptions into failures on the source side and file-exists failures, and filter candidates
  * against rejected sources. DisposeAsync stops the loops, releases queue claims, waits a bounded
  * time for tracked tasks and disposes the Soulseek client last.
@@ -19,6 +18,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using File = System.IO.File;
 using EvdaVo.HydraTION.I18n;
 using EvdaVo.HydraTION.Models;
 
@@ -27,7 +27,7 @@ namespace EvdaVo.HydraTION.Services;
 public sealed partial class DownloadQueueEngine : IAsyncDisposable
 {
     /// <summary>
-    /// Must run while _lock is held. Removals only touch Queued downloads of this directory, so
+    /// Must run while _lock is held. Removals only touch Pending downloads of this directory, so
     /// active or finished items stay. Inserts only go into a session that still has unfinished
     /// downloads. Returns whether _items changed.
     /// </summary>
@@ -40,7 +40,7 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
             // ToList takes a snapshot so items can be removed from _items inside the loop.
             foreach (var item in _items.Where(i => i.Kind == QueueKind.Download
                 && SameDirectory(i.Session.Directory, sessionDirectory)
-                && i.State == QueueState.Queued
+                && i.State == QueueState.Pending
                 && match(i.Track)).ToList())
             {
                 changed = true;
@@ -104,12 +104,12 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
             // The new track goes before the first queued item that insertBefore accepts, otherwise
             // at the end. Example: queued A, B, C at indices 3, 4, 5 and a predicate accepting B
             // gives insertIndex 4, and B shifts to 5.
-            var anchor = active.FirstOrDefault(i => i.State == QueueState.Queued && insertBefore(i.Track));
+            var anchor = active.FirstOrDefault(i => i.State == QueueState.Pending && insertBefore(i.Track));
             int insertIndex = anchor is null ? _items.Count : _items.IndexOf(anchor);
             _items.Insert(insertIndex, added);
             ++session.Total;
             changed = true;
-            ClearRepairOpenAsync(session.Directory, track);
+            ClearPoolRepairFlagAsync(track, session.Directory);
             if (session.DbSessionId is not null)
             {
                 // The stored position is insertIndex, the same index used in _items.
@@ -158,85 +158,6 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
         var (key, args) = SessionFinishedLine(session.Name, session.Downloaded, session.NotFound, session.Skipped,
             cancelled);
         LogKey(key, null, args);
-    }
-
-    /// <summary>
-    /// Marks the track as completed in the current repair run. Any failure is only logged, because
-    /// callers do not await this task.
-    /// </summary>
-    private async Task ClearRepairOpenAsync(string sessionDirectory, PlaylistTrack track)
-    {
-        if (string.IsNullOrEmpty(track.SpotifyId))
-        {
-            return;
-        }
-
-        try
-        {
-            await using var db = _rebuild.Open(sessionDirectory);
-            int cleared = await PlaylistRepairRunStore.CompleteTrackAsync(
-                db.Value,
-                _spotify.RunId,
-                _spotify.ManifestId,
-                track.SpotifyId);
-            if (cleared > 0)
-                Logger.Log(UiText.Format("msg.log.repair.cleared", ("title", UiText.Suspicious(track.Title)),
-                    ("spotify_id", track.SpotifyId)));
-        }
-        catch (Exception ex)
-        {
-            Logger.Log(UiText.Format("msg.log.repair.failed", ("error", ex.Message)));
-        }
-    }
-
-    /// <summary>
-    /// Uses the caller's tracks when there are any, otherwise rebuilds them from the session
-    /// database. Then it applies deferred pool changes for the directory.
-    /// </summary>
-    private async Task<List<PlaylistTrack>> TracksFromPoolAsync(
-        string directory,
-        PlaylistSnapshot snapshot,
-        List<PlaylistTrack>? originals,
-        CancellationToken ct = default)
-    {
-        List<PlaylistTrack> tracks;
-
-        if (originals is { Count: > 0 })
-        {
-            tracks = originals;
-        }
-        else
-        {
-            await using var db = _rebuild.Open(directory);
-            tracks = await _rebuild.BuildTracksAsync(
-                db.Value,
-                snapshot,
-                (!string.IsNullOrWhiteSpace(snapshot.SourceId) && !string.IsNullOrWhiteSpace(snapshot.SourceName))
-                    ? [new PlaylistReferencePair(snapshot.SourceId, snapshot.SourceName)]
-                    : [],
-                ct);
-        }
-
-        lock (_lock)
-        {
-            var hold = _deferrals.GetValueOrDefault(directory);
-            if (hold?.Removals.Count > 0 || hold?.Inserts.Count > 0)
-            {
-                // On a change the directory loses its cleaned mark and the main loop is woken to
-                // process the new queue.
-                if (ApplyPoolChangesLocked(directory, hold))
-                {
-                    _cleanedDirectories.Remove(directory);
-                    _wake.Release();
-                }
-
-                if (hold.Busy.Count > 0 && ReferenceEquals(_deferrals.GetValueOrDefault(directory), hold))
-                {
-                    _deferrals.Remove(directory);
-                }
-            }
-        }
-        return tracks;
     }
 
     /// <summary>
@@ -344,8 +265,8 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
     /// </summary>
     internal (string? primary, string? rejected, string? kept) FindFilesForTrack(string directory, string safeFileName)
     {
-        var files = _review.ForTrack(directory, safeFileName, includeDeleted: false);
-        string? Find(Func<string, bool> wanted) => files.FirstOrDefault(f => wanted(f.Audit.State)).Path;
+        var files = _review.ForTrack(directory, safeFileName, includeEmpty: false);
+        string? Find(Func<string, bool> wanted) => files.FirstOrDefault(f => wanted(f.Review.State)).Path;
         return (
             Find(s => s is "pending" or "accepted"),
             Find(s => s == "rejected"),
@@ -356,7 +277,7 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
     /// True when the file name, without its extension, splits with no state prefix.
     /// </summary>
     private static bool HasNoStatePrefix(string path) =>
-        StatePrefix.Split(Path.GetFileNameWithoutExtension(path)).Prefix is null;
+        StatePrefix.Split(Path.GetFileNameWithoutExtension(path)).Code is null;
 
     /// <summary>
     /// Refuses when an alternative already exists, or when a second file exists next to both a
@@ -555,6 +476,7 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
         public int? TransferFailedQ;
         public bool Restoring;
         public string? WaitCause;
+        public string? TargetMark;
 
         public string? MessageKey { get; private set; }
 

@@ -30,6 +30,7 @@ public enum RemovalKind
     PrefixRevert,
     StripRename,
     StripRecord,
+    Manager,
 }
 
 public enum RemovalResult

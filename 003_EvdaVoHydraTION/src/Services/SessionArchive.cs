@@ -87,5 +87,7 @@ public sealed class SessionArchive
 public sealed class SessionArchivedException : InvalidOperationException
 {
     public const string Code = "session_archived";
+    public SessionArchivedException(string sessionName) : base(I18n.ApiText.Pl("msg.api.session_archived"))
+        => SessionName = sessionName;
     public string SessionName { get; }
 }

@@ -239,7 +239,7 @@ public sealed class SpotifyStepException : Exception, ILocalizedError
     /// language. Render and RenderFirstLine reuse the same closure for any other pack.
     /// </summary>
     private SpotifyStepException(
-        Func<I18nPack, (string, string)> render, SpotifyStep step, int? page, int? status,
+        Func<I18nPack, (string First, string Second)> render, SpotifyStep step, int? page, int? status,
         string? spotifyMessage, string? errorCode, int? retryAfter, Exception inner)
         : base(Join(render(null!)), inner)
     {

@@ -43,7 +43,7 @@ namespace EvdaVo.HydraTION.Data.Migrations
                     session_name = table.Column<string>(type: "TEXT", nullable: false),
                     track_base_name = table.Column<string>(type: "TEXT", nullable: false),
                     path = table.Column<string>(type: "TEXT", nullable: false),
-                    destination_path = table.Column<string>(type: "TEXT", nullable: false),
+                    destination_path = table.Column<string>(type: "TEXT", nullable: true),
                     state = table.Column<string>(type: "TEXT", nullable: false),
                     note = table.Column<string>(type: "TEXT", nullable: true)
                 },
