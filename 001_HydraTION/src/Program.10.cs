@@ -61,7 +61,7 @@ public partial class Program
             {
                 return Results.Ok(new
                 {
-                    session = SessionView(dbSession),
+                    session = SessionParentJson(dbSession),
                     engineStarted = false,
                     warning = "Uruchamianie pobierania w trybie „Zaznaczenie” wymaga wpięcia żywego silnika do bazy (KWESTIE #8 §6, nieukończone) — migawka i szablon zapisane, pobieranie NIE zostało odpalone.",
                 });
@@ -76,10 +76,10 @@ public partial class Program
                 // Blank filter strings are passed as null. FromOverrides reports invalid phrases
                 // or qualities with ArgumentException, which becomes a 400 tagged start_run.
                 filter = QualityFilter.FromOverrides(
-                    NullIfBlank(body.Filters.PreferPhrases),
-                    NullIfBlank(body.Filters.RejectPhrases),
-                    NullIfBlank(body.Filters.PreferQuality),
-                    NullIfBlank(body.Filters.RejectQuality));
+                    NormalizeOptional(body.Filters.PreferPhrases),
+                    NormalizeOptional(body.Filters.RejectPhrases),
+                    NormalizeOptional(body.Filters.PreferQuality),
+                    NormalizeOptional(body.Filters.RejectQuality));
             }
             catch (ArgumentException ex)
             {
@@ -93,7 +93,7 @@ public partial class Program
                 var result = await queue.EnqueueAsync(
                     new DownloadRequest(
                         playlistUrl,
-                        NullIfBlank(body.SessionName),
+                        NormalizeOptional(body.SessionName),
                         filter,
                         null,
                         Math.Clamp(body.Filters.Parallelism ?? 3, 1, 8),
@@ -108,7 +108,7 @@ public partial class Program
                 // GetSessionSnapshotAsync later finds the row by matching this directory.
                 dbSession.SessionDirectory = result.SessionDirectory;
                 await db.SaveChangesAsync(ct);
-                return Results.Ok(new { session = SessionView(dbSession), engineStarted = true, queueResult = result });
+                return Results.Ok(new { session = SessionParentJson(dbSession), engineStarted = true, queueResult = result });
             }
             catch (SessionArchivedException ex)
             {
@@ -358,7 +358,7 @@ public partial class Program
             // The folder name combines today's local date with the session name, computed the same
             // way as in ImportCsvAsync. A free name is suggested only when the folder is taken.
             var date = DateOnly.FromDateTime(DateTime.Now);
-            string name = CsvSessionName(body);
+            string name = CsvNameShown(body);
             string folder = ImportNames.SessionFolder(date, name);
             using var db = OpenDashboardDb();
             bool taken = await PoolImport.IsTakenAsync(db, quarantineRoot, folder, ct);
@@ -366,7 +366,7 @@ public partial class Program
             {
                 encoding = parsed.EncodingUsed == PoolCsv.EncodingChoice.Utf8 ? "utf-8" : "windows-1250",
                 separator = parsed.SeparatorUsed == ';' ? "semicolon" : "comma",
-                refused = parsed.Refused is { } refusal ? RefusalCode(refusal) : null,
+                refused = parsed.Refused is { } refusal ? CsvRefusalCode(refusal) : null,
                 refusedValue = parsed.RefusedValue,
                 rowLimit = 5000,
                 sizeLimitBytes = 5L * 1024 * 1024,
@@ -395,12 +395,12 @@ public partial class Program
                 return failure;
 
             if (parsed.Refused is { } refusal)
-                return Results.BadRequest(new { code = RefusalCode(refusal), value = parsed.RefusedValue });
+                return Results.BadRequest(new { code = CsvRefusalCode(refusal), value = parsed.RefusedValue });
             if (parsed.Rows.Count == 0)
                 return Results.BadRequest(new { code = "nothing_to_add" });
 
             var date = DateOnly.FromDateTime(DateTime.Now);
-            string name = CsvSessionName(body);
+            string name = CsvNameShown(body);
             var result = await PoolImport.CreateSessionFromCsvAsync(OpenDashboardDb, quarantineRoot, date, name, parsed.Rows, body.FileName ?? "", null, null, ct);
             // Created returns the folder and entry count. NameTaken gives 409 with a suggestion
             // computed in a fresh context. Any other outcome is logged, with the log key chosen by

@@ -31,7 +31,7 @@ public partial class Program
         {
             // When anf() is false the request ends here with 404 mail_macos_app_only, before the
             // origin check or the journal lookup.
-            if (!Program.anf()) return Results.NotFound(new { error = ApiText.Pl("msg.api.mail_macos_app_only"), textCode = "mail_macos_app_only" });
+            if (!Program.IsMacDesktopApp()) return Results.NotFound(new { error = ApiText.Pl("msg.api.mail_macos_app_only"), textCode = "mail_macos_app_only" });
             // A request failing IsSameOriginLocal gets 403; the Host/Origin reason goes only to
             // the console, and the client sees the same manual-copy message used when opening
             // fails.
@@ -63,7 +63,7 @@ public partial class Program
             // All link-id checks happen in ExternalLinksEndpoint.Handle; this passes in the anf()
             // result, the shared openRateLimiter, the same system opener used for report mail, and
             // Console.WriteLine as its logger.
-            return ExternalLinksEndpoint.Handle(body.Id, body.Param, request, Program.anf(), openRateLimiter,
+            return ExternalLinksEndpoint.Handle(body.Id, body.Param, request, Program.IsMacDesktopApp(), openRateLimiter,
                 ExternalLinksEndpoint.OpenWithSystem, Console.WriteLine);
         }
 
@@ -175,7 +175,7 @@ public partial class Program
             // The folder key selects the pool, and a missing key leaves csvPool null.
             if (session.PlaylistUrl == null && session.CsvFileName != null)
             {
-                using (var db = btu())
+                using (var db = OpenDb())
                     csvPool = PoolReader.LoadCsvPools(db, PoolSeeder.FolderKeyOf(sessionDirectory)).GetValueOrDefault(PoolSeeder.FolderKeyOf(sessionDirectory));
             }
 
@@ -206,7 +206,7 @@ public partial class Program
                 string? filtersSnapshot = null;
                 if (info == null)
                 {
-                    using (var db = btu())
+                    using (var db = OpenDb())
                         filtersSnapshot = await DownloadSessionService.LatestFiltersSnapshotAsync(db, sessionDirectory, ct);
                 }
                 resolved = RedownloadParams.Resolve(info, filtersSnapshot);
@@ -223,7 +223,7 @@ public partial class Program
                 // to 1..8; for example, 12 becomes 8 and 0 becomes 1.
                 var parallelism = Math.Clamp(body?.Parallelism ?? resolved.Parallelism ?? 3, 1, 8);
                 long? selectionSessionId = null;
-                using (var db = btu())
+                using (var db = OpenDb())
                 {
                     List<SelectionItem> items;
                     string? failure;
@@ -237,7 +237,7 @@ public partial class Program
                     }
                     else
                     {
-                        (items, failure, _) = await bzm("playlist", JsonSerializer.SerializeToElement(new { playlistUrl = session.PlaylistUrl }), ct);
+                        (items, failure, _) = await ResolveTargetAsync("playlist", JsonSerializer.SerializeToElement(new { playlistUrl = session.PlaylistUrl }), ct);
                     }
 
                     if (failure == null)
@@ -260,11 +260,11 @@ public partial class Program
                     filter,
                     sessionDirectory,
                     parallelism,
-                    buj(body?.DefaultKreacje ?? resolved.DefaultKreacje),
+                    KreacjeIdsOf(body?.DefaultKreacje ?? resolved.DefaultKreacje),
                     selectionSessionId,
                     scope,
                     tracks,
-                    body?.Track is { } retried ? Program.amw(retried.SpotifyId, retried.Artist, retried.Title ?? "") : null,
+                    body?.Track is { } retried ? Program.TrackMatcher(retried.SpotifyId, retried.Artist, retried.Title ?? "") : null,
                     restoring), ct);
                 return Results.Ok(result);
             }

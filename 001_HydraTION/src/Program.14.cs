@@ -101,7 +101,7 @@ public partial class Program
         // Duration goes through ToDuration, and the SetDuration flag is passed alongside it.
         // options(null) attaches no commit callback. Unlike undo, a rename check is also passed.
         PoolEdit.EditResult result = await PoolEdit.EditAsync(
-            OpenDb, key, id, body.Title, body.Artist, ToDuration(body.DurationSeconds), body.SetDuration,
+            OpenDb, key, id, body.Title, body.Artist, DurationMs(body.DurationSeconds), body.SetDuration,
             EntryGuardFor(name),
             new PoolEdit.EntryState(e => hold.InFlight(TrackMatcher(e.SpotifyId, e.Artist, e.Title))),
             RenameCheckFor(name),
@@ -126,9 +126,9 @@ public partial class Program
                     key = DownloaderPaths.TrackBaseName(result.Entry.Artist ?? "", result.Entry.Title).ToLowerInvariant()
                 });
             case PoolEdit.Outcome.Conflict:
-                return PoolEditConflict(result.Outcome, result.ConflictId, result.ConflictTitle, result.ConflictArtist);
+                return DuplicateResult(result.Outcome, result.ConflictId, result.ConflictTitle, result.ConflictArtist);
             default:
-                return PoolEditResult(result.Outcome, null);
+                return PoolOutcome(result.Outcome, null);
         }
     }
 
@@ -154,9 +154,9 @@ public partial class Program
                 // key.
                 return Results.Ok(new { changed = true, current = PoolEdit.SnapshotOf(result.Entry) });
             case PoolEdit.Outcome.Conflict:
-                return PoolEditConflict(result.Outcome, result.ConflictId, result.ConflictTitle, result.ConflictArtist);
+                return DuplicateResult(result.Outcome, result.ConflictId, result.ConflictTitle, result.ConflictArtist);
             default:
-                return PoolEditResult(result.Outcome, null);
+                return PoolOutcome(result.Outcome, null);
         }
     }
 
@@ -178,7 +178,7 @@ public partial class Program
             ct,
             AfterEditFor(name));
         // Conflict has no special case here, so every outcome goes through PoolEditResult.
-        return PoolEditResult(result.Outcome, null);
+        return PoolOutcome(result.Outcome, null);
     }
 
     /// <summary>

@@ -108,7 +108,7 @@ public partial class Program
                 skipped = preview.Skipped.Select(x => new
                 {
                     file = x.File, code = x.Code, reason = x.Reason, extension = x.Extension,
-                    otherSession = DescribeOtherSession(x.OtherSession),
+                    otherSession = OtherOut(x.OtherSession),
                     files = x.Files?.Select(Path.GetFileName),
                     batch = x.Batch
                 }),
@@ -151,7 +151,7 @@ public partial class Program
                 RekordboxXmlRegeneration.Status.NoExportFolder => Results.BadRequest(new { code = "no_export_folder" }),
                 RekordboxXmlRegeneration.Status.FolderInvalid => Results.BadRequest(new { code = "export_folder_invalid", findings = outcome.Findings }),
                 RekordboxXmlRegeneration.Status.Busy => Results.Json(new { code = "export_in_progress" }, statusCode: 409),
-                _ => Results.Ok(RegenerationResult(outcome))
+                _ => Results.Ok(RegenOut(outcome))
             };
         }
 
@@ -225,7 +225,7 @@ public partial class Program
                 // title, rating…)". The reason, destination and tag segment each appear only when
                 // present, and the tag segment only when Written is non-empty.
                 queue.Log($"[{body.Session}] {q.Artist} - {q.Title}: export Rekordbox → {outcome.Code}{(outcome.Reason is null ? "" : " (" + outcome.Reason + ")")}{(outcome.Destination is null ? "" : " " + outcome.Destination)}" +
-                    (outcome.Written is { Count: > 0 } w ? $" (tagi: {string.Join(", ", w)}{SkippedComment(outcome.Skipped ?? Array.Empty<string>())})" : ""));
+                    (outcome.Written is { Count: > 0 } w ? $" (tagi: {string.Join(", ", w)}{SkippedSuffix(outcome.Skipped ?? Array.Empty<string>())})" : ""));
                 // Empty lists are turned into null, and file paths are reduced to bare file names
                 // before they go into the response.
                 results.Add(new
@@ -242,7 +242,7 @@ public partial class Program
                     tokensSkipped = outcome.TokensSkipped is { Count: > 0 }
                         ? outcome.TokensSkipped.Select(k => new { kind = k.Kind, name = k.Name, reason = k.Reason })
                         : null,
-                    otherSession = DescribeOtherSession(outcome.OtherSession),
+                    otherSession = OtherOut(outcome.OtherSession),
                     files = outcome.Files?.Select(Path.GetFileName),
                     aliasEntries = outcome.AliasEntries,
                     aliasCopied = outcome.AliasCopied,
@@ -260,7 +260,7 @@ public partial class Program
                 // Post-export regeneration waits up to exportXmlLockWait for the lock, and its
                 // result is returned next to the per-file results.
                 var outcome = await rekordboxXml.RunAfterExportAsync(exportXmlLockWait, ct);
-                return Results.Ok(new { results, xml = RegenerationResult(outcome) });
+                return Results.Ok(new { results, xml = RegenOut(outcome) });
             }
             // Reached when XML export is unavailable or no file succeeded; only the per-file
             // results are returned.

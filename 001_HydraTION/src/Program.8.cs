@@ -54,7 +54,7 @@ public partial class Program
 
             // The settings object read here is captured by the name-lookup lambdas below, so every
             // file in the batch resolves ids against the same settings.
-            EvdaVo.HydraTION.Models.AppSettings settings = btv();
+            EvdaVo.HydraTION.Models.AppSettings settings = Settings();
             // A null Export section falls back to ExportSettings.Default(), but the manager URL
             // must still be non-blank to go further.
             EvdaVo.HydraTION.Models.ExportSettings export = settings.Export ?? EvdaVo.HydraTION.Models.ExportSettings.Default();
@@ -78,11 +78,11 @@ public partial class Program
             }
             catch (EvdaVo.HydraTION.Manager.ManagerUnavailableException ex)
             {
-                return Microsoft.AspNetCore.Http.Results.Problem(ex.Message, null, 503, null, null, aml(new System.Collections.Generic.Dictionary<string, object>(), ex));
+                return Microsoft.AspNetCore.Http.Results.Problem(ex.Message, null, 503, null, null, WithErrorText(new System.Collections.Generic.Dictionary<string, object>(), ex));
             }
             catch (EvdaVo.HydraTION.Manager.ManagerRejectedException ex)
             {
-                return Microsoft.AspNetCore.Http.Results.Problem(ex.Message, null, 409, null, null, aml(new System.Collections.Generic.Dictionary<string, object>(), ex));
+                return Microsoft.AspNetCore.Http.Results.Problem(ex.Message, null, 409, null, null, WithErrorText(new System.Collections.Generic.Dictionary<string, object>(), ex));
             }
 
             try
@@ -256,7 +256,7 @@ public partial class Program
                                 // The original is not removed and no export is recorded.
                                 AudioRemoval.RemoveTemporary(destination, "wycofanie kopii utworzonej przez nieudany eksport do managera");
                                 bool retry = ex is ManagerUnavailableException;
-                                ErrorOccurrence errorOccurrence = bxl(ex);
+                                ErrorOccurrence errorOccurrence = RecordError(ex);
                                 results.Add(new { file, ok = false, error = ex.Message, textKey = DomainError.KeyOrNull(ex), @params = DomainError.ArgsOrNull(ex), retry, code = errorOccurrence?.Code, catalogTitle = errorOccurrence?.Title, shown = errorOccurrence?.Modal ?? false, errorId = errorOccurrence?.Id });
                                 continue;
                             }
@@ -293,7 +293,7 @@ public partial class Program
                             // track.
                             try
                             {
-                                using DownloaderDbContext db = btu();
+                                using DownloaderDbContext db = OpenDb();
                                 await TrackPersistenceService.MarkExportedToManagerAsync(db, item.SpotifyTrackId, item.Title, item.Artist, imported.TrackId.ToString(), exportedAt, ct);
                             }
                             catch (System.Exception ex5)
@@ -303,7 +303,7 @@ public partial class Program
                                 queue.Log($"[{name}] {item.Artist} - {item.Title}: MarkExportedToManagerAsync nieudany: {ex5.GetBaseException().Message}");
                             }
 
-                            queue.Log($"[{name}] {item.Artist} - {item.Title}: export → manager (track {imported.TrackId}, created={imported.Created}, tagi: {string.Join(", ", written)}{ang(skipped)})");
+                            queue.Log($"[{name}] {item.Artist} - {item.Title}: export → manager (track {imported.TrackId}, created={imported.Created}, tagi: {string.Join(", ", written)}{SkippedSuffix(skipped)})");
                             // Empty skipped and warnings lists are sent as null, so the client
                             // sees them only when they carry entries.
                             results.Add(new { file, ok = true, managerTrackId = imported.TrackId, created = imported.Created, written, skipped = (skipped.Count > 0) ? skipped : null, warnings = (warnings.Count > 0) ? warnings : null });

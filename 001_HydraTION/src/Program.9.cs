@@ -217,10 +217,10 @@ public partial class Program {
                 // The filter is built only to validate the four overrides; the result is
                 // discarded, and an invalid value returns 400 before anything is written.
                 QualityFilter.FromOverrides(
-                    NullIfBlank(body?.PreferPhrases),
-                    NullIfBlank(body?.RejectPhrases),
-                    NullIfBlank(body?.PreferQuality),
-                    NullIfBlank(body?.RejectQuality));
+                    NormalizeOptional(body?.PreferPhrases),
+                    NormalizeOptional(body?.RejectPhrases),
+                    NormalizeOptional(body?.PreferQuality),
+                    NormalizeOptional(body?.RejectQuality));
             } catch (ArgumentException ex) {
                 return Results.BadRequest(ApiError.Body(ex.Message, ex, "save_session_settings"));
             }
@@ -231,10 +231,10 @@ public partial class Program {
             SessionInfo info = (SessionInfo.Read(directory)
                     ?? new SessionInfo("", Path.GetFileName(directory), playlistUrl, DateTimeOffset.UtcNow, DateTimeOffset.UtcNow,
                         false, 0, "", "", "", "", 3, null)) with {
-                PreferPhrases = NullIfBlank(body?.PreferPhrases) ?? "",
-                RejectPhrases = NullIfBlank(body?.RejectPhrases) ?? "",
-                PreferQuality = NullIfBlank(body?.PreferQuality) ?? "",
-                RejectQuality = NullIfBlank(body?.RejectQuality) ?? ""
+                PreferPhrases = NormalizeOptional(body?.PreferPhrases) ?? "",
+                RejectPhrases = NormalizeOptional(body?.RejectPhrases) ?? "",
+                PreferQuality = NormalizeOptional(body?.PreferQuality) ?? "",
+                RejectQuality = NormalizeOptional(body?.RejectQuality) ?? ""
             };
             // A missing value gives 3, 0 becomes 1 and 12 becomes 8.
             info.Parallelism = Math.Clamp(body?.Parallelism ?? 3, 1, 8);
@@ -295,7 +295,7 @@ public partial class Program {
 
         internal async Task<IResult> ListTemplatesAsync(CancellationToken ct) {
             using DownloaderDbContext db = OpenDb();
-            return Results.Ok((await SessionTemplateService.ListAsync(db, ct)).Select(TemplateDto));
+            return Results.Ok((await SessionTemplateService.ListAsync(db, ct)).Select(TemplateJson));
         }
 
         internal async Task<IResult> CreateTemplateAsync(TemplateBody body, CancellationToken ct) {
@@ -308,7 +308,7 @@ public partial class Program {
             SessionTemplate template = await SessionTemplateService.CreateAsync(db, body.Name.Trim(), body.TargetKind,
                 JsonSerializer.Serialize(body.Target), JsonSerializer.Serialize(body.Filters, webJson), ct);
             // A newly created template cannot have runs yet, so its run count is fixed at 0.
-            return Results.Ok(TemplateDto(new SessionTemplateService.TemplateWithRunCount(template, 0)));
+            return Results.Ok(TemplateJson(new SessionTemplateService.TemplateWithRunCount(template, 0)));
         }
 
         internal async Task<IResult> UpdateTemplateAsync(long id, TemplateBody body, CancellationToken ct) {
@@ -324,7 +324,7 @@ public partial class Program {
             // The run count is recounted from the download sessions that reference this template
             // id.
             int runCount = await db.DownloadSessions.CountAsync(s => s.TemplateId == id, ct);
-            return Results.Ok(TemplateDto(new SessionTemplateService.TemplateWithRunCount(template, runCount)));
+            return Results.Ok(TemplateJson(new SessionTemplateService.TemplateWithRunCount(template, runCount)));
         }
 
         internal async Task<IResult> DeleteTemplateAsync(long id, CancellationToken ct) {

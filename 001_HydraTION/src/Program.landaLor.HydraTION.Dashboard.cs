@@ -43,10 +43,10 @@ public partial class Program
         /// </summary>
         internal Task<IResult> RestorePoolEntryAsync(string name, long id, CancellationToken ct)
         {
-            return cao(name, "restore", ct, async (directory, key, hold, options) =>
+            return WriteUnderPoolHoldAsync(name, "restore", ct, async (directory, key, hold, options) =>
             {
-                return Program.anc(await PoolEdit.RestorePoolAsync(
-                    () => btu(),
+                return Program.AddResultOut(await PoolEdit.RestorePoolAsync(
+                    () => OpenDb(),
                     key,
                     id,
                     options(
@@ -54,7 +54,7 @@ public partial class Program
                         {
                             // Both callback arguments are ignored; the entry passed to qq.bzp is
                             // built from the directory and the id in the request.
-                            qq.bzp(Program.ane(directory, id));
+                            qq.bzp(Program.PoolTrackShape(directory, id));
                         }),
                     ct: ct));
             });
@@ -68,18 +68,18 @@ public partial class Program
             // The duration is checked before cao runs, so a bad value returns 400 invalid_duration
             // without any session lookup. The accepted value then goes through Program.amy before
             // it reaches PoolEdit.
-            if (!Program.amz(body.DurationSeconds)) return Task.FromResult<IResult>(Results.BadRequest(new { code = "invalid_duration" }));
-            return cao(name, "add", ct, async (directory, key, hold, options) =>
+            if (!Program.DurationOk(body.DurationSeconds)) return Task.FromResult<IResult>(Results.BadRequest(new { code = "invalid_duration" }));
+            return WriteUnderPoolHoldAsync(name, "add", ct, async (directory, key, hold, options) =>
             {
-                return Program.anc(await PoolEdit.AddManualAsync(
-                    () => btu(),
+                return Program.AddResultOut(await PoolEdit.AddManualAsync(
+                    () => OpenDb(),
                     key,
                     body.Title,
                     body.Artist,
-                    Program.amy(body.DurationSeconds),
+                    Program.DurationMs(body.DurationSeconds),
                     null,
                     options(
-                        (e, __) => hold.Insert(Program.ane(directory, e), track => false)),
+                        (e, __) => hold.Insert(Program.PoolTrackShape(directory, e), track => false)),
                     ct));
             });
         }
@@ -94,10 +94,10 @@ public partial class Program
             // and opens its own context rather than reusing this one.
             string folder;
             {
-                using var db = btu();
+                using var db = OpenDb();
                 // A non-null err from cak is returned as is, so lookup failures reach the client
                 // exactly as cak built them.
-                var (sessionKey, _, err) = await cak(db, name, ct);
+                var (sessionKey, _, err) = await ResolveSeededPoolAsync(name, db, ct);
                 if (err != null) return err;
                 folder = sessionKey;
             }
@@ -121,49 +121,49 @@ public partial class Program
         }
 
         /// <summary>Lists the alias prompts of a pool session.</summary>
-        internal Task<IResult> ListAliasPromptsAsync(string name, CancellationToken ct) => RunAliasCallAsync(name, ct, (key, _) => AliasApi.PromptsAsync(() => btu(), key, ct));
+        internal Task<IResult> ListAliasPromptsAsync(string name, CancellationToken ct) => RunAliasCallAsync(name, ct, (key, _) => AliasApi.PromptsAsync(() => OpenDb(), key, ct));
         /// <summary>Returns the alias options.</summary>
         internal Task<IResult> GetAliasOptionsAsync(string name, CancellationToken ct) => RunAliasCallAsync(name, ct, (_, __) => Task.FromResult(AliasApi.Options()));
         /// <summary>Lists the aliases of a pool line, limited to the maximum per track.</summary>
-        internal Task<IResult> ListAliasesAsync(string name, long id, CancellationToken ct) => RunAliasCallAsync(name, ct, (key, max) => AliasApi.ListAsync(() => btu(), key, id, max, ct));
+        internal Task<IResult> ListAliasesAsync(string name, long id, CancellationToken ct) => RunAliasCallAsync(name, ct, (key, max) => AliasApi.ListAsync(() => OpenDb(), key, id, max, ct));
         /// <summary>Adds an alias to a pool line, limited to the maximum per track.</summary>
         internal Task<IResult> AddAliasAsync(string name, long id, AliasApi.AliasBody body, CancellationToken ct)
-            => RunAliasCallAsync(name, ct, (key, max) => AliasApi.AddAsync(() => btu(), key, id, body, max, ct));
+            => RunAliasCallAsync(name, ct, (key, max) => AliasApi.AddAsync(() => OpenDb(), key, id, body, max, ct));
         /// <summary>Edits an alias.</summary>
         internal Task<IResult> EditAliasAsync(string name, long aliasId, AliasApi.AliasBody body, CancellationToken ct)
-            => RunAliasCallAsync(name, ct, (key, _) => AliasApi.EditAsync(() => btu(), key, aliasId, body, ct));
+            => RunAliasCallAsync(name, ct, (key, _) => AliasApi.EditAsync(() => OpenDb(), key, aliasId, body, ct));
         /// <summary>Enables or disables an alias without deleting it.</summary>
-        internal Task<IResult> EnableAliasAsync(string name, long aliasId, CancellationToken ct) => RunAliasCallAsync(name, ct, (key, _) => AliasApi.SetEnabledAsync(() => btu(), key, aliasId, true, ct));
+        internal Task<IResult> EnableAliasAsync(string name, long aliasId, CancellationToken ct) => RunAliasCallAsync(name, ct, (key, _) => AliasApi.SetEnabledAsync(() => OpenDb(), key, aliasId, true, ct));
         /// <summary>
         /// Shares SetEnabledAsync with EnableAliasAsync and differs only in passing false, so an
         /// alias is switched off but kept.
         /// </summary>
-        internal Task<IResult> DisableAliasAsync(string name, long aliasId, CancellationToken ct) => RunAliasCallAsync(name, ct, (key, _) => AliasApi.SetEnabledAsync(() => btu(), key, aliasId, false, ct));
+        internal Task<IResult> DisableAliasAsync(string name, long aliasId, CancellationToken ct) => RunAliasCallAsync(name, ct, (key, _) => AliasApi.SetEnabledAsync(() => OpenDb(), key, aliasId, false, ct));
         /// <summary>Deletes an alias.</summary>
-        internal Task<IResult> RemoveAliasAsync(string name, long aliasId, CancellationToken ct) => RunAliasCallAsync(name, ct, (key, _) => AliasApi.RemoveAsync(() => btu(), key, aliasId, ct));
+        internal Task<IResult> RemoveAliasAsync(string name, long aliasId, CancellationToken ct) => RunAliasCallAsync(name, ct, (key, _) => AliasApi.RemoveAsync(() => OpenDb(), key, aliasId, ct));
         /// <summary>Applies a prompt action to a pool line.</summary>
-        internal Task<IResult> PromptAliasAsync(string name, long id, string action, CancellationToken ct) => RunAliasCallAsync(name, ct, (key, _) => AliasApi.PromptAsync(() => btu(), key, id, action, ct));
+        internal Task<IResult> PromptAliasAsync(string name, long id, string action, CancellationToken ct) => RunAliasCallAsync(name, ct, (key, _) => AliasApi.PromptAsync(() => OpenDb(), key, id, action, ct));
         /// <summary>
         /// Adds a duplicate of a pool line.
         /// </summary>
         internal Task<IResult> DuplicatePoolEntryAsync(string name, long id, PoolEntryAdd body, CancellationToken ct)
         {
             // Same duration check as AddPoolEntryAsync, done before the session is touched.
-            if (!Program.amz(body.DurationSeconds)) return Task.FromResult<IResult>(Results.BadRequest(new { code = "invalid_duration" }));
-            return cao(name, "duplicate", ct, async (directory, key, hold, options) =>
+            if (!Program.DurationOk(body.DurationSeconds)) return Task.FromResult<IResult>(Results.BadRequest(new { code = "invalid_duration" }));
+            return WriteUnderPoolHoldAsync(name, "duplicate", ct, async (directory, key, hold, options) =>
             {
                 // The source id plus the new title, artist and duration go to DuplicateAsync. The
                 // new entry goes into hold in the same way as a manual add.
-                return Program.anc(await PoolEdit.DuplicateAsync(
-                    () => btu(),
+                return Program.AddResultOut(await PoolEdit.DuplicateAsync(
+                    () => OpenDb(),
                     key,
                     id,
                     body.Title,
                     body.Artist,
-                    Program.amy(body.DurationSeconds),
+                    Program.DurationMs(body.DurationSeconds),
                     null,
                     options(
-                        (e, __) => hold.Insert(Program.ane(directory, e), track => false)),
+                        (e, __) => hold.Insert(Program.PoolTrackShape(directory, e), track => false)),
                     ct));
             });
         }
@@ -175,8 +175,8 @@ public partial class Program
         {
             // Unlike RunAliasCallAsync, the context stays open for the whole export because
             // ExportRowsAsync reads through it directly.
-            using var db = btu();
-            var (sessionKey, _, err) = await cak(db, name, ct);
+            using var db = OpenDb();
+            var (sessionKey, _, err) = await ResolveSeededPoolAsync(name, db, ct);
             if (err != null) return err;
             // A null row set becomes an empty array, so an empty pool still yields a CSV download
             // rather than an error.
@@ -199,7 +199,7 @@ public partial class Program
                 // The four override lists each pass through Program.ank. An ArgumentException from
                 // FromOverrides becomes 400 with the queue_playlist context.
                 filter = QualityFilter.FromOverrides(
-                    Program.ank(body.PreferPhrases), Program.ank(body.RejectPhrases), Program.ank(body.PreferQuality), Program.ank(body.RejectQuality));
+                    Program.NormalizeOptional(body.PreferPhrases), Program.NormalizeOptional(body.RejectPhrases), Program.NormalizeOptional(body.PreferQuality), Program.NormalizeOptional(body.RejectQuality));
             }
             catch (ArgumentException ex)
             {
@@ -207,11 +207,11 @@ public partial class Program
             }
             try
             {
-                using var db = btu();
+                using var db = OpenDb();
                 // The selection is built from the trimmed link. If selectionError is set, no
                 // database session is created, but the download is still enqueued with a null
                 // session id.
-                var (selection, selectionError, _) = await bzm(
+                var (selection, selectionError, _) = await ResolveTargetAsync(
                     "playlist", JsonSerializer.SerializeToElement(new
                     {
                         playlistUrl = body.Playlist.Trim()
@@ -223,11 +223,11 @@ public partial class Program
                 EnqueueResult result = await this.queue.EnqueueAsync(
                     new DownloadRequest(
                         body.Playlist.Trim(),
-                        Program.ank(body.SessionName),
+                        Program.NormalizeOptional(body.SessionName),
                         filter,
                         null,
                         Math.Clamp(body.Parallelism ?? 3, 1, 8),
-                        buj(body.DefaultKreacje),
+                        KreacjeIdsOf(body.DefaultKreacje),
                         dbSession?.Id,
                         "all-candidates",
                         null,
@@ -259,11 +259,11 @@ public partial class Program
             catch (Exception ex)
             {
                 // Any other failure returns 400 with the innermost exception's message, localized
-                // through bua().
+                // through I18n().
                 return Results.BadRequest(ApiError.Localized(
                     ApiError.Body(ex.GetBaseException().Message, ex, "queue_playlist"),
                     ex,
-                    bua()));
+                    I18n()));
             }
         }
 
@@ -511,7 +511,7 @@ public partial class Program
                 file = Path.GetFileName(outcome.Path),
                 folder = this.adminReports.Directory,
                 canReveal = OperatingSystem.IsMacOS(),
-                canOpenMail = Program.anf(),
+                canOpenMail = Program.IsMacDesktopApp(),
                 mail = new
                 {
                     to = draft.To,

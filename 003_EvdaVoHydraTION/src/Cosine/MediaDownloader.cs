@@ -261,6 +261,7 @@ public sealed class MediaDownloader
             // The file is moved out of the temporary directory before the finally block deletes
             // it. Only the moved file survives.
             File.Move(extractedPath, finalPath);
+            request.onFileMoved?.Invoke(finalPath);
             // Reports 100 explicitly, since the last parsed progress line may have been below 100.
             progress?.Report(100);
 

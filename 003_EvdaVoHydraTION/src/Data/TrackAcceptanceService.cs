@@ -52,7 +52,8 @@ public static class TrackAcceptanceService
         }
     }
 
-    public static async Task RecordAttemptAsync(DownloaderDbContext db, long sourceId, string outcome, bool success, CancellationToken ct = default)
+    public static async Task RecordAttemptAsync(DownloaderDbContext db, long sourceId, string outcome, bool success, CancellationToken ct = default,
+        string? kind = null, string? origin = null)
     {
         DateTimeOffset now = DateTimeOffset.UtcNow;
         TrackSource src = await db.TrackSources.FirstAsync(s => s.Id == sourceId, ct);
@@ -70,6 +71,8 @@ public static class TrackAcceptanceService
             SourceId = sourceId,
             AttemptedAt = now,
             Outcome = outcome,
+            Kind = kind,
+            Origin = origin,
         });
         await db.SaveChangesAsync(ct);
     }

@@ -1313,7 +1313,7 @@ public sealed partial class ExportRunner(Func<DownloaderDbContext> newDb)
 
         // Tracks that have an external id always go through EnsureTrackAsync.
         return await TrackPersistenceService.EnsureTrackAsync(
-            db, item.SpotifyTrackId, item.Title, item.Artist, ct: ct);
+            db, item.SpotifyTrackId, item.Title, item.Artist, null, ct: ct);
     }
 
     /// <summary>Tolerates a corrupted JSON column: a row that cannot say what

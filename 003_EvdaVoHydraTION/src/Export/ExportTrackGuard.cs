@@ -4,7 +4,7 @@
  * export records against a plan frozen when the plan was computed. Evaluate returns at most one
  * blocking outcome that asks the user to decide, along with every ready copy whose file has
  * vanished. A modified copy is checked first, then ownership of the main destination by another
- * session, then displaced or source-changed copies.
+ * session, then displaced or source-changed copies. Rows lists the track's rows in one folder.
  */
 using Microsoft.EntityFrameworkCore;
 using EvdaVo.HydraTION.Data;
@@ -37,6 +37,19 @@ internal static class ExportTrackGuard
         => spotifyTrackId is not null
             ? await db.Tracks.AsNoTracking().Where(t => t.SpotifyId == spotifyTrackId).Select(t => (long?)t.Id).FirstOrDefaultAsync(ct)
             : await db.Tracks.AsNoTracking().Where(t => t.SpotifyId == null && t.Title == title && t.Artist == artist).Select(t => (long?)t.Id).FirstOrDefaultAsync(ct);
+
+    /// <summary>
+    /// Every Rekordbox export row of the track whose file lies directly in the folder, in any
+    /// state, tracked by the context so the caller can change and save them.
+    /// </summary>
+    public static IReadOnlyList<ExportRecord> Rows(DbSet<ExportRecord> records, long trackId, string folderNorm)
+    {
+        var folder = folderNorm.TrimEnd(Path.DirectorySeparatorChar);
+        return records.Where(r => r.TrackId == trackId && r.Target == "rekordbox").ToList()
+            .Where(r => string.Equals(Path.GetDirectoryName(r.LocationNorm)?.TrimEnd(Path.DirectorySeparatorChar),
+                folder, StringComparison.Ordinal))
+            .ToList();
+    }
 
     /// <summary>
     /// What the plan showed this track, frozen at computation time — everything

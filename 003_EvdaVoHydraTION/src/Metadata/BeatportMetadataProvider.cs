@@ -50,12 +50,15 @@ public sealed partial class BeatportMetadataProvider : IMetadataProvider
 
     static readonly HttpClient SharedHttp = MetadataHttp.CreateClient();
 
-    public BeatportMetadataProvider(string username, string password)
+    public BeatportMetadataProvider(string username, string password, string? baseAddress = null)
     {
         this.username = username;
         this.password = password;
+        apiBase = (baseAddress ?? ApiBase).TrimEnd('/');
     }
     string username, password;
+    /// <summary>The v4 API address requests and the login go to; ApiBase unless another is given.</summary>
+    readonly string apiBase;
 
     public string Name => "beatport";
 
@@ -72,7 +75,7 @@ public sealed partial class BeatportMetadataProvider : IMetadataProvider
         // doesn't narrow the search: artist "X" with title "Song - Live" searches "X Song".
         var q = query.Artist + " " + StripVersion(query.Title);
         await Limiter.WaitAsync(ct);
-        using var response = await SendAsync(http, token, $"{ApiBase}/catalog/search/?type=tracks&per_page=10&q={Uri.EscapeDataString(q)}", ct);
+        using var response = await SendAsync(http, token, $"{apiBase}/catalog/search/?type=tracks&per_page=10&q={Uri.EscapeDataString(q)}", ct);
         // A 401 means the cached token is no longer accepted; removing it makes the next call log
         // in again instead of reusing the token until its stored expiry.
         if (response.StatusCode == HttpStatusCode.Unauthorized)
@@ -118,7 +121,7 @@ public sealed partial class BeatportMetadataProvider : IMetadataProvider
                 if (rel.TryGetProperty("id", out var rid))
                 {
                     await Limiter.WaitAsync(ct);
-                    using var relResponse = await SendAsync(http, token, $"{ApiBase}/catalog/releases/{rid.GetInt64()}/", ct);
+                    using var relResponse = await SendAsync(http, token, $"{apiBase}/catalog/releases/{rid.GetInt64()}/", ct);
                     if (relResponse.IsSuccessStatusCode)
                     {
                         using var relationship = JsonDocument.Parse(await relResponse.Content.ReadAsStringAsync(ct));
@@ -202,8 +205,9 @@ public sealed partial class BeatportMetadataProvider : IMetadataProvider
     /// Always performs a full login without reading the cache. It returns the account name from the
     /// login response, falling back to the given username, and also stores the new token.
     /// </summary>
-    public static async Task<string> LoginAndGetUsernameAsync(string username, string password, CancellationToken ct) =>
-        (await AuthorizeAsync(username, password, ct)).Username;
+    public static async Task<string> LoginAndGetUsernameAsync(string username, string password, CancellationToken ct,
+        string? baseAddress = null) =>
+        (await AuthorizeAsync(username, password, (baseAddress ?? ApiBase).TrimEnd('/'), ct)).Username;
 
     async Task<string> GetTokenAsync(CancellationToken ct)
     {
@@ -214,7 +218,7 @@ public sealed partial class BeatportMetadataProvider : IMetadataProvider
             // a request never starts with a token that is about to expire.
             if (Tokens.TryGetValue(username, out var cached) && cached.Valid > DateTime.UtcNow.AddMinutes(1))
                 return cached.Token;
-            return (await AuthorizeAsync(username, password, ct)).Token.Token;
+            return (await AuthorizeAsync(username, password, apiBase, ct)).Token.Token;
         }
         finally { TokenLock.Release(); }
     }
@@ -227,8 +231,10 @@ public sealed partial class BeatportMetadataProvider : IMetadataProvider
     }
 
     static async Task<((string Token, DateTime Valid) Token, string Username)> AuthorizeAsync(
-        string username, string password, CancellationToken ct)
+        string username, string password, string apiBase, CancellationToken ct)
     {
+        // The redirect URI lives under the API address, as RedirectUri does under ApiBase.
+        var redirectUri = apiBase == ApiBase ? RedirectUri : apiBase + "/auth/o/post-message/";
         // Each login gets its own handler and cookie container, which carries the session from the
         // login POST to the authorize request. Redirects are turned off so the authorize
         // response's Location header can be read directly.
@@ -237,8 +243,8 @@ public sealed partial class BeatportMetadataProvider : IMetadataProvider
         http.DefaultRequestHeaders.UserAgent.ParseAdd("EvdaVo.HydraTION/1.0 (+https://code.example/EvdaVo.HydraTION)");
         // Uses the client id scraped from the docs page when one is found, otherwise the built-in
         // fallback.
-        var clientId = await FetchClientIdAsync(http, ct) ?? FallbackClientId;
-        using var login = await http.PostAsJsonAsync($"{ApiBase}/auth/login/", new { username, password }, ct);
+        var clientId = await FetchClientIdAsync(http, apiBase, ct) ?? FallbackClientId;
+        using var login = await http.PostAsJsonAsync($"{apiBase}/auth/login/", new { username, password }, ct);
         var loginBody = await login.Content.ReadAsStringAsync(ct);
         // Success requires both a success status and a body containing a username property; the
         // error carries the status and at most 200 characters of the body.
@@ -248,7 +254,7 @@ public sealed partial class BeatportMetadataProvider : IMetadataProvider
         using var loginDoc = JsonDocument.Parse(loginBody);
         var account = Str(loginDoc.RootElement, "username") ?? username;
         using var authorize = await http.GetAsync(
-            $"{ApiBase}/auth/o/authorize/?response_type=code&client_id={clientId}&redirect_uri={Uri.EscapeDataString(RedirectUri)}", ct);
+            $"{apiBase}/auth/o/authorize/?response_type=code&client_id={clientId}&redirect_uri={Uri.EscapeDataString(redirectUri)}", ct);
         var location = authorize.Headers.Location?.ToString();
         if (location is null)
         {
@@ -264,7 +270,7 @@ public sealed partial class BeatportMetadataProvider : IMetadataProvider
                 "msg.err.beatport_oauth_redirect_no_code");
         // All token parameters travel in the query string, and the request body is empty.
         using var tokenResponse = await http.PostAsync(
-            $"{ApiBase}/auth/o/token/?code={Uri.EscapeDataString(code)}&grant_type=authorization_code&redirect_uri={Uri.EscapeDataString(RedirectUri)}&client_id={clientId}",
+            $"{apiBase}/auth/o/token/?code={Uri.EscapeDataString(code)}&grant_type=authorization_code&redirect_uri={Uri.EscapeDataString(redirectUri)}&client_id={clientId}",
             new StringContent(""), ct);
         var tokenBody = await tokenResponse.Content.ReadAsStringAsync(ct);
         if (!tokenResponse.IsSuccessStatusCode)
@@ -287,18 +293,18 @@ public sealed partial class BeatportMetadataProvider : IMetadataProvider
     }
 
     /// <summary>Aktualny client_id odczytany ze skryptów strony dokumentacji API.</summary>
-    static async Task<string?> FetchClientIdAsync(HttpClient http, CancellationToken ct)
+    static async Task<string?> FetchClientIdAsync(HttpClient http, string apiBase, CancellationToken ct)
     {
         // Loads the docs page, then each referenced /static script in page order, and returns the
         // first API_CLIENT_ID value it finds; any exception, cancellation included, ends in null
         // so the fallback id is used.
         try
         {
-            var docs = await http.GetStringAsync($"{ApiBase}/docs/", ct);
+            var docs = await http.GetStringAsync($"{apiBase}/docs/", ct);
             foreach (System.Text.RegularExpressions.Match script in ScriptSrc().Matches(docs))
             {
                 // Script paths are relative to the site, so the API host is prefixed to each one.
-                var asset = await http.GetStringAsync("https://api.beatport.com" + script.Groups[1].Value, ct);
+                var asset = await http.GetStringAsync(new Uri(apiBase).GetLeftPart(UriPartial.Authority) + script.Groups[1].Value, ct);
                 var match = ClientId().Match(asset);
                 if (match.Success) return match.Groups[1].Value;
             }

@@ -30,8 +30,14 @@ public sealed class DiscogsMetadataProvider : IMetadataProvider
     const string BaseUrl = "https://api.discogs.com";
     static readonly HttpClient _http = MetadataHttp.CreateClient();
     readonly string token;
+    /// <summary>The API address requests go to; BaseUrl unless another is given.</summary>
+    readonly string baseUrl;
 
-    public DiscogsMetadataProvider(string token) => this.token = token;
+    public DiscogsMetadataProvider(string token, string? baseAddress = null)
+    {
+        this.token = token;
+        baseUrl = (baseAddress ?? BaseUrl).TrimEnd('/');
+    }
 
     public string Name => "discogs";
 
@@ -40,8 +46,8 @@ public sealed class DiscogsMetadataProvider : IMetadataProvider
         // dokładne pola track/artist, potem fallback na query
         string[] urls =
         [
-            $"{BaseUrl}/database/search?type=release&per_page=8&artist={Uri.EscapeDataString(query.Artist)}&track={Uri.EscapeDataString(query.Title)}",
-            $"https://api.discogs.com/database/search?type=release&per_page=8&q=" + Uri.EscapeDataString(query.Artist + " " + StripVersion(query.Title)),
+            $"{baseUrl}/database/search?type=release&per_page=8&artist={Uri.EscapeDataString(query.Artist)}&track={Uri.EscapeDataString(query.Title)}",
+            $"{baseUrl}/database/search?type=release&per_page=8&q=" + Uri.EscapeDataString(query.Artist + " " + StripVersion(query.Title)),
         ];
         // The free-text search runs only when the field search yields no release with a matching
         // track; a response without a results array skips straight to the next URL.
@@ -61,7 +67,7 @@ public sealed class DiscogsMetadataProvider : IMetadataProvider
                 var id = result.GetProperty("id").GetInt64();
                 // Each candidate costs another rate-limited request, so one search can trigger up
                 // to 8 release fetches.
-                var release = await GetAsync($"{BaseUrl}/releases/{id}", ct);
+                var release = await GetAsync($"{baseUrl}/releases/{id}", ct);
                 var matchedTrack = FindTrack(release, query);
                 if (matchedTrack is null) continue;
                 var labels = release.TryGetProperty("labels", out var lab) ? lab.EnumerateArray().ToList() : [];

@@ -30,6 +30,12 @@ public sealed class MusicBrainzMetadataProvider : IMetadataProvider
 
     private static readonly HttpClient _http = MetadataHttp.CreateClient();
 
+    /// <summary>The ws/2 address requests go to; BaseUrl unless another is given.</summary>
+    private readonly string _baseUrl;
+
+    public MusicBrainzMetadataProvider(string? baseAddress = null)
+        => _baseUrl = (baseAddress ?? BaseUrl).TrimEnd('/');
+
     public string Name => "musicbrainz";
 
     public async Task<MetadataFragment?> FetchAsync(MetadataQuery query, CancellationToken ct)
@@ -40,7 +46,7 @@ public sealed class MusicBrainzMetadataProvider : IMetadataProvider
         // 1) Jednoznaczne dopasowanie przez ISRC.
         if (!string.IsNullOrEmpty(query.Isrc))
         {
-            var byIsrc = await GetAsync($"{BaseUrl}/isrc/{Uri.EscapeDataString(query.Isrc!)}?fmt=json", ct);
+            var byIsrc = await GetAsync($"{_baseUrl}/isrc/{Uri.EscapeDataString(query.Isrc!)}?fmt=json", ct);
             // Only the first recording for the ISRC is used; a 404 or an empty list falls through
             // to the search below.
             if (byIsrc is { } el && el.TryGetProperty("recordings", out var recs) && recs.GetArrayLength() > 0)
@@ -48,7 +54,7 @@ public sealed class MusicBrainzMetadataProvider : IMetadataProvider
                 var id = recs[0].GetProperty("id").GetString()!;
                 // The recording is requested again with releases, genres and tags included,
                 // because step 3 reads those fields.
-                recording = await GetAsync($"{BaseUrl}/recording/{id}?inc=releases+genres+tags&fmt=json", ct);
+                recording = await GetAsync($"{_baseUrl}/recording/{id}?inc=releases+genres+tags&fmt=json", ct);
                 match = $"ISRC {query.Isrc}";
             }
         }
@@ -59,7 +65,7 @@ public sealed class MusicBrainzMetadataProvider : IMetadataProvider
             // Escape stops a quote or backslash in a title from ending the quoted phrase early;
             // the whole query is URL-escaped afterwards.
             var q = $"recording:\"{Escape(query.Title)}\" AND artist:\"{Escape(query.Artist)}\"";
-            var search = await GetAsync($"{BaseUrl}/recording?query={Uri.EscapeDataString(q)}&limit=5&fmt=json", ct);
+            var search = await GetAsync($"{_baseUrl}/recording?query={Uri.EscapeDataString(q)}&limit=5&fmt=json", ct);
             if (search is not { } se || !se.TryGetProperty("recordings", out var list)) return null;
 
             foreach (var cand in list.EnumerateArray())
@@ -80,7 +86,7 @@ public sealed class MusicBrainzMetadataProvider : IMetadataProvider
                     && MetadataHttp.DurationMatches(query.Duration, lengthSec, toleranceSeconds: 4))
                 {
                     var id = cand.GetProperty("id").GetString()!;
-                    recording = await GetAsync($"{BaseUrl}/recording/{id}?inc=releases+genres+tags&fmt=json", ct);
+                    recording = await GetAsync($"{_baseUrl}/recording/{id}?inc=releases+genres+tags&fmt=json", ct);
                     match = $"search score {score}" + (lengthSec is null ? "" : $", długość {lengthSec}s");
                     break;
                 }
@@ -124,7 +130,7 @@ public sealed class MusicBrainzMetadataProvider : IMetadataProvider
             var relId = r.GetProperty("id").GetString()!;
             // This extra request takes another limiter slot, so a full match costs at least three
             // throttled calls.
-            var rel = await GetAsync($"{BaseUrl}/release/{relId}?inc=labels&fmt=json", ct);
+            var rel = await GetAsync($"{_baseUrl}/release/{relId}?inc=labels&fmt=json", ct);
             if (rel is { } li && li.TryGetProperty("label-info", out var linfo) && linfo.GetArrayLength() > 0)
             {
                 // Only the first label-info entry is read; label stays null when its label object

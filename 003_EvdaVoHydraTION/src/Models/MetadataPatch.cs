@@ -5,6 +5,8 @@ namespace EvdaVo.HydraTION.Models;
 /// <summary>
 /// Domain-level patch onto a track. Each value field has a matching <c>Clear*</c> flag
 /// so callers can tell "leave unchanged" (null) apart from "remove the value".
+/// OnlyExisting is read by bulk callers, not by ApplyPatch: a file the patch leaves with the same
+/// values is then not rewritten.
 /// </summary>
 public sealed record MetadataPatch(
     bool? Favorited = null,
@@ -30,4 +32,5 @@ public sealed record MetadataPatch(
     string? Album = null,
     bool ClearAlbum = false,
     string? Country = null,
-    bool ClearCountry = false);
+    bool ClearCountry = false,
+    bool OnlyExisting = false);

@@ -1,8 +1,17 @@
+/*
+ * The metadata sidecar of one track (<base name>.metadata.json): looked-up fields with their
+ * sources, the user's own work (tags with their definition ids, notes, profiles, flags, export
+ * marks), the state of the audio file (FileState: "phantom" after a manual removal, "restoring"
+ * while a new copy is sought), the older-export-copy flag, and the review decision mirrored from
+ * the database (ReviewState, ReviewStateAt, ReviewStatePath). WriteReviewMirror changes only those
+ * three fields of the file; a sidecar it had to create holds nothing else (CarriesOnlyReviewState).
+ */
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using EvdaVo.HydraTION.Metadata;
 
@@ -36,7 +45,13 @@ public sealed record TrackMetadata(
     string? ExportedPath = null,
     int? AttemptsWithoutMatch = null,
     int? AttemptsTotal = null,
-    string? PhantomStatus = null)
+    string? PhantomStatus = null,
+    IReadOnlyList<string>? TagIds = null,
+    string? FileState = null,
+    bool? ExportCopyOlder = null,
+    string? ReviewState = null,
+    DateTimeOffset? ReviewStateAt = null,
+    string? ReviewStatePath = null)
 {
     public const string FileSuffix = ".metadata.json";
     public const string ManualSource = "manual";
@@ -59,6 +74,87 @@ public sealed record TrackMetadata(
     public static Func<string, string?>? ResolveLegacyDjingStyleName { get; set; }
 
     public static Func<string, string?>? ResolveLegacySetTimeName { get; set; }
+
+    /// <summary>
+    /// The current definitions, when the host provides them: tags written by an edit or a patch are
+    /// bound to their definition ids through it. Without it, ids already stored are kept.
+    /// </summary>
+    public static Func<DefinitionIndex?>? Definitions { get; set; }
+
+    /// <summary>The audio file was removed on purpose, or is being sought again after that.</summary>
+    [JsonIgnore]
+    public bool IsFileGone => FileState is not null;
+
+    /// <summary>
+    /// True for a sidecar that holds a review decision and nothing else, as WriteReviewMirror
+    /// creates it when the track had no sidecar.
+    /// </summary>
+    [JsonIgnore]
+    public bool CarriesOnlyReviewState =>
+        ReviewState is not null
+        && (this with { ReviewState = null, ReviewStateAt = null, ReviewStatePath = null })
+            .SameValuesAs(Empty(Artist, Title, SpotifyTrackId));
+
+    /// <summary>The stored record, or an empty one for the track when the file is absent or unreadable.</summary>
+    public static TrackMetadata ReadOrEmpty(string path, string artist, string title, string? spotifyTrackId = null)
+        => Read(path) ?? Empty(artist, title, spotifyTrackId);
+
+    /// <summary>
+    /// Equal in every stored value except the fetch time; lists compare by their elements.
+    /// </summary>
+    public bool SameValuesAs(TrackMetadata other)
+        => JsonSerializer.Serialize(this with { FetchedAtUtc = default }, JsonOptions)
+           == JsonSerializer.Serialize(other with { FetchedAtUtc = default }, JsonOptions);
+
+    /// <summary>A copy whose blank artist or title is filled from the given identity.</summary>
+    public TrackMetadata WithIdentityFallback(string artist, string title)
+        => this with
+        {
+            Artist = string.IsNullOrWhiteSpace(Artist) ? artist : Artist,
+            Title = string.IsNullOrWhiteSpace(Title) ? title : Title
+        };
+
+    /// <summary>
+    /// Writes the review state, its time and the file it names into the sidecar, changing no other
+    /// field (fields unknown to this record included). An absent sidecar is created holding only
+    /// the track's identity and these three. Returns false, leaving the file as it is, when the
+    /// sidecar exists but is not a JSON object; I/O errors are thrown.
+    /// </summary>
+    public static bool WriteReviewMirror(string path, string artist, string title,
+        string state, DateTimeOffset at, string? relativePath)
+    {
+        if (!File.Exists(path))
+        {
+            (Empty(artist, title) with { ReviewState = state, ReviewStateAt = at, ReviewStatePath = relativePath }).Write(path);
+            return true;
+        }
+        JsonObject? root;
+        try
+        {
+            root = JsonNode.Parse(File.ReadAllText(path)) as JsonObject;
+        }
+        catch (JsonException)
+        {
+            return false;
+        }
+        if (root is null)
+        {
+            return false;
+        }
+        root["reviewState"] = state;
+        root["reviewStateAt"] = at;
+        // A null path is left out, as the record writer leaves out nulls.
+        if (relativePath is null)
+        {
+            root.Remove("reviewStatePath");
+        }
+        else
+        {
+            root["reviewStatePath"] = relativePath;
+        }
+        File.WriteAllText(path, root.ToJsonString(JsonOptions));
+        return true;
+    }
 
     /// <summary>
     /// Returns null when the file is absent or its JSON is malformed. Other I/O errors still throw.
@@ -211,7 +307,13 @@ public sealed record TrackMetadata(
             ExportedPath = previous.ExportedPath,
             AttemptsWithoutMatch = previous.AttemptsWithoutMatch,
             AttemptsTotal = previous.AttemptsTotal,
-            PhantomStatus = previous.PhantomStatus
+            PhantomStatus = previous.PhantomStatus,
+            TagIds = previous.TagIds,
+            FileState = previous.FileState,
+            ExportCopyOlder = previous.ExportCopyOlder,
+            ReviewState = previous.ReviewState,
+            ReviewStateAt = previous.ReviewStateAt,
+            ReviewStatePath = previous.ReviewStatePath
         };
         var manualFields = previous.Sources
             .Where(kv => kv.Value == ManualSource)
@@ -246,10 +348,14 @@ public sealed record TrackMetadata(
 
     /// <summary>
     /// The edit is a full replacement. Every field is taken from it, so a null or blank entry
-    /// clears the value. Only Favorited treats null as "leave unchanged".
+    /// clears the value. Only Favorited treats null as "leave unchanged". A profile level outside
+    /// its scale is not written: the field keeps its previous value and a warning names it.
     /// </summary>
-    public TrackMetadata WithEdits(MetadataEdit edit)
+    public TrackMetadata WithEdits(MetadataEdit edit, out IReadOnlyList<ScaleWarning> warnings)
     {
+        var scale = new List<ScaleWarning>();
+        warnings = scale;
+        var (tags, tagIds) = BoundTags(Clean(edit.Tags));
         var sources = new Dictionary<string, string>(Sources);
         // Changes are compared against the raw edit values, before trimming. A value that differs
         // only by surrounding spaces therefore still counts as a manual change.
@@ -275,10 +381,11 @@ public sealed record TrackMetadata(
             Album = Blank(edit.Album),
             Country = Blank(edit.Country),
             Sources = sources,
-            Tags = Clean(edit.Tags),
+            Tags = tags,
+            TagIds = tagIds,
             Notes = Blank(edit.Notes),
             Kreacje = Clean(edit.Kreacje),
-            DjingStyleProfiles = CleanProfiles(edit.DjingStyleProfiles),
+            DjingStyleProfiles = CleanProfiles(edit.DjingStyleProfiles, DjingStyleProfiles, scale),
             Favorited = edit.Favorited ?? Favorited
         };
 
@@ -298,8 +405,10 @@ public sealed record TrackMetadata(
     /// a value given in the same patch. Clearing a looked-up field still marks it manual, so a
     /// refresh will not fill it in again.
     /// </summary>
-    public TrackMetadata ApplyPatch(MetadataPatch patch)
+    public TrackMetadata ApplyPatch(MetadataPatch patch, out IReadOnlyList<ScaleWarning> warnings)
     {
+        var scale = new List<ScaleWarning>();
+        warnings = scale;
         var sources = new Dictionary<string, string>(Sources);
         var result = this;
 
@@ -328,7 +437,8 @@ public sealed record TrackMetadata(
             tags.RemoveAll(t => (patch.RemoveTags ?? Array.Empty<string>()).Contains(t, StringComparer.OrdinalIgnoreCase));
             // An empty list is stored as null so it drops out of the JSON because of
             // WhenWritingNull.
-            result = result with { Tags = tags.Count > 0 ? tags : null };
+            var (boundTags, tagIds) = BoundTags(tags.Count > 0 ? tags : null);
+            result = result with { Tags = boundTags, TagIds = tagIds };
         }
 
         // Unlike tags, kreacje ids are compared exactly, with no trimming and no case folding.
@@ -352,7 +462,7 @@ public sealed record TrackMetadata(
         }
         else if (patch.DjingStyleProfiles is not null)
         {
-            result = result with { DjingStyleProfiles = CleanProfiles(patch.DjingStyleProfiles) };
+            result = result with { DjingStyleProfiles = CleanProfiles(patch.DjingStyleProfiles, DjingStyleProfiles, scale) };
         }
 
         if (patch.ClearNotes)
@@ -458,7 +568,7 @@ public sealed record TrackMetadata(
         return Empty(artist, title, spotifyTrackId) with { Kreacje = kreacje.Count > 0 ? kreacje : null };
     }
 
-    public static TrackMetadata Empty(string artist, string title, string? spotifyTrackId)
+    public static TrackMetadata Empty(string artist, string title, string? spotifyTrackId = null)
     {
         return new TrackMetadata(
             artist,
@@ -490,17 +600,27 @@ public sealed record TrackMetadata(
         return v.HasValue ? Math.Clamp(v.Value, 1, 3) : null;
     }
 
-    private static IReadOnlyList<DjingStyleProfile>? CleanProfiles(IReadOnlyList<DjingStyleProfile>? profiles)
+    /// <summary>
+    /// A level outside its scale (strength and energy 1–3, rate 1–5) keeps the value the same
+    /// profile had before (matched by IdentityKey; none for a new profile) and adds a warning.
+    /// </summary>
+    private static IReadOnlyList<DjingStyleProfile>? CleanProfiles(IReadOnlyList<DjingStyleProfile>? profiles,
+        IReadOnlyList<DjingStyleProfile>? previous, List<ScaleWarning> warnings)
     {
         var cleaned = profiles?
             .Where(p => !string.IsNullOrWhiteSpace(p.Style))
-            .Select(p => p with
+            .Select(p =>
             {
-                Style = p.Style.Trim(),
-                Strength = Clamp3(p.Strength),
-                Energy = Clamp3(p.Energy),
-                Rate = ClampRate(p.Rate),
-                SetTime = Blank(p.SetTime)
+                var style = p.Style.Trim();
+                var before = previous?.FirstOrDefault(o => o.IdentityKey() == (p with { Style = style }).IdentityKey());
+                return p with
+                {
+                    Style = style,
+                    Strength = InScale(style, ScaleWarning.Strength, p.Strength, 3, before?.Strength, warnings),
+                    Energy = InScale(style, ScaleWarning.Energy, p.Energy, 3, before?.Energy, warnings),
+                    Rate = InScale(style, ScaleWarning.Rate, p.Rate, 5, before?.Rate, warnings),
+                    SetTime = Blank(p.SetTime)
+                };
             })
             .ToList();
         if (cleaned is { Count: > 0 })
@@ -557,5 +677,39 @@ public sealed record TrackMetadata(
     private static string? Blank(string? s)
     {
         return string.IsNullOrWhiteSpace(s) ? null : s.Trim();
+    }
+
+    private static int? InScale(string style, string field, int? value, int max, int? before, List<ScaleWarning> warnings)
+    {
+        if (value is null || value is >= 1 and int n && n <= max)
+        {
+            return value;
+        }
+        warnings.Add(new ScaleWarning(style, field, value.Value, max));
+        return before;
+    }
+
+    /// <summary>
+    /// The tags with their definition ids, aligned by position. A tag kept from the stored list
+    /// keeps its stored id; with the definitions available, every tag is then bound to its current
+    /// name and id (an unknown tag gets ""). No id at all gives null.
+    /// </summary>
+    private (IReadOnlyList<string>? Tags, IReadOnlyList<string>? TagIds) BoundTags(IReadOnlyList<string>? tags)
+    {
+        if (tags is null)
+        {
+            return (null, null);
+        }
+        var stored = Tags is not null && TagIds?.Count == Tags.Count ? TagIds : null;
+        var ids = tags.Select(t =>
+        {
+            var at = Tags?.ToList().FindIndex(o => string.Equals(o, t, StringComparison.OrdinalIgnoreCase)) ?? -1;
+            return stored is not null && at >= 0 ? stored[at] : "";
+        }).ToList();
+        if (Definitions?.Invoke() is { } index)
+        {
+            return index.BindTags(tags, ids);
+        }
+        return (tags, ids.Any(id => id.Length > 0) ? ids : null);
     }
 }

@@ -29,7 +29,7 @@ public sealed class DownloadIndexService(string indexCsvPath)
         File.AppendAllText(indexCsvPath, text.ToString(), new UTF8Encoding(false));
     }
 
-    public IReadOnlyList<DownloadRecord> ReadRecords()
+    public List<DownloadRecord> ReadRecords()
         => ReadLines().Select(l => l.Record).OfType<DownloadRecord>().ToList();
 
     public DownloadedLookup ReadDownloaded()

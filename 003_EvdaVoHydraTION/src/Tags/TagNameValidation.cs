@@ -207,4 +207,8 @@ public static class TagNameValidation
 }
 
 /// <summary>Diagnoza jednej nazwy z niedozwolonymi znakami i zastrzeżonym prefiksem gotowymi do komunikatu.</summary>
-public sealed record TagNameRejection(string Name, TagNameProblem Problem, string BadChars, string Reserved);
+public sealed record TagNameRejection(string Name, TagNameProblem Problem, string BadChars, string Reserved)
+{
+    /// <summary>Kod powodu dla klienta (<see cref="TagNameValidation.Code"/>).</summary>
+    public string Code => TagNameValidation.Code(Problem);
+}

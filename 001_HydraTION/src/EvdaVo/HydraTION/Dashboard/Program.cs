@@ -4,10 +4,12 @@
  * file's path on disk, or null when the file can't be resolved. The bulk handlers read the current
  * tags, apply a patch, write them back and collect scale warnings marked with the file name. These
  * warnings go to Note once, after the loop. Export handlers check exportAvailable first, then read
- * the export section of the settings and fall back to ExportSettings.Default().
+ * the export section of the settings and fall back to ExportSettings.Default(). The start creates one
+ * instance with the objects the handlers read.
  */
 using System.Text.Json;
 using Microsoft.AspNetCore.Http;
+using EvdaVo.HydraTION.Dashboard.Models;
 using EvdaVo.HydraTION.Dashboard.Services;
 using EvdaVo.HydraTION.I18n;
 using EvdaVo.HydraTION.Models;
@@ -18,8 +20,28 @@ namespace EvdaVo.HydraTION.Dashboard;
 
 public partial class Program
 {
-    private sealed partial class RouteHandlers
+    internal sealed partial class RouteHandlers
     {
+        private readonly SessionCatalog catalog;
+        private readonly QueueHost queue;
+        private readonly Export.ExportFoldersService exportFolders;
+        private readonly bool exportAvailable;
+        private readonly int exportBlockMaxBytesUtf8;
+        private readonly int exportCommentsBudgetChars;
+        private readonly Func<AppSettings> ReadSettings;
+
+        internal RouteHandlers(SessionCatalog catalog, QueueHost queue, Export.ExportFoldersService exportFolders,
+            bool exportAvailable, int exportBlockMaxBytesUtf8, int exportCommentsBudgetChars, Func<AppSettings> readSettings)
+        {
+            this.catalog = catalog;
+            this.queue = queue;
+            this.exportFolders = exportFolders;
+            this.exportAvailable = exportAvailable;
+            this.exportBlockMaxBytesUtf8 = exportBlockMaxBytesUtf8;
+            this.exportCommentsBudgetChars = exportCommentsBudgetChars;
+            ReadSettings = readSettings;
+        }
+
         /// <summary>
         /// Builds one MetadataJob per track that passes the filters and hands them all to the queue
         /// in one call. The response reports what the queue returned (added) and how many jobs were
@@ -92,7 +114,7 @@ public partial class Program
             // one rejects the whole request before any file is touched.
             if (TagNameValidation.FirstInvalidNew(body.Patch?.AddTags, ReadSettings().Tags) is { } badTag)
             {
-                return InvalidTagName(badTag);
+                return global::Program.TagNameRejected(badTag);
             }
 
             int updated = 0;
@@ -140,7 +162,7 @@ public partial class Program
 
             // Unresolved names are returned in missing rather than failing the call, so a partly
             // successful batch still returns 200.
-            Note("metadane masowo", warnings);
+            global::Program.LogScaleWarnings("metadane masowo", warnings);
 
             return Results.Ok(new { updated, missing, scaleWarnings = warnings, });
         }
@@ -219,7 +241,7 @@ public partial class Program
                 updated++;
             }
 
-            Note("profil DJ masowo", warnings);
+            global::Program.LogScaleWarnings("profil DJ masowo", warnings);
 
             return Results.Ok(new { updated, missing, scaleWarnings = warnings, });
         }
