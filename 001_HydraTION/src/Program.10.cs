@@ -11,6 +11,8 @@ using System.Diagnostics;
 using System.Text.Json;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using EvdaVo.HydraTION;
+using EvdaVo.HydraTION.Dashboard.DTO;
 using EvdaVo.HydraTION.Dashboard.Services;
 using EvdaVo.HydraTION.Data;
 using EvdaVo.HydraTION.I18n;

@@ -17,6 +17,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using System.Text.Json;
+using EvdaVo.HydraTION.Dashboard.DTO;
 using EvdaVo.HydraTION.Dashboard.Services;
 using EvdaVo.HydraTION.Data;
 using EvdaVo.HydraTION.I18n;

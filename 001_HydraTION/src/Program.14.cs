@@ -12,6 +12,7 @@ using EvdaVo.HydraTION.Data;
 using EvdaVo.HydraTION.I18n;
 using EvdaVo.HydraTION.Models;
 using EvdaVo.HydraTION.Services;
+using EvdaVo.HydraTION.Web;
 
 public partial class Program
 {

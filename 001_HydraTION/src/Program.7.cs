@@ -14,6 +14,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
+using EvdaVo.HydraTION.Dashboard;
 using EvdaVo.HydraTION.Dashboard.Services;
 using EvdaVo.HydraTION.Data;
 using EvdaVo.HydraTION.Export;

@@ -18,6 +18,8 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
+using EvdaVo.HydraTION.Dashboard;
+using EvdaVo.HydraTION.Dashboard.Models;
 using EvdaVo.HydraTION.Dashboard.Services;
 using EvdaVo.HydraTION.Data;
 using EvdaVo.HydraTION.Export;

@@ -18,6 +18,8 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 
+using EvdaVo.HydraTION.Dashboard;
+using EvdaVo.HydraTION.Dashboard.DTO;
 using EvdaVo.HydraTION.Dashboard.Services;
 using EvdaVo.HydraTION.Data;
 using EvdaVo.HydraTION.I18n;

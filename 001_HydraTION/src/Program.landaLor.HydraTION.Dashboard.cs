@@ -22,13 +22,16 @@ using System.Net.Http.Json;
 using System.Runtime.InteropServices;
 using System.Threading.Channels;
 using Soulseek;
+using EvdaVo.HydraTION;
+using EvdaVo.HydraTION.Dashboard;
+using EvdaVo.HydraTION.Dashboard.DTO;
+using EvdaVo.HydraTION.Dashboard.Models;
 using EvdaVo.HydraTION.Dashboard.Services;
 using EvdaVo.HydraTION.Data;
 using EvdaVo.HydraTION.I18n;
-using EvdaVo.HydraTION.Integrations;
-using EvdaVo.HydraTION.Integrations.Soulseek;
 using EvdaVo.HydraTION.Models;
 using EvdaVo.HydraTION.Services;
+using EvdaVo.HydraTION.Web;
 using ServerSessionCatalog = EvdaVo.HydraTION.Dashboard.Services.SessionCatalog;
 using ServerSessionService = EvdaVo.HydraTION.Data.DownloadSessionService;
 
