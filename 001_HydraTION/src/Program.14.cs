@@ -115,7 +115,7 @@ public partial class Program
         // is not Ok goes to PoolEditResult.
         switch (result.Outcome)
         {
-            case PoolEdit.Outcome.Ok:
+            case PoolEdit.Outcome.Saved:
                 // The key is the lowercased track base name, with a missing artist treated as an
                 // empty string.
                 return Results.Ok(new
@@ -126,7 +126,7 @@ public partial class Program
                     current = PoolEdit.SnapshotOf(result.Entry),
                     key = DownloaderPaths.TrackBaseName(result.Entry.Artist ?? "", result.Entry.Title).ToLowerInvariant()
                 });
-            case PoolEdit.Outcome.Conflict:
+            case PoolEdit.Outcome.DuplicateActive:
                 return DuplicateResult(result.Outcome, result.ConflictId, result.ConflictTitle, result.ConflictArtist);
             default:
                 return PoolOutcome(result.Outcome, null);
@@ -150,11 +150,11 @@ public partial class Program
 
         switch (result.Outcome)
         {
-            case PoolEdit.Outcome.Ok:
+            case PoolEdit.Outcome.Saved:
                 // Unlike an edit, the reply carries only the current snapshot, with no version or
                 // key.
                 return Results.Ok(new { changed = true, current = PoolEdit.SnapshotOf(result.Entry) });
-            case PoolEdit.Outcome.Conflict:
+            case PoolEdit.Outcome.DuplicateActive:
                 return DuplicateResult(result.Outcome, result.ConflictId, result.ConflictTitle, result.ConflictArtist);
             default:
                 return PoolOutcome(result.Outcome, null);
@@ -180,6 +180,40 @@ public partial class Program
             AfterEditFor(name));
         // Conflict has no special case here, so every outcome goes through PoolEditResult.
         return PoolOutcome(result.Outcome, null);
+    }
+
+    /// <summary>
+    /// Entries that still have a file in the session folder. The session's tracks are read once,
+    /// when the state is made, and matched by Spotify id or by title and artist key.
+    /// </summary>
+    private static PoolEdit.EntryState EntryGuardFor(string name)
+    {
+        List<SessionTrack> withFile = (catalog.GetSession(name)?.Tracks ?? Array.Empty<SessionTrack>())
+            .Where(t => t.FileName != null)
+            .ToList();
+        return new PoolEdit.EntryState(e => withFile.Any(t => SpotifyEntryMatches(t, e)));
+    }
+
+    /// <summary>
+    /// Only an entry still owed a download may have its title, artist or duration changed.
+    /// </summary>
+    private static PoolEdit.EntryState RenameCheckFor(string name)
+        => new PoolEdit.EntryState(e => IsRetryable(name, e));
+
+    /// <summary>
+    /// Entries that were exported without a file, or are recorded as downloaded in the session
+    /// index.
+    /// </summary>
+    private static PoolEdit.EntryState AfterEditFor(string name)
+    {
+        List<SessionTrack> exported = (catalog.GetSession(name)?.Tracks ?? Array.Empty<SessionTrack>())
+            .Where(t => t.FileName == null && t.ExportedPath != null)
+            .ToList();
+        string? directory = catalog.ResolveDirectory(name);
+        return new PoolEdit.EntryState(e => exported.Any(t => SpotifyEntryMatches(t, e))
+            || directory != null
+                && new DownloadIndexService(Path.Combine(directory, "index.csv")).ReadDownloaded()
+                    .IsDownloaded(e.SpotifyId, e.Artist, e.Title));
     }
 
     /// <summary>

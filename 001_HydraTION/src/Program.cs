@@ -276,10 +276,10 @@ internal static bool ApplyPending(string databasePath)
     internal static IResult PoolOutcome(PoolEdit.Outcome outcome, object? saved = null)
         => outcome switch
         {
-            PoolEdit.Outcome.Ok => Results.Ok(saved ?? new { changed = true }),
+            PoolEdit.Outcome.Saved => Results.Ok(saved ?? new { changed = true }),
             PoolEdit.Outcome.NoChange => Results.Ok(new { changed = false }),
             PoolEdit.Outcome.NotFound => Results.NotFound(new { code = PoolApiContract.RefusalCode(outcome) }),
-            PoolEdit.Outcome.InvalidInput or PoolEdit.Outcome.InvalidDuration => Results.BadRequest(new { code = PoolApiContract.RefusalCode(outcome) }),
+            PoolEdit.Outcome.MissingTitle or PoolEdit.Outcome.NotAllowed => Results.BadRequest(new { code = PoolApiContract.RefusalCode(outcome) }),
             _ => Results.Conflict(new { code = PoolApiContract.RefusalCode(outcome) }),
         };
 
@@ -300,7 +300,7 @@ internal static bool ApplyPending(string databasePath)
     /// </summary>
     internal static IResult AddResultOut(PoolEdit.AddResult r) => r.Outcome switch
     {
-        PoolEdit.Outcome.Ok => Results.Ok(new { id = r.EntryId }),
+        PoolEdit.Outcome.Saved => Results.Ok(new { id = r.EntryId }),
         PoolEdit.Outcome.DuplicateActive or PoolEdit.Outcome.DuplicateDisabled
             => DuplicateResult(r.Outcome, r.EntryId, r.ExistingTitle!, r.ExistingArtist!),
         _ => PoolOutcome(r.Outcome),
@@ -341,13 +341,13 @@ internal static bool ApplyPending(string databasePath)
     {
         if (r.Problem == TagNameProblem.InvalidChars)
         {
-            var args = ConsoleText.Args(("name", r.Name), ("chars", r.Chars));
+            var args = ConsoleText.Args(("name", r.Name), ("chars", r.BadChars));
             return Results.BadRequest(new { error = ApiText.Pl("msg.api.tag_name_invalid_chars", args), textCode = "tag_name_invalid_chars",
                 code = "tag_name_invalid", reason = r.Code, @params = args });
         }
         if (r.Problem == TagNameProblem.ReservedPrefix)
         {
-            var args = ConsoleText.Args(("name", r.Name), ("prefix", r.Prefix));
+            var args = ConsoleText.Args(("name", r.Name), ("prefix", r.Reserved));
             return Results.BadRequest(new { error = ApiText.Pl("msg.api.tag_name_reserved_prefix", args), textCode = "tag_name_reserved_prefix",
                 code = "tag_name_invalid", reason = r.Code, @params = args });
         }

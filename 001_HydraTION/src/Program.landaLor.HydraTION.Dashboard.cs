@@ -48,18 +48,28 @@ public partial class Program
         {
             return WriteUnderPoolHoldAsync(name, "restore", ct, async (directory, key, hold, options) =>
             {
-                return Program.AddResultOut(await PoolEdit.RestorePoolAsync(
+                // The restored track goes back into the hold ahead of the enabled entries that
+                // follow it in the pool.
+                Func<PlaylistTrack, bool> followers = await Program.RestoredFollowersMatcherAsync(id, ct);
+                PoolEdit.EditResult result = await PoolEdit.SetDisabledAsync(
                     () => OpenDb(),
                     key,
                     id,
+                    false,
+                    Program.EntryGuardFor(name),
+                    new PoolEdit.EntryState(e => hold.InFlight(Program.TrackMatcher(e.SpotifyId, e.Artist, e.Title))),
+                    null,
                     options(
-                        (_, __) =>
+                        (e, __) =>
                         {
-                            // Both callback arguments are ignored; the entry passed to qq.bzp is
-                            // built from the directory and the id in the request.
-                            qq.bzp(Program.PoolTrackShape(directory, id));
+                            // The snapshot argument is ignored; the track put back is built from
+                            // the directory and the restored entry.
+                            hold.Insert(Program.PoolTrackShape(directory, e), followers);
                         }),
-                    ct: ct));
+                    ct);
+                // Shaped as an add result: the restored entry's id, or the clashing entry's.
+                return Program.AddResultOut(new PoolEdit.AddResult(
+                    result.Outcome, result.ConflictId ?? result.Entry?.Id, result.ConflictTitle, result.ConflictArtist, result.Entry));
             });
         }
 

@@ -59,8 +59,10 @@ def decode(path, rate=22050):
         if _is_riff_wave(path) and not str(wav_error).startswith("unknown format"):
             raise DecodeError(f"unreadable WAV: {str(wav_error) or 'the file ends too early'}")
         raise MissingFfmpeg("brak ffmpeg — plik nie jest zwykłym WAV PCM, nie ma czym go zdekodować")
-    r = subprocess.run([ffmpeg, "-nostdin", "-v", "error", "-i", path, "-vn", "-ac", "1",
-                        "-ar", str(rate), "-f", "f32le", "-"], capture_output=True)
+    # rematrix_maxval=1 makes the mono downmix an average of the channels, as for WAV above.
+    r = subprocess.run([ffmpeg, "-nostdin", "-v", "error", "-i", path, "-vn",
+                        "-af", "aresample=rematrix_maxval=1", "-ac", "1", "-ar", str(rate),
+                        "-f", "f32le", "-"], capture_output=True)
     if r.returncode != 0:
         lines = r.stderr.decode("utf-8", "replace").strip().splitlines()
         raise DecodeError("ffmpeg: " + (lines[-1] if lines else f"exit code {r.returncode}"))
