@@ -2,7 +2,8 @@
  * Helpers behind the pool endpoints: they find a session's seeded pool, build track matchers for
  * the entries after a restored one, and pass edit, undo and disable requests to PoolEdit, then
  * turn its outcome into an HTTP result. The in-flight and queued checks test the queue hold with a
- * matcher built from each entry's Spotify id, artist and title. The options factory makes a new
+ * matcher built from each entry's Spotify id, artist and title; the has-file, still-owed and
+ * downloaded-without-file checks read the session catalog and its download index. The options factory makes a new
  * WriteOptions each time it is called, and WritePoolEntry records each one in a shared list. A few
  * small helpers compare queue items, scale warnings and DJing style profiles.
  */

@@ -63,25 +63,28 @@ public partial class Program
         // Set to true only by the ApplicationStarted callback; the catch block reads it to tell a
         // failure before the host was listening from one after.
         var hostStarted = false;
-        // Declared outside the try so the catch can still write to it; errorJournal below is
-        // scoped inside the try and cannot be reached there.
-        var startJournal = new ErrorJournal();
+        // Go up from the build output folder to the project root, unless HYDRATION_ROOT names the
+        // install root. Settings, the database and the error journal live under it (.music).
+        var repoRoot = Environment.GetEnvironmentVariable("HYDRATION_ROOT") is { Length: > 0 } installRoot
+            ? Path.GetFullPath(installRoot)
+            : Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", ".."));
+        // Declared outside the try so the catch can still write to it. One journal per data root:
+        // a second one would not get the directory lock, so errorJournal below is this same one.
+        var startJournal = new ErrorJournal(repoRoot);
         try
         {
-        var errorJournal = new ErrorJournal();
-        var downloaderDbPath = Path.Combine(EvdaVo.HydraTION.Export.AnalyzerEnvironment.DevelopmentLocalDataRoot(), "downloader.sqlite");
+        var errorJournal = startJournal;
+        var downloaderDbPath = Path.Combine(repoRoot, ".music", DownloaderPaths.DatabaseFileName);
         // Passed to ExportRunner in both of its construction branches, so the export paths lock on
         // one shared object.
         var settingsLock = new object();
 
-        // Go up from the build output folder to the project root.
-        var repoRoot = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", ".."));
         // NullLogger.Instance drops everything, so the warnings sent through definitionsLog and
         // metadataLog go nowhere; definition load failures instead reach serviceHealth through
         // onLoadFailure.
         ILogger definitionsLog = NullLogger.Instance;
 
-        var definitionIndex = new DefinitionIndexSource(definitionsLog);
+        var definitionIndex = new DefinitionIndexSource(AppSettings.PathFor(repoRoot), Settings, LogDuplicates);
         ILogger metadataLog = NullLogger.Instance;
         // Maps each unreadable analysis file path to the UTC time it was first reported.
         var unreadableMetadataSeen = new ConcurrentDictionary<string, DateTime>();
@@ -89,66 +92,65 @@ public partial class Program
         var serviceHealth = new ServiceHealth();
 
         var credentialsStore = new CredentialsStore(
-            Path.Combine(EvdaVo.HydraTION.Export.AnalyzerEnvironment.DefaultRoot(), "credentials.env"));
+            System.Reflection.CustomAttributeExtensions.GetCustomAttribute<Microsoft.Extensions.Configuration.UserSecrets.UserSecretsIdAttribute>(typeof(Program).Assembly)!.UserSecretsId);
 
         // Local analyzer track metadata.
-        var localAnalysis = new LocalAnalysisMetadataProvider(
-            Path.Combine(EvdaVo.HydraTION.Export.AnalyzerEnvironment.DefaultMetadataRoot(), "analysis_results"),
-            detailLog: met => metadataLog.LogWarning("Analysis source for {File}: {Message}", met.File, met.Message),
-            onUnreadableFile: u =>
-            {
-                // TryAdd is atomic and returns false for a path already present, so each
-                // unreadable file reaches the journal once per process run, even if reported
-                // repeatedly or from two threads at once.
-                if (unreadableMetadataSeen.TryAdd(u.Path, DateTime.UtcNow))
-                    serviceHealth.ReportToJournal(Severity.Warning, "analysis-source", u.Path + " (" + u.Reason + ")");
-                // The callback does its work synchronously and returns an already completed
-                // ValueTask.
-                return ValueTask.CompletedTask;
-            });
+        var analysisRoot = Environment.GetEnvironmentVariable("MELDALIX_HYDRATION_ANALYSIS_ROOT") is { Length: > 0 } analysisRootSet
+            ? analysisRootSet
+            : Path.Combine(repoRoot, "..", "EvdaVo.Analyzer");
+        var analysisDecoder = new EvdaVo.HydraTION.Metadata.AnalysisDecoder(EvdaVo.HydraTION.Metadata.AnalysisDecoder.DefaultTempDirectory());
+        var analyzer = new EvdaVo.HydraTION.Metadata.MeldalixAnalyzer(analysisRoot, AnalyzerOf, analyzerToken, decoder: analysisDecoder);
+        var localAnalysis = new LocalAnalysisMetadataProvider(analysisRoot, analyzer);
 
         var metadataGate = new SemaphoreSlim(1, 1);
 
         var config = new ConfigurationManager();
-        // AddUserSecrets<Spotify> reads the user-secrets store tied to the assembly that contains
-        // Spotify; this configuration is merged into the web host below.
+        // AddUserSecrets<Program> reads the user-secrets store tied to the assembly that contains
+        // Program; this configuration is merged into the web host below. Environment variables
+        // and the command line come after it, so License:ServerUrl can be given either way.
         config.AddUserSecrets<Program>();
+        config.AddEnvironmentVariables();
+        config.AddCommandLine(args);
         ILogger spotifyLog = NullLogger.Instance;
 
         QueueHost? queueRef = null;
-        SearchTelemetry searchTelemetryRef = new();
+        SearchTelemetry? searchTelemetryRef = null;
         ILogger searchLog = NullLogger.Instance;
 
-        // Every rejection reason the peer gate produces is forwarded to the search telemetry with
-        // the peer name and the reason line.
-        var peerGate = new PeerAdmissionGate(onReason: (name, line) =>
-            searchTelemetryRef.Reject(name, line));
+        // The peer gate and the search telemetry count the same peer connections; the file
+        // descriptor share the gate allows comes from the search limits.
+        var searchLimits = SearchLimitsConfig.Load(Config, SearchLimitsConfig.FilePath(repoRoot)).Limits;
+        var peerProbes = new PeerConnectionCounter(lastKnownFd: ProcessFd);
+        var peerGate = new PeerAdmissionGate(searchLimits.PeerAdmissionFdPercent, peerProbes, ProcessFd,
+            FileDescriptorLimit.SoftLimit, log: SearchLog, windowBudget: searchLimits.PeerAttemptsPerTwoMinutes);
+        searchTelemetryRef = new SearchTelemetry(SearchLog, FileDescriptorLimit.OpenCount, FileDescriptorLimit.SoftLimit,
+            PeerNoiseTotal, FileDescriptorWatchdog.SnapshotAsync, peerProbes: peerProbes, noiseTimeouts: PeerNoiseTimeouts,
+            peerGate: peerGate, localShortages: LocalSocketShortages);
 
-        // Licence audit lines are recorded twice: as a "licence" entry in errorJournal and,
-        // indented by two spaces, on standard error.
-        var license = LicenseSetup.Create(credentialsStore, localAnalysis.LatestFingerprint, auditSink: line =>
-        {
-            errorJournal.Append(new { category = "licence", message = line });
-            Console.Error.WriteLine("  " + line);
-        });
+        // The licence server address and the gate mode come from configuration.
+        var license = LicenseSetup.Create(Config);
         ILicenseGate licenseGate = license.Gate;
 
         // Only a positive integer is accepted: "50" gives 50, while "0", "-3", "abc" or an unset
         // variable all give 20.
         var successSharePercentMinN = int.TryParse(Environment.GetEnvironmentVariable("MELDALIX_SUCCESS_MIN_N"), out var pn) && pn > 0 ? pn : 20;
-        // The queue receives the licence gate and the peer admission gate, so both sit in its
-        // path.
-        var queue = new QueueHost(config, spotifyLog, peerGate, licenseGate, successSharePercentMinN: successSharePercentMinN);
+        // A positive value is capped at PoolAliases.DefaultMax, so a value above it becomes
+        // DefaultMax; an invalid or missing value gives 10.
+        var aliasMaxPerTrack = int.TryParse(Environment.GetEnvironmentVariable("MELDALIX_ALIAS_MAX_PER_TRACK"), out var am) && am > 0 ? Math.Min(am, PoolAliases.DefaultMax) : 10;
+        var spotifyDiag = new SpotifyDiagnostics(Log);
+        var quarantineRoot = Path.Combine(repoRoot, ".music", "quarantine");
+        var sessionArchive = new SessionArchive(OpenDb);
+        // The queue receives the licence gate (through LicenseAllowsUnit) and the peer admission
+        // gate (through the search telemetry), so both sit in its path.
+        var queue = new QueueHost(credentialsStore, quarantineRoot, SummarizeMetadataAsync, downloaderDbPath, null,
+            searchLimits, searchTelemetryRef, LicenseAllowsUnit, spotifyDiag, null, sessionArchive.IsArchived, serviceHealth,
+            aliasMaxPerTrack: aliasMaxPerTrack);
         queueRef = queue;
-        var catalog = new SessionCatalog(queue);
-        // isConnected is a lambda, so each call reads the queue's current connection state rather
-        // than a value fixed at startup.
-        var playlistUpdater = new PlaylistUpdater(catalog, isConnected: () => queue.IsConnected);
-        var quarantineRoot = EvdaVo.HydraTION.Export.AnalyzerEnvironment.DefaultQuarantineRoot();
-        var sessionArchive = new SessionArchive(quarantineRoot);
-        // Quarantine is configured on the queue after construction but before the web host runs,
-        // so requests never see an unconfigured queue.
-        queue.ConfigureQuarantine(quarantineRoot, sessionArchive);
+        var audioRemoval = new AudioRemoval(OpenDb);
+        var catalog = new SessionCatalog(quarantineRoot, audioRemoval, sessionArchive, SystemTrash.ForCurrentPlatform());
+        var playlistUpdater = new PlaylistUpdater(catalog, credentialsStore, spotifyDiag, serviceHealth);
+        // The journal is attached to the queue, which also hooks disk write failures into it.
+        errorJournal.Queue = queue;
         // ContentRootPath is the build output folder, not the working directory, so content
         // lookups do not depend on where the process was launched.
         var webBuilder = WebApplication.CreateBuilder(new WebApplicationOptions
@@ -427,6 +429,18 @@ Action migrateCredentials = () =>
 	}
 };
 
+        // The callbacks the queue, the catalog and the analysis take once the helpers above exist.
+        queue.UiPack = I18n;
+        queue.OnUnexpectedError = ErrorJournalId;
+        catalog.CsvPools = CatalogPool;
+        catalog.SuccessShares = SuccessShareMap;
+        catalog.Numbers = LoadFolderNumbers;
+        catalog.MergePool = MergePool;
+        catalog.Dictionaries = categorization;
+        localAnalysis.LegacyResult = analysisFailure;
+        SessionReview.Notice = reportReview;
+        errorJournal.PeerRejectedTotal = PeerSocketsRejected;
+
         // The hosted services: the playlist check and the licence refresh from the factories above,
         // the open-file watchdog and the engine shutdown. The journal, the queue and the playlist
         // updater are also registered so handlers can take them as parameters.
@@ -452,13 +466,10 @@ Action startStdinStop = () =>
 	StdinStop.Start(Environment.GetEnvironmentVariable("HYDRATION_STOP_ON_STDIN_EOF"), Console.OpenStandardInput, app.Lifetime.StopApplication);
 Action markHostStarted = () => Volatile.Write(ref hostStarted, true);
 
-        // Awaited before the host runs, so the definition index is loaded before the first
-        // request; a null base URL from BuildBaseUrl becomes an empty string.
-        await definitionIndex.EnsureLoadedAsync(
-            baseUrl: EvdaVo.HydraTION.Export.TribaseFeed.BuildBaseUrl() ?? "",
-            analyzer: new EvdaVo.HydraTION.Export.FileAnalyzerCatalogue(localAnalysis.AnalysisDir),
-            onLoadFailure: message => serviceHealth.ReportToJournal(
-                Severity.Warning, "definitions", message));
+        catalog.DictionaryFailed = reportCategorizationFailure;
+        // Done before the host runs, so the database schema is current before the first request.
+        using (var migrationDb = OpenDb())
+            DownloaderDatabase.Migrate(migrationDb);
 
         static Task<TribaseFolderState> readTribaseFolder(string baseUrl, CancellationToken ct) =>
             TribaseFolderReader.ReadAsync(baseUrl, ct, null);

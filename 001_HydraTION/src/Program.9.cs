@@ -103,7 +103,7 @@ public partial class Program {
             return queue.HasEngine && queue.Snapshot().Items.Any(i =>
                 string.Equals(i.SessionDirectory, directory, StringComparison.OrdinalIgnoreCase)
                 && AudioRemoval.LockKey(DownloaderPaths.TrackBaseName(i.Artist, i.Title)) == key
-                && (!i.State.IsFinal() || i.Metadata is MetadataState.Queued or MetadataState.Running));
+                && (!i.State.IsFinal() || i.Metadata is MetadataState.Pending or MetadataState.Running));
         }
 
         /// <summary>
@@ -236,11 +236,11 @@ public partial class Program {
                 PreferPhrases = NormalizeOptional(body?.PreferPhrases) ?? "",
                 RejectPhrases = NormalizeOptional(body?.RejectPhrases) ?? "",
                 PreferQuality = NormalizeOptional(body?.PreferQuality) ?? "",
-                RejectQuality = NormalizeOptional(body?.RejectQuality) ?? ""
+                RejectQuality = NormalizeOptional(body?.RejectQuality) ?? "",
+                // A missing value gives 3, 0 becomes 1 and 12 becomes 8.
+                Parallelism = Math.Clamp(body?.Parallelism ?? 3, 1, 8),
+                DefaultKreacje = NormalizeKreacje(body?.DefaultKreacje)
             };
-            // A missing value gives 3, 0 becomes 1 and 12 becomes 8.
-            info.Parallelism = Math.Clamp(body?.Parallelism ?? 3, 1, 8);
-            info.DefaultKreacje = NormalizeKreacje(body?.DefaultKreacje);
             info.Write(directory);
             return Results.Ok();
         }
