@@ -312,7 +312,7 @@ public partial class Program
         /// catalog and revealed with open -R. The handler returns as soon as the process has
         /// started, without waiting for it.
         /// </summary>
-        internal IResult RevealInFolder(string name, string file)
+        internal IResult RevealInFolder(string name, string? file)
         {
             var detail = catalog.GetSession(name);
             if (detail == null)

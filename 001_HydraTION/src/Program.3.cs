@@ -75,6 +75,8 @@ public partial class Program
         {
         var errorJournal = startJournal;
         var downloaderDbPath = Path.Combine(repoRoot, ".music", DownloaderPaths.DatabaseFileName);
+        // Taken before anything opens (and so creates) the database; read by /api/settings.
+        var databaseExistedAtStart = File.Exists(downloaderDbPath);
         // Passed to ExportRunner in both of its construction branches, so the export paths lock on
         // one shared object.
         var settingsLock = new object();
@@ -300,15 +302,15 @@ MetadataService BuildMetadataService()
 	{
 		providers.Add(new SpotifyMetadataProvider(creds.SpotifyClientId, creds.SpotifyClientSecret));
 	}
-	providers.Add(new MusicBrainzMetadataProvider());
+	providers.Add(new MusicBrainzMetadataProvider(config["Metadata:MusicBrainzBaseUrl"]));
 	var discogsToken = credentialsStore.DiscogsToken;
 	if (!string.IsNullOrEmpty(discogsToken))
 	{
-		providers.Add(new DiscogsMetadataProvider(discogsToken));
+		providers.Add(new DiscogsMetadataProvider(discogsToken, config["Metadata:DiscogsBaseUrl"]));
 	}
 	if (credentialsStore.Beatport is var beatport && beatport is not null)
 	{
-		providers.Add(new BeatportMetadataProvider(beatport.Value.Username, beatport.Value.Password));
+		providers.Add(new BeatportMetadataProvider(beatport.Value.User, beatport.Value.Pass, config["Metadata:BeatportBaseUrl"]));
 	}
 	providers.Add(localAnalysis);
 	return new MetadataService(providers, Settings().FieldPriorities);
@@ -447,6 +449,8 @@ Action migrateCredentials = () =>
         webBuilder.Services.AddSingleton(errorJournal);
         webBuilder.Services.AddSingleton(queue);
         webBuilder.Services.AddSingleton(playlistUpdater);
+        // observeError reads the current request through the accessor.
+        webBuilder.Services.AddHttpContextAccessor();
         webBuilder.Services.AddHostedService(playlistCheckScheduler);
         webBuilder.Services.AddHostedService(licenseRefresh);
         webBuilder.Services.AddHostedService(sp => new FileDescriptorWatchdog(queue, sp.GetRequiredService<ILogger<FileDescriptorWatchdog>>(), errorJournal));
@@ -485,18 +489,18 @@ Action markHostStarted = () => Volatile.Write(ref hostStarted, true);
 
         // Export stays on unless the variable is exactly "off" (case-sensitive comparison), and is
         // also off when the catalog has no data root.
-        var exportAvailable = Environment.GetEnvironmentVariable("MELDALIX_EXPORT") != "off" && catalog.DataRoot != null;
-        var exportFolders = ExportFoldersService.BuildFromEnv();
+        var exportAvailable = Environment.GetEnvironmentVariable("MELDALIX_EXPORT") != "off" && catalog.QuarantineRoot != null;
+        var exportFolders = new ExportFoldersService(Settings, saveAll, readTribaseFolder, quarantineRoot,
+            Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), EvdaVo.HydraTION.Paths.SystemFolderList.Current());
         // Both flags record what existed at startup and are not refreshed later.
-        var settingsFileExistedAtStart = TribaseApi.TryReadAccessKey(out _);
-        var databaseExistedAtStart = File.Exists(EvdaVo.HydraTION.Export.ExportPaths.DefaultPath());
-        // macOS uses setup.command; every other system gets setup.bat.
-        var setupScript = Path.Combine(repoRoot, "HydraT-ION.App", "Install",
-            OperatingSystem.IsMacOS() ? "setup.command" : "setup.bat");
-        var analysisRoot = localAnalysis.AnalysisDir;
-        var analyzer = new EvdaVo.HydraTION.Metadata.MeldalixAnalyzer(analysisRoot);
-        var analysisDecoder = new EvdaVo.HydraTION.Metadata.AnalysisDecoder();
-        var cosineDownloads = new CosineDownloadHost();
+        var settingsFileExistedAtStart = File.Exists(AppSettings.PathFor(repoRoot));
+        // MELDALIX_HYDRATION_SETUP_SCRIPT names the setup script; without it macOS uses
+        // setup.command and every other system gets setup.bat.
+        var setupScript = Environment.GetEnvironmentVariable("MELDALIX_HYDRATION_SETUP_SCRIPT") is { Length: > 0 } setupScriptSet
+            ? setupScriptSet
+            : Path.Combine(repoRoot, "HydraT-ION.App", "Install",
+                OperatingSystem.IsMacOS() ? "setup.command" : "setup.bat");
+        var cosineDownloads = new CosineDownloadHost(quarantineRoot, MediaDownloader, new SessionReview(downloaderDbPath), downloaderDbPath);
         // Same parsing rule as above: a positive integer or the default, 4096 here and 1024 for
         // the comment budget.
         var exportBlockMaxBytesUtf8 = int.TryParse(Environment.GetEnvironmentVariable("MELDALIX_EXPORT_BLOCK_MAX"), out var bm) && bm > 0 ? bm : 4096;
@@ -504,30 +508,17 @@ Action markHostStarted = () => Volatile.Write(ref hostStarted, true);
 
         // "off" serves read-only.
         var exportXmlAvailable = Environment.GetEnvironmentVariable("MELDALIX_REKORDBOX_XML") != "off" && exportAvailable;
-        // With XML disabled a ReadOnly instance is used, and the standalone runner's full-library
-        // callback still calls Trigger on it with reason "library-write".
-        var rekordboxXml = exportXmlAvailable
-            ? new RekordboxXmlRegeneration(Path.Combine(repoRoot, ".promotion-state", "rekordbox-feed.json"), appLog: definitionsLog)
-            : RekordboxXmlRegeneration.ReadOnly();
-        // When XML is available, the runner enqueues its output directly into the regeneration
-        // object through sink.
-        var exportRunner = exportXmlAvailable
-            ? new ExportRunner(new ExportService(), sink: rekordboxXml.Enqueue, health: serviceHealth,
-                settingsLock: settingsLock, log: definitionsLog)
-            : ExportRunner.Standalone(settingsLock, full: library =>
-                rekordboxXml.Trigger(reason: "library-write", ensureFull: true));
+        var rekordboxXml = new RekordboxXmlRegeneration(OpenDb, Settings, exportFolders, Log);
+        var exportRunner = new ExportRunner(OpenDb);
 
         var exportXmlLockWait = TimeSpan.FromSeconds(5);
         var managerLegacyAvailable = Environment.GetEnvironmentVariable("MELDALIX_MANAGER_LEGACY") == "on";
 
-        // The store gets a lambda, so it reads the queue's downloads root at each use and follows
-        // later folder changes.
-        var audioRemoval = new AudioRemoval(new EvdaVo.HydraTION.Export.AudioFileStore(() => queue.DownloadsRoot));
+        // A session still downloading is not archived.
+        var sessionArchiver = new SessionArchiver(catalog, audioRemoval, sessionArchive, SystemTrash.ForCurrentPlatform(), QueueInFlight);
 
-        // A null downloads root reaches the archiver as an empty string.
-        var sessionArchiver = new SessionArchiver(() => queue.DownloadsRoot ?? "", serviceHealth, catalog, localAnalysis.AnalysisDir, licenseGate, license.BakeExportPath);
-
-        var prefixMigrationHost = new PrefixMigrationHost(new EvdaVo.HydraTION.Export.ArtifactPrefixMigration());
+        var prefixMigrationHost = new PrefixMigrationHost(new PrefixMigration(audioRemoval, downloaderDbPath),
+            QuarantinedSessionDirectories, app.Services.GetRequiredService<ILogger<PrefixMigrationHost>>(), errorJournal);
 
         // Indented output with the default JavaScript encoder; converters are added before any
         // use, because System.Text.Json options become read-only once used.
@@ -536,61 +527,24 @@ Action markHostStarted = () => Volatile.Write(ref hostStarted, true);
             Encoder = System.Text.Encodings.Web.JavaScriptEncoder.Default,
             WriteIndented = true,
         };
-        webJson.Converters.Add(new ErrorJournal.IndexConverter());
-        webJson.Converters.Add(new DailyPlan.RowConverter());
         webJson.Converters.Add(new System.Text.Json.Serialization.JsonStringEnumConverter());
 
-        var transcoder = new PreviewTranscoder();
+        var transcoder = new PreviewTranscoder(Path.Combine(repoRoot, ".music", "previews"));
 
-        // A positive value is capped at PlaylistAlias.MaxRows, so a value above it becomes
-        // MaxRows; an invalid or missing value gives 10.
-        var aliasMaxPerTrack = int.TryParse(Environment.GetEnvironmentVariable("MELDALIX_ALIAS_MAX_PER_TRACK"), out var am) && am > 0 ? Math.Min(am, PlaylistAlias.MaxRows) : 10;
-        var creatorMessages = new CreatorMessageInbox();
-        // The limits lambda returns the locals parsed above, so the report always shows the values
-        // chosen at startup.
-        var adminReportService = new AdminReportService(
-            new AdminReportConfiguration(
-                AppVersion.Current,
-                repoRoot,
-                localAnalysis.AnalysisDir,
-                queue.DownloadsRoot,
-                quarantineRoot),
-            queue,
-            catalog,
-            () => (successSharePercentMinN, aliasMaxPerTrack, exportBlockMaxBytesUtf8, exportCommentsBudgetChars),
-            errorJournal,
-            serviceHealth,
-            licenseGate,
-            credentialsStore,
-            license.ClientIdPath,
-            localAnalysis.LatestFingerprint,
-            creatorMessages,
-            definitionIndex);
-        // When a new report is needed, each creator message pending now is logged as usage events
-        // with the queue's current analyzer ids, then messages up to the given cutoff are
-        // submitted.
-        var adminReports = new AdminReportWriter(
-            adminReportService,
-            new AdminReportWriterConfiguration(
-                Path.Combine(EvdaVo.HydraTION.Export.AnalyzerEnvironment.DefaultAdminReportRoot(), AdminReportWriter.Directory)),
-            onNewReportRequired: creatorMessageCutoff =>
-            {
-                var ids = queue.AnalyzerIds();
-                var now = DateTimeOffset.UtcNow;
-                foreach (var creator in creatorMessages.Pending(now))
-                    AnalyzerUsageTelemetry.AddCreatorEvents(creator, ids, now);
-                return creatorMessages.SubmitThroughDrain(creatorMessageCutoff);
-            })
-        {
-            Sink = errorJournal,
-        };
-        // The service and writer refer to each other; the writer needs the service in its
-        // constructor, so the service only gets its writer once both exist.
-        adminReportService.AttachWriter(adminReports);
+        // The handler object that sends creator signals is made further down, with the inbox and
+        // the report service; until then the inbox and the service reach it through this reference.
+        fj? handlersRef = null;
+        var creatorMessages = new CreatorMessageInbox(Path.Combine(repoRoot, ".music", "creator-messages.jsonl"),
+            () => handlersRef?.GetCreatorMessageTarget());
+        var adminReports = new AdminReportWriter(Path.Combine(repoRoot, ".music", "reports"));
+        var adminReportService = new AdminReportService(adminReports,
+            (signal, ct) => handlersRef!.SendCreatorSignalAsync(signal, ct), () => handlersRef!.GetPeerNoiseStats());
 
-        var openRateLimiter = new OpenRateLimiter();
-        var fdLimit = FileLimitProbe.Query();
-        var info = AppVersion.Current.FullInformationalVersion();
+        var openRateLimiter = new OpenRateLimiter(TimeSpan.FromSeconds(1));
+        // Only the soft descriptor limit can be read (FileDescriptorLimit); the banner's
+        // soft → hard line needs both, so none is given.
+        (ulong soft, ulong hard)? fdLimit = null;
+        var info = BotVersion.Current;
         // Prints the informational version once at startup.
         Console.WriteLine("MELDALIX landaLor HydraTION v" + info + ".");
 
@@ -619,22 +573,28 @@ Action markHostStarted = () => Volatile.Write(ref hostStarted, true);
         });
 
         var dashboardToken = Environment.GetEnvironmentVariable("HYDRA_DASHBOARD_TOKEN");
-        var allowedDashboardHosts = OriginGuard.FormWindow();
+        var allowedDashboardHosts = AllowedDashboardHosts(config["urls"]);
         // Rendered once at startup, so the nonce and token in the page stay the same for the life
         // of the process.
         var indexHtml = DashboardHtml.Render(new DashboardHtml.Config
         {
-            Version = AppVersion.Current.FullInformationalVersion(),
+            Version = BotVersion.Current,
             Nonce = DashboardHtml.NewNonce(),
             DashboardToken = dashboardToken,
         });
-        var licenseWindow = new LicenseWindowService(licenseGate, license);
-        var licenseFirstRunFlag = Path.Combine(EvdaVo.HydraTION.Export.AnalyzerEnvironment.DefaultRoot(), "license-first-run.flag");
-        var spotifyDiag = new SpotifyDiagnostics(spotifyLog);
+        var licenseWindow = new LicenseWindowService(license.Client, app.Services.GetRequiredService<ILogger<LicenseWindowService>>(), I18n);
+        var licenseFirstRunFlag = Path.Combine(repoRoot, ".music", "license-first-run.flag");
 
-        queue.ConfigureMissReason(catalog, definitionIndex);
-
-        LandaLorLog.Attach(app.Lifetime.ApplicationStopping);
+        // The dashboard answers only to the loopback names and to the host it is bound to.
+        static HashSet<string> AllowedDashboardHosts(string? bindUrl)
+        {
+            // The IPv6 loopback is listed in brackets because that is how it appears in a Host header; a
+            // bare "::1" would never match.
+            var set = new HashSet<string>(["localhost", "127.0.0.1", "[::1]"]);
+            if (Uri.TryCreate(bindUrl, UriKind.Absolute, out var boundOrigin) && !string.IsNullOrWhiteSpace(boundOrigin.Host))
+                set.Add(boundOrigin.Host);
+            return set;
+        }
 
 
 // Tylko dozwolone nazwy hosta dashboardu.
@@ -769,7 +729,7 @@ Func<CancellationToken, Task<IResult>> deactivateLicense = async ct =>
         app.MapGet("/", serveIndexRoot);
         // Unlike the other routes, this handler takes ErrorJournal and QueueHost as handler
         // parameters instead of capturing the local variables.
-        app.MapGet("/api/diagnostics/setup", (ErrorJournal journal, QueueHost host) =>
+        app.MapGet("/api/diagnostics/queue-wiring", (ErrorJournal journal, QueueHost host) =>
             Results.Ok(new
             {
                 journalAttachedToQueue = journal.Queue != null,
@@ -816,21 +776,20 @@ Func<CancellationToken, Task<IResult>> deactivateLicense = async ct =>
         // can_change_folder is true whenever the queue has a data root.
         app.MapGet("/api/status", () => Results.Ok(new
         {
-            version = AppVersion.Current.FullInformationalVersion(),
+            version = BotVersion.Current,
             queue_enabled = true,
-            downloads_root = queue.DownloadsRoot,
-            can_change_folder = queue.DataRoot != null,
-            transport_available = queue.HasTransport,
+            downloads_root = catalog.QuarantineRoot,
+            can_change_folder = catalog.QuarantineRoot != null,
+            transport_available = queue.HasEngine,
         })).WithName("Status");
 
-        app.MapGet("/api/spotify/diagnostics", () => Results.Ok(spotifyDiag.Result()));
 
 
         // The application log file, and revealing it on disk.
-        app.MapGet("/api/app-logs/file-info",
+        app.MapGet("/api/log-file",
             () => Results.Ok(LogFileLocator.Resolve(Environment.GetEnvironmentVariable,
                     Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), OperatingSystem.IsMacOS())));
-        app.MapPost("/api/app-logs/file-reveal", () =>
+        app.MapPost("/api/log-file/reveal", () =>
         {
             var info = LogFileLocator.Resolve(Environment.GetEnvironmentVariable,
                 Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), OperatingSystem.IsMacOS());
@@ -848,7 +807,7 @@ Func<CancellationToken, Task<IResult>> deactivateLicense = async ct =>
             });
             return Results.Ok(new { ok = true });
         });
-        app.MapPost("/api/app/stop", (IHostApplicationLifetime lifetime, AppStopBody? body) =>
+        app.MapPost("/api/app/restart", (IHostApplicationLifetime lifetime, AppStopBody? body) =>
         {
             // A restart requires SystemSnapshot.CanRestart; when it is allowed, a missing body or
             // Restart value means restart.
@@ -907,13 +866,13 @@ IResult errorProblem(Exception ex)
 CosineClubClient cosineClient()
 {
     long epoch = serviceHealth.Epoch("cosine");
-    var client = CosineClubClient.Create(credentialsStore.CosineClubApiKey);
+    var client = CosineClubClient.Create(credentialsStore.CosineClubApiKey, config["Cosine:BaseUrl"]);
     client.Outcome = f => serviceHealth.Report("cosine", "search", f is null, f?.Message, epoch);
     return client;
 }
 
 // canInstall is false on Windows, which matches the install endpoint returning 404 there.
-app.MapGet("/api/settings/local-analysis", () =>
+app.MapGet("/api/analysis", () =>
 {
     return Results.Ok(new
     {
@@ -928,14 +887,14 @@ app.MapGet("/api/settings/local-analysis", () =>
 
 // A successful save still returns saveError as "code"; a failed save returns 409 with a localised
 // message.
-app.MapPost("/api/settings/shared-tag-consent", async (SharedTagConsentBody body, CancellationToken ct) =>
+app.MapPost("/api/export/shared-tag-consent", async (SharedTagConsentBody body, CancellationToken ct) =>
 {
     var (saved, saveError) = await exportFolders.SetSharedTagConsentAsync(body.Granted, ct);
     return saved ? Results.Ok(new { code = saveError })
         : Results.Conflict(new { error = EvdaVo.HydraTION.I18n.ApiText.Pl("msg.api.consent_save_failed"), textCode = "consent_save_failed", code = saveError });
 });
 
-app.MapGet("/api/records/{name}/waveform", async (string name, [FromQuery] string? file, int? count, CancellationToken ct) =>
+app.MapGet("/api/sessions/{name}/peaks", async (string name, [FromQuery] string? file, int? count, CancellationToken ct) =>
 {
     string? audioPath = catalog.ResolveAudioPath(name, file);
     // The resolved path must also exist on disk; a stale entry gets the same 404 as an unknown
@@ -969,7 +928,7 @@ app.MapGet("/api/records/{name}/waveform", async (string name, [FromQuery] strin
     }
 });
 
-app.MapPost("/api/settings/install-local-analysis", async (CancellationToken ct) =>
+app.MapPost("/api/analysis/install", async (CancellationToken ct) =>
 {
     if (OperatingSystem.IsWindows()) return Results.NotFound();
     // A problem with the analysis files is reported before any process starts, with an empty log.
@@ -1152,14 +1111,14 @@ app.MapPost("/api/cosine/downloads/{id}/cancel", (string id) =>
         ? Results.Ok(new { ok = true })
         : Results.NotFound(new { error = EvdaVo.HydraTION.I18n.ApiText.Pl("msg.api.download_not_found"), textCode = "download_not_found" }));
 
-app.MapPost("/api/cosine/downloads/clear", () =>
+app.MapPost("/api/cosine/downloads/clear-finished", () =>
 {
     cosineDownloads.ClearFinished();
     return Results.Ok(new { ok = true });
 });
 
 // ----- Metadata (#4) -------------------------------------------------------
-app.MapGet("/api/records/{name}/metadata", (string name, [FromQuery] string? file) =>
+app.MapGet("/api/sessions/{name}/metadata", (string name, [FromQuery] string? file) =>
 {
     var query = catalog.BuildMetadataQuery(name, file);
     if (query is null) return Results.NotFound(new { error = EvdaVo.HydraTION.I18n.ApiText.Pl("msg.api.file_not_in_session"), textCode = "file_not_in_session" });
@@ -1171,7 +1130,7 @@ app.MapGet("/api/records/{name}/metadata", (string name, [FromQuery] string? fil
         : Results.NotFound(new { error = EvdaVo.HydraTION.I18n.ApiText.Pl("msg.api.metadata_missing"), textCode = "metadata_missing" });
 });
 
-app.MapPost("/api/records/{name}/metadata/refresh", async (string name, [FromQuery] string? file, CancellationToken ct) =>
+app.MapPost("/api/sessions/{name}/metadata", async (string name, [FromQuery] string? file, CancellationToken ct) =>
 {
     var query = catalog.BuildMetadataQuery(name, file);
     if (query is null) return Results.NotFound(new { error = EvdaVo.HydraTION.I18n.ApiText.Pl("msg.api.file_not_in_session"), textCode = "file_not_in_session" });
@@ -1204,7 +1163,7 @@ app.MapPost("/api/records/{name}/metadata/refresh", async (string name, [FromQue
 
 // PUT applies a full edit. Only tags absent from the file and from the settings tag list are
 // validated; the first invalid one is rejected before anything is written.
-app.MapMethods("/api/records/{name}/metadata", new[] { "PUT" }, (string name, [FromQuery] string? file, MetadataEdit edit, HttpResponse response) =>
+app.MapMethods("/api/sessions/{name}/metadata", new[] { "PUT" }, (string name, [FromQuery] string? file, MetadataEdit edit, HttpResponse response) =>
 {
     var query = catalog.BuildMetadataQuery(name, file);
     if (query is null) return Results.NotFound(new { error = EvdaVo.HydraTION.I18n.ApiText.Pl("msg.api.file_not_in_session"), textCode = "file_not_in_session" });
@@ -1223,7 +1182,7 @@ app.MapMethods("/api/records/{name}/metadata", new[] { "PUT" }, (string name, [F
 
 // PATCH validates only the tags it adds, against the same combined list as PUT, and then writes
 // and publishes warnings in the same order.
-app.MapPatch("/api/records/{name}/metadata", (string name, [FromQuery] string? file, MetadataPatch patch, HttpResponse response) =>
+app.MapPatch("/api/sessions/{name}/metadata", (string name, [FromQuery] string? file, MetadataPatch patch, HttpResponse response) =>
 {
     var query = catalog.BuildMetadataQuery(name, file);
     if (query is null) return Results.NotFound(new { error = EvdaVo.HydraTION.I18n.ApiText.Pl("msg.api.file_not_in_session"), textCode = "file_not_in_session" });
@@ -1241,7 +1200,7 @@ app.MapPatch("/api/records/{name}/metadata", (string name, [FromQuery] string? f
         // The quality defaults are flattened to comma-joined strings, and the quality rules go
         // through QualityRuleText. spotifyTestPlaylistConfigured is false when the key is missing
         // or only whitespace.
-        app.MapGet("/api/bootstrap", () =>
+        app.MapGet("/api/app/state", () =>
         {
             return Results.Ok(new
             {
@@ -1265,7 +1224,7 @@ app.MapPatch("/api/records/{name}/metadata", (string name, [FromQuery] string? f
         // Credentials are stored first, so if Update throws, health and the queue are left as they
         // were. Then health is forgotten only for the services this body carries new credentials
         // for, and the queue is told. The reply is the fresh account view.
-        app.MapPut("/api/accounts", (AccountsUpdate body) =>
+        app.MapPost("/api/accounts", (AccountsUpdate body) =>
         {
             try
             {
@@ -1344,7 +1303,7 @@ app.MapPatch("/api/records/{name}/metadata", (string name, [FromQuery] string? f
 
         // The health epoch is read before the test is awaited and passed with every report from
         // this request. It is null for a service name that ServiceHealth.Services does not list.
-        app.MapPost("/api/accounts/{service}/test", async (string service) =>
+        app.MapPost("/api/accounts/test/{service}", async (string service) =>
         {
             long? epoch = ServiceHealth.Services.Contains(service) ? serviceHealth.Epoch(service) : null;
             try
@@ -1374,19 +1333,19 @@ app.MapPatch("/api/records/{name}/metadata", (string name, [FromQuery] string? f
                         }
                     case "discogs":
                         {
-                            var msg = await credentialsStore.TestDiscogsAsync();
+                            var msg = await credentialsStore.TestDiscogsAsync(config["Metadata:DiscogsBaseUrl"]);
                             serviceHealth.Report("discogs", "connection_test", true, epoch: epoch);
                             return Results.Ok(new { ok = true, username = msg });
                         }
                     case "beatport":
                         {
-                            var msg = await credentialsStore.TestBeatportAsync();
+                            var msg = await credentialsStore.TestBeatportAsync(config["Metadata:BeatportBaseUrl"]);
                             serviceHealth.Report("beatport", "connection_test", true, epoch: epoch);
                             return Results.Ok(new { ok = true, username = msg });
                         }
                     case "cosine":
                         {
-                            var msg = await credentialsStore.TestCosineClubAsync();
+                            var msg = await credentialsStore.TestCosineClubAsync(config["Cosine:BaseUrl"]);
                             serviceHealth.Report("cosine", "connection_test", true, epoch: epoch);
                             return Results.Ok(new { ok = true, username = msg });
                         }
@@ -1514,12 +1473,12 @@ app.MapPatch("/api/records/{name}/metadata", (string name, [FromQuery] string? f
                 return Results.Ok(new DefinitionUsageResult(DefinitionUsage.KindName(parsedKind), id, null, 0, false));
             return Results.Ok(DefinitionUsage.Count(quarantineRoot, parsedKind, id, index));
         }
-        app.MapGet("/api/definitions/{kind}/{id}/usage", DefinitionUsageResponse);
+        app.MapGet("/api/settings/definition-usage", DefinitionUsageResponse);
 
         // Pinning runs under the settings lock. Both rejections, unknown item (404) and limit
         // reached (409, reporting 15), still return the stored pinned list so the interface can
         // show the real state.
-        app.MapPut("/api/kreacje/{id}/pinned", (string id, KreacjaPinnedBody body) =>
+        app.MapPut("/api/settings/kreacje-pinned/{id}", (string id, KreacjaPinnedBody body) =>
         {
             (AppSettings.PinOutcome Outcome, List<string> Pinned) pin;
             lock (settingsLock)
@@ -1561,7 +1520,7 @@ app.MapPatch("/api/records/{name}/metadata", (string name, [FromQuery] string? f
             lock (settingsLock)
             {
                 result = operation(AppSettings.Load(repoRoot), list);
-                if (result.Status == DefinitionWriteStatus.Ok) written = RewriteDefinitions(result.Settings, true);
+                if (result.Status == DefinitionWriteStatus.Saved) written = RewriteDefinitions(result.Settings, true);
                 else written = result.Settings;
             }
             // Any status other than NotFound or Conflict falls to the default 200, and saved is
@@ -1572,7 +1531,7 @@ app.MapPatch("/api/records/{name}/metadata", (string name, [FromQuery] string? f
             {
                 case DefinitionWriteStatus.NotFound:
                     return Results.NotFound(new { code = "definition_not_found" });
-                case DefinitionWriteStatus.Conflict:
+                case DefinitionWriteStatus.Invalid:
                     if (result.TagRejection is { } rejection)
                         return TagNameRejected(rejection);
                     if (result.Code == "duplicate_definition_name")
@@ -1605,7 +1564,7 @@ app.MapPatch("/api/records/{name}/metadata", (string name, [FromQuery] string? f
                     return Results.Ok(new
                     {
                         kind = DefinitionWrites.Name(list),
-                        saved = result.Status == DefinitionWriteStatus.Ok,
+                        saved = result.Status == DefinitionWriteStatus.Saved,
                         definition = result.Definition,
                         renamedFrom = result.RenamedFrom,
                         definitions = DefinitionWrites.Of(written, list),
@@ -1615,16 +1574,16 @@ app.MapPatch("/api/records/{name}/metadata", (string name, [FromQuery] string? f
 
         // All four routes share DefinitionMutation. Each lambda gets the settings freshly loaded
         // under the lock and the parsed list kind.
-        app.MapPost("/api/definitions/{kind}", (string kind, DefinitionInput body) =>
+        app.MapPost("/api/settings/definitions/{kind}", (string kind, DefinitionInput body) =>
             DefinitionMutation(kind, (stored, list) => DefinitionWrites.Create(stored, list, body)));
-        app.MapPut("/api/definitions/{kind}/{id}", (string kind, string id, DefinitionInput body) =>
+        app.MapPatch("/api/settings/definitions/{kind}/{id}", (string kind, string id, DefinitionInput body) =>
             DefinitionMutation(kind, (stored, list) => DefinitionWrites.Update(stored, list, id, body)));
-        app.MapDelete("/api/definitions/{kind}/{id}", (string kind, string id) =>
+        app.MapDelete("/api/settings/definitions/{kind}/{id}", (string kind, string id) =>
             DefinitionMutation(kind, (stored, list) => DefinitionWrites.Delete(stored, list, id)));
-        app.MapPost("/api/definitions/{kind}/order", (string kind, DefinitionOrderInput body) =>
+        app.MapPut("/api/settings/definitions/{kind}/order", (string kind, DefinitionOrderInput body) =>
             DefinitionMutation(kind, (stored, list) => DefinitionWrites.Order(stored, list, body.Ids)));
 
-        app.MapPost("/api/language", (LanguageBody body) =>
+        app.MapPut("/api/settings/language", (LanguageBody body) =>
         {
             // A missing or unsupported language code is rejected before the lock is taken, so
             // nothing is written.
@@ -1643,7 +1602,7 @@ app.MapPatch("/api/records/{name}/metadata", (string name, [FromQuery] string? f
             return Results.Ok(new { language = saved.Language });
         });
 
-        app.MapPost("/api/export/reimport-mode", (ReimportModeBody body) =>
+        app.MapPut("/api/settings/export/reimport-mode", (ReimportModeBody body) =>
         {
             if (!ExportSettings.IsValidReimportMode(body.Mode))
                 return Results.BadRequest(new { code = "invalid_reimport_mode" });
@@ -1686,7 +1645,7 @@ app.MapPatch("/api/records/{name}/metadata", (string name, [FromQuery] string? f
                 caseSensitive = validation.CaseSensitive,
             });
         });
-        app.MapGet("/api/export/folders-info", async (CancellationToken ct) =>
+        app.MapGet("/api/export/tribase-folder", async (CancellationToken ct) =>
             Results.Ok(await exportFolders.InfoAsync(ct)));
         app.MapPost("/api/export/acknowledge-same-folder", async (CancellationToken ct) =>
         {
@@ -1885,7 +1844,6 @@ async Task<string> SummarizeMetadataAsync(MetadataJob job, CancellationToken ct)
         // The pool helpers of Program read the catalog and the database factory statically.
         Program.catalog = catalog;
         Program.OpenDb = OpenDb;
-        fj? handlersRef = null;
         var endpointHandlers = new EndpointHandlers(catalog, queue, audioRemoval, sessionArchive, sessionArchiver,
             prefixMigrationHost, exportRunner, errorJournal, credentialsStore, spotifyDiag, serviceHealth, webJson,
             managerLegacyAvailable, Settings, OpenDb, observeError, I18n,
@@ -1989,17 +1947,36 @@ async Task<string> SummarizeMetadataAsync(MetadataJob job, CancellationToken ct)
         {
             var (parsed, refusal) = ParseCsvUpload(body.ContentBase64, body.Encoding, body.Separator, 5000, 5L * 1024 * 1024);
             if (refusal != null) return refusal;
+            if (catalog.ResolveDirectory(name) is not { } directory)
+                return Results.NotFound(new { error = ApiText.Pl("msg.api.unknown_session"), textCode = "unknown_session" });
             using var db = OpenDb();
-            var (_, pool, err) = await ResolveSeededPoolAsync(name, db, ct);
-            return err ?? Results.Ok(await PoolAppend.ClassifyAsync(db, pool!.Id, parsed!, ct));
+            // Rows are added only to a pool seeded from a CSV; a refused file is shown with its refusal.
+            if (await PoolAppend.CsvSessionAsync(db, PoolSeeder.FolderKeyOf(directory), ct) is not { } pool)
+                return Results.NotFound(new { code = "pool_unavailable" });
+            var classified = parsed!.Refused.HasValue
+                ? new PoolAppend.Classified([], [], [], [], [])
+                : await PoolAppend.ClassifyAsync(db, pool.Id, parsed, ct);
+            return Results.Ok(new
+            {
+                preview = CsvReadJson(parsed, 5000, 5L * 1024 * 1024, classified.NewRows, classified.DuplicateLines),
+                disabled = classified.DisabledLines,
+            });
         });
         app.MapPost("/api/sessions/{name}/pool/import", async (string name, EvdaVo.HydraTION.Web.PoolImportUpload body, CancellationToken ct) =>
         {
             var (parsed, refusal) = ParseCsvUpload(body.ContentBase64, body.Encoding, body.Separator, 5000, 5L * 1024 * 1024);
             if (refusal != null) return refusal;
-            using var db = OpenDb();
-            var (_, pool, err) = await ResolveSeededPoolAsync(name, db, ct);
-            return err ?? Results.Ok(await PoolAppend.ImportAsync(OpenDb, pool!.FolderKey, parsed!, body.RestoreDisabled, ct: ct));
+            if (parsed!.Refused is { } refused)
+                return Results.BadRequest(new { code = CsvRefusalCode(refused), value = parsed.RefusedValue });
+            if (catalog.ResolveDirectory(name) is not { } directory)
+                return Results.NotFound(new { error = ApiText.Pl("msg.api.unknown_session"), textCode = "unknown_session" });
+            var result = await PoolAppend.ImportAsync(OpenDb, PoolSeeder.FolderKeyOf(directory), parsed, body.RestoreDisabled, ct: ct);
+            return result.Outcome switch
+            {
+                PoolAppend.Outcome.NotCsvSession => Results.NotFound(new { code = "pool_unavailable" }),
+                PoolAppend.Outcome.NothingToAdd => Results.BadRequest(new { code = "nothing_to_add" }),
+                _ => Results.Ok(new { added = result.Added, restored = result.Restored }),
+            };
         });
         app.MapPost("/api/sessions/{name}/pool/entries", handlers.AddPoolEntryAsync);
         app.MapPost("/api/sessions/{name}/pool/entries/{id}/restore", handlers.RestorePoolEntryAsync);
@@ -2050,9 +2027,6 @@ async Task<string> SummarizeMetadataAsync(MetadataJob job, CancellationToken ct)
         app.MapPost("/api/errors/{id}/report", handlers.ReportErrorToAdminAsync);
         app.MapPost("/api/wiadomosc-do-tworcy", handlers.SubmitCreatorMessageAsync);
 
-        // The state of the app process.
-        app.MapGet("/api/app/state", () => Results.Ok(SystemSnapshot.Capture(errorJournal.DataRoot, queue)));
-
         // Started: the launcher and standard-input stop watches, the credential migration and the
         // banner. Stopped: the shutdown deadline and the journal.
         app.Lifetime.ApplicationStarted.Register(startLauncherWatch);
@@ -2067,15 +2041,11 @@ async Task<string> SummarizeMetadataAsync(MetadataJob job, CancellationToken ct)
     }
     catch (Exception startupEx)
     {
-        EvdaVo.License.Core.ErrorTelemetry.NoteCaughtException("Program", startupEx);
-        var message = BuildInfo.MethodFailureMessage("Program.Main", startupEx);
-        Console.Error.WriteLine(message);
-        // The failure is printed to standard error and also recorded under the startup-failure
-        // category in the journal created before the try.
-        startJournal.Append(new EvdaVo.HydraTION.Dashboard.Services.JournalRecord(
-            EvdaVo.HydraTION.Dashboard.Services.ErrorJournal.StartupFailureCategory, message));
-        // A failure after the host started exits with the crash status.
-        Environment.ExitCode = hostStarted ? EvdaVo.License.Client.ExitPolicy.CrashStatus : 1;
+        // The failure is printed to standard error (before the host started) and recorded in the
+        // journal created before the try; the exit status becomes the process exit code.
+        StartFailure.Handle(startupEx, hostStarted, startJournal, Console.Error, code => Environment.ExitCode = code);
+        // A failure after the host started exits with a failure status too.
+        if (hostStarted) Environment.ExitCode = 1;
     }
 }
 }

@@ -475,7 +475,7 @@ public partial class Program
             return Microsoft.AspNetCore.Http.Results.Ok(sessionDetail);
         }
 
-        internal Microsoft.AspNetCore.Http.IResult GetFileInfo(string name, string file)
+        internal Microsoft.AspNetCore.Http.IResult GetFileInfo(string name, string? file)
         {
             // An empty or null file name skips the lookup and goes straight to 404, the same
             // answer as a file missing from the session.

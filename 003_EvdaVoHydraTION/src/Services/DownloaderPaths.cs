@@ -4,6 +4,7 @@
  * spaces included. TrackBaseName is the base name of a track's files, "{Artist} - {Title}" (only
  * the title when there is no artist), made safe the same way. ResolveDatabasePath gives the
  * default database file under the user's local application data folder, creating that folder.
+ * AnalysisFilesProblem tells which of the local analysis files are missing under an analysis root.
  */
 namespace EvdaVo.HydraTION.Services;
 
@@ -29,6 +30,20 @@ public static class DownloaderPaths
         => SafeFileName(string.IsNullOrWhiteSpace(artist)
             ? (title ?? "").Trim()
             : $"{artist.Trim()} - {(title ?? "").Trim()}");
+
+    /// <summary>
+    /// Null when the analysis root holds the analyzer folder (to-cloud-services) and the legacy
+    /// script (tools/analyze_audio.py); otherwise a message naming what is missing.
+    /// </summary>
+    public static string? AnalysisFilesProblem(string analysisRoot)
+    {
+        var missing = new[]
+        {
+            Path.Combine(analysisRoot, "to-cloud-services"),
+            Path.Combine(analysisRoot, "tools", "analyze_audio.py"),
+        }.Where(p => !Directory.Exists(p) && !File.Exists(p)).ToList();
+        return missing.Count == 0 ? null : "brak plików analizy: " + string.Join(", ", missing);
+    }
 
     public static string ResolveDatabasePath()
     {

@@ -62,6 +62,10 @@ public sealed class LicenseWindowService
     public Task<LicenseWindowResponse> DeactivateAsync(CancellationToken ct) =>
         RunAsync(c => _client.DeactivateAsync(c), ct);
 
+    // Renews the lease over the network; without a key the client does nothing.
+    public Task<LicenseWindowResponse> RefreshAsync(CancellationToken ct) =>
+        RunAsync(c => _client.RefreshAsync(c), ct);
+
     // Odczyt stanu odporny na awarię magazynu.
     private LicenseStatusView SafeStatus()
     {

@@ -479,12 +479,12 @@ public sealed partial class CredentialsStore
     }
 
     /// <summary>Logs in to check the stored account, nothing is stored.</summary>
-    public async Task<string?> TestBeatportAsync()
+    public async Task<string?> TestBeatportAsync(string? baseAddress = null)
     {
         // Throws a not-configured error when either Beatport value is missing; otherwise only the
         // login is tried, and the user name it returns is passed back.
         var p = Beatport ?? throw DomainError.Of<ServiceNotConfiguredException>(m => new ServiceNotConfiguredException(m), "msg.err.beatport_not_configured");
-        return await BeatportMetadataProvider.LoginAndGetUsernameAsync(p.User, p.Pass, CancellationToken.None);
+        return await BeatportMetadataProvider.LoginAndGetUsernameAsync(p.User, p.Pass, CancellationToken.None, baseAddress);
     }
 
     /// <summary>The Discogs personal access token.</summary>
@@ -492,11 +492,11 @@ public sealed partial class CredentialsStore
 
     /// <summary>The Discogs name the token's account answers with
     /// (<c>GET /oauth/identity</c>) - empty when the account has no name.</summary>
-    public async Task<string?> TestDiscogsAsync()
+    public async Task<string?> TestDiscogsAsync(string? baseAddress = null)
     {
         var token = DiscogsToken ?? throw DomainError.Of<ServiceNotConfiguredException>(m => new ServiceNotConfiguredException(m), "msg.err.discogs_not_configured");
         using var http = MetadataHttp.CreateClient();
-        using var request = new HttpRequestMessage(HttpMethod.Get, "https://api.discogs.com/oauth/identity");
+        using var request = new HttpRequestMessage(HttpMethod.Get, (baseAddress ?? "https://api.discogs.com").TrimEnd('/') + "/oauth/identity");
         // TryAddWithoutValidation sends the "Discogs token=" value as written, without parsing it
         // as a standard authorization scheme.
         request.Headers.TryAddWithoutValidation("Authorization", "Discogs token=" + token);
@@ -529,11 +529,11 @@ public sealed partial class CredentialsStore
         }
     }
 
-    public async Task<string?> TestCosineClubAsync()
+    public async Task<string?> TestCosineClubAsync(string? baseAddress = null)
     {
         var key = CosineClubApiKey ?? throw DomainError.Of<ServiceNotConfiguredException>(m => new ServiceNotConfiguredException(m), "msg.err.cosine_not_configured");
         // Builds a fresh client from the key and returns whatever its test returns.
-        return await CosineClubClient.Create(key, null).TestAsync(CancellationToken.None);
+        return await CosineClubClient.Create(key, baseAddress).TestAsync(CancellationToken.None);
     }
 
     /// HYD-142: the playlist named for the settings test, or none.

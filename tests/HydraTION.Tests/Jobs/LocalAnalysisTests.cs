@@ -1,0 +1,119 @@
+/*
+ * Local audio analysis through the program as Main joins it, with the analysis stand-in in
+ * stubs/analysis (MELDALIX_HYDRATION_ANALYSIS_ROOT, MELDALIX_HYDRATION_SETUP_SCRIPT) and a temporary
+ * HYDRATION_HOME: the status names the setup script, the install runs it, the waveform peaks of a
+ * WAV made here are computed once and then answered from the cache, and a metadata refresh gets BPM
+ * and key from the local-analysis provider. When the setup script fails (HYDRATION_HOME under a
+ * plain file, where it cannot make the venv) the install answers analysis_install_failed. Wav
+ * writes a mono 16-bit click track at a given tempo.
+ */
+using System.Net;
+using System.Runtime.CompilerServices;
+using HydraTION.Tests.Start;
+
+namespace HydraTION.Tests.Jobs;
+
+[Collection(nameof(StartCollection))]
+public sealed class LocalAnalysisTests : IDisposable
+{
+    private static readonly string[] Variables =
+        ["MELDALIX_HYDRATION_ANALYSIS_ROOT", "MELDALIX_HYDRATION_SETUP_SCRIPT", "HYDRATION_HOME", "Metadata__MusicBrainzBaseUrl"];
+
+    private readonly Dictionary<string, string?> _saved = Variables.ToDictionary(v => v, Environment.GetEnvironmentVariable);
+    private readonly DirectoryInfo _home = Directory.CreateTempSubdirectory("hydration-home-");
+
+    public LocalAnalysisTests()
+    {
+        var analysis = Path.Combine(RepoRoot(), "stubs", "analysis");
+        Environment.SetEnvironmentVariable("MELDALIX_HYDRATION_ANALYSIS_ROOT", analysis);
+        Environment.SetEnvironmentVariable("MELDALIX_HYDRATION_SETUP_SCRIPT", Path.Combine(analysis, "setup.sh"));
+        Environment.SetEnvironmentVariable("HYDRATION_HOME", _home.FullName);
+        Environment.SetEnvironmentVariable("Metadata__MusicBrainzBaseUrl", StandIn.Url + "/musicbrainz/ws/2");
+    }
+
+    public void Dispose()
+    {
+        foreach (var (name, value) in _saved) Environment.SetEnvironmentVariable(name, value);
+        _home.Delete(recursive: true);
+    }
+
+    [Fact]
+    public async Task Analysis_installs_and_gives_peaks_and_tempo()
+    {
+        using var app = new TempDashboard();
+        var (status, body) = await app.Json(HttpMethod.Get, "/api/analysis");
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.EndsWith("setup.sh", body.GetProperty("setupScript").GetString());
+        Assert.True(body.GetProperty("canInstall").GetBoolean());
+        Assert.Equal(System.Text.Json.JsonValueKind.Null, body.GetProperty("filesProblem").ValueKind);
+
+        (status, body) = await app.Json(HttpMethod.Post, "/api/analysis/install");
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.True(body.GetProperty("installed").GetBoolean());
+        Assert.Contains("local analysis ready", body.GetProperty("log").GetString());
+
+        var folder = Directory.CreateDirectory(Path.Combine(app.Root.FullName, ".music", "quarantine", "Beats")).FullName;
+        Wav.Write(Path.Combine(folder, "Nova Drift - Harbour Lights.wav"), 120, 12);
+        Wav.Write(Path.Combine(folder, "Kestrel Unit - Copper Wire.wav"), 90, 12);
+        foreach (var file in new[] { "Nova Drift - Harbour Lights.wav", "Kestrel Unit - Copper Wire.wav" })
+        {
+            var peaks = "/api/sessions/Beats/peaks?count=300&file=" + Uri.EscapeDataString(file);
+            (status, body) = await app.Json(HttpMethod.Get, peaks);
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.False(body.GetProperty("cached").GetBoolean());
+            Assert.Equal(300, body.GetProperty("peaks").GetArrayLength());
+            (_, body) = await app.Json(HttpMethod.Get, peaks);
+            Assert.True(body.GetProperty("cached").GetBoolean());
+        }
+        (status, body) = await app.Json(HttpMethod.Get, "/api/sessions/Beats/peaks?file=missing.wav");
+        Assert.Equal(HttpStatusCode.NotFound, status);
+        Assert.Equal("file_not_in_session", body.GetProperty("textCode").GetString());
+
+        (status, body) = await app.Json(HttpMethod.Post, "/api/sessions/Beats/metadata?file=" + Uri.EscapeDataString("Kestrel Unit - Copper Wire.wav"));
+        Assert.Equal(HttpStatusCode.OK, status);
+        var local = body.GetProperty("providers").GetProperty("local");
+        Assert.Equal("Ok", local.GetProperty("status").GetString());
+        Assert.Equal(90, local.GetProperty("fragment").GetProperty("bpm").GetDouble(), 1.0);
+        Assert.NotNull(local.GetProperty("fragment").GetProperty("key").GetString());
+    }
+
+    [Fact]
+    public async Task A_failing_setup_script_gives_analysis_install_failed()
+    {
+        var plainFile = Path.Combine(_home.FullName, "not-a-folder");
+        File.WriteAllText(plainFile, "");
+        Environment.SetEnvironmentVariable("HYDRATION_HOME", Path.Combine(plainFile, "home"));
+        using var app = new TempDashboard();
+
+        var (status, body) = await app.Json(HttpMethod.Post, "/api/analysis/install");
+
+        Assert.Equal(HttpStatusCode.BadRequest, status);
+        Assert.Equal("analysis_install_failed", body.GetProperty("textCode").GetString());
+        Assert.Contains("cannot create", body.GetProperty("log").GetString());
+    }
+
+    private static string RepoRoot([CallerFilePath] string source = "") =>
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "..", "..", ".."));
+}
+
+internal static class Wav
+{
+    /// <summary>A decaying low click on every beat over a quiet tone, 22 050 Hz mono, 16-bit.</summary>
+    public static void Write(string path, double bpm, int seconds)
+    {
+        const int rate = 22050;
+        var samples = rate * seconds;
+        using var writer = new BinaryWriter(File.Create(path));
+        writer.Write("RIFF"u8); writer.Write(36 + samples * 2); writer.Write("WAVE"u8);
+        writer.Write("fmt "u8); writer.Write(16); writer.Write((short)1); writer.Write((short)1);
+        writer.Write(rate); writer.Write(rate * 2); writer.Write((short)2); writer.Write((short)16);
+        writer.Write("data"u8); writer.Write(samples * 2);
+        for (var i = 0; i < samples; i++)
+        {
+            var t = (double)i / rate;
+            var sinceBeat = t % (60 / bpm);
+            var x = 0.3 * Math.Sin(2 * Math.PI * 220 * t) + 0.6 * Math.Exp(-sinceBeat * 30) * Math.Sin(2 * Math.PI * 60 * t);
+            writer.Write((short)(Math.Clamp(x, -1, 1) * short.MaxValue));
+        }
+    }
+}
