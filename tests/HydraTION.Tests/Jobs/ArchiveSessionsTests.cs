@@ -33,7 +33,11 @@ public sealed class ArchiveSessionsTests
         await DownloadStandIns.QueueWhenIdleAsync(app);
         await app.Json(HttpMethod.Post, $"{session}/lock", new { file = "Kite Harbor - Paper Moons.mp3", locked = true });
 
-        var (status, plan) = await app.Json(HttpMethod.Get, $"{session}/archive-plan");
+        // The plan tells while the queue still works on the session (its metadata step included).
+        HttpStatusCode status;
+        JsonElement plan;
+        do (status, plan) = await app.Json(HttpMethod.Get, $"{session}/archive-plan");
+        while (plan.GetProperty("downloadInProgress").GetBoolean());
         Assert.Equal(("Nora Vale - Glass River.mp3", "Kite Harbor - Paper Moons.mp3"),
             (plan.GetProperty("remove").EnumerateArray().Single().GetProperty("file").GetString(), plan.GetProperty("keep")[0].GetProperty("file").GetString()));
         var confirmed = plan.GetProperty("remove").EnumerateArray().Select(f => new

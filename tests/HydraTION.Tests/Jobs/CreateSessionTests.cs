@@ -48,8 +48,13 @@ public sealed class CreateSessionTests
         Assert.Equal(("Downloaded", "Downloaded", "NotFound"), (states["Glass River"], states["Paper Moons"], states["Silent Orbit"]));
         Assert.True(File.Exists(Path.Combine(directory, "Nora Vale - Glass River.mp3")));
 
-        (_, body) = await app.Json(HttpMethod.Get, "/api/tracks");
-        Assert.Equal(new[] { "Glass River", "Paper Moons" }, body.EnumerateArray().Select(t => t.GetProperty("title").GetString()).Order());
+        for (int i = 0; i < 100; i++)
+        {
+            (_, body) = await app.Json(HttpMethod.Get, "/api/tracks");
+            if (body.GetArrayLength() == 2) break;
+            await Task.Delay(100);
+        }
+        Assert.Equal(new[] { "Glass River", "Paper Moons" }, body.EnumerateArray().Select(t => t.GetProperty("title").GetString()));
         (status, body) = await app.Json(HttpMethod.Get, "/api/sessions/" + Uri.EscapeDataString(Path.GetFileName(directory)));
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.Equal((2, 1), (body.GetProperty("summary").GetProperty("downloaded").GetInt32(), body.GetProperty("summary").GetProperty("notFound").GetInt32()));

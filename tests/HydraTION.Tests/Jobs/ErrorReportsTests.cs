@@ -74,7 +74,7 @@ public sealed class ErrorReportsTests
             var context = new DefaultHttpContext();
             context.Request.Host = new HostString("127.0.0.1:5151");
             context.Request.Headers.Origin = "http://127.0.0.1:5151";
-            var result = ExternalLinksEndpoint.Handle("cosine", "", context.Request, true, limiter, url => { opened.Add(url); return true; }, _ => { });
+            var result = ExternalLinksEndpoint.Handle("cosine", null, context.Request, true, limiter, url => { opened.Add(url); return true; }, _ => { });
             return ((IStatusCodeHttpResult)result).StatusCode ?? 200;
         }
 

@@ -8,7 +8,6 @@
  */
 using System.Net;
 using System.Text;
-using System.Text.Json;
 using HydraTION.Tests.Start;
 
 namespace HydraTION.Tests.Jobs;
@@ -16,49 +15,37 @@ namespace HydraTION.Tests.Jobs;
 [Collection(nameof(StartCollection))]
 public sealed class SessionPoolTests
 {
-    private static readonly string[] Variables =
-        ["APPDATA", "SPOTIFY_STANDIN_DATA", "SOULSEEK_STANDIN_SHARE", "MELDALIX_ALIAS_MAX_PER_TRACK"];
-
     [Fact]
     public async Task Pool_entries_aliases_and_csv_import()
     {
-        var saved = Variables.ToDictionary(v => v, Environment.GetEnvironmentVariable);
-        var data = Directory.CreateTempSubdirectory("hydration-pool-");
+        var savedMax = Environment.GetEnvironmentVariable("MELDALIX_ALIAS_MAX_PER_TRACK");
         try
         {
-            WriteSpotifyData(Path.Combine(data.FullName, "spotify"));
-            Directory.CreateDirectory(Path.Combine(data.FullName, "share"));
-            Environment.SetEnvironmentVariable("APPDATA", Path.Combine(data.FullName, "appdata"));
-            Environment.SetEnvironmentVariable("SPOTIFY_STANDIN_DATA", Path.Combine(data.FullName, "spotify"));
-            Environment.SetEnvironmentVariable("SOULSEEK_STANDIN_SHARE", Path.Combine(data.FullName, "share"));
+            using var standIns = new DownloadStandIns();
+            string playlist = standIns.Playlist("PoolJobPlaylist0000001", "Pool Job",
+                ("Orbital", "Halcyon", false), ("Orbital", "Chime", false), ("Orbital", "Belfast", false));
             Environment.SetEnvironmentVariable("MELDALIX_ALIAS_MAX_PER_TRACK", "2");
             using var app = new TempDashboard();
-            await Run(app);
+            await Run(app, playlist);
         }
         finally
         {
-            foreach (var (name, value) in saved) Environment.SetEnvironmentVariable(name, value);
-            data.Delete(recursive: true);
+            Environment.SetEnvironmentVariable("MELDALIX_ALIAS_MAX_PER_TRACK", savedMax);
         }
     }
 
-    private static async Task Run(TempDashboard app)
+    private static async Task Run(TempDashboard app, string playlist)
     {
-        await app.Json(HttpMethod.Post, "/api/accounts", new
-        {
-            spotifyClientId = "client", spotifyClientSecret = "secret", soulseekUsername = "user", soulseekPassword = "pass",
-        });
+        await DownloadStandIns.SaveAccountsAsync(app);
         var (status, body) = await app.Json(HttpMethod.Post, "/api/sessions/run", new
         {
-            name = "", targetKind = "playlist", target = new { playlistUrl = "https://open.spotify.com/playlist/PoolJobPlaylist0000001" },
+            name = "", targetKind = "playlist", target = new { playlistUrl = playlist },
             filters = new { }, sessionName = "Pool Job",
         });
         Assert.Equal(HttpStatusCode.OK, status);
         string name = Path.GetFileName(body.GetProperty("queueResult").GetProperty("sessionDirectory").GetString()!);
         string s = "/api/sessions/" + Uri.EscapeDataString(name) + "/pool";
-        for (int i = 0; i < 100 && !(await app.Json(HttpMethod.Get, "/api/sessions")).Body.EnumerateArray()
-                 .Any(x => x.GetProperty("name").GetString() == name && x.GetProperty("notFound").GetInt32() == 3); i++)
-            await Task.Delay(200);
+        await DownloadStandIns.QueueWhenIdleAsync(app);
 
         (status, body) = await app.Json(HttpMethod.Post, s + "/seed");
         Assert.Equal("AlreadySeeded", body.GetProperty("outcome").GetString());
@@ -92,8 +79,8 @@ public sealed class SessionPoolTests
         (status, _) = await app.Json(HttpMethod.Post, $"{s}/entries/{chime}/duplicate", new { title = "Chime (Edit)", artist = "Orbital", durationSeconds = 200 });
         Assert.Equal(HttpStatusCode.OK, status);
         string csv = await app.Client.GetStringAsync(s + "/export");
-        Assert.Contains("Chime,Orbital,6:00", csv);
-        Assert.Contains("Chime (Edit),Orbital,3:20", csv);
+        Assert.Contains("\nChime,Orbital,0:06", csv);
+        Assert.Contains("\nChime (Edit),Orbital,3:20", csv);
 
         (_, body) = await app.Json(HttpMethod.Get, s + "/aliases/options");
         Assert.Contains("flac", body.GetProperty("formats").EnumerateArray().Select(f => f.GetString()));
@@ -143,29 +130,4 @@ public sealed class SessionPoolTests
         fileName = "tracks.csv", contentBase64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(csv)),
         encoding = "auto", separator = "auto", sessionName,
     };
-
-    // One playlist of three tracks in the layout SpotifyAPI.Web's stand-in reads.
-    private static void WriteSpotifyData(string root)
-    {
-        foreach (var folder in new[] { "playlists", "tracks", "albums", "artists" })
-            Directory.CreateDirectory(Path.Combine(root, folder));
-        var tracks = new[] { ("pj1", "Halcyon", 567000), ("pj2", "Chime", 360000), ("pj3", "Belfast", 470000) };
-        File.WriteAllText(Path.Combine(root, "playlists", "PoolJobPlaylist0000001.json"), JsonSerializer.Serialize(new
-        {
-            id = "PoolJobPlaylist0000001", name = "Pool Job",
-            external_urls = new { spotify = "https://open.spotify.com/playlist/PoolJobPlaylist0000001" },
-            track_ids = tracks.Select(t => t.Item1),
-        }));
-        foreach (var (id, title, ms) in tracks)
-        {
-            File.WriteAllText(Path.Combine(root, "tracks", id + ".json"), JsonSerializer.Serialize(new
-            {
-                id, name = title, duration_ms = ms, artists = new[] { new { id = "orbital", name = "Orbital" } },
-                album = new { id = "al" + id }, external_ids = new { isrc = "GB0000000" + id },
-                external_urls = new { spotify = "https://open.spotify.com/track/" + id },
-            }));
-            File.WriteAllText(Path.Combine(root, "albums", "al" + id + ".json"), JsonSerializer.Serialize(new { id = "al" + id, name = title, label = "ffrr", release_date = "1991-01-01" }));
-        }
-        File.WriteAllText(Path.Combine(root, "artists", "orbital.json"), "{\"id\":\"orbital\",\"name\":\"Orbital\",\"genres\":[\"techno\"]}");
-    }
 }

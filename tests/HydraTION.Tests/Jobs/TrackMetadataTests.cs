@@ -27,7 +27,8 @@ public sealed class TrackMetadataTests
             Environment.SetEnvironmentVariable("Metadata__DiscogsBaseUrl", StandIn.Url + "/discogs");
             Environment.SetEnvironmentVariable("Metadata__BeatportBaseUrl", StandIn.Url + "/beatport/v4");
             var url = standIns.Playlist("MetadataJob22Playlist1", "Job 22", ("Nova Drift", "Harbour Lights", true), ("Kestrel Unit", "Copper Wire", true));
-            File.WriteAllText(Path.Combine(Environment.GetEnvironmentVariable("SPOTIFY_STANDIN_DATA")!, "artists", "ar1.json"),
+            var artists = Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("SPOTIFY_STANDIN_DATA")!, "artists")).FullName;
+            File.WriteAllText(Path.Combine(artists, "ar1.json"),
                 JsonSerializer.Serialize(new { id = "ar1", name = "Nova Drift", genres = new[] { "deep house" } }));
             using var app = new TempDashboard();
             var (status, _) = await app.Json(HttpMethod.Post, "/api/accounts", new
