@@ -2,7 +2,8 @@
  * A read-only rehearsal of a Rekordbox export: for each requested file it walks the same checks
  * ExportRunner makes, in the same order (source on disk, session review, audio-stream hash, target
  * folder, source inside the target folder, the track guard against the recorded rows, then the
- * main destination's own row: modified copy, another session's copy, re-tag or nothing new), and
+ * main destination's own row: modified copy, another session's copy, re-tag or nothing new, then
+ * the new row another track's row refuses and a foreign file already at the destination), and
  * files that would be written get the flags the tag writer would produce for them: rating written
  * or not and why not, comment-block fields cut, selected fields without a value, the foreign-block
  * marker, several styles, and the alias copies the styles add. Files of one batch that would meet
@@ -103,7 +104,8 @@ public static class ExportPreview
             var aliases = req.PersonalTags ? StyleEntries.Aliases(input.Meta) : [];
 
             // An earlier file of this request would already sit at this destination, or this
-            // track elsewhere in the folder: the runner would meet it as a recorded copy.
+            // track elsewhere in the folder: the runner would meet it as a recorded copy (another
+            // track's row there refuses the insert, as below).
             if (atDestination.TryGetValue(locationNorm, out var earlier))
             {
                 skipped.Add(earlier.TrackKey != trackKey

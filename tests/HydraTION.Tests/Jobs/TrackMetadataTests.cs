@@ -110,17 +110,18 @@ public sealed class TrackMetadataTests
         }
     }
 
-    /// <summary>The queue's items once every download is final and no metadata step waits or runs.</summary>
+    /// <summary>The queue's items once every download is final and every downloaded file's metadata step has ended.</summary>
     private static async Task<List<JsonElement>> MetadataSettledAsync(TempDashboard app)
     {
-        string[] busy = ["Pending", "Running"];
-        var queue = await DownloadStandIns.QueueWhenIdleAsync(app);
+        static bool Ended(JsonElement i) => i.GetProperty("metadata").GetString() is "Done" or "Error"
+            || (i.GetProperty("kind").GetString() == "Download" && i.GetProperty("state").GetString() != "Downloaded");
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(90));
-        while (queue.GetProperty("items").EnumerateArray().Any(i => i.GetProperty("metadata").GetString() is { } m && busy.Contains(m)))
+        var items = (await DownloadStandIns.QueueWhenIdleAsync(app)).GetProperty("items").EnumerateArray().ToList();
+        while (!items.All(Ended))
         {
             await Task.Delay(200, timeout.Token);
-            queue = await DownloadStandIns.QueueWhenIdleAsync(app);
+            items = (await DownloadStandIns.QueueWhenIdleAsync(app)).GetProperty("items").EnumerateArray().ToList();
         }
-        return queue.GetProperty("items").EnumerateArray().ToList();
+        return items;
     }
 }

@@ -43,6 +43,7 @@ public static class OperationClassRegistry
             ["GET /"] = OperationClass.Odczyt,
             ["GET /index.html"] = OperationClass.Odczyt,
             ["GET /api/status"] = OperationClass.Odczyt,
+            ["GET /api/footer-status"] = OperationClass.Odczyt,
             ["GET /api/diagnostics/operation-classes"] = OperationClass.Odczyt,
             ["GET /api/diagnostics/queue-wiring"] = OperationClass.Odczyt,
 
