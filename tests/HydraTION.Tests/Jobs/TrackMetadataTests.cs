@@ -98,7 +98,7 @@ public sealed class TrackMetadataTests
             (status, body) = await app.Json(HttpMethod.Post, "/api/sessions/Demo/metadata/queue", new { files = Array.Empty<string>(), mode = "missing" });
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.Equal(2, body.GetProperty("added").GetInt32());
-            var fetched = (await MetadataSettledAsync(app)).Where(i => i.GetProperty("kind").GetString() == "Metadata").ToList();
+            var fetched = (await MetadataSettledAsync(app)).Where(i => i.GetProperty("sessionName").GetString() == "Demo").ToList();
             Assert.Equal(2, fetched.Count);
             Assert.All(fetched, i => Assert.Equal("Done", i.GetProperty("metadata").GetString()));
             (_, body) = await app.Json(HttpMethod.Get, "/api/sessions/Demo/metadata?file=" + Uri.EscapeDataString(files[1]));
