@@ -22,6 +22,7 @@ internal sealed class TempDashboard : IDisposable
 
     public DirectoryInfo Root { get; } = Directory.CreateTempSubdirectory("hydration-job-");
     public HttpClient Client { get; }
+    public IServiceProvider Services => _factory.Services;
 
     public TempDashboard()
     {

@@ -1,13 +1,15 @@
 /*
  * Track metadata through the program as Main joins it, with MusicBrainz, Discogs and Beatport at the
  * stand-in server (Metadata:*BaseUrl) and Spotify at its stand-in library: a playlist download ends
- * with the queue's automatic metadata fetch and its stored summary; on a session folder made here a
- * file has no metadata until a refresh fetches it, where Discogs (a token it refuses) fails and the
+ * with the queue's automatic metadata fetch and its stored summary; on a session folder made here
+ * (audio files and their index.csv rows) a file has no metadata until a refresh fetches it, where Discogs (a token it refuses) fails and the
  * others' results stay; PUT with a tag name the rules reject is refused, PATCH is stored and shown by
  * GET; the bulk patch, the DJ profile and the fetch queue work on several files at once.
  */
 using System.Net;
 using System.Text.Json;
+using EvdaVo.HydraTION.Models;
+using EvdaVo.HydraTION.Services;
 using HydraTION.Tests.Start;
 
 namespace HydraTION.Tests.Jobs;
@@ -51,6 +53,10 @@ public sealed class TrackMetadataTests
             var folder = Directory.CreateDirectory(Path.Combine(app.Root.FullName, ".music", "quarantine", "Demo")).FullName;
             string[] files = ["Nova Drift - Salt Air.wav", "Lumen & Ash - Paper Moons.wav", "Nobody - Nothing.wav"];
             foreach (var f in files) Wav.Write(Path.Combine(folder, f), 120, 3);
+            var index = new DownloadIndexService(Path.Combine(folder, "index.csv"));
+            foreach (var (artist, title, seconds) in new[] { ("Nova Drift", "Salt Air", 385), ("Lumen & Ash", "Paper Moons", 298) })
+                index.Append(new DownloadRecord(title, artist, TimeSpan.FromSeconds(seconds), "", "Demo", "",
+                    Path.Combine(folder, $"{artist} - {title}.wav"), DateTimeOffset.UtcNow));
             var salt = "/api/sessions/Demo/metadata?file=" + Uri.EscapeDataString(files[0]);
 
             (status, var body) = await app.Json(HttpMethod.Get, salt);
