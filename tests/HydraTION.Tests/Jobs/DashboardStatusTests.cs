@@ -55,13 +55,14 @@ public sealed class DashboardStatusTests
 
         // Restart is offered only under systemd (INVOCATION_ID, no HYDRATION_ROOT) at the moment of the request.
         var invocation = Environment.GetEnvironmentVariable("INVOCATION_ID");
+        var lifetime = app.Services.GetRequiredService<IHostApplicationLifetime>();
         try
         {
             Environment.SetEnvironmentVariable("HYDRATION_ROOT", null);
             Environment.SetEnvironmentVariable("INVOCATION_ID", "0123456789abcdef0123456789abcdef");
             (status, body) = await app.Json(HttpMethod.Post, "/api/app/restart", new { restart = true });
             Assert.Equal((HttpStatusCode.OK, true, 3), (status, body.GetProperty("restarting").GetBoolean(), Environment.ExitCode));
-            Assert.True(app.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.IsCancellationRequested);
+            Assert.True(lifetime.ApplicationStopping.IsCancellationRequested);
         }
         finally
         {

@@ -32,7 +32,7 @@ public sealed class LicenceWindowTests
     public async Task The_window_refuses_keys_and_the_gate_blocks_only_state_changes()
     {
         using var standIns = new DownloadStandIns();
-        var playlist = standIns.Playlist("LicenceGatePlaylistAAAA", "Gate Set", ("Moss Engine", "Gate Song A", true), ("Moss Engine", "Gate Song B", true));
+        var playlist = standIns.Playlist("LicenceGatePlaylistAAA", "Gate Set", ("Moss Engine", "Gate Song A", true), ("Moss Engine", "Gate Song B", true));
         var saved = Variables.ToDictionary(v => v, Environment.GetEnvironmentVariable);
         var root = Directory.CreateTempSubdirectory("hydration-licence-");
         Environment.SetEnvironmentVariable("HYDRATION_ROOT", root.FullName);
