@@ -3,7 +3,8 @@
  * (HYDRATION_ROOT), with the licence server at the stand-in. The gate keeps the Debug build's own
  * default (observe), so state-changing routes run. The settings go in through the process
  * environment, so the tests using it share the start tests' non-parallel collection; Dispose puts
- * the variables back and removes the folder. Json sends a body and reads the answer.
+ * the variables back and removes the folder. Json sends a body and reads the answer; Services is
+ * the host's container.
  */
 using System.Net;
 using System.Text;
