@@ -49,7 +49,8 @@ public sealed class DashboardStatusTests
         Assert.Equal((log, false), (body.GetProperty("path").GetString(), body.GetProperty("exists").GetBoolean()));
         Directory.CreateDirectory(Path.GetDirectoryName(log)!);
         File.WriteAllText(log, "started\n");
-        Assert.True((await app.Json(HttpMethod.Get, "/api/log-file")).Body.GetProperty("exists").GetBoolean());
+        body = (await app.Json(HttpMethod.Get, "/api/log-file")).Body;
+        Assert.Equal((true, 8L), (body.GetProperty("exists").GetBoolean(), body.GetProperty("size").GetInt64()));
         if (!OperatingSystem.IsMacOS())
             Assert.Equal("reveal_unavailable", (await app.Json(HttpMethod.Post, "/api/log-file/reveal")).Body.GetProperty("code").GetString());
 

@@ -19,7 +19,9 @@ public sealed record LogFileInfo(
     /// <summary>True when the file exists.</summary>
     bool Exists,
     /// <summary>macOS only.</summary>
-    bool CanReveal);
+    bool CanReveal,
+    /// <summary>Size in bytes when the file exists.</summary>
+    long? Size = null);
 
 public static class LogFileLocator
 {
@@ -41,6 +43,7 @@ public static class LogFileLocator
             && path.StartsWith(home + Path.DirectorySeparatorChar, System.StringComparison.Ordinal)
                 ? "~" + path[home.Length..]
                 : path;
-        return new(path, display, File.Exists(path), isMacOS);
+        var file = new FileInfo(path);
+        return new(path, display, file.Exists, isMacOS, file.Exists ? file.Length : null);
     }
 }
