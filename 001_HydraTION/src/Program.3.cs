@@ -1841,22 +1841,22 @@ async Task<string> SummarizeMetadataAsync(MetadataJob job, CancellationToken ct)
 }
 
         // The handler classes: one instance each, created with the objects their handlers read.
-        // The pool helpers of Program read the catalog and the database factory statically.
+        // They and the pool helpers of Program read the catalog and the database factory statically.
         Program.catalog = catalog;
         Program.OpenDb = OpenDb;
-        var endpointHandlers = new EndpointHandlers(catalog, queue, audioRemoval, sessionArchive, sessionArchiver,
+        var endpointHandlers = new EndpointHandlers(queue, audioRemoval, sessionArchive, sessionArchiver,
             prefixMigrationHost, exportRunner, errorJournal, credentialsStore, spotifyDiag, serviceHealth, webJson,
-            managerLegacyAvailable, Settings, OpenDb, observeError, I18n,
+            managerLegacyAvailable, Settings, observeError, I18n,
             failed => handlersRef!.LogAudioRemovalFailed(failed), KreacjeIdsOf);
-        var handlers = new fj(app, args, catalog, queue, errorJournal, credentialsStore, openRateLimiter, adminReports,
-            adminReportService, creatorMessages, webJson, quarantineRoot, fdLimit, aliasMaxPerTrack, OpenDb,
+        var handlers = new fj(app, args, queue, errorJournal, credentialsStore, openRateLimiter, adminReports,
+            adminReportService, creatorMessages, webJson, quarantineRoot, fdLimit, aliasMaxPerTrack,
             endpointHandlers.ResolveTargetAsync, KreacjeIdsOf, I18n);
         handlersRef = handlers;
-        var routeHandlers = new RouteHandlers(catalog, queue, audioRemoval, transcoder, webJson, quarantineRoot, OpenDb,
+        var routeHandlers = new RouteHandlers(queue, audioRemoval, transcoder, webJson, quarantineRoot, OpenDb,
             endpointHandlers.ResolveTargetAsync, KreacjeIdsOf, handlers.LogAudioRemovalFailed);
         var dashboardRoutes = new EvdaVo.HydraTION.Dashboard.Program.RouteHandlers(catalog, queue, exportFolders,
             exportAvailable, exportBlockMaxBytesUtf8, exportCommentsBudgetChars, Settings);
-        var exportRoutes = new ExportRoutes(catalog, queue, exportRunner, rekordboxXml, exportAvailable, exportXmlAvailable,
+        var exportRoutes = new ExportRoutes(queue, exportRunner, rekordboxXml, exportAvailable, exportXmlAvailable,
             exportXmlLockWait, OpenDb, Settings, dashboardRoutes.BuildExportRequestAsync, dashboardRoutes.SessionFolderName);
 
         // Sessions: browse, archive, restore, manager export (routes as in OperationClassRegistry).

@@ -1,13 +1,12 @@
 /*
  * Gives the dashboard's handler classes their state. ExportRoutes, EndpointHandlers, RouteHandlers
  * and fj keep the objects and helper functions of Main that their handlers use; Main creates one
- * instance of each and maps the handler methods to their routes. The static pool helpers of the
- * Program class read the session catalog and the database factory from the two static fields,
- * which Main sets once before the host runs. WriteUnderPoolHoldAsync is the one place a pool entry
+ * instance of each and maps the handler methods to their routes. The session catalog and the
+ * database factory sit in two static fields of Program, which Main sets once before the host runs;
+ * the handler classes and the static pool helpers all read them there. WriteUnderPoolHoldAsync is the one place a pool entry
  * is written: it finds the session's seeded pool and runs the write while the queue holds that pool.
  */
 using System.Text.Json;
-using Microsoft.Extensions.Logging;
 using EvdaVo.HydraTION.Dashboard.Services;
 using EvdaVo.HydraTION.Data;
 using EvdaVo.HydraTION.Export;
@@ -17,13 +16,12 @@ using EvdaVo.HydraTION.Services;
 
 public partial class Program
 {
-    // Read by the pool helpers (ResolveSeededPoolAsync, IsRetryable, the pool edits).
+    // Read by the handler classes and the pool helpers (ResolveSeededPoolAsync, IsRetryable, the pool edits).
     private static SessionCatalog catalog = null!;
     private static Func<DownloaderDbContext> OpenDb = null!;
 
     private sealed partial class ExportRoutes
     {
-        private readonly SessionCatalog catalog;
         private readonly QueueHost queue;
         private readonly ExportRunner exportRunner;
         private readonly RekordboxXmlRegeneration rekordboxXml;
@@ -35,13 +33,12 @@ public partial class Program
         private readonly Func<string, CancellationToken, Task<(IResult? Error, ExportRequest Request)>> ResolveExportRequest;
         private readonly Func<string, string?> onLoanExportFolder;
 
-        internal ExportRoutes(SessionCatalog catalog, QueueHost queue, ExportRunner exportRunner,
+        internal ExportRoutes(QueueHost queue, ExportRunner exportRunner,
             RekordboxXmlRegeneration rekordboxXml, bool exportAvailable, bool exportXmlAvailable, TimeSpan exportXmlLockWait,
             Func<DownloaderDbContext> dbFactory, Func<AppSettings> loadSettings,
             Func<string, CancellationToken, Task<(IResult? Error, ExportRequest Request)>> resolveExportRequest,
             Func<string, string?> onLoanExportFolder)
         {
-            this.catalog = catalog;
             this.queue = queue;
             this.exportRunner = exportRunner;
             this.rekordboxXml = rekordboxXml;
@@ -57,7 +54,6 @@ public partial class Program
 
     private sealed partial class EndpointHandlers
     {
-        private readonly SessionCatalog catalog;
         private readonly QueueHost queue;
         private readonly AudioRemoval audioRemoval;
         private readonly SessionArchive sessionArchive;
@@ -71,21 +67,19 @@ public partial class Program
         private readonly JsonSerializerOptions webJson;
         private readonly bool managerLegacyAvailable;
         private readonly Func<AppSettings> Settings;
-        private readonly Func<DownloaderDbContext> OpenDb;
         private readonly Func<Exception, ErrorOccurrence?> RecordError;
         private readonly Func<I18nPack> CurrentLanguage;
         private readonly Action<AudioRemovalFailedException> RecordAudioRemovalFailure;
         private readonly Func<List<string>?, List<string>?> NormalizeKreacje;
 
-        internal EndpointHandlers(SessionCatalog catalog, QueueHost queue, AudioRemoval audioRemoval,
+        internal EndpointHandlers(QueueHost queue, AudioRemoval audioRemoval,
             SessionArchive sessionArchive, SessionArchiver sessionArchiver, PrefixMigrationHost prefixMigrationHost,
             ExportRunner exportRunner, ErrorJournal errorJournal, CredentialsStore credentialsStore,
             SpotifyDiagnostics spotifyDiag, ServiceHealth serviceHealth, JsonSerializerOptions webJson,
-            bool managerLegacyAvailable, Func<AppSettings> settings, Func<DownloaderDbContext> openDb,
+            bool managerLegacyAvailable, Func<AppSettings> settings,
             Func<Exception, ErrorOccurrence?> recordError, Func<I18nPack> currentLanguage,
             Action<AudioRemovalFailedException> recordAudioRemovalFailure, Func<List<string>?, List<string>?> normalizeKreacje)
         {
-            this.catalog = catalog;
             this.queue = queue;
             this.audioRemoval = audioRemoval;
             this.sessionArchive = sessionArchive;
@@ -99,7 +93,6 @@ public partial class Program
             this.webJson = webJson;
             this.managerLegacyAvailable = managerLegacyAvailable;
             Settings = settings;
-            OpenDb = openDb;
             RecordError = recordError;
             CurrentLanguage = currentLanguage;
             RecordAudioRemovalFailure = recordAudioRemovalFailure;
@@ -109,7 +102,6 @@ public partial class Program
 
     private sealed partial class RouteHandlers
     {
-        private readonly SessionCatalog catalog;
         private readonly QueueHost queue;
         private readonly AudioRemoval audioRemoval;
         private readonly PreviewTranscoder transcoder;
@@ -120,13 +112,12 @@ public partial class Program
         private readonly Func<List<string>?, List<string>?> KreacjeList;
         private readonly Action<AudioRemovalFailedException> ReportError;
 
-        internal RouteHandlers(SessionCatalog catalog, QueueHost queue, AudioRemoval audioRemoval,
+        internal RouteHandlers(QueueHost queue, AudioRemoval audioRemoval,
             PreviewTranscoder transcoder, JsonSerializerOptions webJson, string quarantineRoot,
             Func<DownloaderDbContext> openDashboardDb,
             Func<string, JsonElement, CancellationToken, Task<(List<SelectionItem> items, string? error, ErrorOccurrence? occurrence)>> resolveTargetAsync,
             Func<List<string>?, List<string>?> kreacjeList, Action<AudioRemovalFailedException> reportError)
         {
-            this.catalog = catalog;
             this.queue = queue;
             this.audioRemoval = audioRemoval;
             this.transcoder = transcoder;
@@ -143,7 +134,6 @@ public partial class Program
     {
         private readonly WebApplication app;
         private readonly string[] args;
-        private readonly SessionCatalog catalog;
         private readonly QueueHost queue;
         private readonly ErrorJournal errorJournal;
         private readonly CredentialsStore credentialsStore;
@@ -155,21 +145,19 @@ public partial class Program
         private readonly string quarantineRoot;
         private readonly (ulong soft, ulong hard)? fdLimit;
         private readonly int aliasMaxPerTrack;
-        private readonly Func<DownloaderDbContext> OpenDb;
         private readonly Func<string, JsonElement, CancellationToken, Task<(List<SelectionItem> items, string? error, ErrorOccurrence? occurrence)>> ResolveTargetAsync;
         private readonly Func<List<string>?, List<string>?> KreacjeIdsOf;
         private readonly Func<I18nPack> I18n;
 
-        internal fj(WebApplication app, string[] args, SessionCatalog catalog, QueueHost queue, ErrorJournal errorJournal,
+        internal fj(WebApplication app, string[] args, QueueHost queue, ErrorJournal errorJournal,
             CredentialsStore credentialsStore, OpenRateLimiter openRateLimiter, AdminReportWriter adminReports,
             AdminReportService adminReportService, CreatorMessageInbox creatorMessages, JsonSerializerOptions webJson,
-            string quarantineRoot, (ulong soft, ulong hard)? fdLimit, int aliasMaxPerTrack, Func<DownloaderDbContext> openDb,
+            string quarantineRoot, (ulong soft, ulong hard)? fdLimit, int aliasMaxPerTrack,
             Func<string, JsonElement, CancellationToken, Task<(List<SelectionItem> items, string? error, ErrorOccurrence? occurrence)>> resolveTargetAsync,
             Func<List<string>?, List<string>?> kreacjeIdsOf, Func<I18nPack> i18n)
         {
             this.app = app;
             this.args = args;
-            this.catalog = catalog;
             this.queue = queue;
             this.errorJournal = errorJournal;
             this.credentialsStore = credentialsStore;
@@ -181,7 +169,6 @@ public partial class Program
             this.quarantineRoot = quarantineRoot;
             this.fdLimit = fdLimit;
             this.aliasMaxPerTrack = aliasMaxPerTrack;
-            OpenDb = openDb;
             ResolveTargetAsync = resolveTargetAsync;
             KreacjeIdsOf = kreacjeIdsOf;
             I18n = i18n;

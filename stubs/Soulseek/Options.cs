@@ -4,7 +4,7 @@
  * pass (positional). The stand-in opens no sockets, so the listener, distributed-network and
  * connection settings (socket hook included) are accepted but have nothing to act on; the
  * arguments callers only ever pass as null are typed object. It honours the search concurrency,
- * the starting token, the search filters and limits, and the transfer callbacks, governor and
+ * the search filters and limits, and the transfer callbacks, governor and
  * output-stream handling.
  */
 using System.Net;
@@ -50,11 +50,9 @@ public sealed class SoulseekClientOptions
         bool raiseEventsAsynchronously)
     {
         MaximumConcurrentSearches = maximumConcurrentSearches;
-        StartingToken = startingToken;
     }
 
     internal int MaximumConcurrentSearches { get; }
-    internal int StartingToken { get; }
 }
 
 public sealed class ConnectionOptions

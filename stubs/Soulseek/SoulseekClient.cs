@@ -26,14 +26,12 @@ public sealed class SoulseekClient : IDisposable
 
     private readonly object _stateLock = new();
     private readonly SemaphoreSlim _searchSlots;
-    private int _lastToken;
     private bool _disposed;
 
     public SoulseekClient(int minorVersion, SoulseekClientOptions options)
     {
         ArgumentNullException.ThrowIfNull(options);
         _searchSlots = new SemaphoreSlim(Math.Max(1, options.MaximumConcurrentSearches));
-        _lastToken = options.StartingToken;
     }
 
     public event EventHandler<SoulseekClientDisconnectedEventArgs>? Disconnected;
@@ -97,12 +95,10 @@ public sealed class SoulseekClient : IDisposable
     {
         RequireLoggedIn("search");
         var ct = cancellationToken ?? CancellationToken.None;
-        var search = new Search(query.SearchText, token ?? Interlocked.Increment(ref _lastToken));
-
         await _searchSlots.WaitAsync(ct);
         try
         {
-            return (search, await Task.Run(() => Answer(query, options, ct), ct));
+            return (new Search(), await Task.Run(() => Answer(query, options, ct), ct));
         }
         finally
         {
@@ -174,7 +170,7 @@ public sealed class SoulseekClient : IDisposable
         RequireLoggedIn("download");
         var ct = cancellationToken ?? CancellationToken.None;
         string? path = username == PeerName ? LocalPath(remoteFilename) : null;
-        var transfer = new Transfer(username, remoteFilename, path is null ? size ?? 0 : new FileInfo(path).Length, startOffset);
+        var transfer = new Transfer(path is null ? size ?? 0 : new FileInfo(path).Length, startOffset);
 
         void Set(TransferStates state)
         {

@@ -18,25 +18,16 @@ namespace Soulseek
     /// <summary>Where a search goes. The stand-in network answers both scopes from the same share.</summary>
     public sealed class SearchScope
     {
-        private readonly string _name;
-        private SearchScope(string name) => _name = name;
+        private SearchScope() { }
 
-        public static SearchScope Network { get; } = new("Network");
-        public static SearchScope Wishlist { get; } = new("Wishlist");
-
-        public override string ToString() => _name;
+        public static SearchScope Network { get; } = new();
+        public static SearchScope Wishlist { get; } = new();
     }
 
+    /// <summary>The search a SearchAsync call ran; the callers read only its responses.</summary>
     public sealed class Search
     {
-        internal Search(string searchText, int token)
-        {
-            SearchText = searchText;
-            Token = token;
-        }
-
-        public string SearchText { get; }
-        public int Token { get; }
+        internal Search() { }
     }
 
     public sealed class SearchResponse
@@ -76,16 +67,12 @@ namespace Soulseek
 
     public sealed class Transfer
     {
-        internal Transfer(string username, string filename, long size, long startOffset)
+        internal Transfer(long size, long startOffset)
         {
-            Username = username;
-            Filename = filename;
             Size = size;
             BytesTransferred = startOffset;
         }
 
-        internal string Username { get; }
-        internal string Filename { get; }
         internal long Size { get; }
         internal long BytesTransferred { get; set; }
 

@@ -54,8 +54,6 @@ public sealed class Catalogue
     /// <summary>1-based position, used as the numeric track id.</summary>
     public int NumberOf(CatalogueTrack track) => Tracks.ToList().IndexOf(track) + 1;
 
-    public CatalogueTrack? ByNumber(long n) => n >= 1 && n <= Tracks.Count ? Tracks[(int)n - 1] : null;
-
     /// <summary>0 when the track has no album.</summary>
     public int ReleaseOf(CatalogueTrack track) => track.Album is null ? 0 : Releases.ToList().IndexOf(track.Album) + 1;
 

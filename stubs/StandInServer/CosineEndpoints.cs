@@ -1,7 +1,7 @@
 /*
  * Stands in for the Cosine catalogue API (v1) under /cosine/api/v1: search, track card, similar
- * tracks, lookup by video link and the key holder's playlists (list, create, read, update, delete,
- * add and remove tracks). Tracks come from the sample catalogue; playlists live in memory. Every
+ * tracks, lookup by video link and the key holder's playlists (list, create, read, delete, add
+ * and remove tracks). Tracks come from the sample catalogue; playlists live in memory. Every
  * call needs "Authorization: Bearer <StandIn:CosineApiKey>", else 401. Answers use the
  * {success, data, meta} envelope in snake_case; failures use {success:false, error, message,
  * code, request_id}. Similarity is computed from tempo and shared genres.
@@ -94,23 +94,6 @@ public static class CosineEndpoints
         {
             lock (gate)
                 return Find(playlists, id) is { } p ? Ok(PlaylistJson(p, catalogue)) : Error(404, "not_found", "Playlist not found.");
-        });
-
-        api.MapPut("/playlists/{id}", async (string id, HttpRequest request) =>
-        {
-            var body = await ReadBody(request);
-            lock (gate)
-            {
-                if (Find(playlists, id) is not { } p) return Error(404, "not_found", "Playlist not found.");
-                if (Text(body, "name") is { } name)
-                {
-                    if (name.Length == 0) return Error(422, "validation_error", "The name field must not be empty.");
-                    p.Name = name;
-                }
-                if (Bool(body, "is_public") is { } isPublic) p.IsPublic = isPublic;
-                p.UpdatedAt = DateTimeOffset.UtcNow;
-                return Ok(PlaylistJson(p, null));
-            }
         });
 
         api.MapDelete("/playlists/{id}", (string id) =>

@@ -82,7 +82,6 @@ public class DownloaderDbContext : DbContext
         {
             e.ToTable("session_archive_removals", t =>
                 t.HasCheckConstraint("CK_session_archive_removals_method", "method IN ('trash','permanent','unknown')"));
-            e.HasKey(x => x.Id);
             e.HasIndex(x => x.SessionName);
         });
 
@@ -128,7 +127,6 @@ public class DownloaderDbContext : DbContext
         {
             e.ToTable("file_operations", t =>
                 t.HasCheckConstraint("CK_file_operations_state", "state IN ('planned','done','skipped_locked','failed','interrupted','missing')"));
-            e.HasKey(x => x.Id);
             e.HasIndex(x => new { x.SessionName, x.TrackBaseName, x.State })
                 .HasDatabaseName("idx_file_operations_track_state");
         });

@@ -144,8 +144,7 @@ public static class ExportPreview
                         .Where(r => r.LocationNorm == locationNorm && !verdict.Gone.Contains(r))
                         .OrderByDescending(r => r.UpdatedAt)
                         .FirstOrDefault(r => r.State == ExportState.ReadyForImport
-                            || (r.State == ExportState.Tagged && r.TargetHash.Length > 0 && File.Exists(destination)
-                                && AudioStreamHash.FileHash(destination) == r.TargetHash));
+                            || ExportRunner.ReachedDestination(r, destination));
                     if (head is not null && File.Exists(destination))
                     {
                         fresh = false;

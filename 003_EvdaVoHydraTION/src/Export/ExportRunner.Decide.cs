@@ -37,8 +37,7 @@ public sealed partial class ExportRunner
         foreach (var r in rows.Where(r => r.State is ExportState.Planned or ExportState.Copied
                      or ExportState.Tagged or ExportState.NeedsDecision))
         {
-            if (r.State == ExportState.Tagged && r.TargetHash.Length > 0 && File.Exists(destination)
-                && AudioStreamHash.FileHash(destination) == r.TargetHash)
+            if (ReachedDestination(r, destination))
             {
                 CollectTemp(r, created);
                 r.State = ExportState.ReadyForImport;
@@ -110,6 +109,11 @@ public sealed partial class ExportRunner
         }
         return new ExportOutcome("already_exported", null, head.ExportId, destination);
     }
+
+    /// <summary>A tagged row whose bytes already sit at the destination: only its last step is missing.</summary>
+    internal static bool ReachedDestination(ExportRecord r, string destination)
+        => r.State == ExportState.Tagged && r.TargetHash.Length > 0 && File.Exists(destination)
+            && AudioStreamHash.FileHash(destination) == r.TargetHash;
 
     /// <summary>The track's style-copy rows (alias id other than 0) in the folder, tracked.</summary>
     private static List<ExportRecord> AliasRows(DownloaderDbContext db, long trackId, string folderNorm)

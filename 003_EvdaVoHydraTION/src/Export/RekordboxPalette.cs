@@ -9,16 +9,16 @@ namespace EvdaVo.HydraTION.Export;
 
 public static class RekordboxPalette
 {
-    public sealed record Colour(string Name, string Hex);
+    public sealed record Colour(string Hex);
 
-    public static readonly Colour Pink = new("Pink", "#ff007f");
-    public static readonly Colour Red = new("Red", "#ff0000");
-    public static readonly Colour Orange = new("Orange", "#ffa500");
-    public static readonly Colour Yellow = new("Yellow", "#ffff00");
-    public static readonly Colour Green = new("Green", "#00ff00");
-    public static readonly Colour Aqua = new("Aqua", "#25fde9");
-    public static readonly Colour Blue = new("Blue", "#0000ff");
-    public static readonly Colour Purple = new("Purple", "#660099");
+    public static readonly Colour Pink = new("#ff007f");
+    public static readonly Colour Red = new("#ff0000");
+    public static readonly Colour Orange = new("#ffa500");
+    public static readonly Colour Yellow = new("#ffff00");
+    public static readonly Colour Green = new("#00ff00");
+    public static readonly Colour Aqua = new("#25fde9");
+    public static readonly Colour Blue = new("#0000ff");
+    public static readonly Colour Purple = new("#660099");
 
     public static string? XmlColour(string? hex)
         => hex is not null && Regex.IsMatch(hex.Trim(), "^#[0-9A-Fa-f]{6}$")

@@ -2,8 +2,6 @@
  * What one metadata provider returned for one track: a status, an error text, how long the call
  * took and the metadata fragment it produced.
  */
-using EvdaVo.HydraTION.Models;
-
 namespace EvdaVo.HydraTION.Models;
 
 /// <summary>

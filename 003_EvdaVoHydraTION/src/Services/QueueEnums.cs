@@ -7,8 +7,8 @@ public enum QueueKind
 }
 
 /// <summary>
-/// Downloaded, NotFound, Skipped, Cancelled, Failed, LowDisk and Deduplicated are end states. The
-/// other states are in-progress stages.
+/// Downloaded, NotFound, Skipped, Cancelled and Failed are end states. The other states are
+/// in-progress stages.
 /// </summary>
 public enum QueueState
 {
@@ -21,6 +21,4 @@ public enum QueueState
     Skipped,
     Cancelled,
     Failed,
-    LowDisk,
-    Deduplicated,
 }

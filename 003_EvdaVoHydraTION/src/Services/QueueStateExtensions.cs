@@ -11,10 +11,10 @@ namespace EvdaVo.HydraTION.Services
     public static class QueueStateExtensions
     {
         /// <summary>
-        /// Returns true only for the seven listed states; every other state returns false.
+        /// Returns true only for the five listed states; every other state returns false.
         /// </summary>
         public static bool IsFinal(this QueueState s) =>
             s is QueueState.Downloaded or QueueState.NotFound or QueueState.Failed or QueueState.Cancelled
-              or QueueState.Skipped or QueueState.LowDisk or QueueState.Deduplicated;
+              or QueueState.Skipped;
     }
 }

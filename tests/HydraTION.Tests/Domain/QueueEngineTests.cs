@@ -19,7 +19,8 @@ public sealed class QueueEngineTests
         using (dir.Database(out _)) { }
         var databasePath = Path.Combine(dir.Path, "downloader.db");
         var shared = Mp3.Write(Path.Combine(dir.Sub("share", "Artist"), "Artist - Song.mp3"));
-        Environment.SetEnvironmentVariable("SOULSEEK_STANDIN_SHARE", Path.Combine(dir.Path, "share"));
+        using var variables = new EnvironmentVariables();
+        variables.Set("SOULSEEK_STANDIN_SHARE", Path.Combine(dir.Path, "share"));
         var track = new PlaylistTrack("Song", ["Artist"], TimeSpan.FromSeconds(5), "sp1", "Set", "https://open.spotify.com/playlist/set");
 
         var engine = new DownloadQueueEngine(
@@ -43,7 +44,6 @@ public sealed class QueueEngineTests
         {
             // Disposal waits for the row's last database writes, which follow its final state.
             await engine.DisposeAsync();
-            Environment.SetEnvironmentVariable("SOULSEEK_STANDIN_SHARE", null);
         }
 
         Assert.Equal(1, enqueued.Added);

@@ -10,6 +10,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using HydraTION.Tests.Start;
+using static HydraTION.Tests.Jobs.TempDashboard;
 
 namespace HydraTION.Tests.Jobs;
 
@@ -22,10 +23,10 @@ public sealed class AccountsTests
     public async Task Save_test_and_clear_credentials()
     {
         using var env = new StandInEnvironment();
-        using var factory = env.Start();
-        using var client = factory.CreateClient();
+        using var app = new TempDashboard();
+        var client = app.Client;
 
-        using var empty = await Json(await client.GetAsync("/api/accounts"));
+        using var empty = await Document(await client.GetAsync("/api/accounts"));
         Assert.False(empty.RootElement.GetProperty("complete").GetBoolean());
 
         using var saved = await client.PostAsJsonAsync("/api/accounts", CosineTests.Accounts("spotify-id", "spotify-secret", "dj", "soulseek-pass",
@@ -34,7 +35,7 @@ public sealed class AccountsTests
         var savedText = await saved.Content.ReadAsStringAsync();
         Assert.DoesNotContain("soulseek-pass", savedText);
         Assert.DoesNotContain(StandIn.CosineApiKey, savedText);
-        using var view = await Json(await client.GetAsync("/api/accounts"));
+        using var view = await Document(await client.GetAsync("/api/accounts"));
         Assert.True(view.RootElement.GetProperty("complete").GetBoolean());
         Assert.True(view.RootElement.GetProperty("cosineClubHasKey").GetBoolean());
         Assert.Contains(StandIn.DiscogsToken, File.ReadAllText(env.SecretsPath));
@@ -45,7 +46,7 @@ public sealed class AccountsTests
         Assert.All(Services, s => Assert.Equal((s, "Worked"), (s, states[s])));
 
         (await client.PostAsJsonAsync("/api/accounts/clear", new { spotify = false, soulseek = true, discogs = false, beatport = true })).EnsureSuccessStatusCode();
-        using var cleared = await Json(await client.GetAsync("/api/accounts"));
+        using var cleared = await Document(await client.GetAsync("/api/accounts"));
         Assert.Equal(("", false), (cleared.RootElement.GetProperty("soulseekUsername").GetString(), cleared.RootElement.GetProperty("beatportHasPassword").GetBoolean()));
         using var soulseek = await client.PostAsync("/api/accounts/test/soulseek", null);
         Assert.Equal(HttpStatusCode.BadRequest, soulseek.StatusCode);
@@ -59,11 +60,8 @@ public sealed class AccountsTests
 
     private static async Task<Dictionary<string, string>> Health(HttpClient client)
     {
-        using var health = await Json(await client.GetAsync("/api/services/health"));
+        using var health = await Document(await client.GetAsync("/api/services/health"));
         return health.RootElement.GetProperty("services").EnumerateArray()
             .ToDictionary(s => s.GetProperty("service").GetString()!, s => s.GetProperty("state").GetString()!);
     }
-
-    private static async Task<JsonDocument> Json(HttpResponseMessage response) =>
-        JsonDocument.Parse(await response.Content.ReadAsStringAsync());
 }

@@ -19,18 +19,12 @@ public sealed class ArchiveSessionsTests
     [Fact]
     public async Task A_session_is_archived_and_restored_and_coded_names_are_migrated()
     {
-        using var standIns = new DownloadStandIns();
+        using var standIns = new StandInEnvironment();
         var url = standIns.Playlist("ArchiveSessions13ListA", "Archive Set",
             ("Nora Vale", "Glass River", true), ("Kite Harbor", "Paper Moons", true));
         using var app = new TempDashboard();
-        await DownloadStandIns.SaveAccountsAsync(app);
-        var (_, run) = await app.Json(HttpMethod.Post, "/api/sessions/run", new
-        {
-            name = "archive", targetKind = "playlist", target = new { playlistUrl = url }, filters = new { }, sessionName = "Archive",
-        });
-        var directory = run.GetProperty("queueResult").GetProperty("sessionDirectory").GetString()!;
+        var (directory, _) = await StandInEnvironment.RunPlaylistSessionAsync(app, url, "archive", "Archive");
         var session = "/api/sessions/" + Uri.EscapeDataString(Path.GetFileName(directory));
-        await DownloadStandIns.QueueWhenIdleAsync(app);
         await app.Json(HttpMethod.Post, $"{session}/lock", new { file = "Kite Harbor - Paper Moons.mp3", locked = true });
 
         // The plan tells while the queue still works on the session (its metadata step included).

@@ -16,18 +16,12 @@ public sealed class BrowseSessionsTests
     [Fact]
     public async Task Sessions_their_tracks_and_files_can_be_browsed()
     {
-        using var standIns = new DownloadStandIns();
+        using var standIns = new StandInEnvironment();
         var url = standIns.Playlist("BrowseSessions11ListAA", "Browse Set",
             ("Nora Vale", "Glass River", true), ("Kite Harbor", "Paper Moons", true));
         using var app = new TempDashboard();
-        await DownloadStandIns.SaveAccountsAsync(app);
-        var (_, run) = await app.Json(HttpMethod.Post, "/api/sessions/run", new
-        {
-            name = "browse", targetKind = "playlist", target = new { playlistUrl = url }, filters = new { }, sessionName = "Browse",
-        });
-        var directory = run.GetProperty("queueResult").GetProperty("sessionDirectory").GetString()!;
+        var (directory, _) = await StandInEnvironment.RunPlaylistSessionAsync(app, url, "browse", "Browse");
         var session = "/api/sessions/" + Uri.EscapeDataString(Path.GetFileName(directory));
-        await DownloadStandIns.QueueWhenIdleAsync(app);
 
         var (status, body) = await app.Json(HttpMethod.Get, "/api/sessions");
         Assert.Equal(HttpStatusCode.OK, status);

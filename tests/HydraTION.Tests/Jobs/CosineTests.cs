@@ -11,6 +11,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using HydraTION.Tests.Domain;
 using HydraTION.Tests.Start;
+using static HydraTION.Tests.Jobs.TempDashboard;
 
 namespace HydraTION.Tests.Jobs;
 
@@ -26,44 +27,49 @@ public sealed class CosineTests
         using var env = new StandInEnvironment();
         Mp3.Write(Path.Combine(env.VideoSource, "sampleVid01.mp3"), 2);
         Mp3.Write(Path.Combine(env.VideoSource, "sampleVid03.mp3"), 2);
-        using var factory = env.Start();
-        using var client = factory.CreateClient();
+        using var app = new TempDashboard();
+        Directory.CreateDirectory(Path.Combine(app.Root.FullName, ".music"));
+        File.WriteAllText(Path.Combine(app.Root.FullName, ".music", "settings.json"), JsonSerializer.Serialize(new
+        {
+            cosine = new { ytDlpPath = Path.Combine(AppContext.BaseDirectory, "stubs", "yt-dlp", "yt-dlp") },
+        }));
+        var client = app.Client;
 
         using var noKey = await client.GetAsync("/api/cosine/search?q=nova");
         Assert.Equal(HttpStatusCode.Unauthorized, noKey.StatusCode);
-        using (var refused = await Json(noKey))
+        using (var refused = await Document(noKey))
             Assert.Equal("HYD-030", refused.RootElement.GetProperty("code").GetString());
 
         (await client.PostAsJsonAsync("/api/accounts", Accounts(cosine: StandIn.CosineApiKey))).EnsureSuccessStatusCode();
-        using var found = await Json(await client.GetAsync("/api/cosine/search?q=nova"));
+        using var found = await Document(await client.GetAsync("/api/cosine/search?q=nova"));
         Assert.Equal(["Harbour Lights", "Salt Air"], found.RootElement.GetProperty("data").EnumerateArray().Select(t => t.GetProperty("title").GetString()));
-        using var card = await Json(await client.GetAsync($"/api/cosine/tracks/{Copper}"));
+        using var card = await Document(await client.GetAsync($"/api/cosine/tracks/{Copper}"));
         Assert.Equal("Kestrel Unit", card.RootElement.GetProperty("artist").GetString());
         using var unknown = await client.GetAsync("/api/cosine/tracks/no-such-track");
         Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
         Assert.Contains("cosine_unknown_track", await unknown.Content.ReadAsStringAsync());
-        using var similar = await Json(await client.GetAsync($"/api/cosine/tracks/{Harbour}/similar?limit=1"));
+        using var similar = await Document(await client.GetAsync($"/api/cosine/tracks/{Harbour}/similar?limit=1"));
         Assert.Equal("Salt Air", similar.RootElement.GetProperty("data").GetProperty("similarTracks")[0].GetProperty("title").GetString());
-        using var lookup = await Json(await client.GetAsync("/api/cosine/lookup?url=" + Uri.EscapeDataString("https://www.youtube.com/watch?v=sampleVid03")));
+        using var lookup = await Document(await client.GetAsync("/api/cosine/lookup?url=" + Uri.EscapeDataString("https://www.youtube.com/watch?v=sampleVid03")));
         Assert.Equal(Copper, lookup.RootElement.GetProperty("data")[0].GetProperty("id").GetString());
 
-        using var warmUp = await Json(await client.PostAsJsonAsync("/api/cosine/playlists", new { name = "Warm-up", isPublic = false }));
-        using var peak = await Json(await client.PostAsJsonAsync("/api/cosine/playlists", new { name = "Peak hour" }));
+        using var warmUp = await Document(await client.PostAsJsonAsync("/api/cosine/playlists", new { name = "Warm-up", isPublic = false }));
+        using var peak = await Document(await client.PostAsJsonAsync("/api/cosine/playlists", new { name = "Peak hour" }));
         var warmUpId = warmUp.RootElement.GetProperty("id").GetInt64();
         var peakId = peak.RootElement.GetProperty("id").GetInt64();
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/cosine/playlists", new { name = " " })).StatusCode);
         (await client.PostAsJsonAsync($"/api/cosine/playlists/{warmUpId}/tracks", new { trackId = Harbour })).EnsureSuccessStatusCode();
         (await client.PostAsJsonAsync($"/api/cosine/playlists/{warmUpId}/tracks", new { trackId = Copper })).EnsureSuccessStatusCode();
         (await client.DeleteAsync($"/api/cosine/playlists/{warmUpId}/tracks/{Harbour}")).EnsureSuccessStatusCode();
-        using var detail = await Json(await client.GetAsync($"/api/cosine/playlists/{warmUpId}"));
+        using var detail = await Document(await client.GetAsync($"/api/cosine/playlists/{warmUpId}"));
         Assert.Equal([Copper], detail.RootElement.GetProperty("tracks").EnumerateArray().Select(t => t.GetProperty("id").GetString()));
         (await client.DeleteAsync($"/api/cosine/playlists/{peakId}")).EnsureSuccessStatusCode();
-        using var list = await Json(await client.GetAsync("/api/cosine/playlists"));
+        using var list = await Document(await client.GetAsync("/api/cosine/playlists"));
         Assert.Equal([warmUpId], list.RootElement.GetProperty("data").EnumerateArray().Select(p => p.GetProperty("id").GetInt64()));
 
         (await client.PostAsJsonAsync("/api/cosine/downloads", new { trackId = Harbour, artist = "Nova Drift", title = "Harbour Lights", sessionLabel = "job" })).EnsureSuccessStatusCode();
         (await client.PostAsJsonAsync("/api/cosine/downloads", new { videoUri = "https://www.youtube.com/watch?v=sampleVid03", artist = "Kestrel Unit", title = "Copper Wire", sessionLabel = "job" })).EnsureSuccessStatusCode();
-        using var third = await Json(await client.PostAsJsonAsync("/api/cosine/downloads", new { videoUri = "https://www.youtube.com/watch?v=sampleVid01", artist = "Nova Drift", title = "Again", sessionLabel = "job" }));
+        using var third = await Document(await client.PostAsJsonAsync("/api/cosine/downloads", new { videoUri = "https://www.youtube.com/watch?v=sampleVid01", artist = "Nova Drift", title = "Again", sessionLabel = "job" }));
         (await client.PostAsync($"/api/cosine/downloads/{third.RootElement.GetProperty("id").GetString()}/cancel", null)).EnsureSuccessStatusCode();
         Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync("/api/cosine/downloads/no-such-job/cancel", null)).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/cosine/downloads", new { artist = "", title = "" })).StatusCode);
@@ -73,7 +79,7 @@ public sealed class CosineTests
         foreach (var done in jobs.Where(j => j.GetProperty("state").GetString() == "Done"))
         {
             Assert.Equal(100, done.GetProperty("progress").GetDouble());
-            Assert.StartsWith(Path.Combine(env.Root, ".music", "quarantine"), done.GetProperty("sessionDirectory").GetString());
+            Assert.StartsWith(Path.Combine(app.Root.FullName, ".music", "quarantine"), done.GetProperty("sessionDirectory").GetString());
             Assert.True(File.Exists(Path.Combine(done.GetProperty("sessionDirectory").GetString()!, done.GetProperty("fileName").GetString()!)));
         }
         (await client.PostAsync("/api/cosine/downloads/clear-finished", null)).EnsureSuccessStatusCode();
@@ -100,10 +106,7 @@ public sealed class CosineTests
 
     private static async Task<List<JsonElement>> Downloads(HttpClient client)
     {
-        using var status = await Json(await client.GetAsync("/api/cosine/status"));
+        using var status = await Document(await client.GetAsync("/api/cosine/status"));
         return status.RootElement.GetProperty("downloads").EnumerateArray().Select(j => j.Clone()).ToList();
     }
-
-    private static async Task<JsonDocument> Json(HttpResponseMessage response) =>
-        JsonDocument.Parse(await response.Content.ReadAsStringAsync());
 }

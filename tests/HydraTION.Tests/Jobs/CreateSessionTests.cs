@@ -19,11 +19,11 @@ public sealed class CreateSessionTests
     [Fact]
     public async Task A_playlist_session_downloads_what_the_network_shares()
     {
-        using var standIns = new DownloadStandIns();
+        using var standIns = new StandInEnvironment();
         var url = standIns.Playlist("FridaySet18PlaylistAAA", "Friday Set",
             ("Nora Vale", "Glass River", true), ("Kite Harbor", "Paper Moons", true), ("Moss Engine", "Silent Orbit", false));
         using var app = new TempDashboard();
-        await DownloadStandIns.SaveAccountsAsync(app);
+        await StandInEnvironment.SaveAccountsAsync(app);
 
         var (status, body) = await app.Json(HttpMethod.Post, "/api/playlist/resolve", new { playlistUrl = url });
         Assert.Equal(HttpStatusCode.OK, status);
@@ -42,7 +42,7 @@ public sealed class CreateSessionTests
         Assert.Equal(directory, body.GetProperty("session").GetProperty("sessionDirectory").GetString());
         Assert.Equal(3, body.GetProperty("queueResult").GetProperty("added").GetInt32());
 
-        var queue = await DownloadStandIns.QueueWhenIdleAsync(app);
+        var queue = await StandInEnvironment.QueueWhenIdleAsync(app);
         var states = queue.GetProperty("items").EnumerateArray().Where(i => i.GetProperty("kind").GetString() == "Download")
             .ToDictionary(i => i.GetProperty("title").GetString()!, i => i.GetProperty("state").GetString());
         Assert.Equal(("Downloaded", "Downloaded", "NotFound"), (states["Glass River"], states["Paper Moons"], states["Silent Orbit"]));
@@ -65,7 +65,7 @@ public sealed class CreateSessionTests
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.Equal(template.GetProperty("id").GetInt64(), body.GetProperty("session").GetProperty("templateId").GetInt64());
         Assert.EndsWith("_Saturday", body.GetProperty("session").GetProperty("sessionDirectory").GetString());
-        await DownloadStandIns.QueueWhenIdleAsync(app);
+        await StandInEnvironment.QueueWhenIdleAsync(app);
 
         var csv = Convert.ToBase64String(Encoding.UTF8.GetBytes(
             "title,artist,duration\r\nGlass River,Nora Vale,0:05\r\nPaper Moons,Kite Harbor,0:06\r\nGlass River,Nora Vale,0:05\r\n,Nobody,0:05\r\n"));
@@ -81,7 +81,7 @@ public sealed class CreateSessionTests
         Assert.Equal((HttpStatusCode.OK, 2), (status, body.GetProperty("entries").GetInt32()));
         (status, body) = await app.Json(HttpMethod.Post, $"/api/sessions/{body.GetProperty("folder").GetString()}/redownload", new { });
         Assert.Equal((HttpStatusCode.OK, 2), (status, body.GetProperty("added").GetInt32()));
-        await DownloadStandIns.QueueWhenIdleAsync(app);
+        await StandInEnvironment.QueueWhenIdleAsync(app);
         Assert.True(File.Exists(Path.Combine(body.GetProperty("sessionDirectory").GetString()!, "Kite Harbor - Paper Moons.mp3")));
     }
 }

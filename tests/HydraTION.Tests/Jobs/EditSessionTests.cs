@@ -20,18 +20,12 @@ public sealed class EditSessionTests
     [Fact]
     public async Task A_session_is_updated_and_its_tracks_edited()
     {
-        using var standIns = new DownloadStandIns();
+        using var standIns = new StandInEnvironment();
         const string id = "EditSession20PlaylistA";
         var url = standIns.Playlist(id, "Edit Set", ("Nora Vale", "Glass River", true), ("Kite Harbor", "Paper Moons", true));
         using var app = new TempDashboard();
-        await DownloadStandIns.SaveAccountsAsync(app);
-        var (_, run) = await app.Json(HttpMethod.Post, "/api/sessions/run", new
-        {
-            name = "edit", targetKind = "playlist", target = new { playlistUrl = url }, filters = new { }, sessionName = "Edit",
-        });
-        var directory = run.GetProperty("queueResult").GetProperty("sessionDirectory").GetString()!;
+        var (directory, run) = await StandInEnvironment.RunPlaylistSessionAsync(app, url, "edit", "Edit");
         var session = "/api/sessions/" + Uri.EscapeDataString(Path.GetFileName(directory));
-        await DownloadStandIns.QueueWhenIdleAsync(app);
         const string glass = "Nora Vale - Glass River.mp3", paper = "Kite Harbor - Paper Moons.mp3";
 
         standIns.Playlist(id, "Edit Set", ("Nora Vale", "Glass River", true), ("Kite Harbor", "Paper Moons", true), ("Moss Engine", "Silent Orbit", false));
@@ -79,7 +73,7 @@ public sealed class EditSessionTests
 
         (_, body) = await app.Json(HttpMethod.Post, $"{session}/redownload", new { scope = "missing" });
         Assert.Equal(1, body.GetProperty("added").GetInt32());
-        await DownloadStandIns.QueueWhenIdleAsync(app);
+        await StandInEnvironment.QueueWhenIdleAsync(app);
         (status, body) = await app.Json(HttpMethod.Post, $"{session}/definition", new { spotifyId = id + "-2", title = "Silent Orbit", artist = "Moss Engine", newTitle = "Silent Orbit (Extended)", newArtist = "Moss Engine" });
         Assert.Equal((HttpStatusCode.OK, true), (status, body.GetProperty("changed").GetBoolean()));
 

@@ -14,6 +14,7 @@ using EvdaVo.HydraTION.Dashboard.Services;
 using EvdaVo.HydraTION.KnownErrors;
 using HydraTION.Tests.Start;
 using Microsoft.AspNetCore.Http;
+using static HydraTION.Tests.Jobs.TempDashboard;
 
 namespace HydraTION.Tests.Jobs;
 
@@ -27,13 +28,13 @@ public sealed class ErrorReportsTests
         {
             ["CreatorMessage:Url"] = StandIn.Url, ["CreatorMessage:AccessKey"] = StandIn.CreatorMessageKey,
         });
-        using var factory = env.Start();
-        using var client = factory.CreateClient();
+        using var app = new TempDashboard();
+        var client = app.Client;
         var title = KnownErrorCatalog.LoadEmbedded().Entries.Single(e => e.Code == "HYD-030").Title;
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/cosine/search?q=nova")).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/cosine/playlists")).StatusCode);
-        using var journal = await Json(await client.GetAsync("/api/errors"));
+        using var journal = await Document(await client.GetAsync("/api/errors"));
         var recent = journal.RootElement.GetProperty("recent").EnumerateArray().ToList();
         Assert.Equal(["GET /api/cosine/playlists", "GET /api/cosine/search"], recent.Select(o => o.GetProperty("location").GetString()).Order());
         Assert.All(recent, o => Assert.Equal(title, o.GetProperty("title").GetString()));
@@ -42,19 +43,19 @@ public sealed class ErrorReportsTests
 
         (await client.PostAsJsonAsync($"/api/errors/{searchId}/user-input", new { kind = "blokuje-funkcje", description = "Search fails" })).EnsureSuccessStatusCode();
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync($"/api/errors/{searchId}/user-input", new { kind = "no-such-kind", description = "x" })).StatusCode);
-        using var dismissed = await Json(await client.PostAsync($"/api/errors/{pendingId}/dismiss", null));
+        using var dismissed = await Document(await client.PostAsync($"/api/errors/{pendingId}/dismiss", null));
         Assert.True(dismissed.RootElement.GetProperty("ok").GetBoolean());
-        using var after = await Json(await client.GetAsync("/api/errors"));
+        using var after = await Document(await client.GetAsync("/api/errors"));
         Assert.DoesNotContain(after.RootElement.GetProperty("pending").EnumerateArray(), o => o.GetProperty("id").GetString() == pendingId);
         Assert.Contains(after.RootElement.GetProperty("recent").EnumerateArray(), o => o.GetProperty("userDescription").GetString() == "Search fails");
 
-        using var report = await Json(await client.PostAsync($"/api/errors/{searchId}/report", null));
+        using var report = await Document(await client.PostAsync($"/api/errors/{searchId}/report", null));
         Assert.True(report.RootElement.GetProperty("sent").GetBoolean());
         Assert.True(File.Exists(Path.Combine(report.RootElement.GetProperty("folder").GetString()!, report.RootElement.GetProperty("file").GetString()!)));
         Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync($"/api/errors/{searchId}/report/mail", null)).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync($"/api/errors/{searchId}/report/reveal", null)).StatusCode);
 
-        using var sent = await Json(await client.PostAsJsonAsync("/api/wiadomosc-do-tworcy", new { message = "Thanks for the Cosine panel", contact = "dj@example.org" }));
+        using var sent = await Document(await client.PostAsJsonAsync("/api/wiadomosc-do-tworcy", new { message = "Thanks for the Cosine panel", contact = "dj@example.org" }));
         Assert.True(sent.RootElement.GetProperty("sent").GetBoolean());
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/wiadomosc-do-tworcy", new { message = "  " })).StatusCode);
         var received = await Received();
@@ -87,10 +88,7 @@ public sealed class ErrorReportsTests
         using var http = new HttpClient();
         using var request = new HttpRequestMessage(HttpMethod.Get, StandIn.Url + "/api/creator-message");
         request.Headers.Add("X-Dashboard-Secret", StandIn.CreatorMessageKey);
-        using var records = await Json(await http.SendAsync(request));
+        using var records = await Document(await http.SendAsync(request));
         return records.RootElement.EnumerateArray().Select(r => r.GetProperty("message").GetString()!).ToList();
     }
-
-    private static async Task<JsonDocument> Json(HttpResponseMessage response) =>
-        JsonDocument.Parse(await response.Content.ReadAsStringAsync());
 }

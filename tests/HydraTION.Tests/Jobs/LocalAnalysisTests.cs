@@ -4,11 +4,11 @@
  * HYDRATION_HOME: the status names the setup script, the install runs it, the waveform peaks of a
  * WAV made here are computed once and then answered from the cache, and a metadata refresh gets BPM
  * and key from the local-analysis provider. When the setup script fails (HYDRATION_HOME under a
- * plain file, where it cannot make the venv) the install answers analysis_install_failed. Wav
- * writes a mono 16-bit click track at a given tempo.
+ * plain file, where it cannot make the venv) the install answers analysis_install_failed.
  */
 using System.Net;
 using System.Runtime.CompilerServices;
+using HydraTION.Tests.Domain;
 using HydraTION.Tests.Start;
 
 namespace HydraTION.Tests.Jobs;
@@ -16,24 +16,21 @@ namespace HydraTION.Tests.Jobs;
 [Collection(nameof(StartCollection))]
 public sealed class LocalAnalysisTests : IDisposable
 {
-    private static readonly string[] Variables =
-        ["MELDALIX_HYDRATION_ANALYSIS_ROOT", "MELDALIX_HYDRATION_SETUP_SCRIPT", "HYDRATION_HOME", "Metadata__MusicBrainzBaseUrl"];
-
-    private readonly Dictionary<string, string?> _saved = Variables.ToDictionary(v => v, Environment.GetEnvironmentVariable);
+    private readonly EnvironmentVariables _variables = new();
     private readonly DirectoryInfo _home = Directory.CreateTempSubdirectory("hydration-home-");
 
     public LocalAnalysisTests()
     {
         var analysis = Path.Combine(RepoRoot(), "stubs", "analysis");
-        Environment.SetEnvironmentVariable("MELDALIX_HYDRATION_ANALYSIS_ROOT", analysis);
-        Environment.SetEnvironmentVariable("MELDALIX_HYDRATION_SETUP_SCRIPT", Path.Combine(analysis, "setup.sh"));
-        Environment.SetEnvironmentVariable("HYDRATION_HOME", _home.FullName);
-        Environment.SetEnvironmentVariable("Metadata__MusicBrainzBaseUrl", StandIn.Url + "/musicbrainz/ws/2");
+        _variables.Set("MELDALIX_HYDRATION_ANALYSIS_ROOT", analysis);
+        _variables.Set("MELDALIX_HYDRATION_SETUP_SCRIPT", Path.Combine(analysis, "setup.sh"));
+        _variables.Set("HYDRATION_HOME", _home.FullName);
+        _variables.Set("Metadata__MusicBrainzBaseUrl", StandIn.Url + "/musicbrainz/ws/2");
     }
 
     public void Dispose()
     {
-        foreach (var (name, value) in _saved) Environment.SetEnvironmentVariable(name, value);
+        _variables.Dispose();
         _home.Delete(recursive: true);
     }
 
@@ -82,7 +79,7 @@ public sealed class LocalAnalysisTests : IDisposable
     {
         var plainFile = Path.Combine(_home.FullName, "not-a-folder");
         File.WriteAllText(plainFile, "");
-        Environment.SetEnvironmentVariable("HYDRATION_HOME", Path.Combine(plainFile, "home"));
+        _variables.Set("HYDRATION_HOME", Path.Combine(plainFile, "home"));
         using var app = new TempDashboard();
 
         var (status, body) = await app.Json(HttpMethod.Post, "/api/analysis/install");
@@ -94,26 +91,4 @@ public sealed class LocalAnalysisTests : IDisposable
 
     private static string RepoRoot([CallerFilePath] string source = "") =>
         Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "..", "..", ".."));
-}
-
-internal static class Wav
-{
-    /// <summary>A decaying low click on every beat over a quiet tone, 22 050 Hz mono, 16-bit.</summary>
-    public static void Write(string path, double bpm, int seconds)
-    {
-        const int rate = 22050;
-        var samples = rate * seconds;
-        using var writer = new BinaryWriter(File.Create(path));
-        writer.Write("RIFF"u8); writer.Write(36 + samples * 2); writer.Write("WAVE"u8);
-        writer.Write("fmt "u8); writer.Write(16); writer.Write((short)1); writer.Write((short)1);
-        writer.Write(rate); writer.Write(rate * 2); writer.Write((short)2); writer.Write((short)16);
-        writer.Write("data"u8); writer.Write(samples * 2);
-        for (var i = 0; i < samples; i++)
-        {
-            var t = (double)i / rate;
-            var sinceBeat = t % (60 / bpm);
-            var x = 0.3 * Math.Sin(2 * Math.PI * 220 * t) + 0.6 * Math.Exp(-sinceBeat * 30) * Math.Sin(2 * Math.PI * 60 * t);
-            writer.Write((short)(Math.Clamp(x, -1, 1) * short.MaxValue));
-        }
-    }
 }

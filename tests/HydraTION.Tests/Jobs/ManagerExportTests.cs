@@ -13,29 +13,18 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using HydraTION.Tests.Domain;
 using HydraTION.Tests.Start;
-using Microsoft.AspNetCore.Mvc.Testing;
 
 namespace HydraTION.Tests.Jobs;
 
 [Collection(nameof(StartCollection))]
-public sealed class ManagerExportTests : IDisposable
+public sealed class ManagerExportTests
 {
-    private static readonly string[] Variables =
-        ["HYDRATION_ROOT", "License__ServerUrl", "License__SubscriptionEnforcement", "MELDALIX_MANAGER_LEGACY"];
-    private readonly Dictionary<string, string?> _saved = Variables.ToDictionary(v => v, Environment.GetEnvironmentVariable);
-    private readonly TempFolder _dir = new();
-
-    public void Dispose()
-    {
-        foreach (var (name, value) in _saved) Environment.SetEnvironmentVariable(name, value);
-        _dir.Dispose();
-    }
-
     [Fact]
     public async Task Files_are_registered_and_leave_the_session()
     {
-        var root = _dir.Sub("root");
-        var session = _dir.Sub("root", ".music", "quarantine", "M1");
+        using var app = new TempDashboard(("MELDALIX_MANAGER_LEGACY", "on"));
+        var root = app.Root.FullName;
+        var session = Directory.CreateDirectory(Path.Combine(root, ".music", "quarantine", "M1")).FullName;
         var artist = "Artist " + Guid.NewGuid().ToString("N")[..8];
         Mp3.Write(Path.Combine(session, artist + " - One.mp3"), 3);
         Mp3.Write(Path.Combine(session, artist + " - Two.mp3"), 4);
@@ -48,12 +37,7 @@ public sealed class ManagerExportTests : IDisposable
             export = new { managerBaseUrl = managerUrl },
         }));
         Settings(StandIn.Url);
-        Environment.SetEnvironmentVariable("HYDRATION_ROOT", root);
-        Environment.SetEnvironmentVariable("License__ServerUrl", StandIn.Url);
-        Environment.SetEnvironmentVariable("License__SubscriptionEnforcement", null);
-        Environment.SetEnvironmentVariable("MELDALIX_MANAGER_LEGACY", "on");
-        using var factory = new WebApplicationFactory<Program>();
-        using var client = factory.CreateClient();
+        var client = app.Client;
         var body = new { files = new[] { artist + " - One.mp3", artist + " - Taken.mp3", artist + " - Two.mp3" } };
 
         using var unknown = await client.PostAsJsonAsync("/api/sessions/NoSuchSession/export-to-manager", body);

@@ -18,11 +18,11 @@ public sealed class QueueControlTests
     [Fact]
     public async Task Queued_items_are_reordered_cancelled_and_cleared_while_events_stream()
     {
-        using var standIns = new DownloadStandIns();
+        using var standIns = new StandInEnvironment();
         var url = standIns.Playlist("QueueJob19PlaylistBBBB", "Queue Set",
             Enumerable.Range(0, 8).Select(i => ("Moss Engine", $"Queue Song {(char)('A' + i)}", true)).ToArray());
         using var app = new TempDashboard();
-        await DownloadStandIns.SaveAccountsAsync(app);
+        await StandInEnvironment.SaveAccountsAsync(app);
 
         var (status, body) = await app.Json(HttpMethod.Put, "/api/queue/settings", new { parallelism = 20, autoMetadata = false });
         Assert.Equal((8, false), (body.GetProperty("parallelism").GetInt32(), body.GetProperty("autoMetadata").GetBoolean()));
@@ -50,7 +50,7 @@ public sealed class QueueControlTests
 
         (status, _) = await app.Json(HttpMethod.Post, "/api/queue/cancel-all");
         Assert.Equal(HttpStatusCode.OK, status);
-        items = Items(await DownloadStandIns.QueueWhenIdleAsync(app));
+        items = Items(await StandInEnvironment.QueueWhenIdleAsync(app));
         Assert.Contains(items, i => i.GetProperty("state").GetString() == "Cancelled");
         Assert.Equal(HttpStatusCode.OK, (await app.Json(HttpMethod.Post, $"/api/queue/{ids[7]}/remove")).Status);
         Assert.DoesNotContain(Items(await Snapshot(app)), i => i.GetProperty("id").GetString() == ids[7]);

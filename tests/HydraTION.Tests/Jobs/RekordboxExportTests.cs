@@ -14,29 +14,24 @@ using EvdaVo.HydraTION.Export;
 using EvdaVo.HydraTION.Models;
 using HydraTION.Tests.Domain;
 using HydraTION.Tests.Start;
-using Microsoft.AspNetCore.Mvc.Testing;
+using static HydraTION.Tests.Jobs.TempDashboard;
 
 namespace HydraTION.Tests.Jobs;
 
 [Collection(nameof(StartCollection))]
 public sealed class RekordboxExportTests : IDisposable
 {
-    private static readonly string[] Variables = ["HYDRATION_ROOT", "License__ServerUrl", "License__SubscriptionEnforcement"];
-    private readonly Dictionary<string, string?> _saved = Variables.ToDictionary(v => v, Environment.GetEnvironmentVariable);
     private readonly TempFolder _dir = new();
 
-    public void Dispose()
-    {
-        foreach (var (name, value) in _saved) Environment.SetEnvironmentVariable(name, value);
-        _dir.Dispose();
-    }
+    public void Dispose() => _dir.Dispose();
 
     [Fact]
     public async Task Preview_export_xml_and_reveal()
     {
-        var root = _dir.Sub("root");
+        using var app = new TempDashboard();
+        var root = app.Root.FullName;
         var collection = _dir.Sub("rekordbox");
-        var session = _dir.Sub("root", ".music", "quarantine", "S1");
+        var session = Directory.CreateDirectory(Path.Combine(root, ".music", "quarantine", "S1")).FullName;
         Mp3.Write(Path.Combine(session, "Artist A - One.mp3"), 3);
         Mp3.Write(Path.Combine(session, "Artist B - Two.mp3"), 4);
         Mp3.Write(Path.Combine(session, "K__Artist C - Three.mp3"), 5);
@@ -50,20 +45,16 @@ public sealed class RekordboxExportTests : IDisposable
             fieldPriorities = new { }, tags = Array.Empty<string>(), kreacje = Array.Empty<object>(), djingStyles = Array.Empty<object>(),
             export = new { collectionDirectory = collection, managerBaseUrl = StandIn.Url },
         }));
-        Environment.SetEnvironmentVariable("HYDRATION_ROOT", root);
-        Environment.SetEnvironmentVariable("License__ServerUrl", StandIn.Url);
-        Environment.SetEnvironmentVariable("License__SubscriptionEnforcement", null);
-        using var factory = new WebApplicationFactory<Program>();
-        using var client = factory.CreateClient();
+        var client = app.Client;
         var body = new { session = "S1", files = new[] { "Artist A - One.mp3", "Artist B - Two.mp3", "K__Artist C - Three.mp3" } };
 
-        using var preview = await Json(await client.PostAsJsonAsync("/api/export/rekordbox/preview", body));
+        using var preview = await Document(await client.PostAsJsonAsync("/api/export/rekordbox/preview", body));
         Assert.Equal((3, 2), (preview.RootElement.GetProperty("selected").GetInt32(), preview.RootElement.GetProperty("toExport").GetInt32()));
         Assert.Equal("not_exportable_prefix", preview.RootElement.GetProperty("skipped")[0].GetProperty("code").GetString());
         Assert.Equal(1, preview.RootElement.GetProperty("notes").GetProperty("mp3Rating").GetInt32());
         Assert.Empty(Directory.EnumerateFiles(collection));
 
-        using var export = await Json(await client.PostAsJsonAsync("/api/export/rekordbox", body));
+        using var export = await Document(await client.PostAsJsonAsync("/api/export/rekordbox", body));
         var codes = export.RootElement.GetProperty("results").EnumerateArray().Select(r => r.GetProperty("code").GetString());
         Assert.Equal(["ready_for_import", "ready_for_import", "not_exportable_prefix"], codes);
         using (var copy = TagLib.File.Create(Path.Combine(collection, "Artist A - One.mp3")))
@@ -71,7 +62,7 @@ public sealed class RekordboxExportTests : IDisposable
         Assert.NotNull(TrackMetadata.Read(Path.Combine(session, "Artist A - One.metadata.json"))!.ExportedAtUtc);
         Assert.False(File.Exists(Path.Combine(collection, "Artist C - Three.mp3")));
 
-        using var xml = await Json(await client.PostAsJsonAsync("/api/export/rekordbox/xml", new { }));
+        using var xml = await Document(await client.PostAsJsonAsync("/api/export/rekordbox/xml", new { }));
         Assert.True(xml.RootElement.GetProperty("xml_written").GetBoolean());
         var library = XDocument.Load(Directory.EnumerateFiles(collection, "*.xml").Single());
         Assert.Equal(["One", "Two"], library.Descendants("COLLECTION").Elements("TRACK").Select(t => (string)t.Attribute("Name")!).Order());
@@ -80,7 +71,7 @@ public sealed class RekordboxExportTests : IDisposable
         using var reveal = await client.PostAsJsonAsync("/api/export/rekordbox/reveal", new { });
         if (!OperatingSystem.IsMacOS())
             Assert.Equal((HttpStatusCode.BadRequest, "reveal_not_supported"),
-                (reveal.StatusCode, (await Json(reveal)).RootElement.GetProperty("code").GetString()));
+                (reveal.StatusCode, (await Document(reveal)).RootElement.GetProperty("code").GetString()));
     }
 
     [Fact]
@@ -119,7 +110,4 @@ public sealed class RekordboxExportTests : IDisposable
         Assert.Equal(("x2.mp3", "needs_decision", "source_changed", "x1.mp3"),
             (preview.Skipped[0].File, preview.Skipped[0].Code, preview.Skipped[0].Reason, preview.Skipped[0].Batch));
     }
-
-    private static async Task<JsonDocument> Json(HttpResponseMessage response)
-        => JsonDocument.Parse(await response.Content.ReadAsStringAsync());
 }

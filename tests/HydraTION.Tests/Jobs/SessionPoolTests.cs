@@ -18,25 +18,16 @@ public sealed class SessionPoolTests
     [Fact]
     public async Task Pool_entries_aliases_and_csv_import()
     {
-        var savedMax = Environment.GetEnvironmentVariable("MELDALIX_ALIAS_MAX_PER_TRACK");
-        try
-        {
-            using var standIns = new DownloadStandIns();
-            string playlist = standIns.Playlist("PoolJobPlaylist0000001", "Pool Job",
-                ("Orbital", "Halcyon", false), ("Orbital", "Chime", false), ("Orbital", "Belfast", false));
-            Environment.SetEnvironmentVariable("MELDALIX_ALIAS_MAX_PER_TRACK", "2");
-            using var app = new TempDashboard();
-            await Run(app, playlist);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("MELDALIX_ALIAS_MAX_PER_TRACK", savedMax);
-        }
+        using var standIns = new StandInEnvironment();
+        string playlist = standIns.Playlist("PoolJobPlaylist0000001", "Pool Job",
+            ("Orbital", "Halcyon", false), ("Orbital", "Chime", false), ("Orbital", "Belfast", false));
+        using var app = new TempDashboard(("MELDALIX_ALIAS_MAX_PER_TRACK", "2"));
+        await Run(app, playlist);
     }
 
     private static async Task Run(TempDashboard app, string playlist)
     {
-        await DownloadStandIns.SaveAccountsAsync(app);
+        await StandInEnvironment.SaveAccountsAsync(app);
         var (status, body) = await app.Json(HttpMethod.Post, "/api/sessions/run", new
         {
             name = "", targetKind = "playlist", target = new { playlistUrl = playlist },
@@ -45,7 +36,7 @@ public sealed class SessionPoolTests
         Assert.Equal(HttpStatusCode.OK, status);
         string name = Path.GetFileName(body.GetProperty("queueResult").GetProperty("sessionDirectory").GetString()!);
         string s = "/api/sessions/" + Uri.EscapeDataString(name) + "/pool";
-        await DownloadStandIns.QueueWhenIdleAsync(app);
+        await StandInEnvironment.QueueWhenIdleAsync(app);
 
         (status, body) = await app.Json(HttpMethod.Post, s + "/seed");
         Assert.Equal("AlreadySeeded", body.GetProperty("outcome").GetString());

@@ -1,37 +1,38 @@
 /*
  * The program as Main joins it (WebApplicationFactory<Program>) on a fresh temporary data folder
  * (HYDRATION_ROOT), with the licence server at the stand-in. The gate keeps the Debug build's own
- * default (observe), so state-changing routes run. The settings go in through the process
- * environment, so the tests using it share the start tests' non-parallel collection; Dispose puts
- * the variables back and removes the folder. Json sends a body and reads the answer; Services is
- * the host's container.
+ * default (observe), so state-changing routes run, unless the variables given (name, value) set it;
+ * they go in after the defaults. The settings go in through the process environment, so the tests
+ * using it share the start tests' non-parallel collection; Dispose puts the variables back and
+ * removes the folder. The host starts at the first use of Client or Services, so files put under
+ * Root before then are there at start. Json sends a body and reads the answer; Document reads an
+ * answer's body.
  */
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using HydraTION.Tests.Domain;
 using Microsoft.AspNetCore.Mvc.Testing;
 
 namespace HydraTION.Tests.Jobs;
 
 internal sealed class TempDashboard : IDisposable
 {
-    private static readonly string[] Variables =
-        ["HYDRATION_ROOT", "License__ServerUrl", "License__SubscriptionEnforcement"];
-
-    private readonly Dictionary<string, string?> _saved = Variables.ToDictionary(v => v, Environment.GetEnvironmentVariable);
+    private readonly EnvironmentVariables _variables = new();
     private readonly WebApplicationFactory<Program> _factory;
+    private HttpClient? _client;
 
     public DirectoryInfo Root { get; } = Directory.CreateTempSubdirectory("hydration-job-");
-    public HttpClient Client { get; }
+    public HttpClient Client => _client ??= _factory.CreateClient();
     public IServiceProvider Services => _factory.Services;
 
-    public TempDashboard()
+    public TempDashboard(params (string Name, string? Value)[] variables)
     {
-        Environment.SetEnvironmentVariable("HYDRATION_ROOT", Root.FullName);
-        Environment.SetEnvironmentVariable("License__ServerUrl", StandIn.Url);
-        Environment.SetEnvironmentVariable("License__SubscriptionEnforcement", null);
+        _variables.Set("HYDRATION_ROOT", Root.FullName);
+        _variables.Set("License__ServerUrl", StandIn.Url);
+        _variables.Set("License__SubscriptionEnforcement", null);
+        foreach (var (name, value) in variables) _variables.Set(name, value);
         _factory = new WebApplicationFactory<Program>();
-        Client = _factory.CreateClient();
     }
 
     public async Task<(HttpStatusCode Status, JsonElement Body)> Json(HttpMethod method, string url, object? body = null)
@@ -44,11 +45,14 @@ internal sealed class TempDashboard : IDisposable
         return (response.StatusCode, text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone());
     }
 
+    public static async Task<JsonDocument> Document(HttpResponseMessage response) =>
+        JsonDocument.Parse(await response.Content.ReadAsStringAsync());
+
     public void Dispose()
     {
-        Client.Dispose();
+        _client?.Dispose();
         _factory.Dispose();
-        foreach (var (name, value) in _saved) Environment.SetEnvironmentVariable(name, value);
+        _variables.Dispose();
         Root.Delete(recursive: true);
     }
 }

@@ -8,7 +8,6 @@
 using System.Net;
 using System.Text.Json;
 using HydraTION.Tests.Jobs;
-using Microsoft.AspNetCore.Mvc.Testing;
 
 namespace HydraTION.Tests.Start;
 
@@ -18,32 +17,14 @@ public sealed class StartCollection;
 [Collection(nameof(StartCollection))]
 public sealed class StartTests : IDisposable
 {
-    private static readonly string[] Variables =
-        ["HYDRATION_ROOT", "License__ServerUrl", "License__SubscriptionEnforcement"];
+    private readonly TempDashboard _app = new(("License__SubscriptionEnforcement", "enforce"));
 
-    private readonly Dictionary<string, string?> _saved = Variables.ToDictionary(v => v, Environment.GetEnvironmentVariable);
-    private readonly DirectoryInfo _root = Directory.CreateTempSubdirectory("hydration-start-");
-    private readonly WebApplicationFactory<Program> _factory;
-
-    public StartTests()
-    {
-        Environment.SetEnvironmentVariable("HYDRATION_ROOT", _root.FullName);
-        Environment.SetEnvironmentVariable("License__ServerUrl", StandIn.Url);
-        Environment.SetEnvironmentVariable("License__SubscriptionEnforcement", "enforce");
-        _factory = new WebApplicationFactory<Program>();
-    }
-
-    public void Dispose()
-    {
-        _factory.Dispose();
-        foreach (var (name, value) in _saved) Environment.SetEnvironmentVariable(name, value);
-        _root.Delete(recursive: true);
-    }
+    public void Dispose() => _app.Dispose();
 
     [Fact]
     public async Task The_dashboard_page_answers()
     {
-        using var client = _factory.CreateClient();
+        var client = _app.Client;
 
         using var response = await client.GetAsync("/");
 
@@ -55,21 +36,21 @@ public sealed class StartTests : IDisposable
     [Fact]
     public async Task The_status_answers_with_the_data_folder()
     {
-        using var client = _factory.CreateClient();
+        var client = _app.Client;
 
         using var response = await client.GetAsync("/api/status");
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         using var status = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
         Assert.True(status.RootElement.GetProperty("queue_enabled").GetBoolean());
-        Assert.StartsWith(_root.FullName, status.RootElement.GetProperty("downloads_root").GetString());
-        Assert.True(File.Exists(Path.Combine(_root.FullName, ".music", "downloader.sqlite")));
+        Assert.StartsWith(_app.Root.FullName, status.RootElement.GetProperty("downloads_root").GetString());
+        Assert.True(File.Exists(Path.Combine(_app.Root.FullName, ".music", "downloader.sqlite")));
     }
 
     [Fact]
     public async Task A_state_changing_route_needs_a_licence()
     {
-        using var client = _factory.CreateClient();
+        var client = _app.Client;
 
         using var response = await client.PostAsync("/api/sessions/run",
             new StringContent("{}", System.Text.Encoding.UTF8, "application/json"));

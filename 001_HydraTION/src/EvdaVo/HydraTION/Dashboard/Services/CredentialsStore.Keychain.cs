@@ -1,8 +1,8 @@
 /*
  * The keychain half of CredentialsStore: the lock state the keychain reported when the store was
  * first asked about it after the startup overlay, as shown in the startup line and used for the
- * accounts view's locked flag. Outside macOS there is no keychain, so the answer is "off"; the
- * same holds for a store built without a vault.
+ * accounts view's locked flag. A store built without a vault (always so outside macOS, where
+ * KeychainPolicy makes none) answers "off".
  */
 using EvdaVo.HydraTION.Secrets;
 
@@ -21,5 +21,5 @@ public sealed partial class CredentialsStore
     /// Locked), or Unknown when the vault has not probed.
     /// </summary>
     public string KeychainProbeAtStart => _keychainProbeAtStart ??=
-        !OperatingSystem.IsMacOS() || _vault is null ? "off" : (ProbeNow() ?? KeychainLockState.Unknown).ToString();
+        _vault is null ? "off" : (ProbeNow() ?? KeychainLockState.Unknown).ToString();
 }
