@@ -7,7 +7,8 @@
  * transfer per peer at a time, into the session folder (a replacement goes beside the kept file
  * through PlaceReplacement). Success writes the index, the track and source rows, the pool round
  * and optionally a metadata job; a disk write failure pauses the queue; when every candidate fails
- * the row goes back to Pending until TransferFailureMax is reached. Both steps release their slot
+ * the row goes back to Pending until TransferFailureMax is reached. A row whose token was cancelled
+ * ends Cancelled, whatever the search or the transfer returned. Both steps release their slot
  * counter when they end.
  */
 using System.Security.Cryptography;
@@ -50,6 +51,7 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
                 lock (_lock)
                 {
                     if (item.State != QueueState.Searching) return;
+                    ct.ThrowIfCancellationRequested();
                     item.Candidates = candidates;
                     item.AliasId = attempt.AliasId;
                     item.State = QueueState.WaitingSlot;
@@ -63,7 +65,9 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
             bool settled;
             lock (_lock)
             {
-                // A row cancelled meanwhile keeps its final state.
+                // A row cancelled meanwhile keeps its final state; one whose token was cancelled
+                // ends Cancelled.
+                ct.ThrowIfCancellationRequested();
                 settled = item.State == QueueState.Searching;
                 if (settled)
                 {
@@ -159,6 +163,7 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
                         }
                         if (changed) _report(new EngineEvent("Queue"));
                     });
+                    ct.ThrowIfCancellationRequested();
                     partial = null;
                 }
                 catch (Exception ex) when (!ct.IsCancellationRequested)
@@ -220,6 +225,7 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
             lock (_lock)
             {
                 if (item.State != QueueState.Downloading) return;
+                ct.ThrowIfCancellationRequested();
                 counter = ++item.Retries;
                 final = counter >= TransferFailureMax;
                 item.Peer = null;

@@ -1,7 +1,9 @@
 /*
  * The download queue end to end against the Soulseek stand-in: the engine is built the way the
  * dashboard's queue host builds it, a one-track playlist is enqueued, and the track is searched for,
- * downloaded into the session folder and recorded in the database with its accepted source.
+ * downloaded into the session folder and recorded in the database with its accepted source. A
+ * cancel that lands as a search or a transfer returns (found, not found, transferred) ends the row
+ * Cancelled with the queue's text, and nothing is downloaded.
  */
 using System.Security.Cryptography;
 using EvdaVo.HydraTION.Data;
@@ -23,14 +25,7 @@ public sealed class QueueEngineTests
         variables.Set("SOULSEEK_STANDIN_SHARE", Path.Combine(dir.Path, "share"));
         var track = new PlaylistTrack("Song", ["Artist"], TimeSpan.FromSeconds(5), "sp1", "Set", "https://open.spotify.com/playlist/set");
 
-        var engine = new DownloadQueueEngine(
-            credentials: new DownloaderCredentials("spotify-id", "spotify-secret", "user", "password"),
-            quarantineRoot: dir.Sub("quarantine"),
-            report: _ => { },
-            playlistLoader: (_, _) => Task.FromResult(new List<PlaylistTrack> { track }),
-            databasePath: databasePath,
-            allowUnit: _ => true,
-            soulseekCredentials: () => ("user", "password"));
+        var engine = NewEngine(dir, [track]);
         EnqueueResult enqueued;
         IReadOnlyList<QueueItemSnapshot> items;
         try
@@ -57,5 +52,77 @@ public sealed class QueueEngineTests
         Assert.Equal(SHA256.HashData(File.ReadAllBytes(downloaded)), row.ContentHash);
         var source = read.TrackSources.Single(s => s.Id == row.AcceptedSourceId);
         Assert.Equal(("materialized", downloaded), (source.State, source.FilePath));
+    }
+
+    [Fact]
+    public async Task A_cancel_that_lands_as_a_search_or_transfer_returns_ends_the_row_cancelled()
+    {
+        using var dir = new TempFolder();
+        using (dir.Database(out _)) { }
+        Mp3.Write(Path.Combine(dir.Sub("share", "Artist"), "Artist - Found.mp3"));
+        Mp3.Write(Path.Combine(dir.Sub("share", "Artist"), "Artist - Sent.mp3"));
+        using var variables = new EnvironmentVariables();
+        variables.Set("SOULSEEK_STANDIN_SHARE", Path.Combine(dir.Path, "share"));
+        var tracks = new[] { "Found", "Missing", "Sent" }
+            .Select(title => new PlaylistTrack(title, ["Artist"], TimeSpan.FromSeconds(5), "sp-" + title, "Set", "https://open.spotify.com/playlist/set"))
+            .ToList();
+        DownloadQueueEngine? engine = null;
+        void CancelRow(string title) => engine!.Cancel(engine.Snapshot().Single(i => i.Title == title).Id);
+        engine = NewEngine(dir, tracks, _ => new CancelOnReturn(new SoulseekDownloadService(), CancelRow));
+        EnqueueResult enqueued;
+        IReadOnlyList<QueueItemSnapshot> items;
+        try
+        {
+            enqueued = await engine.EnqueuePlaylistAsync(new DownloadRequest("https://open.spotify.com/playlist/set", "Set", QualityFilter.Default));
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+            while (!engine.IsIdle) await Task.Delay(100, timeout.Token);
+            items = engine.Snapshot();
+        }
+        finally
+        {
+            await engine.DisposeAsync();
+        }
+
+        Assert.All(items, i => Assert.Equal((QueueState.Cancelled, "msg.queue.cancelled"), (i.State, i.MessageKey)));
+        Assert.Empty(Directory.GetFiles(enqueued.SessionDirectory, "*.mp3", SearchOption.AllDirectories));
+    }
+
+    private static DownloadQueueEngine NewEngine(TempFolder dir, List<PlaylistTrack> tracks,
+        Func<QualityFilter, ISoulseekDownloadService>? soulseekFactory = null) => new(
+            credentials: new DownloaderCredentials("spotify-id", "spotify-secret", "user", "password"),
+            quarantineRoot: dir.Sub("quarantine"),
+            report: _ => { },
+            soulseekFactory: soulseekFactory,
+            playlistLoader: (_, _) => Task.FromResult(tracks),
+            databasePath: Path.Combine(dir.Path, "downloader.db"),
+            allowUnit: _ => true,
+            soulseekCredentials: () => ("user", "password"));
+
+    /// <summary>
+    /// The stand-in's search and transfer, which cancel the row just as they return: "Sent" once
+    /// its file is transferred, the others once their search is answered.
+    /// </summary>
+    private sealed class CancelOnReturn(SoulseekDownloadService inner, Action<string> cancel) : ISoulseekDownloadService
+    {
+        public Task ConnectAsync(string username, string password) => inner.ConnectAsync(username, password);
+        public bool IsConnected => inner.IsConnected;
+        public int? WishlistIntervalSeconds => inner.WishlistIntervalSeconds;
+        public ValueTask DisposeAsync() => inner.DisposeAsync();
+        public Task<SearchAttemptResult> FindWishlistCandidatesAsync(PlaylistTrack track, CancellationToken cancellationToken = default, QualityFilter? filter = null)
+            => inner.FindWishlistCandidatesAsync(track, cancellationToken, filter);
+
+        public async Task<SearchAttemptResult> FindCandidatesAsync(PlaylistTrack track, CancellationToken cancellationToken = default, QualityFilter? filter = null)
+        {
+            var found = await inner.FindCandidatesAsync(track, cancellationToken, filter);
+            if (track.Title != "Sent") cancel(track.Title);
+            return found;
+        }
+
+        public async Task DownloadAsync(SoulseekFileCandidate candidate, string destinationPath, CancellationToken cancellationToken = default,
+            Action<Soulseek.TransferStates, double>? onProgress = null)
+        {
+            await inner.DownloadAsync(candidate, destinationPath, cancellationToken, onProgress);
+            if (destinationPath.Contains("Sent")) cancel("Sent");
+        }
     }
 }
