@@ -132,7 +132,7 @@ public partial class Program
         /// null, which gives a null name. Passing the template id links the new session to the
         /// template.
         /// </summary>
-        internal async Task<IResult> RunTemplateAsync(long id, TemplateRunBody body, CancellationToken ct)
+        internal async Task<IResult> RunTemplateAsync(long id, TemplateRunBody? body, CancellationToken ct)
         {
             using var db = OpenDashboardDb();
             var template = await db.SessionTemplates.FindAsync(new object[] { id }, ct);

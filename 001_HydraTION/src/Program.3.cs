@@ -102,6 +102,8 @@ public partial class Program
             : Path.Combine(repoRoot, "..", "EvdaVo.Analyzer");
         var analysisDecoder = new EvdaVo.HydraTION.Metadata.AnalysisDecoder(EvdaVo.HydraTION.Metadata.AnalysisDecoder.DefaultTempDirectory());
         var analyzer = new EvdaVo.HydraTION.Metadata.MeldalixAnalyzer(analysisRoot, AnalyzerOf, analyzerToken, decoder: analysisDecoder);
+        // Every local or cloud analysis outcome feeds the analysis health.
+        analyzer.RouteResult = serviceHealth.ReportAnalysis;
         var localAnalysis = new LocalAnalysisMetadataProvider(analysisRoot, analyzer);
 
         var metadataGate = new SemaphoreSlim(1, 1);

@@ -3,7 +3,8 @@
  * Soulseek stand-ins: a playlist link resolves to its tracks (an unknown playlist and a link of
  * another kind are refused), an ad hoc run saves its snapshot row and downloads the two shared
  * tracks into the session folder while the third ends NotFound, the tracks and the session show
- * them, a template run starts a session of its own, and a CSV is previewed (duplicates, rejected
+ * them, a template run starts a session of its own (named as asked, or after the playlist when the
+ * run has no body), and a CSV is previewed (duplicates, rejected
  * lines, a missing header, bad base64) and turned into a session whose tracks then download.
  */
 using System.Net;
@@ -65,6 +66,10 @@ public sealed class CreateSessionTests
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.Equal(template.GetProperty("id").GetInt64(), body.GetProperty("session").GetProperty("templateId").GetInt64());
         Assert.EndsWith("_Saturday", body.GetProperty("session").GetProperty("sessionDirectory").GetString());
+        await StandInEnvironment.QueueWhenIdleAsync(app);
+        (status, body) = await app.Json(HttpMethod.Post, $"/api/templates/{template.GetProperty("id").GetInt64()}/run");
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.EndsWith("_Friday Set", body.GetProperty("session").GetProperty("sessionDirectory").GetString());
         await StandInEnvironment.QueueWhenIdleAsync(app);
 
         var csv = Convert.ToBase64String(Encoding.UTF8.GetBytes(

@@ -3,8 +3,9 @@
  * stubs/analysis (MELDALIX_HYDRATION_ANALYSIS_ROOT, MELDALIX_HYDRATION_SETUP_SCRIPT) and a temporary
  * HYDRATION_HOME: the status names the setup script, the install runs it, the waveform peaks of a
  * WAV made here are computed once and then answered from the cache, and a metadata refresh gets BPM
- * and key from the local-analysis provider. When the setup script fails (HYDRATION_HOME under a
- * plain file, where it cannot make the venv) the install answers analysis_install_failed.
+ * and key from the local-analysis provider; the service health shows the analysis working, and its
+ * error once the analyser's python cannot import numpy. When the setup script fails (HYDRATION_HOME
+ * under a plain file, where it cannot make the venv) the install answers analysis_install_failed.
  */
 using System.Net;
 using System.Runtime.CompilerServices;
@@ -72,7 +73,24 @@ public sealed class LocalAnalysisTests : IDisposable
         Assert.Equal("Ok", local.GetProperty("status").GetString());
         Assert.Equal(90, local.GetProperty("fragment").GetProperty("bpm").GetDouble(), 1.0);
         Assert.NotNull(local.GetProperty("fragment").GetProperty("key").GetString());
+        Assert.Equal("Worked", (await AnalysisHealth(app)).GetProperty("state").GetString());
+
+        // An analyser python without numpy: the next analysis fails and the health shows its error.
+        var python = Path.Combine(_home.FullName, "venv", "bin", "python");
+        File.Delete(python);
+        File.WriteAllText(python, "#!/bin/sh\nexec /usr/bin/python3 -S \"$@\"\n");
+        File.SetUnixFileMode(python, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Wav.Write(Path.Combine(folder, "Late Tram - Blue Hour.wav"), 100, 12);
+        (status, _) = await app.Json(HttpMethod.Get, "/api/sessions/Beats/peaks?file=" + Uri.EscapeDataString("Late Tram - Blue Hour.wav"));
+        Assert.NotEqual(HttpStatusCode.OK, status);
+        var health = await AnalysisHealth(app);
+        Assert.Equal(("Error", "local"), (health.GetProperty("state").GetString(), health.GetProperty("failedClass").GetString()));
+        Assert.Contains("numpy", health.GetProperty("error").GetString());
     }
+
+    private static async Task<System.Text.Json.JsonElement> AnalysisHealth(TempDashboard app) =>
+        (await app.Json(HttpMethod.Get, "/api/services/health")).Body.GetProperty("services").EnumerateArray()
+            .Single(s => s.GetProperty("service").GetString() == "analysis");
 
     [Fact]
     public async Task A_failing_setup_script_gives_analysis_install_failed()
