@@ -1341,18 +1341,3 @@ static void SeedNeutralCultureTraps()
     CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
     CultureInfo.CurrentUICulture = CultureInfo.InvariantCulture;
 }
-
-/// <summary>
-/// Holds the parsed command-line values. SecureTransport is the --https or --http choice, with null
-/// meaning neither was given. GeneratePasswordHash carries the value that follows that flag.
-/// </summary>
-sealed record DashboardArgs(
-    List<string> Paths,
-    string Bind,
-    int? Port,
-    string? PublicOrigin,
-    string? Certificate,
-    bool? SecureTransport,
-    bool LaunchSpotify,
-    bool CheckOnly,
-    string? GeneratePasswordHash);

@@ -38,28 +38,3 @@ public sealed record DownloadEvent(
     string? Peer = null,
     double? Progress = null,
     string? TransferState = null);
-
-public sealed record DownloadSummary(
-    string SessionDirectory,
-    int Total,
-    int Downloaded,
-    int NotFound,
-    int Skipped,
-    bool Cancelled);
-
-public static class PhantomStatus
-{
-    /// <summary>
-    /// These stored values are Polish strings, so comparisons must use them exactly rather than the
-    /// English constant names.
-    /// </summary>
-    public const string Unrecognized = "nierozpoznany";
-    public const string Kept = "zachowany";
-    public const string Rejected = "odrzucony";
-
-    /// <summary>
-    /// Holds exactly the three status values above, in declaration order; being a readonly array,
-    /// its elements can still be reassigned at runtime even though the field cannot.
-    /// </summary>
-    public static readonly string[] All = [Unrecognized, Kept, Rejected];
-}

@@ -1,10 +1,11 @@
 /*
  * The page, the translations, the status and diagnostics routes and the app stop, through the
  * program as Main joins it: the page carries the active language's pack, a pack answers with its
- * ETag and 304 on a repeat, an unknown language 404; status, bootstrap state, service health, footer
- * and notices answer from the data folder; every mapped route has its own class in the registry;
- * the log file is found under the data folder and is not revealed without an opener; a stop asked
- * with restart under systemd stops the host with exit code 3.
+ * ETag and 304 on a repeat, an unknown language 404; status, bootstrap state, service health and
+ * footer answer from the data folder, and the notices name the shipped packages with a licence file
+ * one of them carries; every mapped route has its own class in the registry; the log file is found
+ * under the data folder and is not revealed without an opener; a stop asked with restart under
+ * systemd stops the host with exit code 3.
  */
 using System.Net;
 using System.Text.Json;
@@ -38,7 +39,10 @@ public sealed class DashboardStatusTests
         Assert.Equal(quarantine, (await app.Json(HttpMethod.Get, "/api/app/state")).Body.GetProperty("quarantineRoot").GetString());
         Assert.Equal(6, (await app.Json(HttpMethod.Get, "/api/services/health")).Body.GetProperty("services").GetArrayLength());
         Assert.Equal("off", (await app.Json(HttpMethod.Get, "/api/footer-status")).Body.GetProperty("stages").GetProperty("media").GetString());
-        Assert.Equal(JsonValueKind.Array, (await app.Json(HttpMethod.Get, "/api/third-party-licences")).Body.GetProperty("files").ValueKind);
+        var notices = (await app.Json(HttpMethod.Get, "/api/third-party-licences")).Body.GetProperty("files").EnumerateArray()
+            .ToDictionary(f => f.GetProperty("name").GetString()!, f => f.GetProperty("text").GetString()!);
+        Assert.Contains("| TagLibSharp | 2.3.0 | LGPL-2.1-only |", notices["THIRD-PARTY.md"]);
+        Assert.StartsWith("The MIT License", notices["licenses/Newtonsoft.Json/LICENSE.md"]);
         (_, body) = await app.Json(HttpMethod.Get, "/api/diagnostics/queue-wiring");
         Assert.True(body.GetProperty("journalAttachedToQueue").GetBoolean() && body.GetProperty("diskWriteHook").GetBoolean());
         (_, body) = await app.Json(HttpMethod.Get, "/api/diagnostics/operation-classes");

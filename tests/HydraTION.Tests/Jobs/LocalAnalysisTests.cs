@@ -9,6 +9,7 @@
  */
 using System.Net;
 using System.Runtime.CompilerServices;
+using System.Runtime.Versioning;
 using HydraTION.Tests.Domain;
 using HydraTION.Tests.Start;
 
@@ -35,7 +36,7 @@ public sealed class LocalAnalysisTests : IDisposable
         _home.Delete(recursive: true);
     }
 
-    [Fact]
+    [Fact, SupportedOSPlatform("linux")]
     public async Task Analysis_installs_and_gives_peaks_and_tempo()
     {
         using var app = new TempDashboard();

@@ -5,8 +5,6 @@ using System.Threading.Channels;
 using Soulseek;
 using SpotifyAPI.Web;
 using TagLib;
-using EvdaVo.HydraTION.Dashboard.Configuration;
-using EvdaVo.HydraTION.Dashboard.Services.Ml;
 using ManagedClient = Soulseek.SoulseekClient;
 
 namespace EvdaVo.HydraTION.Dashboard.Services
