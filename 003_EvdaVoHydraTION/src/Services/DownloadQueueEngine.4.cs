@@ -99,11 +99,12 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
                         toStart.Add(item);
                     }
                     // States and counters change inside the lock, before the tasks start, so the
-                    // next tick cannot pick the same rows again.
-                    foreach (var item in toStart) { item.State = QueueState.Downloading; _downloading++; }
+                    // next tick cannot pick the same rows again. Each row's token is made here too,
+                    // so a cancel of a row shown active always finds it.
+                    foreach (var item in toStart) { item.State = QueueState.Downloading; _downloading++; item.Cts = CancellationTokenSource.CreateLinkedTokenSource(_shutdown.Token); }
                     // Clearing WaitCause and Message removes a previous wait reason from the
                     // display once the row searches again.
-                    if (toSearch != null) { toSearch.State = QueueState.Searching; toSearch.StartedAtUtc = DateTimeOffset.UtcNow; if (toSearch.WaitCause != null) { toSearch.WaitCause = null; toSearch.Message = null; } _searching++; }
+                    if (toSearch != null) { toSearch.State = QueueState.Searching; toSearch.StartedAtUtc = DateTimeOffset.UtcNow; if (toSearch.WaitCause != null) { toSearch.WaitCause = null; toSearch.Message = null; } _searching++; toSearch.Cts = CancellationTokenSource.CreateLinkedTokenSource(_shutdown.Token); }
                 }
 
                 // The work runs outside the lock on the thread pool. TrackInFlight receives each

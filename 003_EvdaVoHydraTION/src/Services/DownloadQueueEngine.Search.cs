@@ -23,8 +23,8 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
     private async Task SearchAsync(Item item)
     {
         var tag = Tag(item);
-        var cts = CancellationTokenSource.CreateLinkedTokenSource(_shutdown.Token);
-        lock (_lock) item.Cts = cts;
+        CancellationTokenSource cts;
+        lock (_lock) cts = item.Cts ??= CancellationTokenSource.CreateLinkedTokenSource(_shutdown.Token);
         var ct = cts.Token;
         item.RoundStartedAt = DateTimeOffset.UtcNow;
         try
@@ -114,8 +114,8 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
         var tag = Tag(item);
         var session = item.Session;
         var directory = session.Directory;
-        var cts = CancellationTokenSource.CreateLinkedTokenSource(_shutdown.Token);
-        lock (_lock) item.Cts = cts;
+        CancellationTokenSource cts;
+        lock (_lock) cts = item.Cts ??= CancellationTokenSource.CreateLinkedTokenSource(_shutdown.Token);
         var ct = cts.Token;
         string? partial = null;
         var failures = 0;

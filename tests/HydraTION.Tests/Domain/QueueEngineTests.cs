@@ -2,8 +2,8 @@
  * The download queue end to end against the Soulseek stand-in: the engine is built the way the
  * dashboard's queue host builds it, a one-track playlist is enqueued, and the track is searched for,
  * downloaded into the session folder and recorded in the database with its accepted source. A
- * cancel that lands as a search or a transfer returns (found, not found, transferred) ends the row
- * Cancelled with the queue's text, and nothing is downloaded.
+ * cancel that lands before a search starts or as a search or a transfer returns (found, not found,
+ * transferred) ends the row Cancelled with the queue's text, and nothing is downloaded.
  */
 using System.Security.Cryptography;
 using EvdaVo.HydraTION.Data;
@@ -61,14 +61,22 @@ public sealed class QueueEngineTests
         using (dir.Database(out _)) { }
         Mp3.Write(Path.Combine(dir.Sub("share", "Artist"), "Artist - Found.mp3"));
         Mp3.Write(Path.Combine(dir.Sub("share", "Artist"), "Artist - Sent.mp3"));
+        Mp3.Write(Path.Combine(dir.Sub("share", "Artist"), "Artist - Early.mp3"));
         using var variables = new EnvironmentVariables();
         variables.Set("SOULSEEK_STANDIN_SHARE", Path.Combine(dir.Path, "share"));
-        var tracks = new[] { "Found", "Missing", "Sent" }
+        var tracks = new[] { "Found", "Missing", "Sent", "Early" }
             .Select(title => new PlaylistTrack(title, ["Artist"], TimeSpan.FromSeconds(5), "sp-" + title, "Set", "https://open.spotify.com/playlist/set"))
             .ToList();
         DownloadQueueEngine? engine = null;
         void CancelRow(string title) => engine!.Cancel(engine.Snapshot().Single(i => i.Title == title).Id);
-        engine = NewEngine(dir, tracks, _ => new CancelOnReturn(new SoulseekDownloadService(), CancelRow));
+        // "Early" is cancelled the moment the dispatcher shows it searching, before its search task runs.
+        var early = false;
+        void CancelEarly(EngineEvent _)
+        {
+            if (!early && engine?.Snapshot().SingleOrDefault(i => i.Title == "Early" && i.State == QueueState.Searching) is { } row)
+                early = engine.Cancel(row.Id);
+        }
+        engine = NewEngine(dir, tracks, _ => new CancelOnReturn(new SoulseekDownloadService(), CancelRow), CancelEarly);
         EnqueueResult enqueued;
         IReadOnlyList<QueueItemSnapshot> items;
         try
@@ -88,10 +96,10 @@ public sealed class QueueEngineTests
     }
 
     private static DownloadQueueEngine NewEngine(TempFolder dir, List<PlaylistTrack> tracks,
-        Func<QualityFilter, ISoulseekDownloadService>? soulseekFactory = null) => new(
+        Func<QualityFilter, ISoulseekDownloadService>? soulseekFactory = null, Action<EngineEvent>? report = null) => new(
             credentials: new DownloaderCredentials("spotify-id", "spotify-secret", "user", "password"),
             quarantineRoot: dir.Sub("quarantine"),
-            report: _ => { },
+            report: report ?? (_ => { }),
             soulseekFactory: soulseekFactory,
             playlistLoader: (_, _) => Task.FromResult(tracks),
             databasePath: Path.Combine(dir.Path, "downloader.db"),
@@ -100,7 +108,7 @@ public sealed class QueueEngineTests
 
     /// <summary>
     /// The stand-in's search and transfer, which cancel the row just as they return: "Sent" once
-    /// its file is transferred, the others once their search is answered.
+    /// its file is transferred, "Found" and "Missing" once their search is answered.
     /// </summary>
     private sealed class CancelOnReturn(SoulseekDownloadService inner, Action<string> cancel) : ISoulseekDownloadService
     {
@@ -114,7 +122,7 @@ public sealed class QueueEngineTests
         public async Task<SearchAttemptResult> FindCandidatesAsync(PlaylistTrack track, CancellationToken cancellationToken = default, QualityFilter? filter = null)
         {
             var found = await inner.FindCandidatesAsync(track, cancellationToken, filter);
-            if (track.Title != "Sent") cancel(track.Title);
+            if (track.Title is "Found" or "Missing") cancel(track.Title);
             return found;
         }
 
