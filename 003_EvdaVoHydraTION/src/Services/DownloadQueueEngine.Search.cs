@@ -164,7 +164,6 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
                         if (changed) _report(new EngineEvent("Queue"));
                     });
                     ct.ThrowIfCancellationRequested();
-                    partial = null;
                 }
                 catch (Exception ex) when (!ct.IsCancellationRequested)
                 {
@@ -200,12 +199,15 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
 
                 lock (_lock)
                 {
+                    // Until here a cancel still removes the new file.
+                    ct.ThrowIfCancellationRequested();
                     OnAudioWrittenLocked(directory);
                     item.FileName = Path.GetFileName(finalPath);
                     item.Progress = 100;
                     session.Downloaded++;
                     FinishState(item, QueueState.Downloaded);
                 }
+                partial = null;
                 lock (session.IndexLock)
                 {
                     session.Index.Append(new(item.Track.Title, item.Track.PrimaryArtist, item.Track.Duration,
