@@ -55,7 +55,7 @@ public sealed class QueueEngineTests
     }
 
     [Fact]
-    public async Task A_cancel_that_lands_as_a_search_or_transfer_returns_ends_the_row_cancelled()
+    public async Task A_cancel_landing_around_a_search_or_transfer_ends_the_row_cancelled()
     {
         using var dir = new TempFolder();
         using (dir.Database(out _)) { }
@@ -69,11 +69,12 @@ public sealed class QueueEngineTests
             .ToList();
         DownloadQueueEngine? engine = null;
         void CancelRow(string title) => engine!.Cancel(engine.Snapshot().Single(i => i.Title == title).Id);
-        // "Early" is cancelled the moment the dispatcher shows it searching, before its search task runs.
+        // "Early" is cancelled the moment the dispatcher shows it searching, before its search task runs
+        // (or at the first report that shows it active, should its search have ended before that).
         var early = false;
         void CancelEarly(EngineEvent _)
         {
-            if (!early && engine?.Snapshot().SingleOrDefault(i => i.Title == "Early" && i.State == QueueState.Searching) is { } row)
+            if (!early && engine?.Snapshot().SingleOrDefault(i => i.Title == "Early" && i.State is QueueState.Searching or QueueState.WaitingSlot or QueueState.Downloading) is { } row)
                 early = engine.Cancel(row.Id);
         }
         engine = NewEngine(dir, tracks, _ => new CancelOnReturn(new SoulseekDownloadService(), CancelRow), CancelEarly);
