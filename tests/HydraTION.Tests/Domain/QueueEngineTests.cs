@@ -25,21 +25,7 @@ public sealed class QueueEngineTests
         variables.Set("SOULSEEK_STANDIN_SHARE", Path.Combine(dir.Path, "share"));
         var track = new PlaylistTrack("Song", ["Artist"], TimeSpan.FromSeconds(5), "sp1", "Set", "https://open.spotify.com/playlist/set");
 
-        var engine = NewEngine(dir, [track]);
-        EnqueueResult enqueued;
-        IReadOnlyList<QueueItemSnapshot> items;
-        try
-        {
-            enqueued = await engine.EnqueuePlaylistAsync(new DownloadRequest("https://open.spotify.com/playlist/set", "Set", QualityFilter.Default));
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
-            while (!engine.IsIdle) await Task.Delay(100, timeout.Token);
-            items = engine.Snapshot();
-        }
-        finally
-        {
-            // Disposal waits for the row's last database writes, which follow its final state.
-            await engine.DisposeAsync();
-        }
+        var (enqueued, items) = await RunToIdleAsync(NewEngine(dir, [track]));
 
         Assert.Equal(1, enqueued.Added);
         var item = Assert.Single(items);
@@ -78,22 +64,27 @@ public sealed class QueueEngineTests
                 early = engine.Cancel(row.Id);
         }
         engine = NewEngine(dir, tracks, _ => new CancelOnReturn(new SoulseekDownloadService(), CancelRow), CancelEarly);
-        EnqueueResult enqueued;
-        IReadOnlyList<QueueItemSnapshot> items;
-        try
-        {
-            enqueued = await engine.EnqueuePlaylistAsync(new DownloadRequest("https://open.spotify.com/playlist/set", "Set", QualityFilter.Default));
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
-            while (!engine.IsIdle) await Task.Delay(100, timeout.Token);
-            items = engine.Snapshot();
-        }
-        finally
-        {
-            await engine.DisposeAsync();
-        }
+        var (enqueued, items) = await RunToIdleAsync(engine);
 
         Assert.All(items, i => Assert.Equal((QueueState.Cancelled, "msg.queue.cancelled"), (i.State, i.MessageKey)));
         Assert.Empty(Directory.GetFiles(enqueued.SessionDirectory, "*.mp3", SearchOption.AllDirectories));
+    }
+
+    /// <summary>Enqueues the playlist, waits until the queue is idle, and disposes the engine.</summary>
+    private static async Task<(EnqueueResult Enqueued, IReadOnlyList<QueueItemSnapshot> Items)> RunToIdleAsync(DownloadQueueEngine engine)
+    {
+        try
+        {
+            var enqueued = await engine.EnqueuePlaylistAsync(new DownloadRequest("https://open.spotify.com/playlist/set", "Set", QualityFilter.Default));
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+            while (!engine.IsIdle) await Task.Delay(100, timeout.Token);
+            return (enqueued, engine.Snapshot());
+        }
+        finally
+        {
+            // Disposal waits for the rows' last database writes, which follow their final state.
+            await engine.DisposeAsync();
+        }
     }
 
     private static DownloadQueueEngine NewEngine(TempFolder dir, List<PlaylistTrack> tracks,
