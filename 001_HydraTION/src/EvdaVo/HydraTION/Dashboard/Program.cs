@@ -346,7 +346,7 @@ public partial class Program
 
             // The path goes to open as a single argument, so spaces are not split. The handler
             // returns 200 as soon as the process has started, without waiting for it.
-            System.Diagnostics.Process.Start("open", new[] { export.CollectionDirectory });
+            using System.Diagnostics.Process? opened = System.Diagnostics.Process.Start("open", new[] { export.CollectionDirectory });
 
             return Results.Ok();
         }
