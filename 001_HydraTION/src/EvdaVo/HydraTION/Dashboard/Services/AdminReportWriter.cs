@@ -83,6 +83,7 @@ public sealed class AdminReportWriter
         // ever written succeed.
         System.IO.Directory.CreateDirectory(Directory);
         string path = Path.Combine(Directory, FileNameFor(o));
+        bool created = false;
         try
         {
             // CreateNew makes the OS refuse an existing path, so a repeat occurrence leaves the
@@ -91,11 +92,12 @@ public sealed class AdminReportWriter
             if (!OperatingSystem.IsWindows())
                 options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
             using var fs = new FileStream(path, options);
+            created = true;
             using var sw = new StreamWriter(fs, new UTF8Encoding(false)); // bez BOM — mDMail mówi czystym UTF-8
             sw.Write(Render(o, now, noise));
             return (path, true);
         }
-        catch (IOException) when (File.Exists(path)) // odmowa samego O_EXCL
+        catch (IOException) when (!created && File.Exists(path)) // odmowa samego O_EXCL
         {
             return (path, false);
         }
@@ -150,6 +152,7 @@ public sealed class AdminReportWriter
     /// <summary>Ścieżki użytkownika: /Users, /Volumes i domowe.</summary>
     private static readonly Regex QuotedPath = new("(?<q>['\"])(?<path>(?:~|/Users|/Volumes|/home|/mnt|/media)/[^'\"\n]*?)/(?<name>[^'\"/\n]+)\\k<q>", RegexOptions.CultureInvariant);
     private static readonly Regex BarePath = new("(?<![\\w/])(?:~|/Users|/Volumes|/home|/mnt|/media)/[^\n]*/(?<name>[^\n]*)", RegexOptions.CultureInvariant);
+    private static readonly Regex SingleSegmentPath = new("(?<![\\w/])(?:~|/Users|/Volumes|/home|/mnt|/media)/[^\\s'\"/]+", RegexOptions.CultureInvariant);
 
     internal static string ScrubPaths(string text)
     {
@@ -157,7 +160,8 @@ public sealed class AdminReportWriter
         // The quoted pass runs first so the quotes survive. Its output no longer starts with a
         // root, so the bare pass does not rewrite it again.
         text = QuotedPath.Replace(text, m => $"{m.Groups["q"].Value}<katalog>/{m.Groups["name"].Value}{m.Groups["q"].Value}");
-        return BarePath.Replace(text, m => $"<katalog>/{m.Groups["name"].Value}");
+        text = BarePath.Replace(text, m => $"<katalog>/{m.Groups["name"].Value}");
+        return SingleSegmentPath.Replace(text, "<katalog>");
     }
 
     /// <summary>
