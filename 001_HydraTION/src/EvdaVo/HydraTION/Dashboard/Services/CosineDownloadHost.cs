@@ -100,18 +100,20 @@ public sealed class CosineDownloadHost
             BaseName = DownloaderPaths.TrackBaseName(request.Artist, request.Title),
             Cts = new CancellationTokenSource(),
         };
+        CosineDownloadJob queued;
         lock (_lock)
         {
             _jobs.Add(job);
             // Trimming here applies the cap whenever a job is added, without touching running
             // jobs.
             TrimFinished();
+            queued = Describe(job);
         }
 
         // Fire and forget: RunAsync turns its own failures into job states, and the caller gets
         // the Queued snapshot straight away.
         _ = Task.Run(() => RunAsync(job));
-        return Describe(job);
+        return queued;
     }
 
     public IReadOnlyList<CosineDownloadJob> Snapshot()
