@@ -269,9 +269,13 @@ public sealed class CredentialsStore
     /// <summary>Sprawdza poświadczenia Spotify. Brak klucza (puste pole) → wyjątek z opisem.</summary>
     public async Task TestSpotifyAsync()
     {
-        // These reads are done without _lock, unlike the properties above.
-        var clientId = Get(SpotifyClientIdKey);
-        var clientSecret = Get(SpotifyClientSecretKey);
+        // These reads are done under _lock, like the properties above.
+        string? clientId, clientSecret;
+        lock (_lock)
+        {
+            clientId = Get(SpotifyClientIdKey);
+            clientSecret = Get(SpotifyClientSecretKey);
+        }
         if (string.IsNullOrEmpty(clientId) || string.IsNullOrEmpty(clientSecret))
         {
             throw new InvalidOperationException("Brak Spotify ClientId albo ClientSecret.");
@@ -283,8 +287,12 @@ public sealed class CredentialsStore
     /// <summary>Sprawdza poświadczenia Soulseek logowaniem do usługi. Puste login/hasło → wyjątek z opisem.</summary>
     public async Task TestSoulseekAsync()
     {
-        var user = Get(SoulseekUsernameKey);
-        var pass = Get(SoulseekPasswordKey);
+        string? user, pass;
+        lock (_lock)
+        {
+            user = Get(SoulseekUsernameKey);
+            pass = Get(SoulseekPasswordKey);
+        }
         if (string.IsNullOrEmpty(user) || string.IsNullOrEmpty(pass))
         {
             throw new InvalidOperationException("Brak loginu albo hasła Soulseek.");
