@@ -413,6 +413,7 @@ public sealed partial class CredentialsStore
                 return;
             }
             // Set ignores blanks and trims the rest; Save then writes the complete map at once.
+            var before = new Dictionary<string, string>(_values, StringComparer.OrdinalIgnoreCase);
             Set(SpotifyClientIdKey, spotifyClientId);
             Set(SpotifyClientSecretKey, spotifyClientSecret);
             Set(SoulseekUsernameKey, soulseekUsername);
@@ -421,7 +422,13 @@ public sealed partial class CredentialsStore
             Set(BeatportUsernameKey, beatportUsername);
             Set(BeatportPasswordKey, beatportPassword);
             Set(CosineClubApiKeyKey, cosineClubApiKey);
-            Save();
+            try { Save(); }
+            catch
+            {
+                _values.Clear();
+                foreach (var (k, v) in before) _values[k] = v;
+                throw;
+            }
         }
     }
 
@@ -548,8 +555,12 @@ public sealed partial class CredentialsStore
     {
         // Any exception from setting up the service propagates; only a SpotifyStepException from
         // the playlist steps is turned into a result.
-        var id = Get(SpotifyClientIdKey);
-        var secret = Get(SpotifyClientSecretKey);
+        string? id, secret;
+        using (_lock.EnterScope())
+        {
+            id = Get(SpotifyClientIdKey);
+            secret = Get(SpotifyClientSecretKey);
+        }
         if (string.IsNullOrEmpty(id) || string.IsNullOrEmpty(secret))
             throw DomainError.Of<ServiceNotConfiguredException>(m => new ServiceNotConfiguredException(m), "msg.err.spotify_not_configured");
         // A blank configured id means no playlist step; otherwise the id is trimmed, so "  abc "
@@ -586,8 +597,11 @@ public sealed partial class CredentialsStore
     {
         // Missing values become empty strings, so absence and emptiness fail the same check.
         string username, password;
-        username = Get(SoulseekUsernameKey) ?? "";
-        password = Get(SoulseekPasswordKey) ?? "";
+        using (_lock.EnterScope())
+        {
+            username = Get(SoulseekUsernameKey) ?? "";
+            password = Get(SoulseekPasswordKey) ?? "";
+        }
         if (string.IsNullOrEmpty(username) || string.IsNullOrEmpty(password))
             throw DomainError.Of<ServiceNotConfiguredException>(m => new ServiceNotConfiguredException(m), "msg.err.soulseek_not_configured");
         // The service is disposed asynchronously when the method ends, which follows the single
