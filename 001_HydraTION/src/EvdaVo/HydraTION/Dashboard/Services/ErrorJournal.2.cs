@@ -487,9 +487,13 @@ public sealed class ErrorJournal : IDisposable
         {
             if (!File.Exists(FirstSeenPath)) return;
             foreach (var line in File.ReadLines(FirstSeenPath))
-                using (var doc = JsonDocument.Parse(line))
-                    if ((doc.RootElement.TryGetProperty("k", out var k) || doc.RootElement.TryGetProperty("klucz", out k)) && k.GetString() is { } s)
-                        _firstSeenKeys.Add(s);
+                try
+                {
+                    using (var doc = JsonDocument.Parse(line))
+                        if ((doc.RootElement.TryGetProperty("k", out var k) || doc.RootElement.TryGetProperty("klucz", out k)) && k.GetString() is { } s)
+                            _firstSeenKeys.Add(s);
+                }
+                catch (JsonException) { }
         }
         catch { }
     }
