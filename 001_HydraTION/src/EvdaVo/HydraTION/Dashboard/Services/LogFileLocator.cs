@@ -36,7 +36,7 @@ public static class LogFileLocator
 
         // GetFullPath resolves a relative root against the current directory.
         var path = Path.GetFullPath(Path.Combine(root, "logs", "dashboard.log"));
-        var home = homeDirectory.TrimEnd(Path.DirectorySeparatorChar);
+        var home = homeDirectory?.TrimEnd(Path.DirectorySeparatorChar) ?? "";
         // The trailing separator stops /Users/al from matching /Users/alice; for example, home
         // /Users/al and path /Users/al/h/logs/dashboard.log display as ~/h/logs/dashboard.log.
         var display = home.Length > 0
