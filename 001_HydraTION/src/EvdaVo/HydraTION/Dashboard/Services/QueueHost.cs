@@ -144,7 +144,7 @@ public sealed class QueueHost
     }
 
     // True while jobs are unfinished (also false while the engine is being constructed).
-    public bool IsActive => _engine is not null && !_engine.IsIdle;
+    public bool IsActive => _engine is { } engine && !engine.IsIdle;
 
     // One engine, kept: most of what it holds (Soulseek session, Spotify token, quarantine index) is expensive to rebuild.
     private DownloadQueueEngine BuildEngine(DownloaderCredentials c)
@@ -375,7 +375,7 @@ public sealed class QueueHost
     public void SetParallelism(int n)
     {
         _parallelism = Math.Clamp(n, 1, 8);
-        if (_engine is not null) _engine.Parallelism = _parallelism; // the running queue takes the new limit
+        if (_engine is { } engine) engine.Parallelism = _parallelism; // the running queue takes the new limit
         Broadcast();
     }
 
