@@ -20,6 +20,9 @@ public static class ShutdownDeadline
     [DllImport("libc", EntryPoint = "_exit")]
     private static extern void PosixExit(int status);
 
+    [DllImport("kernel32", EntryPoint = "TerminateProcess")]
+    private static extern bool WinTerminateProcess(IntPtr process, uint exitCode);
+
     /// <summary>
     /// Volatile so the watchdog thread reads the latest stage that Reached wrote from another
     /// thread.
@@ -59,6 +62,8 @@ public static class ShutdownDeadline
     {
         if (!OperatingSystem.IsWindows())
             PosixExit(exitCode);
+        else
+            WinTerminateProcess(Process.GetCurrentProcess().Handle, unchecked((uint)exitCode));
         Process.GetCurrentProcess().Kill();
     }
 }
