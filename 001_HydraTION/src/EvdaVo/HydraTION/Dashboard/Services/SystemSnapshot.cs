@@ -216,7 +216,7 @@ public static class Waveform
         // When the property is absent, bands stays default (Undefined), so every Band call returns
         // an empty list.
         var bands = analysis.TryGetProperty("waveform_bands", out var b) ? b : default;
-        double? duration = analysis.TryGetProperty("track", out var track) && track.TryGetProperty("duration_s", out var d)
+        double? duration = analysis.TryGetProperty("track", out var track) && track.ValueKind == System.Text.Json.JsonValueKind.Object && track.TryGetProperty("duration_s", out var d)
                            && d.ValueKind == System.Text.Json.JsonValueKind.Number ? d.GetDouble() : null;
         var warnings = analysis.TryGetProperty("warnings", out var w) && w.ValueKind == System.Text.Json.JsonValueKind.Array
             ? w.EnumerateArray().Where(x => x.ValueKind == System.Text.Json.JsonValueKind.String).Select(x => x.GetString()!).ToList() : [];
