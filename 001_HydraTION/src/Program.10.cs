@@ -203,15 +203,15 @@ public partial class Program
             // The "N" format gives 32 hex digits without hyphens. The original extension is kept,
             // so a file named song.flac becomes a temp file ending in .flac.
             string tempPath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}{Path.GetExtension(file.FileName)}");
-            // FileMode.CreateNew throws if the path already exists, so an existing file is never
-            // overwritten. The using block closes the stream before AttachAsync reads the file.
-            await using (var dst = new FileStream(tempPath, FileMode.CreateNew, FileAccess.Write))
-            {
-                await file.CopyToAsync(dst, ct);
-            }
-
             try
             {
+                // FileMode.CreateNew throws if the path already exists, so an existing file is
+                // never overwritten. The using block closes the stream before AttachAsync reads
+                // the file.
+                await using (var dst = new FileStream(tempPath, FileMode.CreateNew, FileAccess.Write))
+                {
+                    await file.CopyToAsync(dst, ct);
+                }
                 var attached = await ManualAttachmentService.AttachAsync(db, sessionDirectory, id, tempPath, audioRemoval, ct);
                 return Results.Ok(new { blocked = attached.Blocked, blockReason = attached.BlockReason, warning = attached.Warning, sourceId = attached.SourceId });
             }
