@@ -22,7 +22,7 @@ builder.WebHost.ConfigureKestrel(options =>
 
 var license = new LicenseSession(Hosting.Name, Hosting.Version, builder.Configuration);
 
-builder.Host.ConfigureServices(services => services.AddHostedService<DashboardService>());
+builder.Host.ConfigureServices(services => services.AddSingleton<DashboardService>().AddHostedService(sp => sp.GetRequiredService<DashboardService>()));
 
 builder.Logging.SetMinimumLevel(LogLevel.Information);
 
