@@ -159,7 +159,7 @@ async Task<IResult> RunFromTypedTargetAsync(long? templateId, TemplateBody body,
         // 1 and 12 becomes 8.
         var result = await queue.EnqueueAsync(new DownloadRequest(playlistUrl, KreacjaSorting.FromOverride(body.SessionName),
             filter, null, Math.Clamp(body.Filters.Parallelism ?? 3, 1, 8),
-            PlaylistContextCollector.FilterValidKreacje(body.Filters.DefaultKreacje), dbSessionId: null,
+            PlaylistContextCollector.FilterValidKreacje(body.Filters.DefaultKreacje), dbSessionId: dbSession.Id,
             strategy: "all-candidates"), ct);
         // The session directory is known only after enqueueing. Storing it links the database row
         // to the catalog folder, which GetSessionSnapshotAsync looks up by directory.
@@ -219,13 +219,13 @@ async Task<IResult> AttachManualFileAsync(long id, HttpRequest request, Cancella
     // A random GUID name keeps the upload's extension so the attachment service can see the
     // format. CreateNew throws rather than overwrite an existing file.
     var tempPath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}{Path.GetExtension(file.FileName)}");
-    // The stream is closed before attaching, so the copy is fully flushed when the file is read.
-    await using (var dst = new FileStream(tempPath, FileMode.CreateNew, FileAccess.Write))
-    {
-        await file.CopyToAsync(dst, ct);
-    }
     try
     {
+        // The stream is closed before attaching, so the copy is fully flushed when the file is read.
+        await using (var dst = new FileStream(tempPath, FileMode.CreateNew, FileAccess.Write))
+        {
+            await file.CopyToAsync(dst, ct);
+        }
         var attach = await ManualAttachmentService.AttachAsync(db, sessionDirectory, id, tempPath, ct);
         return Results.Ok(new { attach.Blocked, attach.BlockReason, attach.Warning, attach.SourceId });
     }
