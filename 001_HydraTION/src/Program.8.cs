@@ -204,6 +204,7 @@ public partial class Program
                     }
                     else
                     {
+                        bool copied = false;
                         try
                         {
                             // Tags are written into the session file before copying, so the copy
@@ -213,6 +214,7 @@ public partial class Program
                             System.Collections.Generic.IReadOnlyList<string> written = tagResult.Written;
                             System.Collections.Generic.IReadOnlyList<string> skipped = tagResult.Skipped;
                             System.IO.File.Copy(item.FilePath, destination);
+                            copied = true;
                             byte[] hash;
                             // The hash is taken from the copy under the backend root and sent as
                             // lowercase hex, together with the copy's byte length.
@@ -314,9 +316,9 @@ public partial class Program
                         {
                             // Covers failures before or during the import that are not manager
                             // errors: tag writing, copy, hashing, cancellation. The copy is
-                            // removed if present and opCode is set only when the exception carries
-                            // no domain text key.
-                            if (File.Exists(destination))
+                            // removed if this request made it and opCode is set only when the
+                            // exception carries no domain text key.
+                            if (copied && File.Exists(destination))
                             {
                                 AudioRemoval.RemoveTemporary(destination, "wycofanie kopii po nieudanym eksporcie do managera");
                             }
