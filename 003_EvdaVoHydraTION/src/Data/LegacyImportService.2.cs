@@ -153,6 +153,20 @@ public sealed class LegacyImportService
             : db.Tracks.Local.FirstOrDefault(t => t.SpotifyId == spotifyId)
               ?? await db.Tracks.FirstOrDefaultAsync(t => t.SpotifyId == spotifyId, ct);
 
+        // A row with neither a hashed file nor an ID falls back to title, artist and duration, so a
+        // later run matches the track an earlier run created for it.
+        if (existing is null && contentHash is null && string.IsNullOrEmpty(spotifyId))
+        {
+            var durationMs = (int)record.Duration.TotalMilliseconds;
+            existing = db.Tracks.Local.FirstOrDefault(
+                t => t.SpotifyId == null && t.Title == record.Title && t.Artist == record.Artist
+                    && t.DurationMs == durationMs)
+                ?? await db.Tracks.FirstOrDefaultAsync(
+                    t => t.SpotifyId == null && t.Title == record.Title && t.Artist == record.Artist
+                        && t.DurationMs == durationMs,
+                    ct);
+        }
+
         if (existing is not null)
         {
             // A track first matched by ID gains its hash here, so later runs can match it by
