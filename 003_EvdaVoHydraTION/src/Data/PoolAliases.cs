@@ -152,11 +152,19 @@ public static class PoolAliases
         Func<DownloaderDbContext> newDb, CancellationToken ct)
     {
         var db = newDb();
-        await PoolImport.ApplyImportTimeoutAsync(db, ct);
-        // Serializable keeps the checks and the write consistent against concurrent callers: the
-        // duplicate check, the count and the free position are read and written under one
-        // transaction.
-        return (db, await db.Database.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct));
+        try
+        {
+            await PoolImport.ApplyImportTimeoutAsync(db, ct);
+            // Serializable keeps the checks and the write consistent against concurrent callers: the
+            // duplicate check, the count and the free position are read and written under one
+            // transaction.
+            return (db, await db.Database.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct));
+        }
+        catch
+        {
+            await db.DisposeAsync();
+            throw;
+        }
     }
 
     /// <summary>Reinicia el estado de transferencia de la entrada y cierra sus
