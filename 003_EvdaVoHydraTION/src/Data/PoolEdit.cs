@@ -151,14 +151,24 @@ public static class PoolEdit
         // The context and transaction are returned to the caller, which owns them and disposes
         // both with await using when the operation ends, committed or not.
         var db = newDb();
-        // Runs before the transaction begins, so whatever wait it sets up never happens with a
-        // transaction already open.
-        await PoolImport.ApplyImportTimeoutAsync(db, ct);
-        var tx = await db.Database.BeginTransactionAsync(IsolationLevel.Serializable, ct);
-        // Read inside the transaction; a session that exists but has no SeededAt is treated
-        // exactly like a missing one, so every caller answers NotFound.
-        var session = await db.PoolSessions.FirstOrDefaultAsync(s => s.FolderKey == folderKey && s.SeededAt != null, ct);
-        return (db, tx, session);
+        IDbContextTransaction? tx = null;
+        try
+        {
+            // Runs before the transaction begins, so whatever wait it sets up never happens with a
+            // transaction already open.
+            await PoolImport.ApplyImportTimeoutAsync(db, ct);
+            tx = await db.Database.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+            // Read inside the transaction; a session that exists but has no SeededAt is treated
+            // exactly like a missing one, so every caller answers NotFound.
+            var session = await db.PoolSessions.FirstOrDefaultAsync(s => s.FolderKey == folderKey && s.SeededAt != null, ct);
+            return (db, tx, session);
+        }
+        catch
+        {
+            if (tx is not null) await tx.DisposeAsync();
+            await db.DisposeAsync();
+            throw;
+        }
     }
 
     /// <summary>SaveChanges + COMMIT; sets Committed once the commit went through, so the caller
