@@ -129,9 +129,9 @@ public static class AudioTagWriter
     {
         // Any rate outside 1-4, including 0 or above 5, falls through to the top value 255.
         byte id3 = rateInternal switch { 1 => 1, 2 => 64, 3 => 128, 4 => 196, _ => 255 };
-        // The ID3v2 branch is tried first, so a file that yields both tag types only gets the
-        // popularimeter.
-        if (file.GetTag(TagTypes.Id3v2, true) is TagLib.Id3v2.Tag id3v2)
+        // The ID3v2 branch is tried first, except for FLAC, so a non-FLAC file that yields both
+        // tag types only gets the popularimeter.
+        if (file is not TagLib.Flac.File && file.GetTag(TagTypes.Id3v2, true) is TagLib.Id3v2.Tag id3v2)
         {
             // With create set to true this frame is found or added under this fixed owner name, so
             // repeated writes update one frame.
