@@ -37,8 +37,16 @@ internal static class RawId3
                 if (read <= 0) break;
                 filled += read;
             }
+            // With flag bit 0x40 set, an extended header comes before the frames. Its size counts
+            // itself in version 4 but leaves out its own 4-byte size field in version 3.
+            int start = 0;
+            if ((head[5] & 0x40) != 0 && filled >= 4)
+                start = head[3] == 4
+                    ? SyncSafe(body, 0)
+                    : ((body[0] << 24) | (body[1] << 16) | (body[2] << 8) | body[3]) + 4;
+            if (start < 0) return values;
             // A zero byte where a frame id should start marks padding, so the loop stops there.
-            for (int pos = 0; pos + 10 <= filled && body[pos] != 0;)
+            for (int pos = start; pos + 10 <= filled && body[pos] != 0;)
             {
                 string id = Encoding.Latin1.GetString(body, pos, 4);
                 // Version 4 frame sizes are synchsafe. Version 3 sizes are plain 32-bit
@@ -82,6 +90,23 @@ internal static class RawId3
     /// Without a byte-order mark the text is read as little-endian.
     /// </summary>
     private static string DecodeUtf16(ReadOnlySpan<byte> data)
+    {
+        var parts = new List<string>();
+        int start = 0;
+        // Each null-separated value carries its own byte-order mark.
+        for (int i = 0; i + 1 < data.Length; i += 2)
+        {
+            if (data[i] == 0 && data[i + 1] == 0)
+            {
+                parts.Add(DecodeUtf16Value(data[start..i]));
+                start = i + 2;
+            }
+        }
+        parts.Add(DecodeUtf16Value(data[start..]));
+        return string.Join('\0', parts);
+    }
+
+    private static string DecodeUtf16Value(ReadOnlySpan<byte> data)
     {
         if (data.Length >= 2 && data[0] == 0xFE && data[1] == 0xFF)
             return Encoding.BigEndianUnicode.GetString(data[2..]);
