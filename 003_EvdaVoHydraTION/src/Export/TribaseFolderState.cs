@@ -53,8 +53,11 @@ public static class TribaseFolderReader
             // A clientFactory replaces the default client, which is built with a three-second
             // HttpClient timeout. new Uri throws UriFormatException on a malformed or relative
             // address, which is caught below.
+            using var http = clientFactory is null
+                ? new HttpClient { BaseAddress = new Uri(baseUrl), Timeout = Timeout }
+                : null;
             var client = clientFactory is null
-                ? new ManagerClient(new HttpClient { BaseAddress = new Uri(baseUrl), Timeout = Timeout }, null)
+                ? new ManagerClient(http!, null)
                 : clientFactory(baseUrl);
 
             var root = await client.GetBackendRootAsync(ct);
