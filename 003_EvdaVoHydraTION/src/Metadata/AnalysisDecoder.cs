@@ -284,7 +284,12 @@ public sealed class AnalysisDecoder
         var limit = TimeSpan.FromSeconds(30) + (length is { } files ? files / 2 : TimeSpan.FromMinutes(10));
         // The wait happens before the try, so a cancellation here never reaches the Release in
         // finally.
-        await OneAtATime.WaitAsync(ct);
+        try { await OneAtATime.WaitAsync(ct); }
+        catch
+        {
+            if (alias != null) try { File.Delete(alias); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+            throw;
+        }
         try
         {
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
