@@ -189,8 +189,16 @@ public sealed partial class BeatportMetadataProvider : IMetadataProvider
     /// <summary>Test logowania z Ustawień — zwraca nazwę zalogowanego konta.</summary>
     public static async Task<string> LoginAndGetUsernameAsync(string username, string password, CancellationToken ct)
     {
-        var (_, name) = await AuthorizeAsync(username, password, ct);
-        return name;
+        await TokenLock.WaitAsync(ct);
+        try
+        {
+            var (_, name) = await AuthorizeAsync(username, password, ct);
+            return name;
+        }
+        finally
+        {
+            TokenLock.Release();
+        }
     }
 
     private async Task<string> GetTokenAsync(CancellationToken ct)
