@@ -61,7 +61,7 @@ public sealed class LocalAnalysisMetadataProvider : IMetadataProvider
             }
             catch (Exception ex) when (ex is InvalidOperationException or IOException
                                                        or System.Net.Http.HttpRequestException
-                                                       or TaskCanceledException)
+                                                       or TaskCanceledException && !ct.IsCancellationRequested)
             {
                 // The service error is only rethrown when no fallback exists; otherwise it is
                 // swallowed and the script path runs.
@@ -119,7 +119,7 @@ public sealed class LocalAnalysisMetadataProvider : IMetadataProvider
     private static string LastLine(string text) =>
         text.Split('\n', StringSplitOptions.RemoveEmptyEntries).LastOrDefault()?.Trim() ?? "";
 
-    bool LegacyReady() => File.Exists(PythonPath) && File.Exists(ScriptPath);
+    bool LegacyReady() => analysisRoot is not null && File.Exists(PythonPath) && File.Exists(ScriptPath);
 
     private bool AnalyzerReady()
     {
