@@ -83,8 +83,9 @@ public sealed class LocalAnalysisMetadataProvider(string analysisRoot, MeldalixA
                 // the script.
                 fileFault = ex;
             }
-            catch (Exception ex) when (ex is InvalidOperationException or IOException
+            catch (Exception ex) when ((ex is InvalidOperationException or IOException
                                            or HttpRequestException or TaskCanceledException)
+                                       && !ct.IsCancellationRequested)
             {
                 // Motor caído de verdad: con plan B se sigue, sin él el error es el del binario.
                 if (!LegacyReady()) throw new InvalidOperationException(ex.Message, ex);
