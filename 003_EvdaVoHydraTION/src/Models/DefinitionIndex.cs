@@ -246,7 +246,9 @@ namespace EvdaVo.HydraTION.Models
             {
                 if (_seen is { } old && old.exists == seen.exists && old.mtime == seen.mtime && old.size == seen.size)
                     return _index!;
-                _index = Build(fi.Exists);
+                var built = Build(fi.Exists);
+                if (built is null) return _index!;
+                _index = built;
                 // This is set only after Build returns, so an exception from load leaves the old
                 // snapshot in place and the next call tries again.
                 _seen = seen;
