@@ -429,7 +429,7 @@ public sealed record TrackMetadata(
             var tags = (result.Tags ?? Array.Empty<string>()).ToList();
             foreach (var tag in patch.AddTags ?? Array.Empty<string>())
             {
-                if (!tags.Contains(tag, StringComparer.OrdinalIgnoreCase) && tag.Trim().Length > 0)
+                if (!tags.Contains(tag.Trim(), StringComparer.OrdinalIgnoreCase) && tag.Trim().Length > 0)
                 {
                     tags.Add(tag.Trim());
                 }
