@@ -206,7 +206,7 @@ public sealed class AlternativeChoice(AudioRemoval audio)
         _review.ForgetAlternative(directory, winner.BaseName);
         // A null target makes MoveSourceAsync mark the alternative's source stale instead of
         // repointing it.
-        await MoveSourceAsync(winner.Path, null, null, ct);
+        await MoveSourceAsync(winner.Path, null, null, CancellationToken.None);
     }
 
     private static Exception Missing(string trackBaseName) =>
