@@ -87,7 +87,7 @@ public sealed partial class DownloadQueueEngine : IAsyncDisposable
                         var peer = item.Candidates.FirstOrDefault()?.Username;
                         // Only one transfer per peer at a time, judged by the first candidate's
                         // username. A row with no candidates skips this check.
-                        if (peer != null && _items.Any(o => o.State == QueueState.Downloading && o.Peer == peer)) continue;
+                        if (peer != null && (_items.Any(o => o.State == QueueState.Downloading && o.Peer == peer) || toStart.Any(o => o.Candidates.FirstOrDefault()?.Username == peer))) continue;
                         // Skips a row whose file (same session, same file name) is already
                         // downloading under another row, and the next line does the same for rows
                         // chosen earlier in this tick.
