@@ -204,7 +204,11 @@ public sealed class SearchTelemetry : ISearchTelemetry, IDisposable
             _active.Remove(s);
             // Stopping the timer when the list empties means no sampling happens while nothing is
             // active.
-            if (_active.Count == 0) _timer?.Change(Timeout.Infinite, Timeout.Infinite);
+            if (_active.Count == 0)
+            {
+                try { _timer?.Change(Timeout.Infinite, Timeout.Infinite); }
+                catch (ObjectDisposedException) { }
+            }
         }
         // The final descriptor count is read after the scope is removed and outside the lock.
         var after = _openFd();
