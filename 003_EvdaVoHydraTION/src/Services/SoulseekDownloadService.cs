@@ -619,9 +619,10 @@ public sealed class SoulseekDownloadService : ISoulseekDownloadService, IAsyncDi
 	private static bool MatchesArtist(string filename, string artist)
 	{
 		if (string.IsNullOrWhiteSpace(artist)) return true;
-		// Unlike the title, the artist is not normalized and may match anywhere in the full remote
-		// path, folders included.
-		return filename.Contains(artist, StringComparison.OrdinalIgnoreCase);
+		// Unlike the title, the artist is matched as given or with diacritics removed, and may match
+		// anywhere in the full remote path, folders included.
+		return filename.Contains(artist, StringComparison.OrdinalIgnoreCase)
+		       || filename.Contains(QueryNormalization.RemoveDiacritics(artist), StringComparison.OrdinalIgnoreCase);
 	}
 
 	public async Task DownloadAsync(SoulseekFileCandidate candidate, string destinationPath, CancellationToken cancellationToken = default, Action<TransferStates, double>? onProgress = null)
