@@ -154,7 +154,7 @@ public sealed class SpotifyDiagnostics
         // in effect.
         Log($"startup app={BotVersion.Current} " +
             $"os=\"{RuntimeInformation.OSDescription}\" arch={RuntimeInformation.ProcessArchitecture} " +
-            $"tz={zone.Id} utc_offset={zone.GetUtcOffset(UtcNow):hh\\:mm} utc_now={UtcNow:yyyy-MM-ddTHH:mm:ssZ} " +
+            $"tz={zone.Id} utc_offset={(zone.GetUtcOffset(UtcNow) < TimeSpan.Zero ? "-" : "")}{zone.GetUtcOffset(UtcNow):hh\\:mm} utc_now={UtcNow:yyyy-MM-ddTHH:mm:ssZ} " +
             $"proxy_http={Has("HTTP_PROXY", "http_proxy")} proxy_https={Has("HTTPS_PROXY", "https_proxy")} " +
             $"proxy_all={Has("ALL_PROXY", "all_proxy")}");
     }
