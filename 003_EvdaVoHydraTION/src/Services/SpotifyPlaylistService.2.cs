@@ -30,7 +30,7 @@ public sealed class SpotifyPlaylistService
         // URI, is passed through untouched as an ID.
         if (!playlistIdOrUrl.Contains("open.spotify.com"))
             return playlistIdOrUrl; // samo ID
-        var uri = new Uri(playlistIdOrUrl);
+        var uri = new Uri(playlistIdOrUrl.Contains("://") ? playlistIdOrUrl : "https://" + playlistIdOrUrl);
         var segments = uri.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries);
         var index = Array.IndexOf(segments, "playlist");
         // The ID is the segment right after "playlist", so a path with a locale prefix before it
