@@ -100,7 +100,7 @@ public partial class Program
                         null,
                         Math.Clamp(body.Filters.Parallelism ?? 3, 1, 8),
                         KreacjeList(body.Filters.DefaultKreacje),
-                        null,
+                        dbSession.Id,
                         "all-candidates",
                         null,
                         null,
