@@ -1091,8 +1091,8 @@ public sealed class ErrorJournal : IDisposable
     }
 
     /// <summary>
-    /// Only the "klucz" field of each row is read. A line that fails to parse ends loading, keeping
-    /// the keys read before it.
+    /// Only the "klucz" field of each row is read. A line that fails to parse, such as one cut
+    /// short when an earlier session ended abruptly, is skipped and loading goes on.
     /// </summary>
     private void LoadFirstSeenKeys()
     {
@@ -1101,11 +1101,15 @@ public sealed class ErrorJournal : IDisposable
             if (!File.Exists(FirstSeenPath)) { return; }
             foreach (var line in File.ReadLines(FirstSeenPath))
             {
-                using var doc = JsonDocument.Parse(line);
-                if (doc.RootElement.TryGetProperty("klucz", out var k) && k.GetString() is { } key)
+                try
                 {
-                    _firstSeenKeys.Add(key);
+                    using var doc = JsonDocument.Parse(line);
+                    if (doc.RootElement.TryGetProperty("klucz", out var k) && k.GetString() is { } key)
+                    {
+                        _firstSeenKeys.Add(key);
+                    }
                 }
+                catch (JsonException) { }
             }
         }
         catch { }
