@@ -206,8 +206,13 @@ public sealed partial class BeatportMetadataProvider : IMetadataProvider
     /// login response, falling back to the given username, and also stores the new token.
     /// </summary>
     public static async Task<string> LoginAndGetUsernameAsync(string username, string password, CancellationToken ct,
-        string? baseAddress = null) =>
-        (await AuthorizeAsync(username, password, (baseAddress ?? ApiBase).TrimEnd('/'), ct)).Username;
+        string? baseAddress = null)
+    {
+        // The login stores its token in the shared cache, so it takes the same lock as the fetches.
+        await TokenLock.WaitAsync(ct);
+        try { return (await AuthorizeAsync(username, password, (baseAddress ?? ApiBase).TrimEnd('/'), ct)).Username; }
+        finally { TokenLock.Release(); }
+    }
 
     async Task<string> GetTokenAsync(CancellationToken ct)
     {
