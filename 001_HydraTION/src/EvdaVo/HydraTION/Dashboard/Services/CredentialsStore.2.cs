@@ -140,6 +140,7 @@ public sealed class CredentialsStore
     public void Update(string spotifyClientId, string spotifyClientSecret, string soulseekUsername, string soulseekPassword, string? discogsToken = null, string? beatportUsername = null, string? beatportPassword = null, string? cosineClubApiKey = null)
     {
         using var _ = _lock.EnterScope();
+        var before = new Dictionary<string, string>(_values, StringComparer.OrdinalIgnoreCase);
         // <c>Set</c> zapisuje wartość tylko wtedy, gdy przychodzi niepusta (pole hasła nie wraca do przeglądarki, więc puste = dotychczasowe).
         Set(SpotifyClientIdKey, spotifyClientId);
         Set(SpotifyClientSecretKey, spotifyClientSecret);
@@ -149,7 +150,13 @@ public sealed class CredentialsStore
         Set(BeatportUsernameKey, beatportUsername);
         Set(BeatportPasswordKey, beatportPassword);
         Set(CosineClubApiKeyKey, cosineClubApiKey);
-        Save();
+        try { Save(); }
+        catch
+        {
+            _values.Clear();
+            foreach (var (k, v) in before) _values[k] = v;
+            throw;
+        }
     }
 
     /// <summary>
