@@ -191,7 +191,7 @@ public sealed class QueueHost
         // Values outside 1–8 are clamped rather than rejected, so 0 becomes 1 and 20 becomes 8.
         // The value is kept even without an engine and applied when one is built.
         _parallelism = Math.Clamp(n, 1, 8);
-        if (_engine is not null) _engine.Parallelism = _parallelism;
+        if (_engine is { } engine) engine.Parallelism = _parallelism;
         Broadcast();
     }
 
