@@ -252,7 +252,7 @@ static object AnalysisFromJson(JsonElement analysis, bool cached, int peaksCount
     // empty list.
     var bands = analysis.TryGetProperty("waveform_bands", out var bandsNode) ? bandsNode : default;
     // Duration is only read when it is a number; any other kind yields null.
-    double? durationS = analysis.TryGetProperty("track", out var track)
+    double? durationS = analysis.TryGetProperty("track", out var track) && track.ValueKind == JsonValueKind.Object
         && track.TryGetProperty("duration_s", out var dur) && dur.ValueKind == JsonValueKind.Number
         ? dur.GetDouble() : null;
     var warnings = analysis.TryGetProperty("warnings", out var wn) && wn.ValueKind == JsonValueKind.Array

@@ -195,7 +195,10 @@ public sealed class SearchTelemetry : ISearchTelemetry, IDisposable
             // no longer updates this scope.
             _active.Remove(s);
             if (_active.Count == 0)
-                _timer?.Change(Timeout.Infinite, Timeout.Infinite);
+            {
+                try { _timer?.Change(Timeout.Infinite, Timeout.Infinite); }
+                catch (ObjectDisposedException) { }
+            }
         }
         var after = _openFd();
         // Szczyt uwzględnia także odczyt tuż po zakończeniu, gdyż przy krótkim zakresie zapis mógł odbyć się bezpośrednio przedtem.

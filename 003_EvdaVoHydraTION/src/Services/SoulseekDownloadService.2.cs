@@ -348,9 +348,10 @@ public sealed class SoulseekDownloadService : ISoulseekDownloadService, IAsyncDi
             return true;
         }
 
-        // A plain substring check over the whole remote path, so a folder name containing the
-        // artist is enough.
-        return filename.Contains(artist, StringComparison.OrdinalIgnoreCase);
+        // A substring check over the whole remote path, as given or with diacritics removed, so a
+        // folder name containing the artist is enough.
+        return filename.Contains(artist, StringComparison.OrdinalIgnoreCase)
+            || filename.Contains(QueryNormalization.RemoveDiacritics(artist), StringComparison.OrdinalIgnoreCase);
     }
 
     public async Task DownloadAsync(

@@ -73,15 +73,17 @@ public sealed class CosineDownloadHost
             BaseName = DownloaderPaths.TrackBaseName(request.Artist, request.Title),
             Cts = new CancellationTokenSource()
         };
+        CosineDownloadJob queued;
         lock (_lock)
         {
             _jobs.Add(job);
             TrimFinished();
+            queued = Describe(job);
         }
         // The job is in the list before it starts, so a Snapshot or Cancel call right after
         // Enqueue already sees it.
         _ = Task.Run(() => RunAsync(job));
-        return Describe(job);
+        return queued;
     }
 
     /// <summary>
