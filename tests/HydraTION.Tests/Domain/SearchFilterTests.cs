@@ -1,7 +1,8 @@
 /*
  * What a search keeps and tries: quality rule specs, the session filter's overrides, the filtering
- * and ranking of search answers, the order of query variants, and the one text normalisation shared
- * by queries, tags and track identities.
+ * and ranking of search answers (an artist written with diacritics also matches files named
+ * without them), the order of query variants, and the one text normalisation shared by queries,
+ * tags and track identities.
  */
 using EvdaVo.HydraTION.Data;
 using EvdaVo.HydraTION.Models;
@@ -64,6 +65,18 @@ public sealed class SearchFilterTests
             result.Candidates.Select(c => RejectedSource.RemoteBaseNameOf(c.File.Filename)).ToList());
         Assert.True(result.HadMatchingCandidate);
         Assert.Equal("Artist Rock'n Roll", result.Candidates[0].Query);
+    }
+
+    [Fact]
+    public async Task An_artist_written_with_diacritics_matches_files_named_without_them()
+    {
+        var track = new PlaylistTrack("Hoppipolla", ["Sigur Rós"], TimeSpan.FromSeconds(240), "sp1", "Set", "");
+        SearchResponse[] responses = [new("peer1", [new SoulseekFile(@"@@standin\Sigur Ros\Sigur Ros - Hoppipolla.mp3", 1000, 320, 44100, 240)])];
+        await using var service = new SoulseekDownloadService();
+
+        var result = service.FilterResponses("Sigur Ros Hoppipolla", responses, track, QualityFilter.Default);
+
+        Assert.Equal("Sigur Ros - Hoppipolla.mp3", RejectedSource.RemoteBaseNameOf(Assert.Single(result.Candidates).File.Filename));
     }
 
     [Fact]

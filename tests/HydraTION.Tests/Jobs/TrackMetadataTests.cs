@@ -4,7 +4,7 @@
  * with the queue's automatic metadata fetch and its stored summary; on a session folder made here
  * (audio files and their index.csv rows) a file has no metadata until a refresh fetches it, where Discogs (a token it refuses) fails and the
  * others' results stay; PUT with a tag name the rules reject is refused, PATCH is stored and shown by
- * GET; the bulk patch, the DJ profile and the fetch queue work on several files at once.
+ * GET (a tag added again with other case and spaces is not stored twice); the bulk patch, the DJ profile and the fetch queue work on several files at once.
  */
 using System.Net;
 using System.Text.Json;
@@ -76,9 +76,10 @@ public sealed class TrackMetadataTests
         Assert.Equal(HttpStatusCode.OK, status);
         (status, _) = await app.Json(HttpMethod.Patch, salt, new { addTags = new[] { "sunset" }, favorited = true });
         Assert.Equal(HttpStatusCode.OK, status);
+        await app.Json(HttpMethod.Patch, salt, new { addTags = new[] { " Sunset " } });
         (_, body) = await app.Json(HttpMethod.Get, salt);
         Assert.Equal(124.0, body.GetProperty("bpm").GetDouble());
-        Assert.Equal("sunset", body.GetProperty("tags")[0].GetString());
+        Assert.Equal("sunset", Assert.Single(body.GetProperty("tags").EnumerateArray()).GetString());
         Assert.True(body.GetProperty("favorited").GetBoolean());
 
         (status, body) = await app.Json(HttpMethod.Post, "/api/sessions/Demo/metadata/bulk",
