@@ -26,7 +26,7 @@ using EvdaVo.HydraTION.Services;
 
 public partial class Program
 {
-    private sealed partial class fj
+    private sealed partial class QueueJournalHandlers
     {
         internal IResult OpenReportMail(string id, HttpRequest request)
         {

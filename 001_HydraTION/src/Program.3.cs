@@ -535,7 +535,7 @@ Action markHostStarted = () => Volatile.Write(ref hostStarted, true);
 
         // The handler object that sends creator signals is made further down, with the inbox and
         // the report service; until then the inbox and the service reach it through this reference.
-        fj? handlersRef = null;
+        QueueJournalHandlers? handlersRef = null;
         var creatorMessages = new CreatorMessageInbox(Path.Combine(repoRoot, ".music", "creator-messages.jsonl"),
             () => handlersRef?.GetCreatorMessageTarget());
         var adminReports = new AdminReportWriter(Path.Combine(repoRoot, ".music", "reports"));
@@ -1850,7 +1850,7 @@ async Task<string> SummarizeMetadataAsync(MetadataJob job, CancellationToken ct)
             prefixMigrationHost, exportRunner, errorJournal, credentialsStore, spotifyDiag, serviceHealth, webJson,
             managerLegacyAvailable, Settings, observeError, I18n,
             failed => handlersRef!.LogAudioRemovalFailed(failed), KreacjeIdsOf);
-        var handlers = new fj(app, args, queue, errorJournal, credentialsStore, openRateLimiter, adminReports,
+        var handlers = new QueueJournalHandlers(app, args, queue, errorJournal, credentialsStore, openRateLimiter, adminReports,
             adminReportService, creatorMessages, webJson, quarantineRoot, fdLimit, aliasMaxPerTrack,
             endpointHandlers.ResolveTargetAsync, KreacjeIdsOf, I18n);
         handlersRef = handlers;

@@ -1,7 +1,7 @@
 /*
  * Gives the dashboard's handler classes their state. ExportRoutes, EndpointHandlers, RouteHandlers
- * and fj keep the objects and helper functions of Main that their handlers use; Main creates one
- * instance of each and maps the handler methods to their routes. The session catalog and the
+ * and QueueJournalHandlers keep the objects and helper functions of Main that their handlers use;
+ * Main creates one instance of each and maps the handler methods to their routes. The session catalog and the
  * database factory sit in two static fields of Program, which Main sets once before the host runs;
  * the handler classes and the static pool helpers all read them there. WriteUnderPoolHoldAsync is the one place a pool entry
  * is written: it finds the session's seeded pool and runs the write while the queue holds that pool.
@@ -130,7 +130,7 @@ public partial class Program
         }
     }
 
-    private sealed partial class fj
+    private sealed partial class QueueJournalHandlers
     {
         private readonly WebApplication app;
         private readonly string[] args;
@@ -149,7 +149,7 @@ public partial class Program
         private readonly Func<List<string>?, List<string>?> KreacjeIdsOf;
         private readonly Func<I18nPack> I18n;
 
-        internal fj(WebApplication app, string[] args, QueueHost queue, ErrorJournal errorJournal,
+        internal QueueJournalHandlers(WebApplication app, string[] args, QueueHost queue, ErrorJournal errorJournal,
             CredentialsStore credentialsStore, OpenRateLimiter openRateLimiter, AdminReportWriter adminReports,
             AdminReportService adminReportService, CreatorMessageInbox creatorMessages, JsonSerializerOptions webJson,
             string quarantineRoot, (ulong soft, ulong hard)? fdLimit, int aliasMaxPerTrack,

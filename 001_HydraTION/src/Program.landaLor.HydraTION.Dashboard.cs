@@ -37,7 +37,7 @@ using ServerSessionService = EvdaVo.HydraTION.Data.DownloadSessionService;
 
 public partial class Program
 {
-    private sealed partial class fj
+    private sealed partial class QueueJournalHandlers
     {
         /// <summary>
         /// The callback given to cao receives directory, key, hold and options. Its PoolEdit result
