@@ -3,7 +3,7 @@
  * unchanged from DownloadQueueEngine.Loop.cs: ClearRepairOpenAsync (repair-run bookkeeping through
  * a rebuild store) and TracksFromPoolAsync (tracks rebuilt from the session database, with
  * deferred pool changes). The built engine does the same work through ClearPoolRepairFlagAsync
- * (DownloadQueueEngine.5.cs) and TryMergeSeededPoolAsync (DownloadQueueEngine.6.cs).
+ * (DownloadQueueEngine.PoolHold.cs) and TryMergeSeededPoolAsync (DownloadQueueEngine.Wishlist.cs).
  */
 using EvdaVo.HydraTION.I18n;
 using EvdaVo.HydraTION.Models;
