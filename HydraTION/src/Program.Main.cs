@@ -1119,7 +1119,7 @@ app.MapPost("/api/cosine/downloads/clear-finished", () =>
     return Results.Ok(new { ok = true });
 });
 
-// ----- Metadata (#4) -------------------------------------------------------
+// ----- Metadata ------------------------------------------------------------
 app.MapGet("/api/sessions/{name}/metadata", (string name, [FromQuery] string? file) =>
 {
     var query = catalog.BuildMetadataQuery(name, file);

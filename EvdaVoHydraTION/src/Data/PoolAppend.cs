@@ -15,8 +15,8 @@ using EvdaVo.HydraTION.Services;
 namespace EvdaVo.HydraTION.Data;
 
 /// <summary>
-/// Appendix S.2 — add approved tracks to a playlist pool seeded "from csv:" (exact length).
-/// Classify (S.4a) + Import (S.5).
+/// Adds approved tracks to a playlist pool seeded "from csv:" (exact length).
+/// Classify + Import.
 /// </summary>
 public static class PoolAppend
 {
@@ -33,8 +33,8 @@ public static class PoolAppend
     public sealed record Result(Outcome Outcome, int Added, int Restored);
 
     /// <param name="DuplicateLines">pozycje wydruku CSV (asc) — duplikaty z parsera i z aktywnych wierszy puli.</param>
-    /// <param name="DisabledLines">pozycje wydruku CSV (asc) nowych, wyciszonych na puli (S.4a).</param>
-    /// <param name="DisabledEntryIds">Id wyciszonych wierszy puli (dla Restore, S.5/S.7).</param>
+    /// <param name="DisabledLines">pozycje wydruku CSV (asc) nowych, wyciszonych na puli.</param>
+    /// <param name="DisabledEntryIds">Id wyciszonych wierszy puli (dla Restore).</param>
     public sealed record Classified(
         IReadOnlyList<PoolCsv.Row> NewRows,
         IReadOnlyList<int> NewLines,
@@ -43,7 +43,7 @@ public static class PoolAppend
         IReadOnlyList<long> DisabledEntryIds);
 
     /// <summary>
-    /// Latest session "from csv:" in the same folder. Pure S.2-guarded lookup —
+    /// Latest session "from csv:" in the same folder. Pure guarded lookup —
     /// no columns, shared by Pools preview and Import (no duplicated predicate).
     /// </summary>
     public static Task<PoolSession?> CsvSessionAsync(DownloaderDbContext db, string folderKey, CancellationToken ct = default)
@@ -54,7 +54,7 @@ public static class PoolAppend
                                       && s.SeededFrom.StartsWith("csv:"), ct);
 
     /// <summary>
-    /// S.4a — zwykłe klasyfikac:
+    /// Zwykłe klasyfikac:
     /// wejście = wiersze CSV + ich linie wydruku + zbiór kluczy puli.
     /// </summary>
     public static async Task<Classified> ClassifyAsync(DownloaderDbContext db,
@@ -80,7 +80,7 @@ public static class PoolAppend
         var newLines = new List<int>();
         // Starts from the parser's in-file duplicate lines, with null treated as empty. Rows found
         // active in the pool are then added to the same list.
-        var dupLines = parsed.DuplicateLines?.ToList() ?? [];   // S.4: wewnątrz-plikowe z parsera
+        var dupLines = parsed.DuplicateLines?.ToList() ?? [];   // wewnątrz-plikowe z parsera
         var disLines = new List<int>();
         var disIds = new List<long>();
         // RowLines must run parallel to Rows and have at least as many items, or the indexer
@@ -92,8 +92,8 @@ public static class PoolAppend
             var key = PoolCsv.EntryKey(row.Title, row.Artist);
             // Active wins over muted. A key that is both active and muted in the pool counts as a
             // duplicate and is never restored.
-            if (active.Contains(key)) dupLines.Add(line);                 // S.4
-            else if (disabled.TryGetValue(key, out var did)) { disLines.Add(line); disIds.Add(did); }  // S.4a
+            if (active.Contains(key)) dupLines.Add(line);
+            else if (disabled.TryGetValue(key, out var did)) { disLines.Add(line); disIds.Add(did); }
             else { newRows.Add(row); newLines.Add(line); }
         }
         // Only this list needs sorting, because it merges two sources. The other lists already
@@ -144,7 +144,7 @@ public static class PoolAppend
         TimeSpan? gateTimeoutForTest = null)
     {
         // Gate waiting is bounded: a longer wait would freeze the transport Exception path,
-        // which cannot return a mark for a client that timed out (§S.5 UnknownDelivery); on timeout
+        // which cannot return a mark for a client that timed out (UnknownDelivery); on timeout
         // the caller shows `ImportBusyPool` without touching the database.
         if (!await PoolImport.Gate.WaitAsync(gateTimeoutForTest ?? PoolImport.GateTimeout, ct))
             throw new TimeoutException("pool import: gate_timeout");
@@ -157,7 +157,7 @@ public static class PoolAppend
         }
         catch (Exception ex) when (committed is not null)
         {
-            // Durability §S.5: exception AFTER a successful commit (e.g. SQLITE_BUSY on connection
+            // Durability: exception AFTER a successful commit (e.g. SQLITE_BUSY on connection
             // disposal after a successful COMMIT would otherwise lose known-durable success -> card WITHOUT end-mark).
             Console.WriteLine($"pool import: exception after commit ignored ({ex.GetType().Name}); import saved");
             // The filter means any exception before the commit propagates unchanged. The gate is
@@ -186,7 +186,7 @@ public static class PoolAppend
         await using var tx = await db.Database.BeginTransactionAsync(IsolationLevel.Serializable, ct);
 
         var session = await CsvSessionAsync(db, folderKey, ct);
-        // S.2 state_changed_since_preview
+        // state_changed_since_preview
         if (session is null)
             return new Result(Outcome.NotCsvSession, 0, 0);
 
@@ -201,7 +201,7 @@ public static class PoolAppend
         // gives 13, 14, 15.
         var position = await db.PoolEntries
             .Where(e => e.PoolSessionId == session.Id)
-            .MaxAsync(e => (int?)e.Position, ct) ?? 0;     // S.2 position
+            .MaxAsync(e => (int?)e.Position, ct) ?? 0;
 
         foreach (var row in classified.NewRows)
             db.PoolEntries.Add(new PoolEntry

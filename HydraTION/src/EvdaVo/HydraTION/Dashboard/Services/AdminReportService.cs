@@ -10,7 +10,7 @@ using System.Collections.Concurrent;
 namespace EvdaVo.HydraTION.Dashboard.Services;
 
 /// <summary>
-/// The single error-notification path (#119). An incident becomes one report and at most
+/// The single error-notification path. An incident becomes one report and at most
 /// one Signal message, no matter how many errors delivered it: concurrent callers
 /// serialise on a per-incident gate and the second one finds the report there.
 /// </summary>

@@ -38,10 +38,10 @@ public sealed record CosineDownloadJob(
     DateTimeOffset StartedAtUtc,
     DateTimeOffset? FinishedAtUtc);
 
-/// Dashboard-owned host for Cosine downloads (roadmap Fala E, "Sesja zastępcza" + "Tryb E").
+/// Dashboard-owned host for Cosine downloads.
 /// Owns the quarantine session and appends its index/sidecar records directly — the
 /// Dashboard runs outside the engine, where DownloaderService's session startup is the
-/// usual vehicle (roadmap brief constraint #8).
+/// usual vehicle.
 public sealed class CosineDownloadHost
 {
     public CosineDownloadHost(string quarantineRoot,
