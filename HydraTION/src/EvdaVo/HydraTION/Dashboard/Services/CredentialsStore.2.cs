@@ -151,12 +151,7 @@ public sealed class CredentialsStore
         Set(BeatportPasswordKey, beatportPassword);
         Set(CosineClubApiKeyKey, cosineClubApiKey);
         try { Save(); }
-        catch
-        {
-            _values.Clear();
-            foreach (var (k, v) in before) _values[k] = v;
-            throw;
-        }
+        catch { _values = before; throw; }
     }
 
     /// <summary>

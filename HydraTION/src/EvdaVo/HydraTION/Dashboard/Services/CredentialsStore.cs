@@ -423,12 +423,7 @@ public sealed partial class CredentialsStore
             Set(BeatportPasswordKey, beatportPassword);
             Set(CosineClubApiKeyKey, cosineClubApiKey);
             try { Save(); }
-            catch
-            {
-                _values.Clear();
-                foreach (var (k, v) in before) _values[k] = v;
-                throw;
-            }
+            catch { _values = before; throw; }
         }
     }
 
