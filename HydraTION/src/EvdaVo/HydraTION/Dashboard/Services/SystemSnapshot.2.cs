@@ -103,26 +103,26 @@ public static class SystemSnapshot
         // Static fields fall back to fixed text or a live read when Capture runs before Warm has
         // filled them.
         return new SystemSample(
-            CapturedAt: DateTimeOffset.UtcNow,
+            AtUtc: DateTimeOffset.UtcNow,
             AppVersion: _appVersion ?? "unknown",
             Environment: _environment ?? "nieznane",
-            OsVersion: _os ?? RuntimeInformation.OSDescription,
+            Os: _os ?? RuntimeInformation.OSDescription,
             ProcessArchitecture: RuntimeInformation.ProcessArchitecture.ToString(),
-            Rosetta: _rosetta,
+            RunsUnderRosetta: _rosetta,
             CpuModel: _cpuModel,
             CpuCores: Environment.ProcessorCount,
             TotalMemoryBytes: _totalMemory,
-            WorkingSetBytes: Environment.WorkingSet,
+            ProcessRssBytes: Environment.WorkingSet,
             // <b>Ostatnia znana wartość, nie zero</b>: gdy odczyt się nie
             // uda, zero znaczyłoby "brak fd". Flaga nieczytelności oznacza
             // taki odczyt jako dziurę, nie ciągłą linię.
             OpenFileDescriptors: openFds ?? _lastOpenFds,
-            FdsUnreadable: unreadable,
-            FdLimit: FileDescriptorLimit.SoftLimit(),
-            DiskFreeBytes: freeSpace,
-            UptimeSeconds: (DateTimeOffset.UtcNow - ProcessStarted).TotalSeconds,
-            QueueThreads: pTotal,
-            QueueBacklog: pPending)
+            FileDescriptorsFromLastSample: unreadable,
+            FileDescriptorLimit: FileDescriptorLimit.SoftLimit(),
+            DataRootFreeBytes: freeSpace,
+            ProcessUptimeSeconds: (DateTimeOffset.UtcNow - ProcessStarted).TotalSeconds,
+            QueueActive: pTotal,
+            QueuePending: pPending)
         {
             ProcessThreads = process,
             ThreadPoolThreads = pool,
