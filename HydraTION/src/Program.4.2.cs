@@ -89,7 +89,7 @@ async Task<IResult> SaveStemplateAsync(TemplateBody body, CancellationToken ct)
     // Target is stored with default options and Filters with web options. RunFromStemplateAsync
     // reads Filters back with web options, so the two sides must stay in step.
     var t = await SessionTemplateService.CreateAsync(db, body.Name.Trim(), body.TargetKind,
-        JsonSerializer.Serialize(body.Target), JsonSerializer.Serialize(body.Filters, webJson), ct);
+        body.Target.ValueKind == JsonValueKind.Undefined ? null : JsonSerializer.Serialize(body.Target), JsonSerializer.Serialize(body.Filters, webJson), ct);
     // A template that has just been created has no runs yet, so the run count is 0 without a
     // query.
     return Results.Ok(DashboardMappings.ToDto(new SessionTemplateService.TemplateWithRunCount(t, 0)));
@@ -100,7 +100,7 @@ async Task<IResult> UpdateStemplateAsync(long id, TemplateBody body, Cancellatio
     if (string.IsNullOrWhiteSpace(body.Name)) return Results.BadRequest(new { error = "Nazwa jest wymagana." });
     using var db = Db();
     var t = await SessionTemplateService.UpdateAsync(db, id, body.Name.Trim(), body.TargetKind,
-        JsonSerializer.Serialize(body.Target), JsonSerializer.Serialize(body.Filters, webJson), ct);
+        body.Target.ValueKind == JsonValueKind.Undefined ? null : JsonSerializer.Serialize(body.Target), JsonSerializer.Serialize(body.Filters, webJson), ct);
     if (t is null) return Results.NotFound(new { error = "Nie ma takiego szablonu." });
     // The run count is recounted after the update so the returned DTO matches what the list
     // endpoint shows.

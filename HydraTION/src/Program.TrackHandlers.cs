@@ -305,10 +305,11 @@ public partial class Program {
                 return Results.BadRequest(new { error = ApiText.Pl("msg.api.template_name_required", null), textCode = "template_name_required" });
             }
             using DownloaderDbContext db = OpenDb();
-            // The name is trimmed before saving. Target is serialized with default options, while
-            // Filters uses webJson, so the two stored JSON strings can differ in naming style.
+            // The name is trimmed before saving. Target is serialized with default options (a
+            // missing target goes as null and is stored as {}), while Filters uses webJson, so the
+            // two stored JSON strings can differ in naming style.
             SessionTemplate template = await SessionTemplateService.CreateAsync(db, body.Name.Trim(), body.TargetKind,
-                JsonSerializer.Serialize(body.Target), JsonSerializer.Serialize(body.Filters, webJson), ct);
+                body.Target.ValueKind == JsonValueKind.Undefined ? null : JsonSerializer.Serialize(body.Target), JsonSerializer.Serialize(body.Filters, webJson), ct);
             // A newly created template cannot have runs yet, so its run count is fixed at 0.
             return Results.Ok(TemplateJson(new SessionTemplateService.TemplateWithRunCount(template, 0)));
         }
@@ -319,7 +320,7 @@ public partial class Program {
             }
             using DownloaderDbContext db = OpenDb();
             SessionTemplate? template = await SessionTemplateService.UpdateAsync(db, id, body.Name.Trim(), body.TargetKind,
-                JsonSerializer.Serialize(body.Target), JsonSerializer.Serialize(body.Filters, webJson), ct);
+                body.Target.ValueKind == JsonValueKind.Undefined ? null : JsonSerializer.Serialize(body.Target), JsonSerializer.Serialize(body.Filters, webJson), ct);
             if (template == null) {
                 return Results.NotFound(new { error = ApiText.Pl("msg.api.unknown_template", null), textCode = "unknown_template" });
             }

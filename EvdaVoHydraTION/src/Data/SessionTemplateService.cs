@@ -40,7 +40,7 @@ public static class SessionTemplateService
         {
             Name = name,
             TargetKind = targetKind,
-            Target = target,
+            Target = target ?? "{}",
             Filters = filters,
             CreatedAt = now,
             UpdatedAt = now,
@@ -63,7 +63,7 @@ public static class SessionTemplateService
         }
         template.Name = name;
         template.TargetKind = targetKind;
-        template.Target = target;
+        template.Target = target ?? "{}";
         template.Filters = filters;
         // Refreshing UpdatedAt moves the edited template to the top of ListAsync.
         template.UpdatedAt = DateTimeOffset.UtcNow;

@@ -1,8 +1,8 @@
 /*
  * Session templates through the program as Main joins it: an empty name is refused, two templates
- * are created (playlist and selection, with quality rules and filters), one is changed, the list
- * gives each its run count (two runs recorded for one of them), one is deleted, and an unknown id
- * answers 404.
+ * are created (playlist and selection, with quality rules and filters), one without a target gets
+ * an empty one, one is changed, the list gives each its run count (two runs recorded for one of
+ * them), one is deleted, and an unknown id answers 404.
  */
 using System.Net;
 using EvdaVo.HydraTION.Data;
@@ -29,6 +29,9 @@ public sealed class SessionTemplatesTests
             new { name = "Picked", targetKind = "selection", target = new { items = new[] { new { spotifyId = "t1" } } }, filters });
         long fridayId = friday.GetProperty("id").GetInt64(), pickedId = picked.GetProperty("id").GetInt64();
         Assert.Equal("Friday", friday.GetProperty("name").GetString());
+        (status, body) = await app.Json(HttpMethod.Post, "/api/templates", new { name = "Blank", targetKind = "playlist", filters });
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.Equal(System.Text.Json.JsonValueKind.Object, body.GetProperty("target").ValueKind);
 
         (status, body) = await app.Json(HttpMethod.Put, $"/api/templates/{fridayId}",
             new { name = "Friday late", targetKind = "playlist", target = new { playlistId = "pl-late" }, filters = new { preferQuality = "wav" } });
