@@ -104,16 +104,16 @@ public sealed class LocalAnalysisMetadataProvider : IMetadataProvider
         return new MetadataFragment(
             Genres: null,
             Styles: null,
-            AudioBpm: Math.Round(bpm, 1),
-            AudioKey: key,
+            Bpm: Math.Round(bpm, 1),
+            Key: key,
             Label: null,
             CatalogNumber: null,
-            ReleaseYear: null,
+            Year: null,
             Album: null,
             Country: null,
-            SourceUrl: null,
-            Tag: $"essentia, key strength {strength?.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)}",
-            RepresentativeBpm: strength is null ? null : Math.Round(Math.Clamp(strength.Value, 0, 1), 2));
+            Url: null,
+            Match: $"essentia, key strength {strength?.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)}",
+            Confidence: strength is null ? null : Math.Round(Math.Clamp(strength.Value, 0, 1), 2));
     }
 
     private static string LastLine(string text) =>

@@ -52,8 +52,8 @@ public sealed class SpotifyMetadataProvider : IMetadataProvider
             Album: album.Name,
             Country: null,
             Isrc: track.ExternalIds.TryGetValue("isrc", out var isrc) ? isrc : null,
-            SourceMatch: "track " + track.Id,
-            SourceUrl: track.ExternalUrls.TryGetValue("spotify", out var url) ? url : null);
+            Match: "track " + track.Id,
+            Url: track.ExternalUrls.TryGetValue("spotify", out var url) ? url : null);
     }
 
     private async Task<SpotifyClient> CreateClientAsync()

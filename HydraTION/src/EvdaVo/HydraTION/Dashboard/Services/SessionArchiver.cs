@@ -38,7 +38,7 @@ public sealed class SessionArchiver(
         // marked Permanent.
         bool hasTrash = trash.HasTrashFor(directory);
 
-        // A file counts as KeptLater when its prefix is exactly "K" and it has not been exported;
+        // A file counts as Unrated when its prefix is exactly "K" and it has not been exported;
         // favorites sort first, then names ignoring case.
         List<ArchivePlanFile> remove = all.Where(c => !c.Locked)
             .Select(c => new ArchivePlanFile(c.FileName, c.BaseName, c.Size, c.ModifiedUtc.Ticks.ToString(CultureInfo.InvariantCulture), Unrated: c.Prefix == "K" && !c.Exported, c.Favorite, Permanent: !hasTrash))
